@@ -1,0 +1,6 @@
+namespace TradeAssistant.Desktop;
+
+/// <summary>
+/// A plain CheckBox under its own type name; it adds no members.
+/// </summary>
+public sealed class WorkspaceSelection : CheckBox;
