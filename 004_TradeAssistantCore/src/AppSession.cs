@@ -122,7 +122,7 @@ public ContractBusinessService Contracts { get; }
  internal string BackupCore(){lock(Gate){try{var file=backups.Create(Db);LastBackupError=null;return file;}catch(Exception ex){LastBackupError=ex.Message;Log.Write("ERROR","备份失败。",ex);throw;}}}
  public BackupManifest VerifyBackup(string file){lock(Gate){Auth.Require(Permission.BackupRestore);return backups.Validate(file);}}
  internal BackupManifest VerifyBackupCore(string file){lock(Gate)return backups.Validate(file);}
- public void Restore(string file){lock(Gate){var actor=Auth.Require(Permission.BackupRestore);Db.Write(()=>{Audit.Append(actor,"开始恢复备份",Path.GetFileName(file),extra:new{Data=true});return 0;});RestoreCore(file);Db.Write(()=>{Audit.Append(actor,"备份恢复完成",Path.GetFileName(file),extra:new{Data=true,Quality=true});return 0;});}}
+ public void Restore(string file){lock(Gate){var actor=Auth.Require(Permission.BackupRestore);Db.Write(()=>{Audit.Append(actor,"开始恢复备份",Path.GetFileName(file),null,new{Data=true});return 0;});RestoreCore(file);Db.Write(()=>{Audit.Append(actor,"备份恢复完成",Path.GetFileName(file),null,new{Data=true,Quality=true});return 0;});}}
  internal void RestoreCore(string file)
  {
   lock(Gate)

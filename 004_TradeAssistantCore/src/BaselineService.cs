@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 namespace TradeAssistant.Core;
-public sealed class BaselineService
+public sealed partial class BaselineService
 {
     private AppSession ayy; public const string ModelVersion = "BASE-1.0";public BaselineService(AppSession session) { ayy = session; }
     private static string Now => DateTime.UtcNow.ToString("O"); private static string Id() => Guid.NewGuid().ToString("N"); private static string Json<T>(T x) => OrderService.Json(x);
@@ -10,7 +10,7 @@ public sealed class BaselineService
     /// REVIEW is blocked here but not in UpgradeDependencies, which checks only cancelled, done and
     /// paused.
     /// </summary>
-    private UserInfo Actor() => ayy.Auth.Require(Permission.EditOrders); private void Editable(string id) { var s = ayy.Orders.Get(id).Status; if (s is OrderStatus.CANCELLED or OrderStatus.DONE or OrderStatus.PAUSED or OrderStatus.REVIEW) throw new InvalidOperationException("已结束或暂停的业务不能确认成交或变更。"); }
+    private UserInfo Actor() => ayy.Auth.Require(Permission.EditOrders); private void Editable(string id) { var s = ayy.Orders.Get(id).Status; if (s is OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Paused) throw new InvalidOperationException("已结束或暂停的业务不能确认成交或变更。"); }
     internal void Initialize() { lock (ayy.Gate) { DependencyPack seed = DependencyEngine.Seed(); ayy.Db.Write(() => { InsertPack(seed); return 0; }); } }
     private void InsertPack(DependencyPack pack)
     {
@@ -131,7 +131,7 @@ public sealed class BaselineService
     /// only impacts whose Id is not already recorded, so running it twice adds nothing. Closed or
     /// paused orders are skipped and return 0.
     /// </summary>
-    public int UpgradeDependencies(string order,int version){lock(ayy.Gate){var a=Actor();var status=ayy.Orders.Get(order).Status;if(status is OrderStatus.CANCELLED or OrderStatus.DONE or OrderStatus.PAUSED)return 0;var pack=Rules(version);var added=new List<RevisionImpact>();foreach(var r in Revisions(order).Where(r=>r.Status==RevisionStatus.CONFIRMED&&r.DependencyVersion<version)){var old=Impacts(order).Where(i=>i.RevisionId==r.Id).ToArray();foreach(var i in DependencyEngine.Analyze(r.Id,order,DependencyEngine.Changes(Get(r.FromBaseline).Data.Terms,r.ProposedChanges),pack))if(!old.Any(o=>o.Id==i.Id))added.Add(i);}if(added.Count==0)return 0;return ayy.Db.Write(()=>{StoreImpacts(added);ayy.Orders.RecheckDeal(order,added.ToArray(),a);ayy.Audit.Append(a,"增量补检成交依赖",order,null,new{version,added});return added.Count;});}}
+    public int UpgradeDependencies(string order,int version){lock(ayy.Gate){var a=Actor();var status=ayy.Orders.Get(order).Status;if(status is OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Paused)return 0;var pack=Rules(version);var added=new List<RevisionImpact>();foreach(var r in Revisions(order).Where(r=>r.Status==RevisionStatus.CONFIRMED&&r.DependencyVersion<version)){var old=Impacts(order).Where(i=>i.RevisionId==r.Id).ToArray();foreach(var i in DependencyEngine.Analyze(r.Id,order,DependencyEngine.Changes(Get(r.FromBaseline).Data.Terms,r.ProposedChanges),pack))if(!old.Any(o=>o.Id==i.Id))added.Add(i);}if(added.Count==0)return 0;return ayy.Db.Write(()=>{StoreImpacts(added);ayy.Orders.RecheckDeal(order,added.ToArray(),a);ayy.Audit.Append(a,"增量补检成交依赖",order,null,new{version,added});return added.Count;});}}
     /// <summary>
     /// Once a deal is confirmed, direct order edits must not touch customer, country, items or any
     /// of the listed deal-related fields; those fields are compared by JSON, and a key present on

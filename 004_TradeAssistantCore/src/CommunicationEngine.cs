@@ -40,3 +40,5 @@ public sealed record CommunicationItem
 /// and SourceMessage points back to the message it came from.
 /// </summary>
 public sealed record CommunicationValue(string Id, string ItemId, string OrderId, string ProductItemId, string BaselineId, MessageRole Role, string Field, string Value, string Unit, string Currency, string SourceMessage, string Actor, string Utc, bool Confirmed);
+/// <summary>An earlier confirmed value the user may adopt for an open item: where it comes from, the value, what kind of source it is and what still needs checking.</summary>
+public sealed record ResolutionOption(string Source,string Value,string Kind,string Note);

@@ -18,7 +18,7 @@ public static class CommunicationParser
 
     public static AssistCandidate[] Split(AssistAnalysis analysis,CommunicationMessage message)
     {
-        var lines=message.Original.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
+        var lines=message.Original.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();
         // Split per line only when the message has several lines and the order has several items.
         // Otherwise the whole text is matched against the full order context.
         if(lines.Length>1&&analysis.Context.Order.Items.Length>1)
@@ -106,7 +106,7 @@ public static class CommunicationParser
                 if(priceCandidate.Currency is null)list[^1]=list[^1] with{Missing=list[^1].Missing.Append("币种").ToArray()};
             }
         }
-        if(message.Role is MessageRole.FinalCustomer or MessageRole.BrokerCustomer)
+        if(message.Role is MessageRole.Customer or MessageRole.Customer)
         {
             foreach(Match m in Matches(message.Original,@"(?:can you do|target(?: price)?|目标价)\s*[:：]?\s*(?<c>USD|CNY|EUR|GBP|JPY|RUB|AED)?\s*(?<n>\d+(?:\.\d+)?)"))
                 add("TargetPrice","客户目标价候选",m,m.Groups["n"].Value,currency:m.Groups["c"].Value.ToUpperInvariant(),

@@ -96,7 +96,7 @@ public sealed partial class DocumentService
             if(template.Status!="ACTIVE"||template.EffectiveFrom>DateOnly.FromDateTime(DateTime.Today))throw new ArgumentException("模板尚未生效或已停用。");
             // A quotation may carry proposed quantities. Any other document waits until every
             // order item's quantity is CONFIRMED.
-            if(template.DocumentType!=DocumentType.Quotation&&quote.Version.Internal.Input.ProposedQuantity==true&&S.Orders.Get(quote.Version.OrderId).Items.Any(i=>i.QuantityStatus!=ItemQuantityStatus.CONFIRMED))throw new InvalidOperationException("本报价数量为暂定测算量，须先明确成交数量并建立新的确认报价。");
+            if(template.DocumentType!=DocumentType.Quotation&&quote.Version.Internal.Input.ProposedQuantity==true&&S.Orders.Get(quote.Version.OrderId).Items.Any(i=>i.QuantityStatus!=InformationStatus.CONFIRMED))throw new InvalidOperationException("本报价数量为暂定测算量，须先明确成交数量并建立新的确认报价。");
             if(template.DocumentType is DocumentType.PI or DocumentType.Contract&&S.Negotiation.Solutions(quote.Version.OrderId).Length>0&&S.Negotiation.Current(quote.Version.OrderId)==null)throw new InvalidOperationException("请先确认当前成交方案。");
             // When accepted solutions exist, PI and contract must use the current accepted
             // solution's quote and baseline. Its baseline replaces any baseline left empty in the
@@ -120,7 +120,7 @@ public sealed partial class DocumentService
             // The test notice is put in front of the user's notes, so it is the first line of the
             // notes in every test document.
             if(S.Beta.IsTest(order.Id))options=options with{Notes="TEST / 测试业务，不作为真实交易文件。\n"+options.Notes};
-            if(order.Status is OrderStatus.ON_HOLD or OrderStatus.CANCELLED or OrderStatus.CLOSED or OrderStatus.ARCHIVED)throw new InvalidOperationException("请先恢复业务再建立文件。");
+            if(order.Status is OrderStatus.Paused or OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Archived)throw new InvalidOperationException("请先恢复业务再建立文件。");
             return S.Db.Write(()=>{
                 // The version number is one more than the highest version of the same order and
                 // document type. It runs inside the write so that the number and the insert belong
@@ -456,7 +456,7 @@ public sealed partial class DocumentService
     public void AddModule(ContractModule m){lock(S.Gate){var a=S.Auth.Require(Permission.EditEnterprise);S.Db.Write(()=>{InsertModule(m);S.Audit.Append(a,"登记审核条款版本",m.Id,null,m);return 0;});}}
     public string SaveLegalDefault(Dictionary<string,LegalChoice> choices,string evidence)
     {
-        lock(S.Gate){var a=S.Auth.Require(Permission.EditEnterprise);if(string.IsNullOrWhiteSpace(evidence)||ExtendedDocumentRules.LegalKeys.Any(k=>!choices.ContainsKey(k)||choices[k].State==LegalChoiceState.PENDING||!Enum.IsDefined(choices[k].State)||string.IsNullOrWhiteSpace(choices[k].Evidence)||string.IsNullOrWhiteSpace(choices[k].Value)))throw new ArgumentException("企业方案需要完整选择及审核依据。");
+        lock(S.Gate){var a=S.Auth.Require(Permission.EditEnterprise);if(string.IsNullOrWhiteSpace(evidence)||ExtendedDocumentRules.LegalKeys.Any(k=>!choices.ContainsKey(k)||choices[k].State==LegalChoiceState.Pending||!Enum.IsDefined(choices[k].State)||string.IsNullOrWhiteSpace(choices[k].Evidence)||string.IsNullOrWhiteSpace(choices[k].Value)))throw new ArgumentException("企业方案需要完整选择及审核依据。");
             // Each choice is stamped as an enterprise default, and this record's id becomes its
             // evidence. ValidateExtended uses that id to look the record up again.
             var id=Guid.NewGuid().ToString("N");var values=choices.ToDictionary(x=>x.Key,x=>x.Value with{State=LegalChoiceState.EnterpriseDefault,Evidence=id});
@@ -472,7 +472,7 @@ public sealed partial class DocumentService
             var c=o.Contract??new ContractDetails();var modules=Selected(c);f["CONTRACT.SOURCE"]="Order "+f["ORDER.NUMBER"]+" / Quote V"+s.QuoteVersion;
             f["CONTRACT.QUALITY"]=c.QualityBasis;f["CONTRACT.INSPECTION"]=string.Join("\n",new[]{c.Inspector,c.InspectionWhen,c.InspectionWhere,c.NoticeMethod,c.Evidence}.Where(x=>x.Length>0));
             f["CONTRACT.DOCUMENTS"]=c.RequiredDocuments;f["CONTRACT.MARKS"]=c.Marks;f["CONTRACT.SPECIAL"]=c.SpecialConditions;f["PAYMENT.SCHEDULE"]=string.Join("\n",c.Payments.Select(p=>$"{p.Name}: {D(p.Percent)}% / {D(p.Amount)} {f["QUOTE.CURRENCY"]} / {p.Trigger}"));
-            f["PAYMENT.CHARGES"]=c.BankCharges;f["CONTRACT.LEGAL"]=string.Join("\n",ExtendedDocumentRules.LegalKeys.Select((k,i)=>k+" / "+(t.Language=="en"?"":ExtendedDocumentRules.LegalLabels[i]+": ")+(c.Choices.TryGetValue(k,out var w)&&w.State!=LegalChoiceState.PENDING?w.Value:"PENDING / 待确认")));
+            f["PAYMENT.CHARGES"]=c.BankCharges;f["CONTRACT.LEGAL"]=string.Join("\n",ExtendedDocumentRules.LegalKeys.Select((k,i)=>k+" / "+(t.Language=="en"?"":ExtendedDocumentRules.LegalLabels[i]+": ")+(c.Choices.TryGetValue(k,out var w)&&w.State!=LegalChoiceState.Pending?w.Value:"PENDING / 待确认")));
             foreach(var m in modules)f["CLAUSE."+m.Id]=(t.Language=="en"?m.EnglishText:m.ChineseText+"\n"+m.EnglishText)+$"\n[{m.Id} V{m.Version}; {m.ContentVersion}]";
             source=Hash(new{s.SourceFingerprint,modules});
         }
@@ -582,7 +582,7 @@ public sealed partial class DocumentService
         if(d.Type==DocumentType.Contract)
         {
             var c=d.Options.Contract??new ContractDetails();
-            foreach(var(k,i)in ExtendedDocumentRules.LegalKeys.Select((k,i)=>(k,i)))if(!c.Choices.TryGetValue(k,out var v)||v.State==LegalChoiceState.PENDING||!Enum.IsDefined(v.State)||string.IsNullOrWhiteSpace(v.Value)||string.IsNullOrWhiteSpace(v.Evidence))Error(k,"请明确确认："+ExtendedDocumentRules.LegalLabels[i]);
+            foreach(var(k,i)in ExtendedDocumentRules.LegalKeys.Select((k,i)=>(k,i)))if(!c.Choices.TryGetValue(k,out var v)||v.State==LegalChoiceState.Pending||!Enum.IsDefined(v.State)||string.IsNullOrWhiteSpace(v.Value)||string.IsNullOrWhiteSpace(v.Evidence))Error(k,"请明确确认："+ExtendedDocumentRules.LegalLabels[i]);
             else if(v.State==LegalChoiceState.EnterpriseDefault&&(S.Db.Scalar("SELECT data_json FROM contract_defaults WHERE id=$i",("$i",v.Evidence))is not string d0||OrderService.Decode<Dictionary<string,LegalChoice>>(d0).GetValueOrDefault(k)!=v))Error(k,"企业法律方案不存在或已被修改。");
             if(!c.TextReviewed||string.IsNullOrWhiteSpace(c.ReviewReference))Error("CONTRACT.REVIEW","请使用企业审核方案或专业确认，并登记条款审核依据。");
             // Module ids must be unique, and every module that is not optional in the seed must be
@@ -652,13 +652,13 @@ public sealed partial class DocumentService
                 // For zh-en documents Strip drops the Chinese first line of names, so the English
                 // parts are compared.
                 var av=Strip(a.Snapshot.Fields.GetValueOrDefault(key),a,key);var bv=Strip(b.Snapshot.Fields.GetValueOrDefault(key),b,key);
-                var required=av==null||bv==null?ConsistencyKind.ALLOWED_DIFFERENCE:(shipmentComparison&&key=="QUOTE.TOTAL")?ConsistencyKind.LOGICALLY_CONSISTENT:key is "PAYMENT.TERMS" or "BANK.ACCOUNT" or "PACKING.DESCRIPTION"?ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION:ConsistencyKind.MUST_MATCH;
+                var required=av==null||bv==null?ConsistencyKind.ALLOWED_DIFFERENCE:(shipmentComparison&&key=="QUOTE.TOTAL")?ConsistencyKind.LOGICALLY_CONSISTENT:key is "PAYMENT.TERMS" or "BANK.ACCOUNT" or "PACKING.DESCRIPTION"?ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION:ConsistencyKind.MUST_EQUAL;
                 // Logically consistent fields are judged by whether both documents pass validation
                 // without blockers, not by equal text.
                 var ok=required==ConsistencyKind.ALLOWED_DIFFERENCE||av==bv;if(required==ConsistencyKind.LOGICALLY_CONSISTENT)ok=!Validate(first).Concat(Validate(second)).Any(i=>!i.Warning);
                 // Between different baselines, a required match that fails becomes a difference
                 // that needs confirmation.
-                if(a.Options.BaselineId!=b.Options.BaselineId&&required==ConsistencyKind.MUST_MATCH&&!ok)required=ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION;checks.Add(new(key,required,ok,ok?"一致或符合来源关系":"请按成交版本和实际出货来源核对"));
+                if(a.Options.BaselineId!=b.Options.BaselineId&&required==ConsistencyKind.MUST_EQUAL&&!ok)required=ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION;checks.Add(new(key,required,ok,ok?"一致或符合来源关系":"请按成交版本和实际出货来源核对"));
             }
             foreach(var key in new[]{"PRODUCT.PRICE_BASIS","PRODUCT.PRICING_UNIT","PRODUCT.PRICING_PER","PRODUCT.SETTLEMENT"})
             {
@@ -669,7 +669,7 @@ public sealed partial class DocumentService
                 // Settlement differences always need confirmation.
                 bool converted=!shipmentComparison&&a.QuoteId==b.QuoteId&&a.Snapshot.Lines.Select(l=>l.GetValueOrDefault("PRODUCT.AMOUNT")).SequenceEqual(b.Snapshot.Lines.Select(l=>l.GetValueOrDefault("PRODUCT.AMOUNT")))
                     &&a.Snapshot.Lines.Concat(b.Snapshot.Lines).All(l=>!l.ContainsKey("PRODUCT.PRICING_PER")||PricingDocumentFields.MathValid(l,decimal.Parse(l["PRODUCT.AMOUNT"],System.Globalization.CultureInfo.InvariantCulture),S.Pricing.Get(a.QuoteId).Version.Internal.Result.CurrencyDigits,DocumentRounding(a)));
-                checks.Add(new(key,ok?ConsistencyKind.MUST_MATCH:converted&&key!="PRODUCT.SETTLEMENT"?ConsistencyKind.ALLOWED_DIFFERENCE:ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION,ok||(converted&&key!="PRODUCT.SETTLEMENT"),"比较计价单位/基数、等价金额与结算约定；差异需核对来源。"));
+                checks.Add(new(key,ok?ConsistencyKind.MUST_EQUAL:converted&&key!="PRODUCT.SETTLEMENT"?ConsistencyKind.ALLOWED_DIFFERENCE:ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION,ok||(converted&&key!="PRODUCT.SETTLEMENT"),"比较计价单位/基数、等价金额与结算约定；差异需核对来源。"));
             }
             var al=a.Snapshot.Lines;var bl=b.Snapshot.Lines;
             // Shipment lines are paired with the other document's lines through
@@ -679,11 +679,11 @@ public sealed partial class DocumentService
             foreach(var key in new[]{"PRODUCT.NAME","PRODUCT.MODEL","PRODUCT.SPECIFICATION","PRODUCT.QUANTITY","PRODUCT.UNIT","PRODUCT.PRICE","PRODUCT.AMOUNT"})
             {
                 var left=al.Select(l=>Strip(l.GetValueOrDefault(key),a,key)).ToArray();var right=bl.Select(l=>Strip(l.GetValueOrDefault(key),b,key)).ToArray();bool required=shipmentComparison&&key is "PRODUCT.QUANTITY" or "PRODUCT.AMOUNT";
-                var kind=required?ConsistencyKind.LOGICALLY_CONSISTENT:ConsistencyKind.MUST_MATCH;var ok=left.SequenceEqual(right);
+                var kind=required?ConsistencyKind.LOGICALLY_CONSISTENT:ConsistencyKind.MUST_EQUAL;var ok=left.SequenceEqual(right);
                 if(kind==ConsistencyKind.LOGICALLY_CONSISTENT)ok=!Validate(first).Concat(Validate(second)).Any(i=>!i.Warning);
                 // A key that is absent on either side throughout counts as an allowed difference.
                 if(left.All(v=>v==null)||right.All(v=>v==null)){kind=ConsistencyKind.ALLOWED_DIFFERENCE;ok=true;}
-                if(a.QuoteId!=b.QuoteId||a.Options.BaselineId!=b.Options.BaselineId)if(kind==ConsistencyKind.MUST_MATCH&&!ok)kind=ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION;checks.Add(new(key,kind,ok,shipmentComparison?"出货数量以本批为准；逐项检查成交引用":"按引用的报价/成交版本检查"));
+                if(a.QuoteId!=b.QuoteId||a.Options.BaselineId!=b.Options.BaselineId)if(kind==ConsistencyKind.MUST_EQUAL&&!ok)kind=ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION;checks.Add(new(key,kind,ok,shipmentComparison?"出货数量以本批为准；逐项检查成交引用":"按引用的报价/成交版本检查"));
             }
             return checks.ToArray();}
     }

@@ -1,7 +1,7 @@
 namespace TradeAssistant.Core;
 
 public enum OrderStatus { Draft, Active, Waiting, Paused, Cancelled, Completed, Archived }
-public enum CommunicationStatus { Clear, Pending, Waiting, Resolved, Void }
+public enum CommunicationStatus { Clear, Pending, Waiting, Resolved, Void, Confirmed }
 public enum MessageRole { Customer, Supplier, Logistics, Customs, Other }
 public enum TodoStatus { Now, Later, Waiting, Complete, Cancelled }
 public enum WaitingKind { Customer, Supplier, Internal, Official, Other }
@@ -97,11 +97,11 @@ public enum QuoteStatus { DRAFT, READY, SENT, ACCEPTED, REJECTED, REVISED, EXPIR
 public enum PriceMethod { Markup, GrossMargin, PerUnitAddition, TargetUnitPrice, TargetTotal }
 public enum SettlementMode { ConfirmedQuantity, ActualWeight, AgreedPackage, FixedTotal }
 public enum CostCertainty { Actual, Estimated, Unknown }
-public enum CostBasis { Total, PerInputUnit }
+public enum CostBasis { Total, PerInputUnit, NotApplicable }
 /// <summary>
 /// None is first, so an unset allocation method means no allocation.
 /// </summary>
-public enum AllocationMethod { None, Equal, ManualWeights, DirectCost }
+public enum AllocationMethod { None, Equal, ManualWeights, DirectCost, RevenueProportion }
 public enum TailPackageRule { Pending, Proportional, FullPackageConfirmed }
 public enum SpecDataType { Text, Decimal, Choice, Boolean }
 public enum SpecConfidence { Unknown, Candidate, Temporary, Confirmed, Conflict }

@@ -17,8 +17,8 @@ public static class ExtendedDocumentRules{
     /// <summary>
     /// Internal and Bank share no document type, so no type is both.
     /// </summary>
-    public static bool Internal(DocumentType t)=>t is DocumentType.DeliveryNote or DocumentType.WarehouseReceipt or DocumentType.RetailReceipt;
-    public static bool Bank(DocumentType t)=>t is DocumentType.CommercialInvoice or DocumentType.PackingList;
+    public static bool Internal(DocumentType t)=>t is DocumentType.CostSheet or DocumentType.PurchaseProduction or DocumentType.InspectionRecord or DocumentType.CustomsPreparation;
+    public static bool Bank(DocumentType t)=>t is DocumentType.CI or DocumentType.PL;
     /// <summary>
     /// Reads the embedded JSON on every call, so callers get a fresh array each time; the
     /// null-forgiving operators mean a renamed resource throws rather than returning null.

@@ -2,14 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace TradeAssistant.Core;
 /// <summary>
-/// The member names must match the status CHECK list in flow_node_instances exactly.
-/// </summary>
-public enum NodeStatus { NOT_STARTED, AVAILABLE, IN_PROGRESS, WAITING, COMPLETE, SKIPPED, BLOCKED, NEEDS_RECHECK }
-/// <summary>
-/// The member names must match the kind CHECK list in the waiting table.
-/// </summary>
-public enum WaitingKind { Customer, Supplier, Internal, Official, Other }
-/// <summary>
 /// Field-initialized by the parameterless JsonConstructor, so deserialized nodes never have a null
 /// Id, OrderId, Definition, Reason or ChangedKeys.
 /// </summary>

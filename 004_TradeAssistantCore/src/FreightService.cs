@@ -170,12 +170,12 @@ public sealed class FreightService(AppSession session)
         {
             // Stale takes precedence over the estimated or confirmed state when the scope has
             // drifted.
-            var state = p.Scope != PackingScope(order, p.ItemId) ? MaterialConfidence.Stale : p.State == PackingEvidence.Estimated ? MaterialConfidence.Estimated : MaterialConfidence.Confirmed;
+            var state = p.Scope != PackingScope(order, p.ItemId) ? MaterialConfidence.Pending : p.State == PackingEvidence.SupplierEstimated ? MaterialConfidence.Estimated : MaterialConfidence.Confirmed;
             var source = nameof(PackagingConfirmation) + ":" + p.Id + ":V" + p.Version;
             void Row(string field, string zh, string en, string value, string unit = "", MaterialConfidence? confidence = null) => rows.Add(new("supplier-pack:" + p.Id + ":" + field, field, zh, en, value, confidence ?? state, source, unit, p.ItemId));
             var cap = Capability(p.SupplierId);
             if (cap != null && !string.IsNullOrWhiteSpace(cap.Place)) rows.Add(new("loading-place:" + p.Id, "cargo.origin", "厂家提供的装货地点", "Factory loading place", cap.Place, MaterialConfidence.Confirmed, nameof(LoadingCapability) + ":" + cap.Id + ":V" + cap.Version, "", p.ItemId));
-            var c = p.State == PackingEvidence.Estimated ? "厂家预估 / Supplier estimate" : "厂家确认（非实际Cargo） / Supplier confirmed, not actual Cargo";
+            var c = p.State == PackingEvidence.SupplierEstimated ? "厂家预估 / Supplier estimate" : "厂家确认（非实际Cargo） / Supplier confirmed, not actual Cargo";
             Row("cargo.type", "包装来源/类型", "Packing source/type", c + " / " + p.Type); Row("trade.packing", "每包/每箱数量", "Quantity per bag/case", $"{p.PerBag} / {p.PerCase}");
             Row("cargo.dimensions", "外包装长宽高", "Outer dimensions", $"{p.Length} × {p.Width} × {p.Height}", p.DimensionUnit);
             Row("cargo.net", "单包装净重", "Net per package", p.Net?.ToString() ?? "待确认 / Pending", p.WeightUnit, p.Net == null ? MaterialConfidence.Pending : null);
@@ -218,7 +218,7 @@ public sealed class FreightService(AppSession session)
             Required(input.Origin,input.Destination,input.Basis,input.Currency,input.Source);
             if(input.ShipmentId!=null&&session.Shipments.Get(input.ShipmentId!).OrderId!=input.OrderId)throw new ArgumentException("Shipment不属于订单。");
             // Container type and sea mode are allowed only for sea freight.
-            if(input.Mode!=TransportMode.Sea&&(input.Sea!=SeaMode.Unspecified||input.Container.Length>0))throw new ArgumentException("非海运不要填写海运柜型。");
+            if(input.Mode!=TransportMode.Sea&&(input.Sea!=SeaMode.Unknown||input.Container.Length>0))throw new ArgumentException("非海运不要填写海运柜型。");
             var currencies=session.Pricing.Catalog().Currencies.Select(c=>c.Code).ToArray();
             if(!currencies.Contains(input.Currency)||input.Fees.Length==0||input.Fees.Select(f=>f.Id).Distinct().Count()!=input.Fees.Length)throw new ArgumentException("币种、费用项目或编号无效。");
             // Fee amounts may be null (pending) but never negative; the 1e18 cap keeps amount ×

@@ -37,7 +37,7 @@ public sealed record SupplyTask
     public string[] ApprovedSamples { get; init; } = Array.Empty<string>();
     public string Quality { get; init; } = "";
     public string Packing { get; init; } = "";
-    public SupplyStatus Status { get; init; } = SupplyStatus.Planned;
+    public SupplyStatus Status { get; init; } = SupplyStatus.NotStarted;
     public string DifferenceReason { get; init; } = "";
     public string DifferenceAction { get; init; } = "";
     public string Note { get; init; } = "";

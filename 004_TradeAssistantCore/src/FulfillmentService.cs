@@ -20,7 +20,7 @@ public sealed class FulfillmentService(AppSession session) {
     void Editable(string order) {
         var s = session.Orders.Get(order).Status;
         // Cancelled, closed, waiting-customer and paused orders accept no fulfilment writes.
-        if (s is OrderStatus.Cancelled or OrderStatus.Closed or OrderStatus.WaitingCustomer or OrderStatus.Paused) throw new InvalidOperationException("已结束或暂停的业务不可修改履约记录。");
+        if (s is OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Waiting or OrderStatus.Paused) throw new InvalidOperationException("已结束或暂停的业务不可修改履约记录。");
     }
     DealBaseline Current(string order) => session.Baselines.Current(order)?.Data ?? throw new InvalidOperationException("请先确认成交条件。");
     /// <summary>
@@ -176,7 +176,7 @@ public sealed class FulfillmentService(AppSession session) {
         if (!plan.Parts.Any(p => p.Id == input.PartId)) throw new ArgumentException("请选择正确应收/应付分期。"); Money(input.Amount); Money(input.BankFee, true); Currency(input.Currency); if (input.Date == default) throw new ArgumentException("请填写实际登记日期。");
         // Registration never records confirmation; ConfirmTransfer is the only path to
         // BankConfirmed.
-        if (input.Status is not (TransferStatus.NotSent or TransferStatus.EvidenceReceived)) throw new InvalidOperationException("请先登记付款信息，再单独确认银行到账/实付。");
+        if (input.Status is not (TransferStatus.CustomerReported or TransferStatus.EvidenceReceived)) throw new InvalidOperationException("请先登记付款信息，再单独确认银行到账/实付。");
         var bank = session.Banks.ListApproved().SingleOrDefault(b => b.Id == input.BankId && b.Currency == input.Currency) ?? throw new ArgumentException("请选择管理员维护且币种适用的有效银行账户。");
         // Validates the currency conversion before saving. Evidence received needs at least one
         // attachment.
@@ -230,11 +230,11 @@ public sealed class FulfillmentService(AppSession session) {
             // with 40 remaining becomes 400. Per-input-unit costs are multiplied by the remaining
             // quantity in their own pricing unit. A missing amount stays missing and is not
             // treated as zero.
-            foreach (var cost in originalCosts) costs.Add(cost with { Id = "remaining:" + cost.Id, Amount = cost.Basis != CostBasis.PerInputUnit ? cost.Amount is null ? null : cost.Amount * remainingUnits / original.InputQuantity : cost.Amount is null ? null : cost.Amount * RemainingInCostUnit(cost), Basis = CostBasis.Total, Certainty = cost.Amount is null ? CostCertainty.Missing : CostCertainty.Estimated, Source = "沿用报价 " + quote.Id + " 未采购部分", Notes = "按剩余数量分摊原成本；仍为预估，规格变化后需重新核对。" });
+            foreach (var cost in originalCosts) costs.Add(cost with { Id = "remaining:" + cost.Id, Amount = cost.Basis != CostBasis.PerInputUnit ? cost.Amount is null ? null : cost.Amount * remainingUnits / original.InputQuantity : cost.Amount is null ? null : cost.Amount * RemainingInCostUnit(cost), Basis = CostBasis.Total, Certainty = cost.Amount is null ? CostCertainty.Unknown : CostCertainty.Estimated, Source = "沿用报价 " + quote.Id + " 未采购部分", Notes = "按剩余数量分摊原成本；仍为预估，规格变化后需重新核对。" });
         }
         // Actual purchase cost is quantity in purchase units times unit cost, left unrounded. It
         // counts as Confirmed only when the task's cost is confirmed.
-        foreach (var task in tasks) costs.Add(new CostItem { Id = "actual:" + task.Id, ItemId = task.Product.Id, Category = "purchase", Amount = SupplyRawAmount(task), Currency = task.Currency, Certainty = task.CostConfirmed ? CostCertainty.Confirmed : CostCertainty.Estimated, Source = "采购任务 " + task.Id, Date = DateOnly.FromDateTime(DateTime.Today), Notes = "内部成本，不进入客户文档" });
+        foreach (var task in tasks) costs.Add(new CostItem { Id = "actual:" + task.Id, ItemId = task.Product.Id, Category = "purchase", Amount = SupplyRawAmount(task), Currency = task.Currency, Certainty = task.CostConfirmed ? CostCertainty.Actual : CostCertainty.Estimated, Source = "采购任务 " + task.Id, Date = DateOnly.FromDateTime(DateTime.Today), Notes = "内部成本，不进入客户文档" });
         // Confirmed bank fees replace any quoted bank estimate only when replaceBankEstimate is
         // set; otherwise the update is refused so fees are not counted twice.
         var transfers = Transfers(order).Where(t => t.Status == TransferStatus.BankConfirmed && t.BankFee > 0).ToArray(); if (transfers.Length > 0) { if (costs.Any(c => c.Category == "bank")) { if (!replaceBankEstimate) throw new InvalidOperationException("报价已有银行费用，请确认已登记费用覆盖原预估后再替换，避免重复计入。"); costs.RemoveAll(c => c.Category == "bank"); } }

@@ -102,7 +102,7 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
                 return confirmed;
             }
             var fact = new RequirementEvidence(input.Value, input.Unit, input.Note + "；逐项沟通确认记录：" + confirmed.Id,
-                message.Role == MessageRole.Customer ? RequirementSourceKind.BuyerClaim : RequirementSourceKind.SellerClaim,
+                message.Role == MessageRole.Customer ? RequirementSourceKind.CustomerMessage : RequirementSourceKind.SmartAssist,
                 true, message.Id);
             if (message.Role == MessageRole.Customer)
             {
@@ -153,12 +153,12 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
             // A new detection that repeats one already pending or resolved is voided, so the
             // customer is not asked twice.
             foreach (var item in fresh.Where(n => prior.Any(p =>
-                p.Status is CommunicationStatus.PendingConfirmation or CommunicationStatus.Resolved && SameDetection(p, n))))
+                p.Status is CommunicationStatus.Pending or CommunicationStatus.Resolved && SameDetection(p, n))))
                 s.Communication.Void(item.Id, item.Version, "同一原文已有逐项确认记录；保留原确认与业务复核，不重复询问。");
             // Older detections, other than pending, ignored or rejected ones, are voided when the
             // fresh intake found the same fragment again.
-            foreach (var item in prior.Where(p => p.Status is not (CommunicationStatus.PendingConfirmation
-                    or CommunicationStatus.Ignored or CommunicationStatus.Rejected)
+            foreach (var item in prior.Where(p => p.Status is not (CommunicationStatus.Pending
+                    or CommunicationStatus.Void or CommunicationStatus.Void)
                 && fresh.Any(n => SameDetection(p, n))))
                 s.Communication.Void(item.Id, item.Version, "用户按最新业务重新整理同一原文；未确认事项由新整理记录继续跟踪。");
             // Items are reread because the voids above changed their status and version.
@@ -206,7 +206,7 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
                 Notes = "报价阶段预计费用，不是实际物流支出。",
                 Allocation = pricing.Input.Products.Length > 1
                     ? AllocationMethod.RevenueProportion
-                    : AllocationMethod.Single
+                    : AllocationMethod.Equal
             });
             // Earlier guided estimates are replaced, not added to, and acknowledgement is reset so
             // the new figures are reviewed.
@@ -222,7 +222,7 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
         => Locked(() => s.Db.Compose(() =>
         {
             var record = s.Documents.Get(document);
-            if (record.Type != QuotationDocumentType.Quotation) throw new ArgumentException("请选择报价单。");
+            if (record.Type != DocumentType.Quotation) throw new ArgumentException("请选择报价单。");
             // Sending an already sent document does nothing, so a repeated tap causes no second
             // negotiation entry or question.
             if (record.State == DocumentState.SENT) return 0;

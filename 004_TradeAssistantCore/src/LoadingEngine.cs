@@ -117,7 +117,7 @@ public static class LoadingEngine
                 if(b.GrossKg>c.PayloadKg){q.Add($"🔴 {b.Id}：单包装超过当前柜载荷限制。");ask.Add("核对单件重量，向货代确认特殊运输方案。");}
                 if(b.GrossKg>c.PayloadKg/10)q.Add($"🟡 {b.Id}为相对重的单件货物，请专业人员确认重量集中和地板承载。");
             }
-            bins.Add(new(bins.Count+1,c,placs.ToArray(),placs.Sum(p=>input.Boxes.First(b=>b.Id==p.BoxId).NetKg*p.Count),placs.Sum(p=>input.Boxes.First(b=>b.Id==p.BoxId).GrossKg*p.Count),cbm,x));
+            bins.Add(new(bins.Count+1,c,placs.ToArray(),placs.Sum(p=>input.Boxes.First(b=>b.Id==p.PackageId).NetKg*p.Count),placs.Sum(p=>input.Boxes.First(b=>b.Id==p.PackageId).GrossKg*p.Count),cbm,x));
         }
         if(remaining.Values.Any(n=>n>0)){ask.Add("增加柜量或比较其他柜型；也可确认调整包装/托盘方案或分批Shipment。");ask.Add("保守分区模拟可能留白，请货代或装柜人员进一步核对排列；软件不自动改变客户包装约定。");}
         // Loaded is the total count minus whatever is still remaining after all containers are

@@ -65,7 +65,7 @@ public sealed class LoadingService(AppSession session)
         session.Db.Execute("INSERT INTO loading_records VALUES($k,$i,$v,$o,$j)",("$k",kind),("$i",id),("$v",v),("$o",(object?)order??DBNull.Value),("$j",OrderService.Json(value)));
         session.Audit.Append(actor,"装柜规划："+kind,id,null,value);
     }
-    void Editable(string order){var st=session.Orders.Get(order).Status;if(st is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Suspended or OrderStatus.Archived)throw new ArgumentException("历史结束/暂停业务保持，只能查看原装柜记录。");}
+    void Editable(string order){var st=session.Orders.Get(order).Status;if(st is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Paused or OrderStatus.Archived)throw new ArgumentException("历史结束/暂停业务保持，只能查看原装柜记录。");}
 
     internal void Initialize()
     {
@@ -167,7 +167,7 @@ public sealed class LoadingService(AppSession session)
                 // Example: itemQty 250 with full 24 gives count 10 full packages and rem 10, which
                 // becomes one tail package; for pallets full is already multiplied by cases per
                 // pallet.
-                var count=decimal.Floor(itemQty/full);var rem=itemQty-count*full;var trust=p.State==PackingEvidence.SupplierConfirmed?LoadingTrust.PurchaseConfirmed:LoadingTrust.SupplierEstimated;
+                var count=decimal.Floor(itemQty/full);var rem=itemQty-count*full;var trust=p.State==PackingEvidence.SupplierConfirmed?LoadingTrust.SupplierConfirmed:LoadingTrust.SupplierEstimated;
                 void AddBox(string suffix,int c,decimal qty)
                 {
                     var id=p.Id+suffix;var rule=Rule(id,p,rules,ref questions);var nested=p.Palletized.GetValueOrDefault();boxes.Add(new(id,c,Len(l,p.DimensionUnit),Len(w,p.DimensionUnit),Len(h,p.DimensionUnit),Wt(net,p.WeightUnit),Wt(gross,p.WeightUnit),new(){[it.Id]=qty},"PackagingConfirmation:"+p.Id+":V"+p.Version,trust,nested,rule,nested?"Pallet":p.Type,false));

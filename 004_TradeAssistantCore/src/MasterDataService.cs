@@ -16,7 +16,7 @@ public sealed class MasterDataService {
 	/// both become "ACMECO", and a phone "+1 (555) 123" becomes "1555123".
 	/// </summary>
 	static string Normalize(string value) => System.Text.RegularExpressions.Regex.Replace(value.Normalize().ToUpperInvariant(), "[^\\p{L}\\p{N}]", "");
-	static string Host(string website) => System.Uri.TryCreate(website.Contains("://", StringComparison.Ordinal) ? website : "https://"+website, System.UriKind.Absolute, out var u) ? u.Host.ToUpperInvariant().Replace("WWW.", "", StringComparison.Ordinal) : Normalize(website);
+	static string Host(string website) => System.Uri.TryCreate(website.Contains("://", StringComparison.Ordinal) ? website : "https://"+website, System.UriKind.Absolute, out var u) ? u.Host.ToUpperInvariant().Replace("WWW.", "") : Normalize(website);
 	static bool Similar(string a, string b) {
 		// Normalized names that are empty never match. Names shorter than 5 characters, or
 		// differing in length by more than 2, only match when they are exactly equal, so short

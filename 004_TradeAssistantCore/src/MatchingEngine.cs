@@ -49,7 +49,7 @@ public static class MatchingEngine
             var expl = "信息待确认";
             // Default: only must-confirm fields block, and only once the stage reaches the field's
             // due stage.
-            var blocking = f.Class == RequirementClass.MustConfirm && stage >= f.Due;
+            var blocking = f.Class == RequirementClass.MustDetermine && stage >= f.Due;
             // Two differing normalized values on one side always conflict and block, regardless of
             // class or stage; duplicates that normalize alike count as one.
             if (reqs.Select(e => Normalize(e, f.Id == "Quantity", f.Id == "Model")).Distinct().Count() > 1 ||
@@ -65,7 +65,7 @@ public static class MatchingEngine
                 else if (props.Length > 0 && f.Id == "Color" && props.All(x => x.Confirmed) &&
                          proposal.SamePriceEvidence.TryGetValue(f.Id, out var colorBasis) && !string.IsNullOrWhiteSpace(colorBasis))
                 { status = MatchStatus.Proposed; expl = "厂家有来源的标准方案/同价依据，可暂用于报价，仍需客户决定。"; blocking = stage >= f.Due; }
-                else { status = MatchStatus.Difference; expl = f.Class == RequirementClass.MustConfirm ? "客户没提不等于不重要，请确认影响产品或价格的条件。" : "厂家提出候选，尚未经客户确认。"; }
+                else { status = MatchStatus.Difference; expl = f.Class == RequirementClass.MustDetermine ? "客户没提不等于不重要，请确认影响产品或价格的条件。" : "厂家提出候选，尚未经客户确认。"; }
             }
             else if (props.Length == 0) { expl = "客户有要求，厂家尚未说明是否能提供。"; blocking = f.Class != RequirementClass.Optional && stage >= f.Due; }
             else if (Normalize(reqs[0], f.Id == "Quantity", f.Id == "Model") == Normalize(props[0], f.Id == "Quantity", f.Id == "Model"))
@@ -119,7 +119,7 @@ public static class MatchingEngine
             // Applied last so a price-affecting option blocks from the sales-offer stage on,
             // whatever earlier step cleared blocking.
             if (status is not (MatchStatus.Equal or MatchStatus.NotApplicable) &&
-                proposal.DifferentPriceEvidence?.ContainsKey(f.Id) == true && stage >= SpecStage.SalesOfferQuote)
+                proposal.DifferentPriceEvidence?.ContainsKey(f.Id) == true && stage >= SpecStage.BeforeQuote)
             {
                 blocking = true;
                 expl += " 厂家已说明该选项影响价格，请先确定当前适用选项。";
@@ -141,7 +141,7 @@ public static class MatchingEngine
                 var supplierMap = quantityReview.Supplier.OriginalUnit == proposal.MoqUnit ? quantityReview.Supplier :
                     new QuantityUnitMap(proposal.MoqUnit, proposal.MoqUnit, 1m, UnitTrust.Confirmed, "已登记MOQ单位");
                 var moqComparison = QuantityUnitRules.Compare(quantity, [moqEvidence], quantityReview with { Supplier = supplierMap });
-                if (moqComparison.Kind is QuantityCorrespondence.Equivalent or QuantityCorrespondence.OriginalEquivalentProposedUnit
+                if (moqComparison.Kind is QuantityCorrespondence.Identical or QuantityCorrespondence.Convertible
                     && moqComparison.CustomerQuantity is { } convertedQuantity)
                     quantity = [quantity[0] with { Value = convertedQuantity.ToString(CultureInfo.InvariantCulture), Unit = moqComparison.Unit }];
             }

@@ -86,7 +86,7 @@ public sealed class MatchingService
     private void Editable(string order)
     {
         var status = session.Orders.Get(order).Status;
-        if (status is OrderStatus.COMPLETED or OrderStatus.CLOSED or OrderStatus.PAUSED or OrderStatus.EXCEPTION_PAUSED)
+        if (status is OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Paused)
         {
             throw new ArgumentException("历史结束/暂停业务只读，不自动新增需求。");
         }
@@ -209,7 +209,7 @@ public sealed class MatchingService
                     // "color" never duplicates "Color".
                     if (!fields.Any(x => x.Id.Equals(specification.Id, StringComparison.OrdinalIgnoreCase)))
                     {
-                        fields.Add(new MatchField(specification.Id, specification.Chinese, specification.Critical ? RequirementClass.Critical : RequirementClass.Important, specification.Due, specification.Impacts, "Specification"));
+                        fields.Add(new MatchField(specification.Id, specification.Chinese, specification.Critical ? RequirementClass.MustDetermine : RequirementClass.StandardProposal, specification.Due, specification.Impacts, "Specification"));
                     }
                 }
             }
@@ -311,7 +311,7 @@ public sealed class MatchingService
                 // && binds tighter than ||. The message must always belong to this order. The role
                 // check is skipped only for unconfirmed OrderMapping evidence, which is how the
                 // historical candidates built in ExistingCandidates pass.
-                if (message.OrderId != order || (e.Kind != RequirementSourceKind.OrderMapping || e.Confirmed) && message.Role != (supplier ? CommunicationSenderRole.SUPPLIER : CommunicationSenderRole.CUSTOMER))
+                if (message.OrderId != order || (e.Kind != RequirementSourceKind.OrderMapping || e.Confirmed) && message.Role != (supplier ? MessageRole.Supplier : MessageRole.Customer))
                 {
                     throw new ArgumentException("原文角色或订单不匹配。");
                 }
@@ -635,10 +635,10 @@ public sealed class MatchingService
             if (approvedSample.Any(s => !offer.SampleIds.Contains(s.Id)))
             {
                 // The missing sample link blocks only from BeforeShipment onward.
-                rows.Add(new MatchRow("SampleBasis", "客户确认样品", MatchStatus.Difference, "已存在确认样品", "方案未关联", stage >= SpecStage.BeforeShipment, SpecStage.BeforeDeal, ["sample", "production"], "请核对本方案是否对应客户确认样品。", "请确认替代型号/规格是否需要重新寄样。"));
+                rows.Add(new MatchRow("SampleBasis", "客户确认样品", MatchStatus.Difference, "已存在确认样品", "方案未关联", stage >= SpecStage.BeforeShipping, SpecStage.BeforeDeal, ["sample", "production"], "请核对本方案是否对应客户确认样品。", "请确认替代型号/规格是否需要重新寄样。"));
             }
             // The primary field is the first non-matching row, with blocking rows ranked ahead.
-            return result with { Rows = rows.ToArray(), PrimaryField = rows.OrderByDescending(x => x.Blocking).FirstOrDefault(x => x.Status is not (MatchStatus.Same or MatchStatus.NotApplicable))?.Field };
+            return result with { Rows = rows.ToArray(), PrimaryField = rows.OrderByDescending(x => x.Blocking).FirstOrDefault(x => x.Status is not (MatchStatus.Equal or MatchStatus.NotApplicable))?.Field };
         }
     }
 
@@ -664,7 +664,7 @@ public sealed class MatchingService
         var offer = Offers(order).Last(x => x.Id == offerId);
         var definitions = Fields(order, offer.ItemId);
         // Only rows whose field declares a DependencyField become deal changes.
-        var changes = Check(order, offerId, stage).Rows.Where(r => r.Status is MatchStatus.Difference or MatchStatus.Uncertain or MatchStatus.Conflict)
+        var changes = Check(order, offerId, stage).Rows.Where(r => r.Status is MatchStatus.Difference or MatchStatus.Proposed or MatchStatus.Conflict)
             .Select(r => (Row: r, Field: definitions.SingleOrDefault(f => f.Id == r.Field)?.DependencyField))
             .Where(x => x.Field is not null)
             .Select(x => new DealChange(x.Field!, offer.ItemId, x.Row.Customer, x.Row.Supplier))
@@ -731,7 +731,7 @@ public sealed class MatchingService
             var analysis = session.SmartAssist.Analysis(analysisId);
             var message = session.SmartAssist.Message(analysis.MessageId);
             // The sender role must match the side being filled, customer or supplier.
-            if (message.OrderId != order || message.Role != (supplier ? CommunicationSenderRole.SUPPLIER : CommunicationSenderRole.CUSTOMER))
+            if (message.OrderId != order || message.Role != (supplier ? MessageRole.Supplier : MessageRole.Customer))
             {
                 throw new ArgumentException("消息对象或业务不匹配。");
             }

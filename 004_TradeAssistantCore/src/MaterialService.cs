@@ -289,7 +289,7 @@ public sealed class MaterialService
         // order is used.
         if (baseline == null && order != null && request.Audience is MaterialAudience.CUSTOMER or MaterialAudience.INTERNAL)
         {
-            var quote = S.Pricing.Quotes(order.Id).FirstOrDefault(q => !q.NeedsRecheck && q.Status is QuoteStatus.Sent or QuoteStatus.Accepted or QuoteStatus.Confirmed);
+            var quote = S.Pricing.Quotes(order.Id).FirstOrDefault(q => !q.NeedsRecheck && q.Status is QuoteStatus.SENT or QuoteStatus.ACCEPTED or QuoteStatus.ACCEPTED);
             if (quote != null)
             {
                 var quoteSource = "Quote:" + quote.Version.Id;
@@ -381,7 +381,7 @@ public sealed class MaterialService
                     // An HS code is confirmed only after user or broker confirmation. A line
                     // conflict always carries over to the code.
                     var hsState = state == MaterialConfidence.Conflict ? state
-                        : hs?.Status is HsConfirmation.UserConfirmed or HsConfirmation.BrokerConfirmed ? MaterialConfidence.Confirmed : MaterialConfidence.Pending;
+                        : hs?.Status is HsConfirmation.UserConfirmed or HsConfirmation.ProfessionalConfirmed ? MaterialConfidence.Confirmed : MaterialConfidence.Pending;
                     Add("customs:" + p.LineId + ":hs", "customs.hs", hs?.Code ?? "", hsState, customsSource + (hs == null ? "" : " / " + hs.Evidence.SourceId + " / " + hs.Evidence.QueryDate));
                 }
         }
@@ -589,7 +589,7 @@ public sealed class MaterialService
         var view = Get(id);
         if (!view.Sent || !view.Stale || view.Events.Any(e => e.Kind == "STALE")) return;
         Event(id, "STALE", actor);
-        if (view.Data.Request.OrderId is { } order && S.Orders.Get(order).Status is not (OrderStatus.Completed or OrderStatus.CompletedWithIssue or OrderStatus.Failed))
+        if (view.Data.Request.OrderId is { } order && S.Orders.Get(order).Status is not (OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Cancelled))
             S.Orders.AssistTodo(order, view.Data.Node, "material-stale:" + id, "重新核对已发送资料", view.Warning, MessageRole.Other, false, view.Data.Node, actor);
     }
     internal void SyncOrder(string order, UserInfo actor)
@@ -650,12 +650,12 @@ public sealed class MaterialService
             return outputs;
         }
     }
-    public MaterialAttachmentOutput[] Attachments(string id) { lock (S.Gate) { var m = Read(id); Validate(m); return m.Rows.Where(r => r.AttachmentId != null).Select(r => new MaterialAttachmentOutput(S.Masters.ReadAttachment(r.AttachmentId!).Name, S.Masters.ReadAttachment(r.AttachmentId!).Bytes)).ToArray(); } }
+    public MaterialAttachmentOutput[] Attachments(string id) { lock (S.Gate) { var m = Read(id); Validate(m); return m.Rows.Where(r => r.AttachmentId != null).Select(r => new MaterialAttachmentOutput(S.Masters.ReadAttachment(r.AttachmentId!).Name, S.Masters.ReadAttachment(r.AttachmentId!).Data)).ToArray(); } }
     public MaterialAttachmentGrant AllowAttachment(string id, MaterialAudience audience, string reason)
     {
         lock (S.Gate) { var actor = S.Auth.Require(Permission.EditEnterprise);
             if (!Enum.IsDefined(audience) || string.IsNullOrWhiteSpace(reason)) throw new ArgumentException("必须审核附件适合的对象并记录依据。");
-            var raw = S.Masters.ReadAttachment(id); var grant = new MaterialAttachmentGrant(id,audience,Hash(raw.Bytes),reason,actor.Id,Now);
+            var raw = S.Masters.ReadAttachment(id); var grant = new MaterialAttachmentGrant(id,audience,Hash(raw.Data),reason,actor.Id,Now);
             return S.Db.Write(() => { S.Db.Execute("INSERT INTO material_attachments VALUES($i,$a,$j)", ("$i",id), ("$a",audience.ToString()), ("$j",OrderService.Json(grant))); S.Audit.Append(actor,"审核资料附件对象",id,null,grant); return grant; });
         }
     }

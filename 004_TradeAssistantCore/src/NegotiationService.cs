@@ -76,7 +76,7 @@ public sealed class NegotiationService(AppSession session)
         // Purchase costs are excluded here and must come through ConfirmDealSupplier, which ties
         // them to a supplier price.
         if(current.Pricing.Costs.Single(x=>x.Id==cost.Id).Category=="purchase")throw new ArgumentException("采购费用请通过本产品厂家报价确认，不能绕过厂家价格依据。");
-        if(!confirmed||cost.Certainty!=CostCertainty.Known||cost.Amount==null||string.IsNullOrWhiteSpace(evidence)||string.IsNullOrWhiteSpace(cost.Source))throw new ArgumentException("请记录费用提供方的明确金额、来源和确认；未知费用可保留待确认，不能用零代替。");
+        if(!confirmed||cost.Certainty!=CostCertainty.Actual||cost.Amount==null||string.IsNullOrWhiteSpace(evidence)||string.IsNullOrWhiteSpace(cost.Source))throw new ArgumentException("请记录费用提供方的明确金额、来源和确认；未知费用可保留待确认，不能用零代替。");
         return SaveReview(quoteId,current,current with{Pricing=current.Pricing with{Costs=current.Pricing.Costs.Select(x=>x.Id==cost.Id?cost:x).ToArray()}},evidence);}}
     public SolutionVersion ConfirmDealSupplier(string order,string quoteId,int expected,string item,DealFieldConfirmation[] fields,SupplierPriceEvidence price,string evidence,bool confirmed)
     {lock(session.Gate){Editable(order);var current=DealReview(order,quoteId);
@@ -108,7 +108,7 @@ public sealed class NegotiationService(AppSession session)
             linked=session.Matching.SaveOffer(linked with{MeaningReviews=reviews,MaterialReview=material},linked.Version);
             // The purchase cost takes the new supplier price. It becomes known only when the price
             // trust is confirmed; otherwise it is estimated.
-            var costs=current.Pricing.Costs.Select(c=>c.ItemId!=item||c.Category!="purchase"?c:c with{Amount=p.Price,Currency=p.Currency,PricingBasis=c.PricingBasis,Certainty=p.Trust==UnitTrust.Confirmed?CostCertainty.Known:CostCertainty.Estimated,Source=evidence,Date=p.Date}).ToArray();
+            var costs=current.Pricing.Costs.Select(c=>c.ItemId!=item||c.Category!="purchase"?c:c with{Amount=p.Price,Currency=p.Currency,PricingBasis=c.PricingBasis,Certainty=p.Trust==UnitTrust.Confirmed?CostCertainty.Actual:CostCertainty.Estimated,Source=evidence,Date=p.Date}).ToArray();
             return SaveReview(quoteId,current,current with{Offers=current.Offers.Select(x=>x.ItemId==item?new SolutionOffer(item,linked.Id,linked.Version,r.Id):x).ToArray(),Pricing=current.Pricing with{Costs=costs}},evidence,true);
         });}}
     public void RevalidateDealQuotation(string order,string quoteId,int expected,string evidence,bool confirmed)
@@ -202,7 +202,7 @@ public sealed class NegotiationService(AppSession session)
                 // amount, currency and pricing basis must equal the bound supplier price, so a
                 // cost copied from another supplier or another unit is rejected.
                 if(cost.Length!=1||cost[0].Amount!=price.Price||cost[0].Currency!=price.Currency||cost[0].Basis!=CostBasis.PerInputUnit||!UnambiguousLegacyBasis(input.Pricing,p,cost[0])||PurchaseBasis(input.Pricing,p,cost[0])!=price.Basis)throw new ArgumentException("采购成本必须来自当前绑定的厂家价格，不能沿用另一家成本或计价单位。");
-                if(price.Trust!=UnitTrust.Confirmed&&cost[0].Certainty==CostCertainty.Known)throw new ArgumentException("预估厂家价格不能变成已确认成本。");
+                if(price.Trust!=UnitTrust.Confirmed&&cost[0].Certainty==CostCertainty.Actual)throw new ArgumentException("预估厂家价格不能变成已确认成本。");
                 // Only quantity values that parse as plain decimals are compared.
                 // AllowDecimalPoint rejects signs and thousands separators, so such values are
                 // skipped instead of blocking.
@@ -258,12 +258,12 @@ public sealed class NegotiationService(AppSession session)
         foreach(var x in s.Offers){if(!session.Matching.RequirementConditionsUnchanged(order,x.ItemId,x.RequirementId))issues.Add("客户需求已经变化，请重新匹配并建立方案版本。");var o=Offer(s,x);if(session.Matching.Check(order,x.OfferId,SpecStage.BeforeDeal).PriceNeedsRecheck)issues.Add("厂家价格条件已变化，需要重新确认。");if(session.Matching.Offers(order).Where(y=>y.Id==x.OfferId).Last().Version!=x.Version)issues.Add("厂家方案已有新版，请核对价格、包装、MOQ和交期。");
             var priceKey=o.PriceId;if(priceKey!=null&&!SupplierPriceCurrent(session.PricingExperience.SupplierPrices(order).Single(p=>p.Id==priceKey)))issues.Add("厂家价格有效期需要重新确认："+s.Pricing.Products.Single(p=>p.ItemId==x.ItemId).Name+"。");}
         issues.AddRange(Match(s).SelectMany(m=>m.Rows).Where(r=>r.Blocking).Select(r=>r.Name+"："+r.Why));
-        // A critical uncertainty blocks acceptance even after it has been resolved. A non-critical
-        // one blocks only until it reaches Resolved.
-        issues.AddRange(s.Uncertainties.Where(u=>u.Critical||u.Latest<UncertaintyDecision.Resolved).Select(u=>"待确认："+u.Description));
+        // A critical uncertainty always blocks acceptance. A non-critical one blocks when it must be
+        // settled by the deal.
+        issues.AddRange(s.Uncertainties.Where(u=>u.Critical||u.Latest<=SpecStage.BeforeDeal).Select(u=>"待确认："+u.Description));
         // An unknown or estimated critical cost blocks acceptance. A zero amount is not treated as
         // known.
-        issues.AddRange(s.Pricing.Costs.Where(c=>c.Included&&c.Critical&&c.Certainty!=CostCertainty.Known).Select(c=>"关键费用仍未确认："+(session.Pricing.Catalog().Categories.FirstOrDefault(x=>x.Code==c.Category)?.Name??"其他费用")));
+        issues.AddRange(s.Pricing.Costs.Where(c=>c.Included&&c.Critical&&c.Certainty!=CostCertainty.Actual).Select(c=>"关键费用仍未确认："+(session.Pricing.Catalog().Categories.FirstOrDefault(x=>x.Code==c.Category)?.Name??"其他费用")));
         if(s.Pricing.Precision is var precision&&precision!=null)
             foreach(var p in s.Pricing.Products)
             {var profile=precision.Profiles.Single(x=>x.ItemId==p.ItemId);foreach(var basis in s.Pricing.Costs.Where(c=>c.Included&&c.Critical&&c.ItemId==p.ItemId&&c.Basis==CostBasis.PerInputUnit).Select(c=>c.PricingBasis??profile.Roles.Purchase).Append(profile.Roles.Sales))if(UnitEngine.Convert(p.InputQuantity??0m,p.InputUnit,basis.Unit,precision.Registry,profile).Trust!=UnitTrust.Confirmed)issues.Add("计价或关键成本使用预估换算，请先确认换算依据："+p.Name);}
@@ -319,7 +319,7 @@ if(q.Status==QuoteStatus.SENT)session.Pricing.ChangeStatus(quoteId,q.StateRevisi
             var revision=products.Length==1?session.Baselines.Revision(products[0]):session.Baselines.CreateRevision(order,evidence);
             // A revision from an older baseline, or one that is already applied or abandoned,
             // would overwrite or bypass the current contract.
-            if(revision.FromBaseline!=current.Data.Id||revision.Status is RevisionStatus.Applied or RevisionStatus.Abandoned)throw new InvalidOperationException("方案所关联订单变更已过期，请从当前成交条件建立新变更。");
+            if(revision.FromBaseline!=current.Data.Id||revision.Status is RevisionStatus.CONFIRMED or RevisionStatus.CANCELLED)throw new InvalidOperationException("方案所关联订单变更已过期，请从当前成交条件建立新变更。");
             revision=session.Baselines.SaveRevision(revision.Id,revision.EditVersion,s.Terms,evidence);
             revision=session.Baselines.Review(revision.Id,revision.EditVersion);
             session.Baselines.ConfirmRevisionCore(revision.Id,revision.EditVersion,true,quoteId,b=>{
@@ -341,7 +341,7 @@ if(q.Status==QuoteStatus.SENT)session.Pricing.ChangeStatus(quoteId,q.StateRevisi
     public string[]ReuseWarnings(string order,string id,int version)
     {var s=Get(order,id,version);return new List<string>{"历史方案仅供参考，厂家价格、汇率、物流费用、政策及交期需要重新确认。"}.Concat(s.Pricing.Rates.Select(r=>$"历史汇率：{r.From}/{r.To} {r.Rate}，{r.Date}")).ToArray();}
     public NegotiationEvent ImportFeedback(string order,string id,int version,string analysisId,string candidateId,string? itemId=null)
-    {lock(session.Gate){Editable(order);var analysis=session.SmartAssist.Analysis(analysisId);var msg=session.SmartAssist.Messages(order).SingleOrDefault(m=>m.Id==analysis.MessageId);if(msg==null||msg.Role!=CommunicationRole.CUSTOMER)throw new ArgumentException("请选择本订单客户的原始消息。");var candidate=analysis.Candidates.Single(x=>x.Id==candidateId);var decision=session.SmartAssist.Decisions(analysisId).LastOrDefault(x=>x.CandidateId==candidateId);if(decision==null||!decision.Accepted)throw new ArgumentException("请先明确确认候选，不能直接使用可能值。");
+    {lock(session.Gate){Editable(order);var analysis=session.SmartAssist.Analysis(analysisId);var msg=session.SmartAssist.Messages(order).SingleOrDefault(m=>m.Id==analysis.MessageId);if(msg==null||msg.Role!=MessageRole.Customer)throw new ArgumentException("请选择本订单客户的原始消息。");var candidate=analysis.Candidates.Single(x=>x.Id==candidateId);var decision=session.SmartAssist.Decisions(analysisId).LastOrDefault(x=>x.CandidateId==candidateId);if(decision==null||!decision.Accepted)throw new ArgumentException("请先明确确认候选，不能直接使用可能值。");
         // The same confirmed decision for the same solution version is imported only once; the
         // earlier event is returned.
         var current=Events(order).LastOrDefault(e=>e.Evidence=="SmartAssist:"+decision.Id&&e.SolutionId==id&&e.SolutionVersion==version);if(current!=null)return current;
@@ -351,7 +351,7 @@ if(q.Status==QuoteStatus.SENT)session.Pricing.ChangeStatus(quoteId,q.StateRevisi
         decimal? target=null;if(candidate.Field is "Price" or "TargetPrice"){if(!decimal.TryParse(decision.Value,NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out var d))throw new ArgumentException("目标价仍不明确。");target=d;var s=Get(order,id,version);var product=s.Pricing.Products.Single(x=>x.ItemId==(itemId??candidate.ItemId));var basis=s.Pricing.Precision?.Profiles.Single(x=>x.ItemId==product.ItemId).Roles.Sales??new PricingBasis(product.QuoteUnit,1);var expected=basis.Per==1?basis.Unit:basis.Per.ToString(CultureInfo.InvariantCulture)+" "+basis.Unit;if(decision.Unit!=expected)throw new ArgumentException("目标价计价单位与本方案不同，请明确换算后再测算。");}
         return Record(order,id,version,NegotiationStatus.Feedback,"客户已确认信息："+candidate.Label+" / "+decision.Value+"；需要核对方案影响，未自动确认成交。","SmartAssist:"+decision.Id,msg.Id,target,decision.Currency,itemId??candidate.ItemId);}}
     public NegotiationEvent ImportCommunication(string order,string id,int version,string communicationId)
-    {lock(session.Gate){Editable(order);var item=session.Communication.Get(communicationId);var value=session.Communication.Values(order).SingleOrDefault(b=>b.Id==item.BusinessValueId);if(item.OrderId!=order||value==null||!value.Confirmed||value.Role!=CommunicationRole.CUSTOMER||item.Status is not (CommunicationStatus.Clarified or CommunicationStatus.Resolved))throw new ArgumentException("请先确认本订单客户沟通事项，不能采用未确认候选。");
+    {lock(session.Gate){Editable(order);var item=session.Communication.Get(communicationId);var value=session.Communication.Values(order).SingleOrDefault(b=>b.Id==item.BusinessValueId);if(item.OrderId!=order||value==null||!value.Confirmed||value.Role!=MessageRole.Customer||item.Status is not (CommunicationStatus.Confirmed or CommunicationStatus.Resolved))throw new ArgumentException("请先确认本订单客户沟通事项，不能采用未确认候选。");
         // Importing the same confirmed value for the same solution version returns the existing
         // event instead of adding a duplicate.
         var evidence="Communication:"+value.Id;var current=Events(order).LastOrDefault(e=>e.Evidence==evidence&&e.SolutionId==id&&e.SolutionVersion==version);if(current!=null)return current;
@@ -381,17 +381,17 @@ if(q.Status==QuoteStatus.SENT)session.Pricing.ChangeStatus(quoteId,q.StateRevisi
     {lock(session.Gate){session.Auth.Require(Permission.ReadEnterprise);var quote=session.Pricing.Get(quoteId);if(quote.Version.OrderId!=order)throw new ArgumentException("这份报价不属于当前业务。");
         // The issued or sent quotation document with the highest version overrides packing,
         // delivery and payment, because those are what the customer actually saw.
-        var terms=session.Baselines.FromQuote(quoteId);var document=session.Documents.List(order).Where(d=>d.QuoteId==quoteId&&d.Type==DocumentType.Quotation&&d.State!=DocumentState.VOID).Where(d=>d.State is DocumentState.ISSUED or DocumentState.SENT).OrderByDescending(d=>d.Version).FirstOrDefault();if(document!=null)terms=terms with{Packing=document.Options.Packing,Delivery=document.Options.Delivery,Payment=document.Options.Payment};
+        var terms=session.Baselines.FromQuote(quoteId);var document=session.Documents.List(order).Where(d=>d.QuoteId==quoteId&&d.Type==DocumentType.Quotation&&d.State!=DocumentState.VOID).Where(d=>d.State is DocumentState.FINAL or DocumentState.SENT).OrderByDescending(d=>d.Version).FirstOrDefault();if(document!=null)terms=terms with{Packing=document.Options.Packing,Delivery=document.Options.Delivery,Payment=document.Options.Payment};
         var offers=new List<SolutionOffer>();var warnings=new List<string>();
         var prices=session.PricingExperience.SupplierPrices(order);
         // 厂家方案要能回到本版报价采用的具体采购成本；只有唯一匹配到该产品价格条件时才采用。
-        foreach(var product in quote.Version.Internal.Input.Products){var costs=quote.Version.Internal.Input.Costs.Where(c=>c.Included&&c.Category=="purchase"&&c.ItemId==product.ItemId).ToArray();var matches=session.Matching.Offers(order).Where(o=>o.ItemId==product.ItemId).GroupBy(o=>o.Id).Select(g=>g.OrderByDescending(o=>o.Version).First()).Where(o=>o.PriceId!=null&&prices.Any(p=>p.Id==o.PriceId&&p.ProductVersionId==(product.ProductVersionId??"")&&costs.Length==1&&costs[0].Amount==p.Price&&costs[0].Currency==p.Currency&&costs[0].Basis==CostBasis.PerInputUnit&&UnambiguousLegacyBasis(quote.Version.Internal.Input,product,costs[0])&&PurchaseBasis(quote.Version.Internal.Input,product,costs[0])==p.Basis&&(p.Trust==UnitTrust.Confirmed||costs[0].Certainty!=CostCertainty.Known))).ToArray();if(matches.Length==1)offers.Add(new(product.ItemId,matches[0].Id,matches[0].Version,matches[0].RequirementId));else warnings.Add(product.Name+(matches.Length==0?"：请核对与这版报价对应的厂家价格及计价条件。":"：有多个厂家方案符合这版成本，请选择实际采用的一家。"));}
+        foreach(var product in quote.Version.Internal.Input.Products){var costs=quote.Version.Internal.Input.Costs.Where(c=>c.Included&&c.Category=="purchase"&&c.ItemId==product.ItemId).ToArray();var matches=session.Matching.Offers(order).Where(o=>o.ItemId==product.ItemId).GroupBy(o=>o.Id).Select(g=>g.OrderByDescending(o=>o.Version).First()).Where(o=>o.PriceId!=null&&prices.Any(p=>p.Id==o.PriceId&&p.ProductVersionId==(product.ProductVersionId??"")&&costs.Length==1&&costs[0].Amount==p.Price&&costs[0].Currency==p.Currency&&costs[0].Basis==CostBasis.PerInputUnit&&UnambiguousLegacyBasis(quote.Version.Internal.Input,product,costs[0])&&PurchaseBasis(quote.Version.Internal.Input,product,costs[0])==p.Basis&&(p.Trust==UnitTrust.Confirmed||costs[0].Certainty!=CostCertainty.Actual))).ToArray();if(matches.Length==1)offers.Add(new(product.ItemId,matches[0].Id,matches[0].Version,matches[0].RequirementId));else warnings.Add(product.Name+(matches.Length==0?"：请核对与这版报价对应的厂家价格及计价条件。":"：有多个厂家方案符合这版成本，请选择实际采用的一家。"));}
         if(session.Pricing.Quotes(order).Any(q=>q.Version.Version>quote.Version.Version))warnings.Add("已有更新报价。请确认客户接受的是哪一版，并核对变化后的条件。");
         if(quote.NeedsRecheck)warnings.Add("这版报价之后已有条件变化，须重新核对；历史报价不会改变。");
         return new(quoteId,terms,document?.Id,[.. offers],[.. warnings]);}}
     public SolutionVersion SaveForQuotation(SolutionVersion input,string quoteId,int expected=0){lock(session.Gate){return session.Db.Compose(()=>{var saved=Save(input,expected);BindQuote(saved.OrderId,saved.Id,saved.Version,quoteId);return saved;});}}
     public QuotationReplyContext? QuotationReply(string order,string messageId)
-    {lock(session.Gate){session.Auth.Require(Permission.ReadEnterprise);var message=session.SmartAssist.Message(messageId);if(message.OrderId!=order)throw new ArgumentException("回复不属于当前业务。");var request=session.SmartAssist.ForMessage(messageId).Context.PreviousQuestions;if(message.Role!=CommunicationRole.CUSTOMER||request==null||request.OrderId!=order||request.Role!=message.Role||request.Contact!=message.Contact)return null;var documents=session.Documents.List(order).Where(d=>d.Type==DocumentType.Quotation).ToArray();var matching=documents.Where(d=>d.State==DocumentState.SENT&&request.Questions.Any(q=>q.Text=="请确认报价单 "+d.Number+"，或提出需要调整的条件。")).ToArray();if(matching.Length!=1)return null;var doc=matching[0];var preparation=PrepareQuotation(order,doc.QuoteId);
+    {lock(session.Gate){session.Auth.Require(Permission.ReadEnterprise);var message=session.SmartAssist.Message(messageId);if(message.OrderId!=order)throw new ArgumentException("回复不属于当前业务。");var request=session.SmartAssist.ForMessage(messageId).Context.PreviousQuestions;if(message.Role!=MessageRole.Customer||request==null||request.OrderId!=order||request.Role!=message.Role||request.Contact!=message.Contact)return null;var documents=session.Documents.List(order).Where(d=>d.Type==DocumentType.Quotation).ToArray();var matching=documents.Where(d=>d.State==DocumentState.SENT&&request.Questions.Any(q=>q.Text=="请确认报价单 "+d.Number+"，或提出需要调整的条件。")).ToArray();if(matching.Length!=1)return null;var doc=matching[0];var preparation=PrepareQuotation(order,doc.QuoteId);
         var warnings=preparation.Warnings.ToList();if(documents.Any(d=>d.Id!=doc.Id&&message.Original.Contains(d.Number,StringComparison.OrdinalIgnoreCase)))warnings.Add("回复提到了其他报价单，请先核对客户实际接受的版本；不会自动采用最新报价。");
         var solutions=Quotes(order).Where(l=>l.QuoteId==doc.QuoteId).ToArray();var solution=solutions.Length==1?Get(order,solutions[0].SolutionId,solutions[0].SolutionVersion):null;
         if(solutions.Length>1)warnings.Add("这版报价关联了多个方案，请先核对实际成交方案。");

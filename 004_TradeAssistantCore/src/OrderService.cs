@@ -344,7 +344,7 @@ public sealed class OrderService(AppSession session)
 						: specReason.Length > 0 ? node with { Status = NodeStatus.BLOCKED, Reason = string.Join("；", specReason) }
 						: guideReason is { Length: > 0 } ? node with { Status = NodeStatus.BLOCKED, Reason = guideReason }
 						: node.Definition.BlockingConditions.Length > 0 && All(order, node.Definition.BlockingConditions) ? node with { Status = NodeStatus.BLOCKED, Reason = node.Definition.BlockingMessage }
-						: node with { Status = node.Status == NodeStatus.IN_PROGRESS ? NodeStatus.IN_PROGRESS : node.PendingRecheck ? NodeStatus.NEEDS_RECHECK : NodeStatus.READY, Reason = node.PendingRecheck ? "上游资料已变化，需要重新检查。" : "" };
+						: node with { Status = node.Status == NodeStatus.IN_PROGRESS ? NodeStatus.IN_PROGRESS : node.PendingRecheck ? NodeStatus.NEEDS_RECHECK : NodeStatus.AVAILABLE, Reason = node.PendingRecheck ? "上游资料已变化，需要重新检查。" : "" };
 				}
 				if (Json(node) != Json(updated)) { SaveNode(node, updated, "更新任务可执行状态", actor); changed = true; }
 			}
@@ -354,7 +354,7 @@ public sealed class OrderService(AppSession session)
 		order = ReadOrder(order.Id); var current = NodesInternal(order.Id);
 		// The && applies to the whole status pattern: a node counts only if it has one of these
 		// statuses and its prerequisites and entry conditions hold right now.
-		var ready = current.Any(n => n.Status is NodeStatus.READY or NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK && Ready(order, n, current));
+		var ready = current.Any(n => n.Status is NodeStatus.AVAILABLE or NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK && Ready(order, n, current));
 		// The order becomes Waiting only when some node waits and nothing else can be done. A
 		// Waiting order goes back to Active as soon as that is no longer true. Any other status is
 		// kept.
@@ -395,7 +395,7 @@ public sealed class OrderService(AppSession session)
 			var order = ReadOrder(id);
 			if (Frozen(order.Status) || order.Status == OrderStatus.Paused) return new TaskRecommendation(null, "业务已暂停或结束，暂时无需操作。");
 			var nodes = NodesInternal(id);
-			var candidate = nodes.Where(n => n.Status is NodeStatus.READY or NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK && Ready(order, n, nodes))
+			var candidate = nodes.Where(n => n.Status is NodeStatus.AVAILABLE or NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK && Ready(order, n, nodes))
 				.OrderByDescending(n => n.Status == NodeStatus.BLOCKED).ThenByDescending(n => n.PendingRecheck).ThenByDescending(n => n.Definition.Critical).ThenByDescending(n => n.Definition.Priority).ThenBy(n => n.Definition.NodeId, StringComparer.Ordinal)
 				.FirstOrDefault();
 			return candidate is null ? new TaskRecommendation(null, NodesInternal(id).Any(n => n.Status == NodeStatus.WAITING) ? "正在等待——暂时无需操作" : "当前没有可执行任务，可查看阶段进度。") : new TaskRecommendation(candidate, candidate.Status == NodeStatus.BLOCKED ? candidate.Reason : candidate.Definition.Name);
@@ -416,7 +416,7 @@ public sealed class OrderService(AppSession session)
 		// Prerequisites and applicability are checked again here instead of trusting the stored
 		// status, which may be stale if no refresh has happened since.
 		if (!Ready(order, node, NodesInternal(id)) || !All(order, node.Definition.AppliesWhen)) throw new InvalidOperationException("进入条件尚未满足，不能操作此阶段。");
-		if (node.Status is not (NodeStatus.READY or NodeStatus.IN_PROGRESS or NodeStatus.NEEDS_RECHECK) && !(allowBlocked && node.Status == NodeStatus.BLOCKED)) throw new InvalidOperationException(node.Status == NodeStatus.BLOCKED ? node.Reason : "当前任务状态不允许此操作。");
+		if (node.Status is not (NodeStatus.AVAILABLE or NodeStatus.IN_PROGRESS or NodeStatus.NEEDS_RECHECK) && !(allowBlocked && node.Status == NodeStatus.BLOCKED)) throw new InvalidOperationException(node.Status == NodeStatus.BLOCKED ? node.Reason : "当前任务状态不允许此操作。");
 		return (order, node, actor);
 	}
 	public FlowNode Start(string id, string key, int revision)
@@ -468,7 +468,7 @@ public sealed class OrderService(AppSession session)
 			var (order, node, actor) = CheckOperation(id, key, revision);
 			// A node is skippable only if its definition allows it. AdminSkipOnly further limits
 			// this to administrators.
-			if (!node.Definition.AllowSkip || (node.Definition.AdminSkipOnly && actor.Role != UserRole.Administrator)) throw new UnauthorizedAccessException("此任务不允许当前用户跳过。");
+			if (!node.Definition.AllowSkip || (node.Definition.AdminSkipOnly && actor.Role != UserRole.Admin)) throw new UnauthorizedAccessException("此任务不允许当前用户跳过。");
 			if (string.IsNullOrWhiteSpace(reason) || reason.Length > 2000 || !All(order, node.Definition.SkipConditions)) throw new ArgumentException("请填写不适用原因，并满足跳过条件。");
 			return session.Db.Write(() => { var updated = SaveNode(node, node with { Status = NodeStatus.SKIPPED, PendingRecheck = false, SkipReason = reason.Trim(), SkippedBy = actor.Id, SkippedUtc = Now, Reason = "本订单不适用" }, "跳过不适用任务", actor); Refresh(order, actor); return updated; });
 		}
@@ -630,7 +630,7 @@ public sealed class OrderService(AppSession session)
 	{
 		var source = "sample:" + sampleId; var existing = TodosInternal(orderId).FirstOrDefault(t => t.SourceKey == source);
 		if (!waiting && existing is null) return;
-		SaveTodo(existing, (existing ?? new GuidedTodo { Id = Id(), OrderId = orderId, NodeId = "contact", SourceKey = source, OwnerId = actor.Id, CreatedUtc = Now, ResponsibilityId = "customer" }) with { Title = "等待客户确认样品", Description = reason, Status = waiting ? TodoStatus.Waiting : TodoStatus.Complete, WaitingSinceUtc = waiting ? Now : existing?.WaitingSinceUtc, InformationStatus = waiting ? InformationStatus.WAITING : InformationStatus.CONFIRMED, CompletedUtc = waiting ? null : Now }, actor, waiting ? "创建样品等待客户事项" : "结束样品等待事项");
+		SaveTodo(existing, (existing ?? new GuidedTodo { Id = Id(), OrderId = orderId, NodeId = "contact", SourceKey = source, OwnerId = actor.Id, CreatedUtc = Now, ResponsibilityId = "customer" }) with { Title = "等待客户确认样品", Description = reason, Status = waiting ? TodoStatus.Waiting : TodoStatus.Complete, WaitingSinceUtc = waiting ? Now : existing?.WaitingSinceUtc, InformationStatus = waiting ? InformationStatus.CUSTOMER_PENDING : InformationStatus.CONFIRMED, CompletedUtc = waiting ? null : Now }, actor, waiting ? "创建样品等待客户事项" : "结束样品等待事项");
 	}
 	public static GuidancePack DefaultGuidance()
 	{
@@ -984,7 +984,7 @@ public sealed class OrderService(AppSession session)
 		var existing = TodosInternal(record.OrderId).FirstOrDefault(t => t.SourceKey == key);
 		// Ending a wait requires an open wait on this issue, so a second reply fails.
 		if (replied && (existing is null || existing.Status != TodoStatus.Waiting)) throw new InvalidOperationException("这项没有正在等待的确认，不能重复结束等待。");
-		SaveTodo(existing, (existing ?? new GuidedTodo { Id = Id(), OrderId = record.OrderId, NodeId = "shipping_ready", SourceKey = key, OwnerId = actor.Id, CreatedUtc = Now }) with { Title = issue.Title, Description = issue.Ask, Status = replied ? TodoStatus.Now : TodoStatus.Waiting, WaitingSinceUtc = replied ? null : existing?.WaitingSinceUtc ?? Now, Priority = 85, LatestNode = "shipping_ready", ResponsibilityId = "official", InformationStatus = replied ? InformationStatus.UNKNOWN : InformationStatus.NEEDS_PROFESSIONAL }, actor, replied ? "报关资料收到回复，仍需核对" : "报关资料待专业确认");
+		SaveTodo(existing, (existing ?? new GuidedTodo { Id = Id(), OrderId = record.OrderId, NodeId = "shipping_ready", SourceKey = key, OwnerId = actor.Id, CreatedUtc = Now }) with { Title = issue.Title, Description = issue.Ask, Status = replied ? TodoStatus.Now : TodoStatus.Waiting, WaitingSinceUtc = replied ? null : existing?.WaitingSinceUtc ?? Now, Priority = 85, LatestNode = "shipping_ready", ResponsibilityId = "official", InformationStatus = replied ? InformationStatus.UNKNOWN : InformationStatus.OFFICIAL_CHECK }, actor, replied ? "报关资料收到回复，仍需核对" : "报关资料待专业确认");
 	}
 	internal void SyncCustoms(ClearanceRecord record, UserInfo actor)
 	{
@@ -992,7 +992,7 @@ public sealed class OrderService(AppSession session)
 		var existing = TodosInternal(record.OrderId).FirstOrDefault(t => t.SourceKey == key);
 		var finished = record.Status is ClearanceStatus.EXPORTED or ClearanceStatus.CANCELLED;
 		var attention = record.NeedsRecheck || record.Status is ClearanceStatus.INSPECTION or ClearanceStatus.EXCEPTION;
-		SaveTodo(existing, (existing ?? new GuidedTodo { Id = Id(), OrderId = record.OrderId, NodeId = "shipping_ready", SourceKey = key, OwnerId = actor.Id, CreatedUtc = Now }) with { Title = record.Number + "：出口资料准备与确认", Description = record.Reason + "；从本批报关资料继续处理。", Status = finished && !record.NeedsRecheck ? TodoStatus.Complete : attention ? TodoStatus.Now : TodoStatus.Later, Priority = attention ? 98 : 70, NeedsRecheck = record.NeedsRecheck, LatestNode = "shipping_ready", ResponsibilityId = "official", InformationStatus = finished ? InformationStatus.CONFIRMED : InformationStatus.NEEDS_PROFESSIONAL }, actor, "同步报关资料待办");
+		SaveTodo(existing, (existing ?? new GuidedTodo { Id = Id(), OrderId = record.OrderId, NodeId = "shipping_ready", SourceKey = key, OwnerId = actor.Id, CreatedUtc = Now }) with { Title = record.Number + "：出口资料准备与确认", Description = record.Reason + "；从本批报关资料继续处理。", Status = finished && !record.NeedsRecheck ? TodoStatus.Complete : attention ? TodoStatus.Now : TodoStatus.Later, Priority = attention ? 98 : 70, NeedsRecheck = record.NeedsRecheck, LatestNode = "shipping_ready", ResponsibilityId = "official", InformationStatus = finished ? InformationStatus.CONFIRMED : InformationStatus.OFFICIAL_CHECK }, actor, "同步报关资料待办");
 		var issues = session.Customs.Issues(record.Id);
 		foreach (var todo in TodosInternal(record.OrderId).Where(t => t.SourceKey.StartsWith(key + ":") && t.Status is not TodoStatus.Complete and not TodoStatus.Cancelled))
 		{

@@ -48,7 +48,7 @@ public sealed record CostItem
     /// A null amount means not yet known, which is different from zero.
     /// </summary>
     public decimal? Amount { get; init; }
-    public string Currency { get; init; } = Config.BaseCurrency;
+    public string Currency { get; init; } = "USD";
     public CostBasis Basis { get; init; } = CostBasis.NotApplicable;
     public CostCertainty Certainty { get; init; } = CostCertainty.Unknown;
     public bool Included { get; init; } = true;

@@ -19,7 +19,7 @@ public static class PricingDocumentFields
     /// </summary>
     static string N(decimal d)=>d.ToString("0.############################",CultureInfo.InvariantCulture);
     public static void Apply(Dictionary<string,string> line,PricePresentation p,string currency)
-    { line["PRODUCT.PRICING_TOLERANCE"]=N(p.AllowedDifference); line["PRODUCT.PRICE_BASIS"]=$"{currency} {N(p.DisplayPrice)} / {N(p.Per)} {p.Unit}; pricing quantity {N(p.Quantity)} {p.Unit}; base quantity and equivalent unit price shown separately"; line["PRODUCT.PRICING_UNIT"]=p.Unit; line["PRODUCT.PRICING_PER"]=N(p.Per); line["PRODUCT.PRICING_QUANTITY"]=N(p.Quantity); line["PRODUCT.PRICING_PRICE"]=N(p.DisplayPrice); line["PRODUCT.SETTLEMENT"]=p.Settlement; line["PRODUCT.PRICING_STATUS"]=p.Trust==UnitTrust.Measured ? "Confirmed / 已确认" : "Estimated / 预估"; }
+    { line["PRODUCT.PRICING_TOLERANCE"]=N(p.AllowedDifference); line["PRODUCT.PRICE_BASIS"]=$"{currency} {N(p.DisplayPrice)} / {N(p.Per)} {p.Unit}; pricing quantity {N(p.Quantity)} {p.Unit}; base quantity and equivalent unit price shown separately"; line["PRODUCT.PRICING_UNIT"]=p.Unit; line["PRODUCT.PRICING_PER"]=N(p.Per); line["PRODUCT.PRICING_QUANTITY"]=N(p.Quantity); line["PRODUCT.PRICING_PRICE"]=N(p.DisplayPrice); line["PRODUCT.SETTLEMENT"]=p.Settlement; line["PRODUCT.PRICING_STATUS"]=p.Trust==UnitTrust.Confirmed ? "Confirmed / 已确认" : "Estimated / 预估"; }
     public static bool MathValid(Dictionary<string,string> l,decimal amount,int digits,MidpointRounding mode)
     {
         // Lines without pricing fields have nothing to check and pass.

@@ -17,7 +17,7 @@ public sealed class PricingService
     /// Paused and finished orders refuse every pricing write, including status changes on their
     /// quotes.
     /// </summary>
-    private BusinessOrder Editable(string id) { var o = s.Orders.Get(id); if (o.Status is OrderStatus.PAUSED or OrderStatus.CLOSED or OrderStatus.FAILED or OrderStatus.ABANDONED) throw new InvalidOperationException("此业务已暂停或结束，不能修改报价。"); return o; }
+    private BusinessOrder Editable(string id) { var o = s.Orders.Get(id); if (o.Status is OrderStatus.Paused or OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled) throw new InvalidOperationException("此业务已暂停或结束，不能修改报价。"); return o; }
 
     public static PricingCatalog DefaultCatalog()
     {
@@ -218,7 +218,7 @@ public sealed class PricingService
                 // Unconfirmed quantities are tolerated only for READY or SENT and only when the
                 // input marks ProposedQuantity as true; ACCEPTED always needs every quoted item
                 // confirmed.
-                if (s.Orders.Get(q.Version.OrderId).Items.Any(i=>q.Version.Internal.Input.Products.Any(p=>p.ItemId==i.Id)&&i.QuantityStatus!=QuantityStatus.CONFIRMED)&&(status==QuoteStatus.ACCEPTED||q.Version.Internal.Input.ProposedQuantity!=true)) throw new InvalidOperationException("请先确认订单产品数量，再生成新的报价版本。");
+                if (s.Orders.Get(q.Version.OrderId).Items.Any(i=>q.Version.Internal.Input.Products.Any(p=>p.ItemId==i.Id)&&i.QuantityStatus!=InformationStatus.CONFIRMED)&&(status==QuoteStatus.ACCEPTED||q.Version.Internal.Input.ProposedQuantity!=true)) throw new InvalidOperationException("请先确认订单产品数量，再生成新的报价版本。");
                 if (q.Version.Customer.ValidUntil is null || q.Version.Customer.ValidUntil < DateOnly.FromDateTime(DateTime.Today)) throw new InvalidOperationException("报价有效期未指定或已经到期。");
                 var replay=PrecisionCalculator.Calculate(q.Version.Internal.Input,q.Version.Internal.Catalog,q.Version.Internal.Policy);
                 // Replaying the stored input against the stored catalog and policy must reproduce

@@ -5,8 +5,6 @@ namespace TradeAssistant.Core;
 /// </summary>
 public sealed record Qualification{public string Id{get;init;}="";public int Revision{get;init;}public string Name{get;init;}="";public string Number{get;init;}="";public string Issuer{get;init;}="";public DateOnly? EffectiveDate{get;init;}public DateOnly? ExpiryDate{get;init;}public string Status{get;init;}="待核实";public string Notes{get;init;}="";public string[] AttachmentIds{get;init;}=Array.Empty<string>();}
 public sealed record QualificationNotice(string QualificationId,string Message,DateOnly Date);
-public interface IEnterpriseQualificationCheck{Task<string> CheckAsync(string productReference,CancellationToken cancellationToken=default);}
-public interface IOfficialEnterpriseQuery{Task<string> QueryAsync(string creditCode,CancellationToken cancellationToken=default);}
 /// <summary>
 /// Both methods answer at once with a fixed Chinese message. They ignore their argument and the
 /// token, and they never throw.

@@ -50,7 +50,7 @@ public static class QuantityUnitRules
             // Equality is asserted only when the conversion and both mappings are confirmed;
             // otherwise Equal stays null.
             var same = c.Trust == UnitTrust.Confirmed && review.Customer.Trust == UnitTrust.Confirmed && review.Supplier.Trust == UnitTrust.Confirmed;
-            return new(same ? QuantityCorrespondence.PriceRelevant : QuantityCorrespondence.CommerciallyPotential, same ? c.Output == ss : null, c.Output, ss, review.Supplier.StandardUnit,
+            return new(same ? QuantityCorrespondence.Convertible : QuantityCorrespondence.Possible, same ? c.Output == ss : null, c.Output, ss, review.Supplier.StandardUnit,
                 $"客户数量：{a[0].Value}{a[0].Unit}；厂家报价：{b[0].Value} {b[0].Unit}。按当前产品单位规则视为{c.Output} {review.Supplier.StandardUnit}；" + (same ? (c.Output == ss ? "数量一致，单位已对应。" : "单位已对应，但数量不一致。 ") : "仅可能相同，换算依据仍需确认。"));
         }
         catch (ArgumentException) { return unknown; }

@@ -62,7 +62,7 @@ public sealed class ReadinessService
         var current = app.Baselines.Current(r.OrderId);
         // Only generated or archived documents of the current baseline that pass hash verification
         // count as evidence. Any verification failure silently excludes the document.
-        var docs = app.Documents.List(r.OrderId).Where(d => d.Options.BaselineId == current?.Data.Id && d.State is DocumentState.Generated or DocumentState.Archived).Where(d =>
+        var docs = app.Documents.List(r.OrderId).Where(d => d.Options.BaselineId == current?.Data.Id && d.State is DocumentState.FINAL or DocumentState.SENT).Where(d =>
         {
             try
             {
@@ -83,8 +83,8 @@ public sealed class ReadinessService
         if (r.Definition.Id == "TAX_SALES" &&
             docs.Any(d => d.Type == DocumentType.Contract) &&
             docs.Any(d => d.Type == DocumentType.PurchaseContract)) return "当前销售/采购合同已关联同一成交Baseline";
-        if (r.Definition.Id == "TAX_CODE" && app.Customs.List(r.OrderId).Any(c => c.BaselineId == current?.Data.Id && !c.NeedsRecheck && c.Products.Length > 0 && c.Products.All(p => p.Hs?.Status is HsConfirmation.Professional or HsConfirmation.Official))) return "当前报关档案已关联专业/官方商品编码确认记录";
-        if (r.Definition.Id == "TAX_CUSTOMS" && app.Customs.List(r.OrderId).Any(c => c.BaselineId == current?.Data.Id && !c.NeedsRecheck && c.Status is ClearanceStatus.Released or ClearanceStatus.Deregistered)) return "已关联现有报关/放行记录";
+        if (r.Definition.Id == "TAX_CODE" && app.Customs.List(r.OrderId).Any(c => c.BaselineId == current?.Data.Id && !c.NeedsRecheck && c.Products.Length > 0 && c.Products.All(p => p.Hs?.Status is HsConfirmation.ProfessionalConfirmed or HsConfirmation.OfficialVerified))) return "当前报关档案已关联专业/官方商品编码确认记录";
+        if (r.Definition.Id == "TAX_CUSTOMS" && app.Customs.List(r.OrderId).Any(c => c.BaselineId == current?.Data.Id && !c.NeedsRecheck && c.Status is ClearanceStatus.RELEASED or ClearanceStatus.EXPORTED)) return "已关联现有报关/放行记录";
         if (r.Definition.Id == "BOOKING" && shipment?.Plan.BookingNumber.Length > 0) return "订舱记录：" + shipment.Plan.BookingNumber;
         if (r.Definition.Id == "PACKAGING" && purchases.Any(p => p.Terms.Packing.Length > 0)) return "当前采购合同已确认包装要求";
         if (r.Definition.Id == "QUALITY_BASIS" && purchases.Any(p => p.Terms.Quality.Length > 0)) return "当前采购合同质量依据已确认";
@@ -148,7 +148,7 @@ public sealed class ReadinessService
             var u = Actor(order);
             if (!confirmed) throw new InvalidOperationException("请先确认这是对方提出的文件要求。");
             var item = app.Communication.Items(order).Single(i => i.Id == itemId);
-            if (item.Candidate.Field != nameof(OrderMetadata.DocumentRequest)) throw new ArgumentException("请选择文件要求候选。");
+            if (item.Candidate.Field != "DocumentRequest") throw new ArgumentException("请选择文件要求候选。");
             var old = List(order).FirstOrDefault(r => r.CommunicationId == itemId);
             // Idempotent: a communication item yields at most one requirement, and a repeat call
             // returns the existing one.
@@ -197,7 +197,7 @@ public sealed class ReadinessService
     {
         var u = app.Auth.Require(Permission.EditOrders);
         // Finished, suspended or cancelled orders keep their history and accept no edits.
-        if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Closed or OrderStatus.Suspended or OrderStatus.Cancelled) throw new InvalidOperationException("结束/暂停业务保留历史，不重新初始化。");
+        if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Cancelled) throw new InvalidOperationException("结束/暂停业务保留历史，不重新初始化。");
         return u;
     }
     
@@ -278,7 +278,7 @@ public sealed class ReadinessService
         lock (app.Gate)
         {
             app.Auth.Require(Permission.ReadEnterprise);
-            if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Closed or OrderStatus.Suspended or OrderStatus.Cancelled) return;
+            if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Cancelled) return;
             // An order that was never configured and has no requirements is left untouched. Actor
             // is called only after these early returns, so a read-only refresh of such an order
             // does not demand edit permission.
@@ -436,7 +436,7 @@ public sealed class ReadinessService
             if (state == FutureState.Confirmed && r.CommunicationId is not null && attachments.Length > 0)
             {
                 var item = app.Communication.Get(r.CommunicationId);
-                if (item.Status is not CommunicationStatus.Resolved and not CommunicationStatus.Ignored)
+                if (item.Status is not CommunicationStatus.Resolved and not CommunicationStatus.Void)
                 {
                     // LinkEvidence returns a new item version, and Resolve must use that version.
                     item = app.Communication.LinkEvidence(item.Id, item.Version, attachments.Select(f => f.AttachmentId).ToArray(), evidence);
@@ -455,5 +455,5 @@ public sealed class ReadinessService
     /// <summary>
     /// A node counts as reached once it has left Pending, whatever its later status.
     /// </summary>
-    static bool Due(string key, IReadOnlyList<FlowNode> nodes) => nodes.Any(n => n.Definition.NodeId == key && n.Status != NodeStatus.Pending);
+    static bool Due(string key, IReadOnlyList<FlowNode> nodes) => nodes.Any(n => n.Definition.NodeId == key && n.Status != NodeStatus.NOT_STARTED);
 }

@@ -44,7 +44,7 @@ namespace TradeAssistant.Core
         /// Revision starts at 1, not 0.
         /// </summary>
         public int Revision { get; init; } = 1;
-        public OrderStatus Status { get; init; } = OrderStatus.DRAFT;
+        public OrderStatus Status { get; init; } = OrderStatus.Draft;
         public string CreatedUtc { get; init; } = "";
         public string UpdatedUtc { get; init; } = "";
         public string CustomerId { get; init; } = "";

@@ -44,8 +44,8 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
             throw new ArgumentException("请选择运输方式。");
         // Sea mode must be left at its default unless the transport is by sea. Container count,
         // type and weight limit are only allowed for a sea full container load.
-        if ((p.Mode != TransportMode.SEA && p.Sea != default) ||
-            ((p.Mode != TransportMode.SEA || p.Sea != SeaMode.FCL) && (p.ContainerCount != 0 || p.ContainerType.Length > 0 || p.WeightLimitKg is not null)))
+        if ((p.Mode != TransportMode.Sea && p.Sea != default) ||
+            ((p.Mode != TransportMode.Sea || p.Sea != SeaMode.FCL) && (p.ContainerCount != 0 || p.ContainerType.Length > 0 || p.WeightLimitKg is not null)))
             throw new ArgumentException("非海运整柜不能填写柜型、柜量和柜重限制。");
         if (p.ContainerCount < 0 || p.WeightLimitKg is <= 0m)
             throw new ArgumentException("柜量及重量限制无效。");
@@ -55,7 +55,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
         // booking may leave them empty.
         if (booking && (string.IsNullOrWhiteSpace(p.BookingNumber) || string.IsNullOrWhiteSpace(p.Provider) || string.IsNullOrWhiteSpace(p.Origin) || string.IsNullOrWhiteSpace(p.Destination) || p.DepartureDate is null || p.ArrivalDate is null || p.BookingAttachments.Length == 0))
             throw new ArgumentException("请填写订舱/运输确认编号、承运方、起讫地点、实际资料中的计划日期及附件。");
-        if (booking && p.Mode == TransportMode.SEA && p.Sea == SeaMode.FCL && (p.ContainerCount < 1 || string.IsNullOrWhiteSpace(p.ContainerType)))
+        if (booking && p.Mode == TransportMode.Sea && p.Sea == SeaMode.FCL && (p.ContainerCount < 1 || string.IsNullOrWhiteSpace(p.ContainerType)))
             throw new ArgumentException("海运整柜请填写货代确认的柜型和柜量。");
     }
 
@@ -68,12 +68,12 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
         if (baseline?.Id != s.BaselineId)
             throw new InvalidOperationException("本批引用旧成交条件，请重新核对计划。");
         var blocked = session.Orders.Todos(s.OrderId).FirstOrDefault(t => t.Blocking &&
-            t.Status is not (TodoStatus.Resolved or TodoStatus.Cancelled) &&
+            t.Status is not (TodoStatus.Complete or TodoStatus.Cancelled) &&
             (t.LatestNode == "shipping_ready" || t.UseNode == "shipping_ready"));
         if (blocked is not null) throw new InvalidOperationException("发运前置事项尚未完成：" + blocked.Title);
         // Sea-only trade terms with a non-sea mode require a recorded confirmation and reason. The
         // terms themselves are never altered.
-        if (s.Plan.Mode != TransportMode.SEA && new[] { "FOB", "CFR", "CIF", "FAS" }.Contains(baseline!.Terms.TradeTerm) &&
+        if (s.Plan.Mode != TransportMode.Sea && new[] { "FOB", "CFR", "CIF", "FAS" }.Contains(baseline!.Terms.TradeTerm) &&
             (!s.Plan.TradeModeConfirmed || string.IsNullOrWhiteSpace(s.Plan.TradeModeReason)))
             throw new InvalidOperationException("运输方式与贸易术语存在基础适用性差异，请向专业人员确认并记录依据，不会自动修改合同。");
     }
@@ -133,7 +133,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
             foreach (var q in loaded.Quantities)
                 if (q.Value > ordered.Quantities.GetValueOrDefault(q.Key))
                     throw new ArgumentException("实际数量超过本批计划，请先更正分配计划。");
-            bool fcl = s.Plan.Mode == TransportMode.SEA && s.Plan.Sea == SeaMode.FCL;
+            bool fcl = s.Plan.Mode == TransportMode.Sea && s.Plan.Sea == SeaMode.FCL;
             if (!fcl && (actual.Containers.Length > 0 || actual.Seals.Length > 0)) throw new ArgumentException("本运输方式不适用柜号/封条。");
             // For a full container load, the number of containers must equal the planned container
             // count, with exactly one seal per container. Neither list may repeat a value, and
@@ -228,7 +228,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
     {
         if (string.IsNullOrWhiteSpace(doc.Id) || string.IsNullOrWhiteSpace(doc.Kind) || string.IsNullOrWhiteSpace(doc.Status) || string.IsNullOrWhiteSpace(doc.Number))
             throw new ArgumentException("请填写运输单据类型、编号和状态。");
-        if (doc.DraftFields is not null && s.Plan.Mode != TransportMode.SEA)
+        if (doc.DraftFields is not null && s.Plan.Mode != TransportMode.Sea)
             throw new ArgumentException("非海运不使用海运提单草稿字段。");
         Evidence(doc.Attachments);
         // Draft checks are recomputed from the current batch on every save, replacing any checks
@@ -287,7 +287,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
         lock (session.Gate)
         {
             var s = Get(id);Actor(s.OrderId);
-            if (type is not (DocumentType.COMMERCIAL_INVOICE or DocumentType.PACKING_LIST)) throw new ArgumentException("本入口仅生成本批商业发票/装箱单。");
+            if (type is not (DocumentType.CI or DocumentType.PL)) throw new ArgumentException("本入口仅生成本批商业发票/装箱单。");
             // Read is called to enforce its preconditions before a document is created. Its result
             // is discarded.
             Read(id, language);var b = session.Baselines.Get(s.BaselineId).Data;
@@ -298,7 +298,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
             return session.Documents.Create(b.SourceQuoteId, template.TemplateId, template.Version, new()
             {
                 ShipmentId = id, Date = DateOnly.FromDateTime(DateTime.Today),
-                EnglishConfirmed = true, Transport = s.Plan.Mode == TransportMode.SEA ? "海运/内河" : "其他", TransportConfirmed = s.Plan.TradeModeConfirmed,
+                EnglishConfirmed = true, Transport = s.Plan.Mode == TransportMode.Sea ? "海运/内河" : "其他", TransportConfirmed = s.Plan.TradeModeConfirmed,
                 Delivery = b.Terms.Delivery, Payment = b.Terms.Payment, Packing = b.Terms.Packing,
                 Notes = "Shipment " + s.Number
             });
@@ -309,7 +309,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
     public ConsistencyCheck[] CheckDraft(string id, Dictionary<string, string> fields)
     {
         var s = Get(id);
-        if (s.Plan.Mode != TransportMode.SEA) throw new ArgumentException("提单草稿基础核对适用于海运。");
+        if (s.Plan.Mode != TransportMode.Sea) throw new ArgumentException("提单草稿基础核对适用于海运。");
         // CheckDraft goes through Read, so it needs an actual load and the current baseline.
         var doc = Read(id);
         var b = doc.BaselineSnapshot;
@@ -323,7 +323,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
                 ["GrossKg"] = doc.Packages.Sum(p => p.GrossKg).ToString(CultureInfo.InvariantCulture),
                 ["Cbm"] = doc.Packages.Sum(p => p.Cbm).ToString(CultureInfo.InvariantCulture),
                 ["Containers"] = string.Join(",", s.Actual.Containers), ["Seals"] = string.Join(",", s.Actual.Seals)
-            }.Select(k => new ConsistencyCheck(k.Key, k.Key is "GrossKg" or "Cbm" ? ConsistencyKind.RECALCULATE :
+            }.Select(k => new ConsistencyCheck(k.Key, k.Key is "GrossKg" or "Cbm" ? ConsistencyKind.LOGICALLY_CONSISTENT :
                 ConsistencyKind.MUST_EQUAL, fields.TryGetValue(k.Key, out var v) && (v.Trim() == k.Value.Trim() ||
                 (k.Key is "GrossKg" or "Cbm" or "Packages") && decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out var actual) &&
                     decimal.TryParse(k.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var expected) && actual == expected),
@@ -392,7 +392,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
 
     private UserInfo Actor(string order)
     {
-        var actor = session.Auth.Require(Permission.EditOrders);if (session.Orders.Get(order).Status is OrderStatus.COMPLETED or OrderStatus.EXPIRED or OrderStatus.TERMINATED or OrderStatus.PAUSED)
+        var actor = session.Auth.Require(Permission.EditOrders);if (session.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled or OrderStatus.Paused)
             throw new InvalidOperationException("已结束或暂停的业务不能修改发运。");
         return actor;
     }
@@ -646,7 +646,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
             var amountSameFinalVersion = rows.All(e => e.source.Id == current.Id);var quantityConsistent = Balance(order).All(q => q.Allocated <= Math.Min(q.Ordered, q.Qualified));
             return new(current.Terms.Currency, current.Terms.Total, amounts, new ConsistencyCheck[] {
                     new("Quantity", ConsistencyKind.MUST_EQUAL, quantityConsistent, "累计数量不得超过订单与合格货物。"),
-                    new("Amount", amountSameFinalVersion ? ConsistencyKind.RECALCULATE : ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION,
+                    new("Amount", amountSameFinalVersion ? ConsistencyKind.LOGICALLY_CONSISTENT : ConsistencyKind.DIFFERENCE_REQUIRES_CONFIRMATION,
                         amountSameFinalVersion && quantityConsistent, "各批按其成交单价和币种逐行舍入，分批金额允许不同；旧成交版本需明确核对，不直接混加币种。") });
         }
     }

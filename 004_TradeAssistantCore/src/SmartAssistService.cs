@@ -45,7 +45,7 @@ public sealed class SmartAssistService(AppSession session)
     /// Finished, lost, unanswered and archived orders are read-only so their communication record
     /// stays unchanged.
     /// </summary>
-    void Editable(string order) { var s = app.Orders.Get(order).Status; if (s is OrderStatus.Completed or OrderStatus.Lost or OrderStatus.NoResponse or OrderStatus.Archived) throw new InvalidOperationException("历史结束业务只读；请保留已有沟通证据。"); }
+    void Editable(string order) { var s = app.Orders.Get(order).Status; if (s is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled or OrderStatus.Archived) throw new InvalidOperationException("历史结束业务只读；请保留已有沟通证据。"); }
     /// <summary>
     /// A shipment given here must belong to the same order.
     /// </summary>
@@ -87,10 +87,10 @@ public sealed class SmartAssistService(AppSession session)
             if (app.Db.Scalar("SELECT id FROM assist_messages WHERE dedup_key=$h", ("$h", hash)) is string existing) return ForMessage(existing);
             // Values starting with "[" or "{" are structured data, not single facts, so they are
             // left out of the comparison context.
-            var live = ord.Fields.Where(f => f.Value.Status == FormRecordStatus.Confirmed && !f.Value.Value.StartsWith("[") && !f.Value.Value.StartsWith("{")).ToDictionary(f => f.Key, f => f.Value.Value);
+            var live = ord.Fields.Where(f => f.Value.Status == InformationStatus.CONFIRMED && !f.Value.Value.StartsWith("[") && !f.Value.Value.StartsWith("{")).ToDictionary(f => f.Key, f => f.Value.Value);
             // Order quantity applies only when there is exactly one item; with several items it
             // would be ambiguous.
-            if (ord.Items.Length == 1 && ord.Items[0].QuantityStatus == FormRecordStatus.Confirmed) live["Quantity"] = ord.Items[0].Quantity?.ToString(CultureInfo.InvariantCulture) ?? "";
+            if (ord.Items.Length == 1 && ord.Items[0].QuantityStatus == InformationStatus.CONFIRMED) live["Quantity"] = ord.Items[0].Quantity?.ToString(CultureInfo.InvariantCulture) ?? "";
             // Baseline terms overwrite same-named confirmed fields, since the agreed terms take
             // precedence.
             if (baseline != null) { live["Currency"] = baseline.Terms.Currency; live["TradeTerm"] = baseline.Terms.TradeTerm; live["NamedPlace"] = baseline.Terms.NamedPlace; live["Packing"] = baseline.Terms.Packing; } foreach (var item in ord.Items.Where(i => i.ProductSnapshot != null)) live["产品资料:" + item.Id] = OrderService.Json(item.ProductSnapshot);

@@ -41,7 +41,7 @@ public static class SmartParser {
    // Possible overrides everything; otherwise any remaining gap means NeedsConfirmation, and only
    // a gap-free candidate is Strong. The question id and node are linked only when exactly one
    // previous question matches.
-   candidates.Add(new(Guid.NewGuid().ToString("N"),field,label,raw,value,unit,currency,possible?CandidateCertainty.Possible:missing.Length>0?CandidateCertainty.NeedsConfirmation:CandidateCertainty.Strong,missing,missing.Length==0?"已识别原文表达，尚未由用户确认用于本订单。"+(historical.Length>0?" 已有已确认资料："+historical+"；仅供核对，不替代本次确认。":""):"原文不足以形成完整业务数据；"+string.Join("、",missing)+"仍需确认。",Who(message.Role),question??$"请确认{label}是否为{value} {unit} {currency}，以及{(missing.Length>0?string.Join("、",missing):"适用产品和范围")}。",catalog?.Length==1?catalog[0].LatestNode:Latest(field),false,conflict,historical,catalog?.Length==1?catalog[0].Id:null,itemId));
+   candidates.Add(new(Guid.NewGuid().ToString("N"),field,label,raw,value,unit,currency,possible?CandidateCertainty.Possible:missing.Length>0?CandidateCertainty.Pending:CandidateCertainty.Recognized,missing,missing.Length==0?"已识别原文表达，尚未由用户确认用于本订单。"+(historical.Length>0?" 已有已确认资料："+historical+"；仅供核对，不替代本次确认。":""):"原文不足以形成完整业务数据；"+string.Join("、",missing)+"仍需确认。",Who(message.Role),question??$"请确认{label}是否为{value} {unit} {currency}，以及{(missing.Length>0?string.Join("、",missing):"适用产品和范围")}。",catalog?.Length==1?catalog[0].LatestNode:Latest(field),false,conflict,historical,catalog?.Length==1?catalog[0].Id:null,itemId));
   }
   // MOQ spans are collected first so that the counted-quantity pass can skip any match overlapping
   // them.
@@ -74,7 +74,7 @@ public static class SmartParser {
   foreach(var item in new[]{("Bank","银行相关内容",@"(?:bank|swift|账户|账号)\s*[:：]?[^\r\n,，;；]{0,100}"),("HS","商品编码候选",@"(?:HS\s*(?:code)?|商品编码)\s*[:：]?\s*\d{4,12}"),("Specification","规格 / 材质",@"(?:规格|材质|specification|material)\s*[:：]\s*[^\r\n,，;；]{1,150}"),("Tax","税费责任表达",@"包税|税费|tax\s+included|duties\s+included")})
     foreach(Match m in Matches(text,item.Item3))Add(item.Item1,item.Item2,m.Value,m.Value,possible:true,missing:new[]{"专业 / 适用对象确认"},question:item.Item1=="Bank"?"请通过已知可靠渠道和管理员核验银行账户；聊天内容不能直接改收款账户。":null);
   // A brief reply to a quotation can become a candidate only when a previous question identifies the price slot.
-  var parts=text.Split(new[]{',','，',';','；','\n'},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);var questions=context.PreviousQuestions?.Questions??Array.Empty<AssistQuestion>();
+  var parts=text.Split(new[]{',','，',';','；','\n'},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();var questions=context.PreviousQuestions?.Questions??Array.Empty<AssistQuestion>();
   // Reply parts map to questions by position only when their counts are equal; a question already
   // answered by a candidate is skipped.
   if(questions.Length>0&&parts.Length==questions.Length)for(int i=0;i<parts.Length;i++){var q=questions[i];if(candidates.Any(c=>c.QuestionId==q.Id))continue;if(q.Field=="Price"&&Has(parts[i],$@"^{SmartParser.N}$"))Add("Price","按上一轮问题识别的单价",parts[i],Number(parts[i]),currency:"",possible:true,missing:new[]{"币种","含税状态及计价单位"});}
