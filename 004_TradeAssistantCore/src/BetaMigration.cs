@@ -24,7 +24,7 @@ public static class BetaMigration
  "CREATE TABLE beta_cleanup(order_id TEXT PRIMARY KEY REFERENCES orders(id),actor TEXT NOT NULL,utc TEXT NOT NULL,backup TEXT NOT NULL);\r\n"+
  "CREATE TRIGGER beta_cleanup_update BEFORE UPDATE ON beta_cleanup BEGIN SELECT RAISE(ABORT,'清理记录不能覆盖'); END;\r\nCREATE TRIGGER beta_cleanup_delete BEFORE DELETE ON beta_cleanup BEGIN SELECT RAISE(ABORT,'清理记录不能删除'); END;");
 }
-public sealed class BetaService
+public sealed partial class BetaService
 {
  AppSession session;
  public BetaService(AppSession s)=>session=s;

@@ -68,7 +68,7 @@ public static class UnitEngine
                 var next=f.Dimension==dimension?g:f;if(visited.Contains(next.Dimension))continue;
                 // Proposed and Conflict relations are never used for automatic conversion. Paths
                 // that use them count as missing.
-                if(e.Trust is UnitTrust.Estimated or UnitTrust.Conflict)continue;
+                if(e.Trust is UnitTrust.Pending or UnitTrust.Conflict)continue;
                 // Converting from the From side goes through the base of that dimension:
                 // value/f.Factor turns base into From units, e.Factor gives To units, and
                 // *g.Factor returns to base. Example: with the factor at 1 for KG, 2000 G is 2 KG
