@@ -82,7 +82,7 @@ public ContractBusinessService Contracts { get; }
   {
    // FileShare.None makes this file an exclusive lock, so a second window on the same data folder
    // fails here with a readable message instead of sharing the database.
-   try{processLock=new(Path.Combine(Paths.Runtime,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException ex){throw new InvalidOperationException("该数据目录已由另一个窗口打开，请使用已打开的外贸业务助手。",ex);}
+   try{processLock=new(Path.Combine(Paths.Runtime,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);processLock.Lock(0,1);}catch(IOException ex){throw new InvalidOperationException("该数据目录已由另一个窗口打开，请使用已打开的外贸业务助手。",ex);}
   // Any half-finished restore is settled before the crash check. The marker is deleted only by
   // Dispose, so finding it means the last session ended without a normal close.
   backups.RecoverInterruptedRestore();RecoveredFromCrash=File.Exists(marker);
@@ -181,7 +181,7 @@ public ContractBusinessService Contracts { get; }
  {
   // This takes the same exclusive lock as a running session, so it cannot run while a window has
   // the folder open.
-  var paths=new DataPaths(root);paths.CreateOuter();using var lockFile=new FileStream(Path.Combine(paths.Runtime,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+  var paths=new DataPaths(root);paths.CreateOuter();using var lockFile=new FileStream(Path.Combine(paths.Runtime,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);lockFile.Lock(0,1);
   var log=new AppLog(paths.Logs);var backups=new BackupService(paths,log);backups.RecoverInterruptedRestore();backups.PrepareRestore(archive);
    // Authorisation is checked against the staged database before commit. On any failure the
    // staging folder is deleted and the current data stays untouched.

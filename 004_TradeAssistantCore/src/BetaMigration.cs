@@ -64,7 +64,7 @@ public static class UpgradeProtection
   var paths=new DataPaths(root);paths.CreateOuter();FileStream l;
   // FileShare.None makes the lock fail while another process holds app.lock, which blocks an
   // upgrade while the app is running.
-  try{l=new(Path.Combine(paths.Runtime,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}
+  try{l=new(Path.Combine(paths.Runtime,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);try{l.Lock(0,1);}catch{l.Dispose();throw;}}
   catch(IOException e){throw new InvalidOperationException("业务数据仍被软件使用。请先正常关闭软件，再继续升级；没有删除或修改业务数据。",e);}
   try{
    if(File.Exists(paths.Database)){using var db=new Database(paths.Database);Prepare(paths,db,new(paths.Logs));}

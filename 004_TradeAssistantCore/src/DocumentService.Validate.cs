@@ -31,13 +31,15 @@ public sealed partial class DocumentService
                 if(!d.Options.EnglishConfirmed&&d.Template.Language!="zh")issues.Add(new("PRODUCT.ENGLISH","请逐项核对产品英文描述；软件不自动翻译。","PRODUCT"));
                 if(!d.Options.TransportConfirmed&&d.Template.HeaderFields.Concat(d.Template.FooterFields).Contains("TRADE.TERM"))issues.Add(new("TRADE.TERM","请核对贸易条件、运输方式与尺寸重量。","DOCUMENT",true));
             }
-            // A bank picked for this draft must still be approved at the revision the snapshot
-            // printed. Deal documents check the frozen bank in ValidateBaseline instead.
-            if(d.Options.BaselineId==null&&d.Snapshot.BankId!=null&&S.Banks.ListApproved().SingleOrDefault(b=>b.Id==d.Snapshot.BankId)?.Revision!=d.Snapshot.BankRevision)
+            // Live sources matter only while the draft can still be rebuilt: a bank picked for it
+            // must still be approved at the printed revision (deal documents check the frozen bank
+            // in ValidateBaseline), and its quote must not be waiting for recalculation.
+            var editable=d.State is DocumentState.DRAFT or DocumentState.REVIEWED;
+            if(editable&&d.Options.BaselineId==null&&d.Snapshot.BankId!=null&&S.Banks.ListApproved().SingleOrDefault(b=>b.Id==d.Snapshot.BankId)?.Revision!=d.Snapshot.BankRevision)
                 issues.Add(new("BANK","收款账户已停用或已变化，请重新选择并保存文件。","BANK"));
             var bankCurrency=d.Snapshot.Fields.GetValueOrDefault("BANK.CURRENCY","");var currency=d.Snapshot.Fields.GetValueOrDefault("QUOTE.CURRENCY","");
             if(bankCurrency.Length>0&&currency.Length>0&&bankCurrency!=currency)issues.Add(new("BANK.CURRENCY",$"收款账户币种{bankCurrency}与文件币种{currency}不同，请确认。","BANK",true));
-            if(!frozen&&d.QuoteId!=null){var q=S.Pricing.Get(d.QuoteId);if(q.NeedsRecheck)issues.Add(new("QUOTE","报价需要重新核对："+q.Reason,"QUOTE"));}
+            if(editable&&!frozen&&d.QuoteId!=null){var q=S.Pricing.Get(d.QuoteId);if(q.NeedsRecheck)issues.Add(new("QUOTE","报价需要重新核对："+q.Reason,"QUOTE"));}
             if(d.Type==DocumentType.Quotation&&DateOnly.TryParseExact(d.Snapshot.Fields.GetValueOrDefault("QUOTE.VALIDITY",""),"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out var valid)&&valid<DateOnly.FromDateTime(DateTime.Today))
                 issues.Add(new("QUOTE.VALIDITY","报价有效期已过，请确认是否重新报价。","QUOTE",true));
             if(d.Options.BaselineId!=null&&d.Type is DocumentType.PI or DocumentType.Contract)ValidateBaseline(d,issues);

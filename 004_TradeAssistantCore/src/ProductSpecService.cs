@@ -2,7 +2,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 namespace TradeAssistant.Core;
-public sealed class ProductSpecService
+public sealed partial class ProductSpecService
 {
  AppSession session;public const string Version="PS-1.0";public const string CompletenessVersion="COMP-1.0";
  public static string ImpactLabel(string id)=>id switch{"Identification"=>"产品识别","SupplierPrice"=>"厂家采购价","Quote"=>"客户报价","Sample"=>"样品","Production"=>"生产","Packing"=>"包装","WeightCbm"=>"重量 / 体积","Logistics"=>"物流","Customs"=>"合规 / 报关","Documents"=>"文件",_=>id};

@@ -3,14 +3,15 @@ using System.Diagnostics.CodeAnalysis;
 namespace TradeAssistant.Core
 {
     /// <summary>
-    /// Records give value equality, and every string defaults to empty rather than null, so a
-    /// freshly constructed item compares equal to another fresh one.
+    /// Records give value equality, and every string but the ids of linked records defaults to empty
+    /// rather than null, so a freshly constructed item compares equal to another fresh one. A linked
+    /// id stays null until a record is chosen.
     /// </summary>
     public sealed record OrderItem
     {
         public string Id { get; init; } = "";
-        public string ProductId { get; init; } = "";
-        public string ProductVersionId { get; init; } = "";
+        public string? ProductId { get; init; }
+        public string? ProductVersionId { get; init; }
         public MasterRecord? ProductSnapshot { get; init; }
         public string Name { get; init; } = "";
         /// <summary>
@@ -25,7 +26,7 @@ namespace TradeAssistant.Core
     public sealed record OrderDraft
     {
         public bool IsTest { get; init; }
-        public string CustomerId { get; init; } = "";
+        public string? CustomerId { get; init; }
         public string Country { get; init; } = "";
         /// <summary>
         /// A new draft starts with this fixed progress text, while BusinessOrder defaults Progress
@@ -47,7 +48,7 @@ namespace TradeAssistant.Core
         public OrderStatus Status { get; init; } = OrderStatus.Draft;
         public string CreatedUtc { get; init; } = "";
         public string UpdatedUtc { get; init; } = "";
-        public string CustomerId { get; init; } = "";
+        public string? CustomerId { get; init; }
         public MasterRecord? CustomerSnapshot { get; init; }
         public string Country { get; init; } = "";
         public string Progress { get; init; } = "";
