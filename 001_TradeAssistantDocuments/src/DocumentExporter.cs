@@ -17,13 +17,11 @@ public sealed partial class DocumentExporter : IDocumentExporter
     /// whichever resolver is already installed.
     /// </summary>
     private static void Fonts() { lock (FontGate) GlobalFontSettings.FontResolver ??= new DocumentFontResolver(); }
-    record LayoutRow(string[][] Cells, double[] Widths, double Height, bool Heading=false);
-    record LayoutPage(LayoutRow[] Rows);
     /// <summary>
     /// Only the BIZ-OUT-1.1 content version delegates labels; any language other than "en" or "zh"
     /// gets both, Chinese first on its own line.
     /// </summary>
-    private static string Text(DocumentField f, DocumentTemplate t)
+    internal static string Text(DocumentField f, DocumentTemplate t)
         => t.ContentVersion == "BIZ-OUT-1.1"
             ? CustomerDocumentPresentation.Label(f, t)
             : t.Language == "en" ? f.English : t.Language == "zh" ? f.Chinese : f.Chinese + "\n" + f.English;
@@ -38,7 +36,7 @@ public sealed partial class DocumentExporter : IDocumentExporter
                 string t=token.Value;
                 // A token that would overflow starts a fresh line as a whole, so words, dates and
                 // numbers break only when a single token is wider than the column.
-                if (gfx.MeasureString(line+t,font).Width>width && line.Length>0) { lines.Add(line.TrimEnd()); line=""; }
+                if (gfx.MeasureString(line+t,font).Width>width && line.Length>0) { lines.Add(line.TrimEnd()); line=""; if (t.Trim().Length==0) continue; }
                 foreach (Rune r in t.EnumerateRunes()) {
                     string next=line+r.ToString();
                     // Per-rune fallback splits an over-wide token by code point rather than UTF-16
@@ -62,7 +60,7 @@ public sealed partial class DocumentExporter : IDocumentExporter
         // Contract, negotiation and approval documents get a Word file built from the snapshot
         // alone; every other type gets a workbook built from the same pages as the PDF.
         var outputs = new[] { new DocumentOutput("pdf",Pdf(snapshot,template,pages,draft)),
-            template.DocumentType is DocumentType.ContractDocument or DocumentType.NegotiationDocument or DocumentType.ApprovalDocument ? new DocumentOutput("docx",ContractWord.Render(snapshot,template,draft)):new DocumentOutput("xlsx",Workbook(snapshot,template,pages,draft)) };
+            template.DocumentType is DocumentType.Contract or DocumentType.PurchaseContract or DocumentType.ContractAmendment ? new DocumentOutput("docx",ContractWord.Render(snapshot,template,draft)):new DocumentOutput("xlsx",Workbook(snapshot,template,pages,draft)) };
         return outputs;
     }
     private byte[] Pdf(DocumentSnapshot s, DocumentTemplate t, LayoutPage[] pages, bool draft)

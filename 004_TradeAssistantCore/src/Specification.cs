@@ -30,8 +30,8 @@ public sealed record OrderSpecification
     public int SchemaVersion { get; init; } = 1;
     public string VariantId { get; init; } = "";
     public string SpecificationVersionId { get; init; } = "";
-    public string BaselineId { get; init; } = "";
-    public string RevisionId { get; init; } = "";
+    public string? BaselineId { get; init; }
+    public string? RevisionId { get; init; }
     /// <summary>
     /// Keys are matched ignoring case, so "Color" and "color" are the same field and the later
     /// write replaces the earlier. SpecificationVersion.Values takes whatever dictionary it is
