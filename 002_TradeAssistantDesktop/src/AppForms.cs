@@ -24,8 +24,8 @@ public sealed class CoreContractForm : EditorForm
         // The code array must stay in the same order as the language choices: 中文, 英文, 中英双语.
         FlowUi.Button(tools, "生成订单确认", "orderConfirmation", () => { try { s.Contracts.OrderConfirmation(order, new[] { "zh", "en", "zh-en" }[language.SelectedIndex]); ErrorLabel.Text = "订单确认草稿已保存，返回文件列表预览。"; } catch (Exception e) { ErrorLabel.Text = e.Message; } });
         // Only the Boss role sees the tools for handling rules and company-reviewed clauses.
-        if (s.Auth.CurrentUser?.Role == UserRole.Boss) FlowUi.Button(tools, "企业合同变更处理规则", "handlingPolicy", () => { using var f = new ContractHandlingPolicyForm(s); WorkspaceAdapter.ShowWorkspace(f, this); });
-        if (s.Auth.CurrentUser?.Role == UserRole.Boss) FlowUi.Button(tools, "登记企业审核条款", "reviewedPurchaseModule", () => { using var f = new ProcurementModuleForm(s); WorkspaceAdapter.ShowWorkspace(f, this); });
+        if (s.Auth.CurrentUser?.Role == UserRole.Admin) FlowUi.Button(tools, "企业合同变更处理规则", "handlingPolicy", () => { using var f = new ContractHandlingPolicyForm(s); WorkspaceAdapter.ShowWorkspace(f, this); });
+        if (s.Auth.CurrentUser?.Role == UserRole.Admin) FlowUi.Button(tools, "登记企业审核条款", "reviewedPurchaseModule", () => { using var f = new ProcurementModuleForm(s); WorkspaceAdapter.ShowWorkspace(f, this); });
         SaveButton.Text = "从第1项开始确认";
         // suppliers and the supplier choice share one order, so SelectedIndex maps straight to a
         // supplier id. The language codes follow the order of the 合同语言 choices.

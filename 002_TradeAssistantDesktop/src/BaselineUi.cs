@@ -23,7 +23,7 @@ public sealed class BaselineHubForm:Form
   {
    // Only quotes marked customer-accepted that do not need a recheck can start a deal. This check
    // also means the source form always gets at least one quote for its default choice.
-   Action(body,"从客户已接受的报价开始","newDeal",()=>{var quotes=session.Pricing.Quotes(order).Where(q=>q.Status==QuoteStatus.CustomerAccepted&&!q.NeedsRecheck).ToArray();if(quotes.Length==0)throw new InvalidOperationException("请先在报价页面将客户已接受的报价记录为“客户接受”。");using var f=new DealSourceForm(session,quotes);WorkspaceAdapter.ShowWorkspace(f,this);});
+   Action(body,"从客户已接受的报价开始","newDeal",()=>{var quotes=session.Pricing.Quotes(order).Where(q=>q.Status==QuoteStatus.ACCEPTED&&!q.NeedsRecheck).ToArray();if(quotes.Length==0)throw new InvalidOperationException("请先在报价页面将客户已接受的报价记录为“客户接受”。");using var f=new DealSourceForm(session,quotes);WorkspaceAdapter.ShowWorkspace(f,this);});
   }
   else
   {
@@ -35,10 +35,10 @@ public sealed class BaselineHubForm:Form
   var affected=session.Baselines.Impacts(order,true);if(affected.Length>0){body.Controls.Add(FlowUi.Label("现在先处理："+affected[0].Name,14));Action(body,"开始处理受影响内容","processImpacts",()=>{using var f=new ImpactCenterForm(session,order);WorkspaceAdapter.ShowWorkspace(f,this);});}
   foreach(var b in session.Baselines.List(order))
   {
-   body.Controls.Add(FlowUi.Label($"成交条件 V{b.Data.Version} · {(b.Status==BaselineStatus.Active?"当前有效":b.Status==BaselineStatus.Draft?"待确认":b.Status==BaselineStatus.Retained?"历史保留":"已取消")} · {b.Data.Terms.Total} {b.Data.Terms.Currency}",10));
+   body.Controls.Add(FlowUi.Label($"成交条件 V{b.Data.Version} · {(b.Status==BaselineStatus.CURRENT?"当前有效":b.Status==BaselineStatus.DRAFT?"待确认":b.Status==BaselineStatus.SUPERSEDED?"历史保留":"已取消")} · {b.Data.Terms.Total} {b.Data.Terms.Currency}",10));
    // Non-draft versions (active, retained, cancelled) are view-only. Only drafts get the edit,
    // confirm and cancel buttons.
-   if(b.Status!=BaselineStatus.Draft)Action(body,"查看成交条件","viewDeal-"+b.Data.Id,()=>{using var f=new DealConfirmForm(session,b);WorkspaceAdapter.ShowWorkspace(f,this);});
+   if(b.Status!=BaselineStatus.DRAFT)Action(body,"查看成交条件","viewDeal-"+b.Data.Id,()=>{using var f=new DealConfirmForm(session,b);WorkspaceAdapter.ShowWorkspace(f,this);});
    else
    {
     var actions=new FlowLayoutPanel{AutoSize=true};body.Controls.Add(actions);
@@ -52,8 +52,8 @@ public sealed class BaselineHubForm:Form
   }
   foreach(var r in session.Baselines.Revisions(order))
   {
-   body.Controls.Add(FlowUi.Label("订单变更 · "+(r.Status==RevisionStatus.Draft?"草稿":r.Status==RevisionStatus.InReview?"正在核对":r.Status==RevisionStatus.Confirmed?"已确认":"已取消")+" · "+r.Reason,10));
-   if(r.Status is RevisionStatus.Draft or RevisionStatus.InReview)
+   body.Controls.Add(FlowUi.Label("订单变更 · "+(r.Status==RevisionStatus.DRAFT?"草稿":r.Status==RevisionStatus.REVIEWING?"正在核对":r.Status==RevisionStatus.CONFIRMED?"已确认":"已取消")+" · "+r.Reason,10));
+   if(r.Status is RevisionStatus.DRAFT or RevisionStatus.REVIEWING)
    {
     var actions=new FlowLayoutPanel{AutoSize=true};body.Controls.Add(actions);
     // The revision's EditVersion is read when the page is built and passed with the save. It is

@@ -14,7 +14,7 @@ public sealed class BetaHelpForm:Form
   FlowUi.Button(body,"生成问题诊断包","diagnostic",()=>{using var f=new BetaDiagnosticForm(s);WorkspaceAdapter.ShowWorkspace(f,this);});
   // The button is shown to everyone but enabled only for users with the account-management
   // permission.
-  FlowUi.Button(body,"清理TEST测试业务","testCleanup",()=>{using var f=new BetaCleanupForm(s);WorkspaceAdapter.ShowWorkspace(f,this);}).Enabled=s.Auth.Can(Permission.ManageAccounts);
+  FlowUi.Button(body,"清理TEST测试业务","testCleanup",()=>{using var f=new BetaCleanupForm(s);WorkspaceAdapter.ShowWorkspace(f,this);}).Enabled=s.Auth.Can(Permission.BackupRestore);
  }
 }
 
@@ -52,10 +52,10 @@ public static class CommunicationUi
  /// The checks run in priority order. Resolved, clarified, voided and waiting states win over any
  /// temporary plan, and a temporary plan wins over a conflict or high-risk flag.
  /// </summary>
- public static string State(CommunicationItem i)=>i.Status==CommunicationStatus.Resolved?"✓ 已解决":i.Status==CommunicationStatus.Clarified?"✓ 已明确 · 待业务审核":i.Status==CommunicationStatus.Borrowed?"已作废":i.Status==CommunicationStatus.Waiting?"⚠ 正在等回复":i.Temporary is TemporaryMode.TemporaryContinue or TemporaryMode.RedPermission?"🟡 已有临时方案 · 仍待确认":i.Candidate.Conflict||i.Temporary==TemporaryMode.HighRiskConfirmed?"🔴 冲突 / 高风险":"⚠ 待确认 / 可能含义";
+ public static string State(CommunicationItem i)=>i.Status==CommunicationStatus.Resolved?"✓ 已解决":i.Status==CommunicationStatus.Confirmed?"✓ 已明确 · 待业务审核":i.Status==CommunicationStatus.Void?"已作废":i.Status==CommunicationStatus.Waiting?"⚠ 正在等回复":i.Temporary is TemporaryMode.Estimate or TemporaryMode.ReliableDefault?"🟡 已有临时方案 · 仍待确认":i.Candidate.Conflict||i.Temporary==TemporaryMode.HighRiskBlock?"🔴 冲突 / 高风险":"⚠ 待确认 / 可能含义";
  /// <summary>
  /// Grouping uses a different order from State. A temporary plan is grouped before waiting, and
  /// everything not matched lands under handle-now.
  /// </summary>
- public static string Group(CommunicationItem i)=>i.Status is CommunicationStatus.Resolved or CommunicationStatus.Borrowed?"处理记录":i.Temporary is TemporaryMode.TemporaryContinue or TemporaryMode.RedPermission?"已有临时方案":i.Status==CommunicationStatus.Waiting?"后面处理 · 等回复":"现在处理";
+ public static string Group(CommunicationItem i)=>i.Status is CommunicationStatus.Resolved or CommunicationStatus.Void?"处理记录":i.Temporary is TemporaryMode.Estimate or TemporaryMode.ReliableDefault?"已有临时方案":i.Status==CommunicationStatus.Waiting?"后面处理 · 等回复":"现在处理";
 }

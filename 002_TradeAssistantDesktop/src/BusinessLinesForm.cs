@@ -97,7 +97,7 @@ public sealed class BusinessLinesForm:Form
                 var message=ord.Country+"客户询价，请按型号分别回复：\n"+string.Join("\n",chosen.Select(i=>i.Name+"；"
                     +(string.IsNullOrWhiteSpace(i.ProductSnapshot?.Value("Model"))?"型号尚未确定":"型号："+i.ProductSnapshot!.Value("Model"))+"；"
                     +(string.IsNullOrWhiteSpace(i.ProductSnapshot?.Value("Specifications"))?"规格尚未确定":"规格："+i.ProductSnapshot!.Value("Specifications"))+"；"
-                    +(i.Quantity==null?"数量尚未确定":(i.QuantityStatus==InformationStatus.Confirmed?"数量":"预计约")+i.Quantity+" "+i.Unit)))
+                    +(i.Quantity==null?"数量尚未确定":(i.QuantityStatus==InformationStatus.CONFIRMED?"数量":"预计约")+i.Quantity+" "+i.Unit)))
                     +"\n请逐项提供型号、主要规格、价格和币种、计价单位、MOQ、包装与交期。暂缺的项目请注明。";
                 // Passes the chosen item ids so the resolution stays tied to exactly these
                 // products. The card's hint says each model is checked on its own and quantities
@@ -154,7 +154,7 @@ public BusinessLineEditForm(AppSession s,string order,string? itemId=null):base(
     var qty=Input("数量（未知可留空）",name:"lineQuantity",value:item?.Quantity?.ToString(System.Globalization.CultureInfo.InvariantCulture)??"");
     var unit=new BusinessUnitChoice(s,"lineUnit",item?.Unit??"");
     Field("数量单位",unit);
-    var confirmed=new System.Windows.Forms.CheckBox{Text="客户明确确认此数量",AutoSize=true,Name="lineQuantityConfirmed",Checked=item?.QuantityStatus==InformationStatus.Confirmed};
+    var confirmed=new System.Windows.Forms.CheckBox{Text="客户明确确认此数量",AutoSize=true,Name="lineQuantityConfirmed",Checked=item?.QuantityStatus==InformationStatus.CONFIRMED};
     Field("",confirmed);
     // An empty box means unknown quantity, stored as null. Text is parsed with the invariant
     // culture to match how the value was formatted above, so "1.5" parses and "1,5" throws.
@@ -162,7 +162,7 @@ public BusinessLineEditForm(AppSession s,string order,string? itemId=null):base(
         // A new item goes through Add. An existing one is replaced inside a full OrderDraft, and
         // the Revision captured when the form opened is passed along with it. Only the edited item
         // changes; all other items and fields are copied over from a fresh read.
-        if(item==null)s.BusinessLines.Add(order,name.Text,q,unit.Code,confirmed.Checked?InformationStatus.Confirmed:InformationStatus.AppliedAssumption);else{var d=s.Orders.Get(order);s.PricingExperience.UpdateOrderDraft(order,o.Revision,new OrderDraft{CustomerId=d.CustomerId,Country=d.Country,Progress=d.Progress,Fields=d.Fields,Items=d.Items.Select(i=>i.Id==itemId?i with{Name=name.Text,Quantity=q,Unit=unit.Code,QuantityStatus=confirmed.Checked?InformationStatus.Confirmed:InformationStatus.AppliedAssumption}:i).ToArray()});}
+        if(item==null)s.BusinessLines.Add(order,name.Text,q,unit.Code,confirmed.Checked?InformationStatus.CONFIRMED:InformationStatus.CUSTOMER_PENDING);else{var d=s.Orders.Get(order);s.PricingExperience.UpdateOrderDraft(order,o.Revision,new OrderDraft{CustomerId=d.CustomerId,Country=d.Country,Progress=d.Progress,Fields=d.Fields,Items=d.Items.Select(i=>i.Id==itemId?i with{Name=name.Text,Quantity=q,Unit=unit.Code,QuantityStatus=confirmed.Checked?InformationStatus.CONFIRMED:InformationStatus.CUSTOMER_PENDING}:i).ToArray()});}
     };}}
 public sealed class LineRemoveForm:EditorForm
 {
@@ -177,7 +177,7 @@ public QuotationLineSelectionForm(AppSession s,string order):base("本次先给�
     var choices=new Dictionary<string,WorkspaceSelection>();
     // A quantity that is not confirmed gets the "约" prefix, and a null quantity is shown as
     // pending. The initial check state follows the same preferred rule as BusinessLinesForm.
-    foreach(var i in o.Items){var q=i.Quantity==null?"数量待确认":(i.QuantityStatus==InformationStatus.Confirmed?"":"约")+i.Quantity+" "+i.Unit;var c=new WorkspaceSelection{Name="quoteScope-"+i.Id,Text=i.Name+" · "+q,Checked=preferred==null||preferred.Contains(i.Id),AutoSize=true};list.Controls.Add(c);choices[i.Id]=c;}
+    foreach(var i in o.Items){var q=i.Quantity==null?"数量待确认":(i.QuantityStatus==InformationStatus.CONFIRMED?"":"约")+i.Quantity+" "+i.Unit;var c=new WorkspaceSelection{Name="quoteScope-"+i.Id,Text=i.Name+" · "+q,Checked=preferred==null||preferred.Contains(i.Id),AutoSize=true};list.Controls.Add(c);choices[i.Id]=c;}
     Field("本次报价产品",list);
     SaveButton.Text="下一步：补齐选中产品";
     Commit=()=>s.BusinessLines.SelectQuotationLines(order,choices.Where(x=>x.Value.Checked).Select(x=>x.Key).ToArray());

@@ -1,7 +1,7 @@
 namespace TradeAssistant.Desktop;
 using TradeAssistant.Core;
 public sealed class BusinessUnitChoice:ExplicitChoiceBox{
-    public BusinessUnitChoice(AppSession session,string name,string code){
+    public BusinessUnitChoice(AppSession session,string name,string code=""){
         Name=name;Width=280;DropDownStyle=System.Windows.Forms.ComboBoxStyle.DropDownList;DisplayMember=nameof(RegisteredUnit.Display);
         Items.Add(new RegisteredUnit("","待确认","","",1));Items.AddRange(session.Units.Registry().Units.Cast<object>().ToArray());SelectCode(code);
     }

@@ -151,7 +151,7 @@ public sealed class CatalogImportForm : Form
                     厂家价格 = r.Product.Price,
                     币种 = r.Product.Currency,
                     计价单位 = r.Product.Unit,
-                    状态 = r.Change switch { CatalogChange.New => "新增", CatalogChange.Updated => "更新", CatalogChange.Same => "未变化", _ => "需要核对" },
+                    状态 = r.Change switch { CatalogChange.New => "新增", CatalogChange.Updated => "更新", CatalogChange.Unchanged => "未变化", _ => "需要核对" },
                     说明 = string.Join("；", r.Issues)
                 };
             }).ToArray();

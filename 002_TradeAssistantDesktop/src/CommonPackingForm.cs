@@ -16,7 +16,7 @@ public sealed class CommonPackingForm:EditorForm{
   var supplier=Choice("提供厂家","packSupplier",new[]{"未知"}.Concat(suppliers.Select(x=>x.Name)).ToArray(),"未知");
   var confirmed=new CheckBox{Name="packConfirmed",Text="厂家已经确认",AutoSize=true};Field("确认状态",confirmed);
   var included=new CheckBox{Name="packIncluded",Text="厂家报价包含此包装",AutoSize=true};Field("费用范围",included);
-  var evidence=Input("确认依据","packEvidence",multi:true);
+  var evidence=Input("确认依据","packEvidence",multiline:true);
   // The supplier is resolved from SelectedIndex, not the text, so two suppliers with the same name
   // still map to distinct ids; "未知" saves an empty id.
   Commit=()=>s.ProductSpecs.SavePacking(new CommonPacking{ProductId=product,VariantId=variant,Name=name.Text,Type=type.Text,

@@ -8,8 +8,8 @@ namespace TradeAssistant.Desktop;
 public sealed class CommunicationItemForm:EditorForm
 {
  public CommunicationItemForm(AppSession s,CommunicationItem i,AssistCandidate c):base("沟通事项","原文已固定保存，可直接处理，也可交给 Claude 或 Codex 协助。")
- {var prior=Choice("以前处理过时可复用","communicationPriorChoice",new[]{"本次新建"}.Concat(c.PriorOptions.Select(o=>o.Source+" | "+o.Value+" | "+o.Reliability)).ToArray(),"本次新建");var note=Input("使用、复核或改写依据","communicationNote","",true);
-   var options=c.PriorOptions;
+ {var prior=Choice("以前处理过时可复用","communicationPriorChoice",new[]{"本次新建"}.Concat(i.Options.Select(o=>o.Source+" | "+o.Value+" | "+o.Kind)).ToArray(),"本次新建");var note=Input("使用、复核或改写依据","communicationNote","",true);
+   var options=i.Options;
    // Index 0 is the "new this time" entry, so prior options are offset by one.
    prior.SelectedIndexChanged+=(_,_)=>{if(prior.SelectedIndex>0)note.Text=options[prior.SelectedIndex-1].Source+"；仍需核对本次适用："+options[prior.SelectedIndex-1].Note;};
    var originalHistory=s.SmartAssist.Message(i.MessageId);
@@ -25,7 +25,7 @@ public sealed class CommunicationItemForm:EditorForm
     Form form=c.Field=="Bank"?new EnterpriseForm(s,false):(c.Field=="HS"||c.Field=="Tax")&&message.ShipmentId!=null?new CustomsHubForm(s,message.ShipmentId):c.Field=="Price"||c.Field=="Amount"?new PricingHubForm(s,i.OrderId):new OrderOverviewForm(s,i.OrderId);
     using(form)WorkspaceAdapter.ShowWorkspace(form,this);
    });
-   var action=Choice("尚需处理","communicationAction",["写回复","确认填入","核对当前表格","核对价格报价","核对样品库存","本事项已解决","本事项作废"],c.State==AssistState.Ready?"确认填入":"核对当前表格");
+   var action=Choice("尚需处理","communicationAction",["写回复","确认填入","核对当前表格","核对价格报价","核对样品库存","本事项已解决","本事项作废"],c.Certainty==CandidateCertainty.Recognized?"确认填入":"核对当前表格");
    var evidence=new List<string>();
    var value=Input("确认值","communicationValue",$"{c.Value}");
    var unit=Input("单位","communicationUnit",$"{c.Unit}");

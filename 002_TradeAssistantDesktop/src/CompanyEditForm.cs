@@ -26,9 +26,9 @@ public sealed class CompanyEditForm:EditorForm
   Add("联系情况",saveScreenTwo);
   var registered=Input("注册地址","enterpriseRegisteredAddress",data.RegisteredAddress);
   var scope=Input("经营范围","enterpriseBusinessScope",data.BusinessScope,true);
-  var start=Date("成立日期",data.EstablishedDate??DateTime.Today);
+  var start=Date("成立日期",data.EstablishedDate);
   var term=Choice("营业期限","enterpriseTerm",EnumSet.BusinessTerms,data.BusinessTerm);
-  var end=Date("期限截止",data.TermEnd??DateTime.Today);
+  var end=Date("期限截止",data.TermEnd);
   // The end date can be edited only when the term is the fixed end-date option, but its value is
   // still saved either way.
   end.Enabled=term.Text=="截止日期";
@@ -44,3 +44,5 @@ public sealed class CompanyEditForm:EditorForm
   Add("备注",saveScreenFour);
  }
 }
+/// <summary>Choice lists for company fields; BusinessTerms are the values EnterpriseService accepts.</summary>
+public static class EnumSet{public static readonly string[] BusinessTerms=["未知","长期","截止日期"];}

@@ -71,18 +71,18 @@ public sealed class ContractDetailsForm : EditorForm
       foreach(var(key,i) in ExtendedDocumentRules.LegalKeys.Select((k,i)=>(k,i)))
       {
         // A key with no saved choice starts as an empty draft.
-        var current=c.Choices.GetValueOrDefault(key)??new LegalChoice("",LegalChoiceState.Draft,"");
+        var current=c.Choices.GetValueOrDefault(key)??new LegalChoice("",LegalChoiceState.Pending,"");
         var t=Input(ExtendedDocumentRules.LegalLabels[i],"legal-"+key,current.Value);
         // Any state other than Draft is shown as confirmed, and on commit index 0 maps back to
         // Draft.
-        var st=Choice("确认状态","state-"+key,["待确认","用户明确确认"],current.State==LegalChoiceState.Draft?"待确认":"用户明确确认");
+        var st=Choice("确认状态","state-"+key,["待确认","用户明确确认"],current.State==LegalChoiceState.Pending?"待确认":"用户明确确认");
         var ev=Input("确认依据/方案引用","evidence-"+key,current.Evidence);
         values[key]=(t,st,ev);
       }
       // `c with{}` makes a shallow copy, so Choices and TextReviewed are set on the copy, not on
       // the loaded contract. If the default option is ticked but no reviewed default exists, the
       // commit throws and the dialog values are not applied.
-      Commit=()=>{var r=c with{};r.Choices=useDefault.Checked?s.Documents.LatestLegalDefault() ?? throw new InvalidOperationException("管理员尚未登记审核方案。"):values.ToDictionary(x=>x.Key,x=>new LegalChoice(x.Value.Text.Text,x.Value.State.SelectedIndex==0?LegalChoiceState.Draft:LegalChoiceState.UserConfirmed,x.Value.Evidence.Text));r.TextReviewed=false;Result=r;};
+      Commit=()=>{var r=c with{};r=r with{Choices=useDefault.Checked?s.Documents.LatestLegalDefault() ?? throw new InvalidOperationException("管理员尚未登记审核方案。"):values.ToDictionary(x=>x.Key,x=>new LegalChoice(x.Value.Text.Text,x.Value.State.SelectedIndex==0?LegalChoiceState.Pending:LegalChoiceState.UserConfirmed,x.Value.Evidence.Text))};r=r with{TextReviewed=false};Result=r;};
     }
     if(section==3)
     {

@@ -31,7 +31,7 @@ public sealed class CurrentTaskForm : Form
         var node = s.Orders.Nodes(id).Single(n => n.Definition.NodeId == key);
         // Opening a pending step starts it. The node returned by Start replaces the old one, so
         // later status checks and node.Revision use the started state.
-        if (node.Status is NodeStatus.Pending or NodeStatus.SystemPending)
+        if (node.Status is NodeStatus.AVAILABLE or NodeStatus.NEEDS_RECHECK)
             node = s.Orders.Start(id, key, node.Revision);
         s.Orders.RememberOrder(id);
         draft = s.Orders.ReadTask(id, key);
@@ -74,7 +74,7 @@ public sealed class CurrentTaskForm : Form
                 Text = node.Reason,
                 AutoSize = true,
                 MaximumSize = new(680, 0),
-                ForeColor = node.Status == NodeStatus.FailedPending
+                ForeColor = node.Status == NodeStatus.BLOCKED
                     ? UiAppearance.Current.Palette.Error
                     : UiAppearance.Current.Palette.Warning
             });
@@ -83,7 +83,7 @@ public sealed class CurrentTaskForm : Form
         note.Text = draft.Text;
         // Notes can be edited only while the node is Current. Otherwise the draft text is shown
         // read-only.
-        note.Enabled = node.Status == NodeStatus.Current;
+        note.Enabled = node.Status == NodeStatus.IN_PROGRESS;
         panel.Controls.Add(note);
         panel.Controls.Add(saved);
         note.TextChanged += (_, _) =>
@@ -140,7 +140,7 @@ public sealed class CurrentTaskForm : Form
         foreach (var field in node.Definition.BlockingConditions.Select(x => x.Key)
             .Concat(node.Definition.RequiredData)
             .Concat(s.Orders.Todos(id).Where(t => t.NodeId == key && t.FieldKey != null &&
-                t.Status is not (TodoStatus.Cancelled or TodoStatus.Failed)).Select(t => t.FieldKey!))
+                t.Status is not (TodoStatus.Cancelled)).Select(t => t.FieldKey!))
             .Concat(node.Definition.CompletionConditions.Select(x => x.Key))
             .Distinct().Where(x => x is not ("Products" or "Country" or "Quantity" or "Unit" or "Customer" or "Progress")))
         {
@@ -162,7 +162,7 @@ public sealed class CurrentTaskForm : Form
             Advance = true;
             Close();
         });
-        complete.Enabled = node.Status == NodeStatus.Current;
+        complete.Enabled = node.Status == NodeStatus.IN_PROGRESS;
         FlowUi.Button(buttons, "需要等待", "waitTask", () =>
         {
             Flush();
@@ -179,7 +179,7 @@ public sealed class CurrentTaskForm : Form
             });
             // A skippable node that is marked admin-only can be skipped only by an administrator.
             // If no user is signed in, the button stays disabled.
-            skip.Enabled = !node.Definition.AdminSkipOnly || s.Auth.CurrentUser?.Role == UserRole.Administrator;
+            skip.Enabled = !node.Definition.AdminSkipOnly || s.Auth.CurrentUser?.Role == UserRole.Admin;
         }
         FlowUi.Button(buttons, "稍后继续", "closeTask", Close);
         FormClosing += (_, e) =>

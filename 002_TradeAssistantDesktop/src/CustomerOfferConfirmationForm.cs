@@ -54,7 +54,7 @@ public sealed class CustomerOfferConfirmationForm : EditorForm
             var fields = current.Fields.ToDictionary(x => x.Key, x => x.Value);
             // Accepted fields are replaced by a single confirmed entry recording who, how and
             // which offer version; other fields copy over unchanged.
-            foreach (var selected in accepted) fields[selected.Id] = [new(selected.Evidence.Value, selected.Evidence.Unit, ManualEntrySource.Record(s, "客户明确接受厂家方案") + "；" + source.Text.Trim() + "；厂家方案 " + offer.Id + " V" + offer.Version, RequirementSourceKind.Confirmed, true)];
+            foreach (var selected in accepted) fields[selected.Id] = [new(selected.Evidence.Value, selected.Evidence.Unit, ManualEntrySource.Record(s, "客户明确接受厂家方案") + "；" + source.Text.Trim() + "；厂家方案 " + offer.Id + " V" + offer.Version, RequirementSourceKind.Manual, true)];
             s.Matching.SaveRequirement(order, item, fields, "客户逐项确认厂家方案：" + source.Text.Trim(), current.Id);
         };
     }

@@ -7,7 +7,7 @@ public sealed class CustomsHubForm:Form
  /// <summary>
  /// Any confidence value that is not Confirmed, Estimated or Conflicting is shown as unconfirmed.
  /// </summary>
- public static string Confidence(EvidenceConfidence c)=>c switch{EvidenceConfidence.Confirmed=>"✓ 已确认",EvidenceConfidence.Estimated=>"△ 预估/暂用",EvidenceConfidence.Conflicting=>"! 冲突/高风险",_=>"? 待确认/未核实"};
+ public static string Confidence(EvidenceConfidence c)=>c switch{EvidenceConfidence.Confirmed=>"✓ 已确认",EvidenceConfidence.Estimated=>"△ 预估/暂用",EvidenceConfidence.Conflict=>"! 冲突/高风险",_=>"? 待确认/未核实"};
  /// <summary>
  /// The shipment reuses its single clearance record for the order, or creates one on first open.
  /// SingleOrDefault throws if two records point at the same shipment.
@@ -66,7 +66,7 @@ list.SelectedIndexChanged+=(_,_)=>{var selected=list.SelectedIndex>=0?issues[lis
  public static readonly string[] States=["准备资料","可以交给专业人员复核","资料已确认","已申报","正在查验","已放行","已实际出口","有异常","已取消"];}
 public sealed class CustomsDocumentLinkForm:EditorForm
 {public CustomsDocumentLinkForm(AppSession s,ClearanceRecord r):base("选择本批商业发票和装箱单","填写完成后点击保存。未填写的资料可稍后补充。")
- {var docs=s.Documents.List(r.OrderId).Where(d=>d.Options.ShipmentId==r.ShipmentId&&d.Type is DocumentType.Invoice or DocumentType.PackingList).ToArray();var list=new CheckedListBox{Name="customsDocumentList",Height=220};foreach(var d in docs)list.Items.Add(d.Number+" / "+d.State,r.DocumentIds.Contains(d.Id));Field("已有本批文件",list);var add=new FlowLayoutPanel{AutoSize=true};FlowUi.Button(add,"建立 / 核对本批文件","customsOpenDocs",()=>{using (var form=new ShipmentDocumentForm(s,s.Shipments.Get(r.ShipmentId))) {WorkspaceAdapter.ShowWorkspace(form,this);Close();} });Field("缺文件时",add);Commit=()=>s.Customs.LinkDocuments(r.Id,r.Version,[.. list.CheckedIndices.Cast<int>().Select(i=>docs[i].Id)],"用户选择本批正式文件");}}
+ {var docs=s.Documents.List(r.OrderId).Where(d=>d.Options.ShipmentId==r.ShipmentId&&d.Type is DocumentType.CI or DocumentType.PL).ToArray();var list=new CheckedListBox{Name="customsDocumentList",Height=220};foreach(var d in docs)list.Items.Add(d.Number+" / "+d.State,r.DocumentIds.Contains(d.Id));Field("已有本批文件",list);var add=new FlowLayoutPanel{AutoSize=true};FlowUi.Button(add,"建立 / 核对本批文件","customsOpenDocs",()=>{using (var form=new ShipmentDocumentForm(s,s.Shipments.Get(r.ShipmentId))) {WorkspaceAdapter.ShowWorkspace(form,this);Close();} });Field("缺文件时",add);Commit=()=>s.Customs.LinkDocuments(r.Id,r.Version,[.. list.CheckedIndices.Cast<int>().Select(i=>docs[i].Id)],"用户选择本批正式文件");}}
 public sealed class CustomsStateForm:EditorForm
 {public CustomsStateForm(AppSession s,ClearanceRecord r):base("记录已发生的报关状态","按实际资料填写。放行与出口不是计划日期推断的结果。查验原因未知可以留空。")
  {var status=Choice("要记录的状态","customsState",CustomsHubForm.States,CustomsHubForm.States[(int)r.Status]);var date=DateInput("实际日期","customsDate");var who=Input("确认人及身份","customsWho");var reference=Input("通知 / 状态参考号","customsReference");var notice=Input("查验通知 / 原因（如已知）","customsNotice","",true);var result=Input("结果（如已知）","customsResult","",true);var next=Input("需提供资料 / 后续动作","customsNext","",true);var reason=Input("本次操作依据","customsReason");List<string> files=[];var p=new FlowLayoutPanel{AutoSize=true};FlowUi.Button(p,"添加实际状态证据","customsEvidence",()=>{using(var d=new OpenFileDialog()){if(WorkspaceAdapter.ShowWorkspace(d,this)==DialogResult.OK)files.Add(s.Customs.ImportEvidence(d.FileName));}});Field("证据",p);

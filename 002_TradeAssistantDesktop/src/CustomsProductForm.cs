@@ -9,7 +9,7 @@ public sealed class CustomsProductForm:EditorForm
  /// must have at least one product line.
  /// </summary>
  public CustomsProductForm(AppSession s,ClearanceRecord r,string? selected=null)
-  :base($"{r.KindLabel} · {r.Number}","申报名称、规格、材质、用途、品牌和产地由销售、资料员和报关员各自准备。"+(r.DocumentIds.Contains("service")?"出口报关单同时由服务电脑、后端和客户确认。":""))
+  :base($"出口报关 · {r.Number}","申报名称、规格、材质、用途、品牌和产地由销售、资料员和报关员各自准备。"+(r.DocumentIds.Contains("service")?"出口报关单同时由服务电脑、后端和客户确认。":""))
  {
   var product=r.Products.FirstOrDefault(p=>p.LineId==selected)??r.Products[0];
   var files=new List<string>();
@@ -29,11 +29,11 @@ public sealed class CustomsProductForm:EditorForm
     WorkspaceAdapter.ShowWorkspace(form,this);
     Close();
    });
-  var sources=new[]
-  {
-   SourceEntry.Customs(0),SourceEntry.Customs(1),SourceEntry.Customs(2),SourceEntry.Customs(3),SourceEntry.Business("美国"),
-   SourceEntry.Product("品牌部"),SourceEntry.Product("产品资料员"),SourceEntry.FirstParty(FirstPartyRole.Other)
-  };
+  SourceEntry[] sources=
+  [
+   .. s.Sources.List().Where(x=>x.SourceType=="Official"),
+   .. s.Sources.List().Where(x=>x.SourceType!="Official")
+  ];
   // The preselected source is the one cited by the existing HS evidence, or the first source if
   // none matches.
   var source=Choice("申报输入来源机构","declarationSource",sources.Select(x=>x.Institution).ToArray(),(sources.FirstOrDefault(x=>x.Id==product.Hs?.Evidence.SourceId)??sources[0]).Institution);
@@ -53,9 +53,9 @@ public sealed class CustomsProductForm:EditorForm
   var optional=new Control[]{attrs,cn,en,spec,material,use,brand,origin,unit,qty};
   // The code starts empty, so saving without entering one clears any existing HS classification.
   var code=Input("专业复核后的统一编码","hsCode","");
-  var hs=Choice("编码确认状态","hsConfirmation",Enum.GetNames<HsConfirmation>(),HsConfirmation.Pending.ToString());
+  var hs=Choice("编码确认状态","hsConfirmation",Enum.GetNames<HsConfirmation>(),HsConfirmation.Candidate.ToString());
   var date=Date("专业复核日期");
-  var who=Input("专业复核方","hsSpecialist",SourceEntry.Customs(1).Institution);
+  var who=Input("专业复核方","hsSpecialist",sources.ElementAtOrDefault(1)?.Institution??"");
   var basis=Input("编码依据或复核说明","hsBasis","",true);
   var expanded=new CheckBox{Name="toggleProductAdvanced",Text="展开更多填写项，只补充需要说明的内容",AutoSize=true};
   void toggle(){foreach(var field in optional)ShipmentFormFiles.ShowField(Fields,field,expanded.Checked);}

@@ -13,7 +13,7 @@ public sealed class EnterpriseForm : Form
     private readonly System.Windows.Forms.Timer timer = new();
     private bool busy;
     public bool LoginAgain { get; private set; }
-    public EnterpriseForm(AppSession session,bool workspaceSettings=false){this.session=session;var user=session.Auth.Require(Permission.ViewEnterprise);autoSave=new AutoSaveService(session);
+    public EnterpriseForm(AppSession session,bool workspaceSettings=false){this.session=session;var user=session.Auth.Require(Permission.ReadEnterprise);autoSave=new AutoSaveService(session);
         Text=BetaIdentity.Display+" · 企业设置";
         Font=new Font("Microsoft YaHei UI",10)
         ;Size=new Size(1140,790);MinimumSize=new Size(960,670);StartPosition=FormStartPosition.CenterScreen;
@@ -35,7 +35,7 @@ public sealed class EnterpriseForm : Form
         shell.Controls.Add(root,1,0);
         var header=new FlowLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,Margin=new Padding(0,0,0,14)};
         header.Controls.Add(new Label{Text="企业设置",Font=new Font(Font.FontFamily,21),AutoSize=true});
-        header.Controls.Add(new Label{Text=$"{user.Username} · {(user.Role==UserRole.Administrator?"管理员":"普通用户")}    软件 0.18.12-ui.preview.2.public.1 / 数据库 {session.DatabaseVersion}",AutoSize=true,ForeColor=Color.DimGray});
+        header.Controls.Add(new Label{Text=$"{user.Username} · {(user.Role==UserRole.Admin?"管理员":"普通用户")}    软件 0.18.12-ui.preview.2.public.1 / 数据库 {session.DatabaseVersion}",AutoSize=true,ForeColor=Color.DimGray});
         var actions=new FlowLayoutPanel{AutoSize=true};Button(actions,"数据备份与恢复","backupRestore",ShowMaintenance,Permission.BackupRestore);Button(actions,"修改本人密码","ownPassword",()=>{using var dialog=new PasswordForm(session,null);if(dialog.ShowDialog(this)==DialogResult.OK)ReLogin();});Button(actions,"退出登录","logout",ReLogin);
         header.Controls.Add(actions);root.Controls.Add(header,0,0);
         root.Controls.Add(tabs,0,1);root.Controls.Add(status,0,2);RefreshPages();
@@ -84,7 +84,7 @@ public sealed class EnterpriseForm : Form
         if(data==null){TextBlock(p,"先填写一个公司名称，即可完成基础设置。",true);Button(p,"开始企业设置","companyWizard",RunEnterpriseWizard,Permission.EditEnterprise);return;}
         var e=data.Data;TextBlock(p,e.ChineseName,true);TextBlock(p,Display(e.EnglishName));TextBlock(p,$"资料版本 {data.Revision} · 修改会另存历史版本，供未来正式文件引用。");
         var edit=new FlowLayoutPanel{AutoSize=true};p.Controls.Add(edit);
-        foreach(var group in new[]{"基本资料","联系方式","登记信息","备注"})Button(edit,"编辑"+group,"edit"+group,()=>{using var form=new CompanyEditForm(session,session.Enterprise.GetProfile(),group);if(form.ShowDialog(this)==DialogResult.OK)RefreshPages();},Permission.EditEnterprise);
+        foreach(var group in new[]{"基本资料","联系方式","登记信息","备注"})Button(edit,"编辑"+group,"edit"+group,()=>{using var form=new CompanyEditForm(session,session.Enterprise.GetProfile()!);if(form.ShowDialog(this)==DialogResult.OK)RefreshPages();},Permission.EditEnterprise);
         TextBlock(p,$"统一社会信用代码：{Display(e.CreditCode)}\n法定代表人：{Display(e.LegalRepresentative)}\n联系电话：{Display(e.Phone)}\nEmail：{Display(e.Email)}\n网站：{Display(e.Website)}\n注册地址：{Display(e.RegisteredAddress)}\n对外英文地址：{Display(e.EnglishAddress)}\n成立日期：{e.EstablishedDate?.ToString("yyyy-MM-dd")??"未知"}    营业期限：{e.BusinessTerm}{e.TermEnd?.ToString(" yyyy-MM-dd")}");
         TextBlock(p,"经营范围原文",true);TextBlock(p,Display(e.BusinessScope));
         // Images wider or taller than 6000 pixels are refused before copying. The image is copied
@@ -125,16 +125,16 @@ public sealed class EnterpriseForm : Form
     }
     private void BankPage()
     { var p=Page("银行账户");TextBlock(p,"收款银行账户",true);
-        TextBlock(p,session.Auth.Can(Permission.ManageBanks)?"新增、修改和停用均需核对并再次输入管理员密码。保存后保留每个历史版本。":"只显示管理员已批准并启用的账户。普通用户不能新增、修改或停用账户。");
+        TextBlock(p,session.Auth.Can(Permission.ManageBank)?"新增、修改和停用均需核对并再次输入管理员密码。保存后保留每个历史版本。":"只显示管理员已批准并启用的账户。普通用户不能新增、修改或停用账户。");
         var list=Listing(p,"banks",("收款人",220),("币种",65),("银行",190),("账号尾号",110),("状态",130));
         // Shows only the last four characters of the account number, or the whole number when it
         // is shorter: "12345678" shows as "…5678".
         foreach(var item in session.Banks.List()){list.Items.Add(new ListViewItem(new[]{item.Beneficiary,item.Currency,item.BankName,"…"+item.AccountNumber[^Math.Min(4,item.AccountNumber.Length)..],item.Enabled?"已批准 · 启用":"停用"}){Tag=item});}
         var actions=new FlowLayoutPanel{AutoSize=true};p.Controls.Add(actions);
-        Button(actions,"新增银行账户","addBank",()=>EditBank(null),Permission.ManageBanks);
-        Button(actions,"修改／停用所选账户","editBank",()=>EditBank(Selected<BankAccount>(list)),Permission.ManageBanks);
+        Button(actions,"新增银行账户","addBank",()=>EditBank(null),Permission.ManageBank);
+        Button(actions,"修改／停用所选账户","editBank",()=>EditBank(Selected<BankAccount>(list)),Permission.ManageBank);
         Button(actions,"查看账户详情","viewBank",()=>{var x=Selected<BankAccount>(list);ShowText("银行账户资料",$"收款人：{x.Beneficiary}\r\n币种：{x.Currency}\r\n银行：{x.BankName}\r\n银行地址：{x.BankAddress}\r\nAccount Number：{x.AccountNumber}\r\nSWIFT/BIC：{x.SwiftBic}\r\n中间行：{x.Intermediary}\r\n备注：{x.Notes}\r\n版本：{x.Revision}\r\n创建：{x.CreatedUtc}\r\n修改：{x.ModifiedUtc}");});
-        Button(actions,"查看账户修改记录","bankAudit",()=>ShowAudit(Selected<BankAccount>(list).Id),Permission.ManageBanks);
+        Button(actions,"查看账户修改记录","bankAudit",()=>ShowAudit(Selected<BankAccount>(list).Id),Permission.ManageBank);
     }
     /// <summary>
     /// The bank change is saved only through the confirmation dialog; cancelling either dialog
@@ -145,7 +145,7 @@ public sealed class EnterpriseForm : Form
     }
     private void UsersPage()
     { var p=Page("用户");TextBlock(p,"本地用户",true);if(!session.Auth.Can(Permission.ManageUsers)){TextBlock(p,"您是普通用户，可以查看企业资料及已批准账户。\n企业设置、银行账户、用户管理和备份恢复由管理员操作。\n可从顶部“修改本人密码”更新密码。");return;}
-        var list=Listing(p,"users",("用户名",260),("角色",150),("状态",100));foreach(var user in session.Auth.ListUsers())list.Items.Add(new ListViewItem(new[]{user.Username,user.Role==UserRole.Administrator?"管理员":"普通用户",user.Enabled?"启用":"停用"}){Tag=user});
+        var list=Listing(p,"users",("用户名",260),("角色",150),("状态",100));foreach(var user in session.Auth.ListUsers())list.Items.Add(new ListViewItem(new[]{user.Username,user.Role==UserRole.Admin?"管理员":"普通用户",user.Enabled?"启用":"停用"}){Tag=user});
         var actions=new FlowLayoutPanel{AutoSize=true};p.Controls.Add(actions);
         Button(actions,"新增用户","addUser",()=>{using var form=new UserEditForm(session,null);if(form.ShowDialog(this)==DialogResult.OK)RefreshPages();},Permission.ManageUsers);
         // Changing a role or disabling an account can end the current session, so the session is

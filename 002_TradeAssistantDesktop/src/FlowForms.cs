@@ -12,14 +12,14 @@ public sealed class QuotationFilesForm : EditorForm
         if (files.Length == 0) Field("当前业务", FlowUi.Label("尚未生成业务文件。返回当前任务继续准备。", 10));
         foreach (var d in files.OrderByDescending(d => d.CreatedUtc))
         {
-            var state = d.State switch { DocumentState.Final => "正式版", DocumentState.Sent => "正式版 · 已记录发送", DocumentState.Void => "已作废", DocumentState.Validated => "草稿 · 已核对", _ => "草稿" };
+            var state = d.State switch { DocumentState.FINAL => "正式版", DocumentState.SENT => "正式版 · 已记录发送", DocumentState.VOID => "已作废", DocumentState.REVIEWED => "草稿 · 已核对", _ => "草稿" };
             // A version counts as historical only when a higher version of the same type is Final
             // or Sent; newer drafts or voided versions do not supersede it.
-            var superseded = files.Any(x => x.Type == d.Type && x.Version > d.Version && x.State is DocumentState.Final or DocumentState.Sent);
+            var superseded = files.Any(x => x.Type == d.Type && x.Version > d.Version && x.State is DocumentState.FINAL or DocumentState.SENT);
             var row = new FlowLayoutPanel { AutoSize = true };
             Field(d.Number + " · " + state + (superseded ? " · 历史版本" : ""), row);
-            if (d.State is DocumentState.Final or DocumentState.Sent) FlowUi.Button(row, "打开PDF", "openQuotation_" + d.Id, () => OpenPdf(s, d.Id, ErrorLabel));
-            else row.Controls.Add(FlowUi.Label(d.State == DocumentState.Void ? "已作废文件不用于当前业务。" : "尚未发布正式文件；请返回对应文件准备页面预览、核对。", 10));
+            if (d.State is DocumentState.FINAL or DocumentState.SENT) FlowUi.Button(row, "打开PDF", "openQuotation_" + d.Id, () => OpenPdf(s, d.Id, ErrorLabel));
+            else row.Controls.Add(FlowUi.Label(d.State == DocumentState.VOID ? "已作废文件不用于当前业务。" : "尚未发布正式文件；请返回对应文件准备页面预览、核对。", 10));
         }
         SaveButton.Text = "返回原任务";
         Commit = () => { };

@@ -42,7 +42,7 @@ internal static class FlowUi
     internal static void Continue(Form owner, AppSession s, string orderId, bool checkChanges = true)
     {
         s.Orders.RememberOrder(orderId);
-        if (checkChanges && (s.Fulfillment.Notices(orderId).Length > 0 || s.Orders.Todos(orderId).Any(t => t.SourceKey.StartsWith("sample:") && t.Status == TodoStatus.Open)))
+        if (checkChanges && (s.Fulfillment.Notices(orderId).Length > 0 || s.Orders.Todos(orderId).Any(t => t.SourceKey.StartsWith("sample:") && t.Status == TodoStatus.Now)))
         { using var hub = new FulfillmentHubForm(s, orderId); WorkspaceAdapter.ShowWorkspace(hub, owner); return; }
         if (checkChanges && s.Baselines.Impacts(orderId, true).Length > 0) { using var impacts = new ImpactCenterForm(s, orderId); WorkspaceAdapter.ShowWorkspace(impacts, owner); return; }
         // The loop keeps opening the current task form while the user advances; it stops when
@@ -59,7 +59,7 @@ internal static class FlowUi
             { using var inspection = new InspectionHubForm(s, orderId); WorkspaceAdapter.ShowWorkspace(inspection, owner); break; }
             // Goods are ready only once every supply task is Checked or Received; any other status
             // opens the fulfillment hub.
-            if (recommendation.Node.Definition.NodeId == "goods_ready" && s.Fulfillment.Tasks(orderId).Any(task => task.Status is not SupplyStatus.Checked and not SupplyStatus.Received))
+            if (recommendation.Node.Definition.NodeId == "goods_ready" && s.Fulfillment.Tasks(orderId).Any(task => task.Status is not SupplyStatus.Complete))
             { using var fulfillment = new FulfillmentHubForm(s, orderId); WorkspaceAdapter.ShowWorkspace(fulfillment, owner); break; }
             using var current = new CurrentTaskForm(s, orderId, recommendation.Node.Definition.NodeId);
             WorkspaceAdapter.ShowWorkspace(current, owner);

@@ -22,7 +22,7 @@ public sealed class DealSupplierReviewForm : EditorForm
             $"适用数量：{price.Quantity} {price.Scope?.QuantityUnit ?? product.InputUnit}\r\n" +
             $"{NegotiationService.SupplierValidity(price)}\r\n{price.Source}", true,
             false).ReadOnly = true;
-        var rows = s.Negotiation.Match(v, SpecStage.Candidate, false).Single(
+        var rows = s.Negotiation.Match(v, SpecStage.BeforeDeal, false).Single(
             x => x.ProposalId == offer.Id).Rows
             .Where(x => x.Blocking && x.Field is not ("MOQ" or "Quantity" or "PriceConditions"))
             .ToArray();
@@ -111,7 +111,7 @@ public sealed class DealCostReviewForm : EditorForm
             x => x.ItemId == cost.ItemId).Name;
         Input("原记录", "dealCostOriginal", $"{category} · {target}\r\n" +
             $"{cost.Amount?.ToString() ?? "未知"} {cost.Currency} / " +
-            $"{(cost.Basis is CostBasis.PerOriginalUnit ? cost.PricingBasis?.ToString() ?? "每原始单位" : "整项费用")}\r\n" +
+            $"{(cost.Basis is CostBasis.PerInputUnit ? cost.PricingBasis?.ToString() ?? "每原始单位" : "整项费用")}\r\n" +
             $"{PricingUi.Certainty(cost.Certainty)}\r\n{cost.Source}\r\n影响采购成本、报价及预计利润。",
             true, false).ReadOnly = true;
         var amount = Input("费用提供方确认的金额", "dealCostAmount", cost.Amount?.ToString() ?? "",
@@ -130,7 +130,7 @@ public sealed class DealCostReviewForm : EditorForm
                 "请记录本次费用确认来源。");
             s.Negotiation.ConfirmDealCost(v.OrderId, quote, v.Version,
                 cost with { Amount = PricingUi.Number(amount.Text, "金额"),
-                    Certainty = CostCertainty.Confirmed,
+                    Certainty = CostCertainty.Actual,
                     Source = record, Date = DateOnly.FromDateTime(DateTime.Today) },
                 record, yes.Checked);
         };

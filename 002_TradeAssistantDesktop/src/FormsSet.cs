@@ -6,13 +6,13 @@ public static class FlowLabels
 {
     public static string Status(NodeStatus state) => state switch
     {
-        NodeStatus.NotStarted => "尚未到这一步",
-        NodeStatus.Ready => "可以开始",
-        NodeStatus.InProgress => "正在处理",
-        NodeStatus.Waiting => "正在等待",
-        NodeStatus.Completed => "已完成",
-        NodeStatus.NotApplicable => "本订单不适用",
-        NodeStatus.Blocked => "被阻断",
+        NodeStatus.NOT_STARTED => "尚未到这一步",
+        NodeStatus.AVAILABLE => "可以开始",
+        NodeStatus.IN_PROGRESS => "正在处理",
+        NodeStatus.WAITING => "正在等待",
+        NodeStatus.COMPLETE => "已完成",
+        NodeStatus.SKIPPED => "本订单不适用",
+        NodeStatus.BLOCKED => "被阻断",
         _ => "需要重新检查"
     };
 
@@ -62,11 +62,11 @@ public sealed class NewBusinessForm : EditorForm
         var product = new ComboBox { Name = "product", DropDownStyle = ComboBoxStyle.DropDown, DisplayMember = "Name" };
         product.Items.AddRange(s.Masters.Search("product", "").Where(x => x.Enabled).ToArray());
         Field("卖什么？", product);
-        var country = Input("卖到哪里？", "country", "", widen: false); country.PlaceholderText = "国家 / 地区，暂时未知可留空";
-        var quantity = Input("大约多少？", "quantity", "", widen: false); quantity.PlaceholderText = "暂时不知道可留空";
-        var unit = Input("单位", "unit", "", widen: false);
+        var country = Input("卖到哪里？", "country", ""); country.PlaceholderText = "国家 / 地区，暂时未知可留空";
+        var quantity = Input("大约多少？", "quantity", ""); quantity.PlaceholderText = "暂时不知道可留空";
+        var unit = Input("单位", "unit", "");
         var progress = Choice("当前进行到哪里？", "progress", FlowLabels.Progress, FlowLabels.Progress[0]);
-        var customer = new ComboBox { Name = "customer", DropDownStyle = ComboBoxStyle.DropList, DisplayMember = "Name" };
+        var customer = new ComboBox { Name = "customer", DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name" };
         // The placeholder has an empty Id, and Commit maps that to a null CustomerId.
         customer.Items.Add(new MasterRecord { Name = "暂时未知" });
         customer.Items.AddRange(s.Masters.Search("customer", "").Where(x => x.Enabled).ToArray());
@@ -110,7 +110,7 @@ public sealed class NewBusinessForm : EditorForm
                     new OrderItem
                     {
                         ProductId = selectedProduct?.Id, Name = product.Text, Quantity = amount, Unit = unit.Text,
-                        QuantityStatus = amount.HasValue ? InformationStatus.Confirmed : InformationStatus.Unknown
+                        QuantityStatus = amount.HasValue ? InformationStatus.CONFIRMED : InformationStatus.UNKNOWN
                     }
                 ]
             });
@@ -163,7 +163,7 @@ public sealed class OrderItemForm : EditorForm
             {
                 var use = new Button { Name = $"useQuantityReference-{reference.Quantity}-{reference.Unit}",
                     Text = $"暂按已记录的 {reference.Quantity} {reference.Unit} 估算", AutoSize = true };
-                Field(reference.Reason + "，不代表客户确认", use);
+                Field(reference.Source + "，不代表客户确认", use);
                 use.Click += (_, _) =>
                 {
                     qty.Text = reference.Quantity.ToString();
@@ -212,7 +212,7 @@ public sealed class OrderItemForm : EditorForm
             {
                 ProductId = selected?.Id, ProductVersionId = selected?.Id == current.ProductId ? current.ProductVersionId : null,
                 Name = product.Text, Quantity = value, Unit = (string)unit.SelectedItem!,
-                QuantityStatus = value is null ? InformationStatus.Unknown : (InformationStatus)state.SelectedIndex
+                QuantityStatus = value is null ? InformationStatus.UNKNOWN : (InformationStatus)state.SelectedIndex
             };
         };
     }
@@ -225,7 +225,7 @@ public sealed class OrderEditForm : EditorForm
         Size = new Size(760, 700);
         var country = Input("国家 / 地区", "country", order.Country);
         var progress = Choice("当前进度", "progress", FlowLabels.Progress, order.Progress);
-        var customer = new ComboBox { Name = "customer", DropDownStyle = ComboBoxStyle.DropList, DisplayMember = "Name" };
+        var customer = new ComboBox { Name = "customer", DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name" };
         customer.Items.Add(new MasterRecord { Name = "暂时未知" });
         // A disabled customer stays listed when it is already on the order, so the selection is
         // not lost.
@@ -244,7 +244,7 @@ public sealed class OrderEditForm : EditorForm
             // last one.
             var index = list.SelectedIndex;
             list.Items.Clear();
-            foreach (var i in items) list.Items.Add($"{i.Name}  {(i.Quantity.HasValue && i.QuantityStatus != InformationStatus.Confirmed ? "约 / 待确认 " : "")}{i.Quantity?.ToString() ?? "数量未知"} {i.Unit}");
+            foreach (var i in items) list.Items.Add($"{i.Name}  {(i.Quantity.HasValue && i.QuantityStatus != InformationStatus.CONFIRMED ? "约 / 待确认 " : "")}{i.Quantity?.ToString() ?? "数量未知"} {i.Unit}");
             if (items.Count > 0) list.SelectedIndex = Math.Clamp(index, 0, items.Count - 1);
         }
         var buttons = new FlowLayoutPanel { AutoSize = true };
@@ -292,7 +292,7 @@ public sealed class OrderFieldForm : EditorForm
     public OrderFieldForm(AppSession s, BusinessOrder order, string key) : base("记录核实情况", "未知、等客户、等供应商和待官方核实是信息状态，不代表错误。")
     {
         // A missing field opens as empty and Unknown.
-        var current = order.Fields.GetValueOrDefault(key) ?? new OrderField("", InformationStatus.Unknown);
+        var current = order.Fields.GetValueOrDefault(key) ?? new OrderField("", InformationStatus.UNKNOWN);
         var text = Input(FlowLabels.Field(key), "value", current.Value);
         var state = Choice("目前知道多少", "informationStatus", FlowLabels.Information, FlowLabels.Information[(int)current.Status]);
         Commit = () => {
@@ -310,7 +310,7 @@ public sealed class WaitingForm : EditorForm
         var people = s.Orders.Guidance(node.OrderId).Responsibilities;
         // Assumes at least one responsibility; an empty list would fail at people[0].
         var kind = Choice("等谁", "waitingKind", people.Select(r => r.Name).ToArray(), people[0].Name);
-        var reason = Input("在等什么", "reason", "", widen: true);
+        var reason = Input("在等什么", "reason", "");
         var follow = DateInput("计划跟进日期", "followUpDate");
         Commit = () => {
             var kindId = people[kind.SelectedIndex].Id;

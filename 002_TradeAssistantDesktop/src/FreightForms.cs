@@ -18,7 +18,7 @@ public sealed class FreightHubForm : EditorForm {
             // Saved actual cargo takes precedence over packing checks. Packing issues are only
             // listed when no cargo exists.
             if(s.Inspection.Cargo(order).Length>0)return"✓ 实际Cargo已保存，准备好的货物不等于已发运。";
-            var issues=s.Freight.PackingIssues(order);if(issues.Length==0)return"✓ 箱规/毛重/每包装数量已记录\r\n"+string.Join("\r\n",s.Freight.Packings(order).Select(p=>p.State==PackingEvidence.EstimatedCandidate?"🟡 厂家预估包装":"✓ 厂家确认包装（非实际Cargo）"))+"\r\n🟡 CBM根据厂家包装推算，保留预估标识。";return string.Join("\r\n",issues);}
+            var issues=s.Freight.PackingIssues(order);if(issues.Length==0)return"✓ 箱规/毛重/每包装数量已记录\r\n"+string.Join("\r\n",s.Freight.Packings(order).Select(p=>p.State==PackingEvidence.SupplierEstimated?"🟡 厂家预估包装":"✓ 厂家确认包装（非实际Cargo）"))+"\r\n🟡 CBM根据厂家包装推算，保留预估标识。";return string.Join("\r\n",issues);}
         var info=Input("当前资料","freightReadiness",ReadyText(),true,false);info.ReadOnly=true;info.Height=110;
         // The destination comes from the first shipment if there is one, otherwise from the
         // order's country.

@@ -55,7 +55,7 @@ var evidence=Input("当前依据","evidence",old?.Evidence??"",true);var files=(
 Commit=()=>{if(contract.SelectedIndex<0)throw new InvalidOperationException("请先准备采购合同。");var c=p[contract.SelectedIndex];
 // An empty amount is saved as unknown (null); any other text goes through decimal.Parse, which
 // throws on text it cannot read. A new invoice is sent with an empty id and version 0.
-s.Readiness.SaveInvoice(new ProcurementInvoice(old?.Id??"",old?.Version??0,order,issuer.Text,number.Text,date.Checked?DateOnly.FromDateTime(date.Value):null,amount.Text.Length>0?decimal.Parse(amount.Text):null,currency.Text,c.SupplierId,c.Id,c.Lines.Select(l=>l.ItemId).ToArray(),shipment.SelectedIndex>0?shipments[shipment.SelectedIndex-1].Id:null,[..files],(FutureState)state.SelectedIndex,evidence.Text));};
+s.Readiness.SaveInvoice(new ProcurementInvoice(old?.Id??"",old?.Version??0,order,issuer.Text,number.Text,date.Checked?DateOnly.FromDateTime(date.Value):null,amount.Text.Length>0?decimal.Parse(amount.Text):null,currency.Text,c.SupplierId,c.Id,c.Lines.Select(l=>l.ItemId).ToArray(),shipment.SelectedIndex>0?shipments[shipment.SelectedIndex-1].Id:null,[..files],(FutureState)state.SelectedIndex,evidence.Text,"",""));};
 }}
 /// <summary>
 /// The list closes after the editor returns, so it is reopened to show changes instead of

@@ -12,17 +12,18 @@ public sealed class GuidedCandidateForm : EditorForm
     public GuidedCandidateForm(
         AppSession session,
         CommunicationItem item,
-        AssistCandidate candidate,
-        string? sourceText = null) : base("向导识别确认", workspaceCapacity: 5)
+        AssistCandidate? candidate = null,
+        string? sourceText = null) : base("向导识别确认")
     {
+        candidate ??= item.Candidate ?? throw new ArgumentException("这条沟通记录没有识别内容。");
         CommunicationMessage message = session.SmartAssist.Message(item.MessageId);
         TextBox source = Multiline(sourceText ?? candidate.Raw);
         CheckBox expand = AddCheck("显示原文");
         CheckBox fieldActions = AddCheck("确认要记入的内容、产品或厂家方案");
         // Starts in full field mode only for a product candidate that has evidence and whose
         // answer matches at least one supplier in the master search.
-        fieldActions.Checked = candidate.Field == "Product" && candidate.Status != AssistStatus.NeedsEvidence &&
-            session.Masters.Search("supplier", candidate.Answer).Any();
+        fieldActions.Checked = candidate.Field == "Product" && candidate.Certainty != CandidateCertainty.Pending &&
+            session.Masters.Search("supplier", candidate.Value).Any();
         EventHandler focusFields = (_, _) => source.Visible = expand.Checked;
         expand.CheckedChanged += focusFields;
         focusFields(null, EventArgs.Empty);
@@ -48,12 +49,11 @@ public sealed class GuidedCandidateForm : EditorForm
         ComboBox currency = AddCombo("币种", new[] { "暂不指定" }
             .Concat(session.Pricing.Catalog().Currencies.Select(x => x.Code)).ToArray());
         TextBox note = AddText("备注");
-        ComboBox feedback = AddCombo("沟通反馈", new[] { "暂不反馈" }.Concat(item.Solutions.SelectMany(s =>
-            session.Negotiation.Links(item.OrderId, s.SolutionId, s.SolutionVersion))
+        ComboBox feedback = AddCombo("沟通反馈", new[] { "暂不反馈" }.Concat(session.Negotiation.Quotes(item.OrderId)
             .Select(l => { var a = session.Negotiation.Get(item.OrderId, l.SolutionId, l.SolutionVersion); return a.Name + " V" + a.Version + " / 报价V" + session.Pricing.Get(l.QuoteId).Version.Version; })).ToArray());
         // Built by the same SelectMany as the feedback items, so feedback index minus one points
         // at the matching link.
-        SolutionQuote[] links = item.Solutions.SelectMany(s => session.Negotiation.Links(item.OrderId, s.SolutionId, s.SolutionVersion)).ToArray();
+        SolutionQuote[] links = session.Negotiation.Quotes(item.OrderId);
         var ack = AddCheck("我确认这条识别可以记录到外贸工作台", true);
         Action refresh = () => new GuidedWorkflowCoordinator(session).RefreshPendingMessage(item.Id);
         Button save = Command(fieldActions.Checked ? "保存识别" : "打开专用向导", () =>
@@ -68,6 +68,7 @@ public sealed class GuidedCandidateForm : EditorForm
                 value.Text, unit.Text, currency.SelectedIndex == 0 ? "" : currency.Text,
                 note.Text, fieldProductId, true), offer.SelectedIndex > 0 ? offers[offer.SelectedIndex - 1].Id : null,
                 feedback.SelectedIndex > 0 ? links[feedback.SelectedIndex - 1].QuoteId : null);
+            DialogResult = DialogResult.OK; Close();
         });
         Button specializedSave = Command("按厂家报价保存", () =>
         {
@@ -179,5 +180,63 @@ public sealed class GuidedCandidateForm : EditorForm
         };
         fieldActions.CheckedChanged += focusMode;
         focusMode(null, EventArgs.Empty);
+    }
+
+    // Field rows sit in column 1 with their caption; checks and the source text span both columns,
+    // so the focus toggle over column 1 never hides them.
+    void Wide(Control control)
+    {
+        var row = Fields.RowCount++;
+        Fields.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        control.Dock = DockStyle.Top;
+        Fields.Controls.Add(control, 0, row);
+        Fields.SetColumnSpan(control, 2);
+    }
+    TextBox Multiline(string text)
+    {
+        var box = new TextBox { Text = text, Multiline = true, ReadOnly = true, Height = 86, ScrollBars = ScrollBars.Vertical };
+        Wide(box);
+        return box;
+    }
+    CheckBox AddCheck(string text, bool value = false)
+    {
+        var box = new CheckBox { Text = text, Checked = value, AutoSize = true };
+        Wide(box);
+        return box;
+    }
+    ComboBox AddCombo(string label, string[] options)
+    {
+        var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        box.Items.AddRange(options);
+        if (options.Length > 0) box.SelectedIndex = 0;
+        Field(label, box);
+        return box;
+    }
+    TextBox AddText(string label)
+    {
+        var box = new TextBox();
+        Field(label, box);
+        return box;
+    }
+    void AddToFieldColumn(params Control[] controls)
+    {
+        foreach (var control in controls.Where(c => !Fields.Controls.Contains(c))) Field("", control);
+    }
+    /// <summary>A command button; a failure shows in the error line and keeps the dialog open.</summary>
+    Button Command(string text, Action action)
+    {
+        var button = new Button { Text = text, AutoSize = true, MinimumSize = new Size(115, 38) };
+        button.Click += (_, _) =>
+        {
+            try { ErrorLabel.Text = ""; action(); }
+            catch (Exception ex) { ErrorLabel.Text = ex.Message; }
+        };
+        return button;
+    }
+    /// <summary>The commands take the place of the plain save button.</summary>
+    void AddCommands(params Button[] buttons)
+    {
+        SaveButton.Visible = false;
+        foreach (var button in buttons) { Actions.Controls.Add(button); Actions.Controls.SetChildIndex(button, Actions.Controls.Count - 2); }
     }
 }

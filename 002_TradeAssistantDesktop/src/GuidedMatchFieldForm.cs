@@ -7,7 +7,7 @@ namespace TradeAssistant.Desktop;
 /// <summary>Guides one requirement without making the user memorize internal names.</summary>
 public sealed class GuidedMatchFieldForm : EditorForm
 {
-    public GuidedMatchFieldForm(AppSession s, string order, string item, SupplyProposal? offer = null)
+    public GuidedMatchFieldForm(AppSession s, string order, string item, SupplyProposal? offer = null, string? field = null)
         : base(offer is null ? "补充要求" : "核对供应方条件", 820, 470)
     {
         // Each entry defines one field; its Id is the key used in stored field dictionaries and
@@ -31,18 +31,20 @@ public sealed class GuidedMatchFieldForm : EditorForm
             new MatchField("SafetyCare","注意事项","安装或安全要求","填写安装、储存、安全提醒。"),
             new MatchField("Contact","联系人/渠道","联系要求","填写对方指定的联系人或联系方式。")
         };
+        // Only ids the core matching rules know can be saved; the item's rule fields missing here are added.
+        var rules = s.Matching.Fields(order, item); definitions = [.. definitions.Where(d => rules.Any(r => r.Id == d.Id)), .. rules.Where(r => !definitions.Any(d => d.Id == r.Id)).Select(r => new MatchField(r.Id, r.Chinese, r.Chinese, ""))];
         var infoCombo = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
         infoCombo.Items.AddRange(definitions.Select(f => f.Chinese).ToArray());
         // Preselects the field suggested for this item; when nothing is resolved the combo has no
         // selection.
-        var selected = s.SmartAssist.ResolveMatchField(order, item, definitions)?.Id;
+        var selected = ResolveMatchField(s, order, item, field, definitions)?.Id;
         if (selected is not null) infoCombo.SelectedIndex = Array.FindIndex(definitions, f => f.Id == selected);
         var prior = new Label { Text = "已记录来源：", AutoSize = false, Height = 25 };
         var fact = new TextBox();
         var unit = new TextBox();
         var confirmed = new CheckBox { Text = "这些内容已经过核对" };
         var comparison = new Label { AutoSize = false, Height = 45 };
-        var quantityUnit = new BusinessUnitChoice();
+        var quantityUnit = new BusinessUnitChoice(s, "quantityUnit", "");
         bool syncingUnit = false;
         void RefreshQuadruplet()
         {
@@ -161,7 +163,7 @@ public sealed class GuidedMatchFieldForm : EditorForm
                 throw new ArgumentException("这项还没有内容，请返回原任务稍后确认。");
             var value = new RequirementEvidence(fact.Text, unit.Text,
                 ManualEntrySource.Record(s, method.Text) + (source.Text.Length == 0 ? "" : "；" + source.Text),
-                RequirementSourceKind.ManualEntry, confirmed.Checked, null, null);
+                RequirementSourceKind.Manual, confirmed.Checked, null, null);
             var answers = existing.GetValueOrDefault(current) ?? [];
             string[] sourceIds = answers.Select(e => e.MessageId)
                 .Where(id => id != null).Distinct().ToArray();
@@ -186,4 +188,17 @@ public sealed class GuidedMatchFieldForm : EditorForm
                 s.Matching.SaveOffer(offer with { Fields = existing, PriceId = null }, offer.Version);
         });
     }
+    /// <summary>The field the caller named, else the first one the item's requirement has no confirmed answer for, else the first.</summary>
+    static MatchField? ResolveMatchField(AppSession s, string order, string item, string? field, MatchField[] definitions) =>
+        definitions.FirstOrDefault(f => string.Equals(f.Id, field, StringComparison.OrdinalIgnoreCase))
+        ?? definitions.FirstOrDefault(f => !((s.Matching.Current(order, item)?.Fields.GetValueOrDefault(f.Id)) ?? []).Any(e => e.Confirmed))
+        ?? definitions.FirstOrDefault();
+    sealed record MatchField(string Id, string Chinese, string Requirement, string Hint, decimal? Tolerance = null, bool Required = false, RequirementBasis Basis = RequirementBasis.Open, decimal? Allowance = null);
+    enum RequirementBasis { Open, Exact }
+}
+
+/// <summary>Chinese captions for the few English caption keys the guided forms use.</summary>
+static class I18n
+{
+    public static string Text(string key) => key switch { "Information" => "信息项", "Original desensitized value" => "内容（原文，已脱敏）", "Unit" => "单位", _ => key };
 }

@@ -29,7 +29,7 @@ public sealed class GuidedQuantityUnitForm : EditorForm
                 Items = o.Items.Select(i => i.Id == item ? i with { Unit = units[unit.SelectedIndex - 1].Code } : i).ToArray(),
                 Fields = new Dictionary<string, OrderField>(o.Fields)
                 {
-                    ["OriginalUnit:" + item] = new OrderField(product.Unit + "；" + source.Text, InformationStatus.Verified)
+                    ["OriginalUnit:" + item] = new OrderField(product.Unit + "；" + source.Text, InformationStatus.CONFIRMED)
                 }
             });
         };

@@ -72,7 +72,7 @@ public sealed class GuidedQuotationForm : Form
         // When a final or sent quote document already exists for this quote version, the validity
         // check below is skipped. An expired date then does not block opening the PDF or following
         // up the reply.
-        var currentQuoteSaved=s.Documents.List(order).Any(d=>d.QuoteId==q.Version.Id&&d.Type==DocumentType.Quote&&(d.State==DocumentState.Final||d.State==DocumentState.Sent));
+        var currentQuoteSaved=s.Documents.List(order).Any(d=>d.QuoteId==q.Version.Id&&d.Type==DocumentType.Quotation&&(d.State==DocumentState.FINAL||d.State==DocumentState.SENT));
         var quoteValidity=q.Version.Customer.ValidUntil;
         // A validity date equal to today still counts as valid; only dates before today are
         // expired.
@@ -108,7 +108,7 @@ public sealed class GuidedQuotationForm : Form
         // For these trade terms the quote must carry freight. That means an included freight cost
         // with an amount whose certainty is not MissingSpecification; an unpriced freight line
         // does not count.
-        if(q.Version.Internal.Input.TradeTerm is "CFR" or "CIF" or "CPT" or "CIP" or "DAP" or "DDP" or "DPU" && !q.Version.Internal.Input.Costs.Any(c=>c.Category=="freight"&&c.Included&&c.Amount.HasValue&&c.Certainty!=CostCertainty.MissingSpecification)){
+        if(q.Version.Internal.Input.TradeTerm is "CFR" or "CIF" or "CPT" or "CIP" or "DAP" or "DDP" or "DPU" && !q.Version.Internal.Input.Costs.Any(c=>c.Category=="freight"&&c.Included&&c.Amount.HasValue&&c.Certainty!=CostCertainty.Unknown)){
             page.Controls.Add(FlowUi.Label("⚠ 本版报价尚无明确的国际运费依据。可以保留内部测算，先补包装及货代费用，再核对费用范围；不将未说明费用当作免费。",10));
             Action(page,"补包装并向货代确认运费","guidedQuoteFreight",delegate{using var form=new GuidedFreightForQuoteForm(s,order);WorkspaceAdapter.ShowWorkspace(form,this);Reload();});
             FlowUi.Button(page,"已有运费依据，填入成本并重算","guidedQuoteFreightCost",delegate{WorkspaceAdapter.Find(this)?.OpenRoute("pricing");});
@@ -117,13 +117,13 @@ public sealed class GuidedQuotationForm : Form
         var blockers=new List<string>();
         // Only order items that appear among this quote's products are checked for quantity
         // status.
-        var uncertainQuantity=header.Items.Where(i=>q.Version.Internal.Input.Products.Any(p=>p.ItemId==i.Id)).FirstOrDefault(i=>i.QuantityStatus!=QuantityStatus.Known);
+        var uncertainQuantity=header.Items.Where(i=>q.Version.Internal.Input.Products.Any(p=>p.ItemId==i.Id)).FirstOrDefault(i=>i.QuantityStatus!=InformationStatus.CONFIRMED);
         // With ProposedQuantity set, the user has chosen to quote on the current quantity. The
         // uncertain quantity then only produces the note below instead of blocking.
         if(uncertainQuantity!=null&&q.Version.Internal.Input.ProposedQuantity!=true){
             page.Controls.Add(FlowUi.Label("🟡 "+uncertainQuantity.Name+" 的数量仍是大约 / 待确认，可继续内部测算；正式报价前需明确本版报价采用的数量。",10));
             Action(page,"向客户确认本次报价数量","guidedQuoteQuantity",delegate{
-                var card=new ResolutionCard("Quantity","确认本次报价数量","数量会影响厂家价格和报价总额。",uncertainQuantity.Quantity+" "+uncertainQuantity.Unit,"请确认本次报价是否按 "+uncertainQuantity.Quantity+" "+uncertainQuantity.Unit+" 测算；这不代表已经成交。",MessageRole.Customer,"pricing_ready",true,"needs",affectedCellIds:new[]{uncertainQuantity.Id});
+                var card=new ResolutionCard("Quantity","确认本次报价数量","数量会影响厂家价格和报价总额。",uncertainQuantity.Quantity+" "+uncertainQuantity.Unit,"请确认本次报价是否按 "+uncertainQuantity.Quantity+" "+uncertainQuantity.Unit+" 测算；这不代表已经成交。",MessageRole.Customer,"pricing_ready",true,"needs",ItemIds:new[]{uncertainQuantity.Id});
                 using var form=new GuidedResolutionForm(s,order,card);
                 WorkspaceAdapter.ShowWorkspace(form,this);
                 Reload();
@@ -138,12 +138,12 @@ public sealed class GuidedQuotationForm : Form
         if(uncertainQuantity!=null)page.Controls.Add(FlowUi.Label("🟡 暂按 "+uncertainQuantity.Quantity+" "+uncertainQuantity.Unit+" 提供推荐报价；客户尚未确认采购数量，成交前必须确认。",10));
         if(q.NeedsRecheck)blockers.Add("订单或费用已变化：先重新计算，旧报价不会修改。");
         blockers.AddRange(q.Version.Internal.Result.Errors);
-        blockers.AddRange(s.ProductSpecs.Blocks(order,SpecStage.Quote,q.Version.Internal.Input.Products.Select(p=>p.ItemId).ToArray()));
+        blockers.AddRange(s.ProductSpecs.Blocks(order,SpecStage.BeforeQuote,q.Version.Internal.Input.Products.Select(p=>p.ItemId).ToArray()));
         // SingleOrDefault throws if two negotiation records point at the same quote version.
         var finalizedQuote=s.Negotiation.Quotes(order).SingleOrDefault(x=>x.QuoteId==q.Version.Id);
         var solution=finalizedQuote==null?null:s.Negotiation.Get(order,finalizedQuote.SolutionId,finalizedQuote.SolutionVersion);
-        var proposed=solution?.Origin==SolutionOrigin.Recommendation&&solution.Uncertainties.Any(u=>u.Field=="Proposal");
-        var matches=solution==null?Array.Empty<RequirementMatch>():s.Negotiation.Match(solution,SpecStage.Quote,proposed);
+        var proposed=solution?.Origin==SolutionOrigin.Alternative&&solution.Uncertainties.Any(u=>u.Field=="Proposal");
+        var matches=solution==null?Array.Empty<RequirementMatch>():s.Negotiation.Match(solution,SpecStage.BeforeQuote,proposed);
         if(proposed){page.Controls.Add(FlowUi.Label("🟡 本次是我方 / 厂家推荐报价，客户尚未接受具体方案。成交前必须再次核对，不会建立成交条件。",10));}
         var matchBlocks=matches.SelectMany(m=>m.Rows).Where(r=>r.Blocking).ToArray();
         // When a blocking match belongs to a solution whose offer now has a newer version, the
@@ -158,7 +158,7 @@ public sealed class GuidedQuotationForm : Form
             return;
         }
         blockers.AddRange(matchBlocks.Select(r=>r.Name+"："+r.Why));
-        var warnings=matches.SelectMany(m=>m.Rows).Where(r=>!r.Blocking&&(r.Status==MatchStatus.Missing||r.Status==MatchStatus.NotVerified)).Select(r=>"🟡 "+r.Name+"："+r.Why).ToList();
+        var warnings=matches.SelectMany(m=>m.Rows).Where(r=>!r.Blocking&&(r.Status==MatchStatus.Difference||r.Status==MatchStatus.Difference)).Select(r=>"🟡 "+r.Name+"："+r.Why).ToList();
         var future=s.Readiness.Views(order).Where(v=>v.Category=="现在必须处理").ToArray();
         blockers.AddRange(future.Select(v=>v.Requirement.Definition.Title));
         var quote=q.Version.Customer;
@@ -217,7 +217,7 @@ public sealed class GuidedQuotationForm : Form
         // The chosen document is kept in a field across reloads, so a draft created here or from a
         // newer template stays selected. When nothing is chosen yet, the highest-version
         // non-archived quote document for this quote version is used.
-        document??=s.Documents.List(order).Where(d=>d.QuoteId==q.Version.Id&&d.Type==DocumentType.Quote&&d.State!=DocumentState.Archived).OrderByDescending(d=>d.Version).FirstOrDefault()?.Id;
+        document??=s.Documents.List(order).Where(d=>d.QuoteId==q.Version.Id&&d.Type==DocumentType.Quotation&&d.State!=DocumentState.SENT).OrderByDescending(d=>d.Version).FirstOrDefault()?.Id;
         if(document==null){
             Action(page,"补充文件条件并准备报价单","guidedQuoteCreate",delegate{
                 using var form=new DocumentOptionsForm(s,QuotationConditionPresentation.Prepare(s,solution,proposed),true);
@@ -225,17 +225,17 @@ public sealed class GuidedQuotationForm : Form
                 var fresh=s.Pricing.Get(q.Version.Id);
                 // The quote moves from Draft to Submitted before its document is created.
                 // StateRevision is passed so the change applies to the revision just read.
-                if(fresh.Status==QuoteStatus.Draft)s.Pricing.ChangeStatus(fresh.Version.Id,fresh.StateRevision,QuoteStatus.Submitted);
+                if(fresh.Status==QuoteStatus.DRAFT)s.Pricing.ChangeStatus(fresh.Version.Id,fresh.StateRevision,QuoteStatus.READY);
                 // First throws when no active English quote template exists.
-                var newestTemplate=s.Documents.Templates().Where(t=>t.DocumentType==DocumentType.Quote&&t.Language=="en"&&t.Status=="ACTIVE").OrderByDescending(t=>t.Version).First();
+                var newestTemplate=s.Documents.Templates().Where(t=>t.DocumentType==DocumentType.Quotation&&t.Language=="en"&&t.Status=="ACTIVE").OrderByDescending(t=>t.Version).First();
                 document=s.Documents.Create(q.Version.Id,newestTemplate.TemplateId,newestTemplate.Version,form.Result).Id;Reload();
             });
             return;
         }
         var d=s.Documents.Get(document);
-        title.Text=d.State==DocumentState.Sent?"正在等待客户对报价的反馈":d.State==DocumentState.Final?"报价单已生成，可以发给客户":"核对这份报价单";
-        page.Controls.Add(FlowUi.Label("报价单："+d.Number+" · "+(d.State==DocumentState.Sent?"已记录发送":d.State==DocumentState.Final?"正式文件":d.State==DocumentState.Ready?"已核对":"草稿"),10));
-        if(d.State==DocumentState.Draft||d.State==DocumentState.Ready){
+        title.Text=d.State==DocumentState.SENT?"正在等待客户对报价的反馈":d.State==DocumentState.FINAL?"报价单已生成，可以发给客户":"核对这份报价单";
+        page.Controls.Add(FlowUi.Label("报价单："+d.Number+" · "+(d.State==DocumentState.SENT?"已记录发送":d.State==DocumentState.FINAL?"正式文件":d.State==DocumentState.REVIEWED?"已核对":"草稿"),10));
+        if(d.State==DocumentState.DRAFT||d.State==DocumentState.REVIEWED){
             // Looks for the newest active version of the template this draft was built from. First
             // throws when none is active.
             var currentTemplate=s.Documents.Templates().Where(t=>t.TemplateId==d.Template.TemplateId&&t.Status=="ACTIVE").OrderByDescending(t=>t.Version).First();
@@ -265,7 +265,7 @@ public sealed class GuidedQuotationForm : Form
                 });
                 return;
             }
-            if(d.State==DocumentState.Draft){Action(page,"预览并核对报价单","guidedQuoteReview",delegate{using var form=new DocumentPreviewForm(s,d.Id);WorkspaceAdapter.ShowWorkspace(form,this);Reload();});return;}
+            if(d.State==DocumentState.DRAFT){Action(page,"预览并核对报价单","guidedQuoteReview",delegate{using var form=new DocumentPreviewForm(s,d.Id);WorkspaceAdapter.ShowWorkspace(form,this);Reload();});return;}
             Action(page,"确认生成正式报价单","guidedQuoteFinal",delegate{s.Documents.FinalizeDocument(d.Id,new DocumentExporter());Reload();});
             return;
         }
@@ -273,7 +273,7 @@ public sealed class GuidedQuotationForm : Form
         var extract=FlowUi.Button(page,"打开正式PDF","guidedQuoteOpen",delegate{QuotationFilesForm.OpenPdf(s,d.Id,fileFeedback);});page.Controls.SetChildIndex(extract,1);
         var ack=new LinkLabel{Text="复制发送参考内容",AutoSize=true};page.Controls.Add(ack);
         ack.LinkClicked+=delegate{Clipboard.SetText("Please review the attached quotation "+d.Number+" and let us know your feedback.");};
-        if(d.State!=DocumentState.Sent)
+        if(d.State!=DocumentState.SENT)
         Action(page,"我已发给客户，记录等待反馈","guidedQuoteSent",delegate{
             using var form=new GuidedQuoteSentForm(s,d.Id);
             if(WorkspaceAdapter.ShowWorkspace(form,this)==DialogResult.OK)Reload();

@@ -40,7 +40,7 @@ public sealed class GuidedReplyForm : Form
         body.Controls.Add(result);body.Controls.Add(items);FlowUi.Button(body,"返回原任务","commNext",Close);
         // If an active item already answers this question set, the form opens in review mode
         // instead of asking for another paste.
-        if(bound!=null&&s.Communication.Items(order).Any(i=>i.Status is not (CommunicationStatus.Cancelled or CommunicationStatus.Deleted)&&s.SmartAssist.Analysis(i.AnalysisId).Context.PreviousQuestions?.Id==bound.Id))composing=false;
+        if(bound!=null&&s.Communication.Items(order).Any(i=>i.Status is not CommunicationStatus.Void&&s.SmartAssist.Analysis(i.AnalysisId).Context.PreviousQuestions?.Id==bound.Id))composing=false;
         Reload();
     }
     void ResizeContent()
@@ -67,7 +67,7 @@ public sealed class GuidedReplyForm : Form
         foreach(Control c in items.Controls.Cast<Control>().ToArray())c.Dispose();
         // Cancelled and deleted items never appear. With no parsed message, only items tied to the
         // waiting question set are shown, and none are shown for a new message.
-        var rows=s.Communication.Items(order).Where(i=>i.Status is not (CommunicationStatus.Cancelled or CommunicationStatus.Deleted)).Where(i=>currentMessage==null?waitingId!=null&&s.SmartAssist.Analysis(i.AnalysisId).Context.PreviousQuestions?.Id==waitingId:i.MessageId==currentMessage).ToArray();
+        var rows=s.Communication.Items(order).Where(i=>i.Status is not CommunicationStatus.Void).Where(i=>currentMessage==null?waitingId!=null&&s.SmartAssist.Analysis(i.AnalysisId).Context.PreviousQuestions?.Id==waitingId:i.MessageId==currentMessage).ToArray();
         heading.Text=composing?Text:"核对"+(contact.Text.Length>0?contact.Text:"对方")+"的回复";text.Visible=composing||details?.Checked==true;text.ReadOnly=!composing;parse!.Visible=composing;items.Visible=result.Visible=!composing;
         body.Controls.Find("replyAnother",false).Single().Visible=!composing;
         // The original text is filled in only when the box is empty, so text the user typed is
@@ -113,25 +113,25 @@ public sealed class GuidedReplyForm : Form
         }
         // Only temporary or deadline-due items are ranked. Conflicts sort first, then Price
         // fields, so the collapsed view shows the most urgent single item.
-        var ranked=rows.Where(i=>i.Temporary!=TemporaryMode.Normal||s.Communication.AtDeadline(i)).OrderByDescending(i=>i.Candidate.Conflict).ThenByDescending(i=>i.Candidate.Field=="Price").ToArray();
+        var ranked=rows.Where(i=>i.Temporary!=TemporaryMode.None||s.Communication.AtDeadline(i)).OrderByDescending(i=>i.Candidate.Conflict).ThenByDescending(i=>i.Candidate.Field=="Price").ToArray();
         if(!details!.Checked&&ranked.Length>1)feedback.Controls.Add(FlowUi.Label("先核对下面这一项；另外还有 "+(ranked.Length-1)+" 项会继续保留。",10));
         foreach(var i in details.Checked?rows:ranked.Take(1))
         {
             var title=i.Candidate.Label.Replace("候选","").Replace("尚需解释的原文","需要核对的业务信息");
-            feedback.Controls.Add(FlowUi.Label((i.Candidate.Conflict?"🔴 存在差异":i.Candidate.Certainty==CandidateCertainty.Confirmed?"🟡 需核对":"✓ 已识别，待采用")+" · "+title+"："+i.Candidate.Value+" "+i.Candidate.Currency+" / "+i.Candidate.Unit,10));
+            feedback.Controls.Add(FlowUi.Label((i.Candidate.Conflict?"🔴 存在差异":i.Candidate.Certainty==CandidateCertainty.UserConfirmed?"🟡 需核对":"✓ 已识别，待采用")+" · "+title+"："+i.Candidate.Value+" "+i.Candidate.Currency+" / "+i.Candidate.Unit,10));
             if(i.Candidate.Missing.Length>0)feedback.Controls.Add(FlowUi.Label("还需确认："+string.Join("、",i.Candidate.Missing),10));
             // In the collapsed view, a normal item that is not yet due is shown as text without
             // action buttons.
-            if(i.Temporary==TemporaryMode.Normal&&!s.Communication.AtDeadline(i)&&!details.Checked)continue;
+            if(i.Temporary==TemporaryMode.None&&!s.Communication.AtDeadline(i)&&!details.Checked)continue;
             FlowUi.Button(feedback,"核对并采用"+title,"guidedReplyItem-"+i.Id,()=>{
                 // Draft items open the baseline hub; document requests get their own form, and
                 // other items get the candidate review.
-                Form review=i.Status!=CommunicationStatus.Draft?i.Candidate.Field=="DocumentRequest"?new GuidedDocumentRequestForm(s,i):new GuidedCandidateForm(s,i):new BaselineHubForm(s,i.OrderId);
+                Form review=i.Status!=CommunicationStatus.Confirmed?i.Candidate.Field=="DocumentRequest"?new GuidedDocumentRequestForm(s,i):new GuidedCandidateForm(s,i):new BaselineHubForm(s,i.OrderId);
                 using(review)WorkspaceAdapter.ShowWorkspace(review,this);Reload();
             });
             // Deferral is offered only when the item is not at its deadline and is not a draft; it
             // keeps the original text and the current version.
-            if(!s.Communication.AtDeadline(i)&&i.Status!=CommunicationStatus.Draft)FlowUi.Button(feedback,"暂时跳过，到需要时提醒","guidedReplyDefer-"+i.Id,()=>{s.Communication.Arrange(i.Id,i.Version,TemporaryMode.Normal,"","",i.LatestNode,"用户稍后确认；原文保留");Reload();});
+            if(!s.Communication.AtDeadline(i)&&i.Status!=CommunicationStatus.Confirmed)FlowUi.Button(feedback,"暂时跳过，到需要时提醒","guidedReplyDefer-"+i.Id,()=>{s.Communication.Arrange(i.Id,i.Version,TemporaryMode.None,"","",i.LatestNode,"用户稍后确认；原文保留");Reload();});
         }
         if(!composing&&waitingId!=null){
             var progress=s.Communication.Progress(order,waitingId);

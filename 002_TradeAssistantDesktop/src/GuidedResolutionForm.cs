@@ -10,8 +10,8 @@ namespace TradeAssistant.Desktop;
 /// <summary>A created resolution task; every selection is a declared choice.</summary>
 public sealed class GuidedResolutionForm : EditorForm
 {
-    public GuidedResolutionForm(AppSession session, string order, ResolutionCard card, Action recordKnown)
-        : base("处理异常", LayoutMetrics.FloatingFormSize)
+    public GuidedResolutionForm(AppSession session, string order, ResolutionCard card, Action? recordKnown = null, string? supplierName = null)
+        : base("处理异常", LayoutMetrics.FloatingFormSize.Width, LayoutMetrics.FloatingFormSize.Height)
     {
         IEnumerable<FlowNode> externalNodes = session.Orders.Nodes(order);
         var latest = Combo("最新完成方案", [.. externalNodes.Select(n => n.Definition.Name)]);
@@ -23,7 +23,8 @@ public sealed class GuidedResolutionForm : EditorForm
         // The option order must match the MessageRole values, because the selected index is cast
         // to MessageRole and compared with (int)q.Role.
         var who = Combo("找谁确认", "客户", "供应商/工厂", "货代", "官方/文件", "其他人");
-        var contact = Text("联系对象", "");
+        who.SelectedIndex = (int)card.Role;
+        var contact = Text("联系对象", supplierName ?? "");
         var question = Text("询问内容", "我需要确认：" + card.Title + "。请说明目前实际有效的数据、来源，以及这项数据影响客户是否认可。", true);
         var source = new LinkLabel { Text = "打开资料库查找依据", AutoSize = true };
         source.LinkClicked += (_, _) =>
@@ -47,7 +48,7 @@ public sealed class GuidedResolutionForm : EditorForm
             string field = SmartAssistService.Fields.Contains(card.Field) ? card.Field : "Other";
             QuestionSet? pending = session.SmartAssist.Questions(order).FirstOrDefault(q => (int)q.Role == who.SelectedIndex && q.Contact == contact.Text
                 && q.Questions.Any(x => x.Text == question.Text)
-                && q.Questions.Any(x => session.Orders.Todos(order).Any(t => t.Id == x.TodoId && t.Status is not (TodoStatus.Done or TodoStatus.Skipped))));
+                && q.Questions.Any(x => session.Orders.Todos(order).Any(t => t.Id == x.TodoId && t.Status is not (TodoStatus.Complete or TodoStatus.Cancelled))));
             if (pending is null)
             {
                 session.SmartAssist.Ask(order, (MessageRole)who.SelectedIndex, contact.Text,
@@ -71,6 +72,7 @@ public sealed class GuidedResolutionForm : EditorForm
         copyButton.Location = new Point(4, 11);
         source.Location = new Point(112, 20);
         copy.Controls.AddRange([copyButton, source]);
+        foreach (var c in new Control[] { copy, unknown, later, skip, all }) Field("", c);
         var rows = new Control[] { latest, who, contact, question, copy, state, unknown, later, skip };
 
         QuestionSet? ActiveBatch() =>
@@ -124,7 +126,7 @@ public sealed class GuidedResolutionForm : EditorForm
                     3 => "official",
                     _ => "other"
                 };
-                session.Orders.MarkUnknown(order, "needs", card.Field, card.Title, InformationStatus.Unknown, role,
+                session.Orders.MarkUnknown(order, "needs", card.Field, card.Title, InformationStatus.UNKNOWN, role,
                     session.Orders.Nodes(order)[latest.SelectedIndex].Definition.NodeId, card.Blocking, true);
                 unknownSaved = true;
                 // After marking unknown, every control in column 1 is hidden, so no further ask
@@ -145,6 +147,8 @@ public sealed class GuidedResolutionForm : EditorForm
         who.SelectedIndexChanged += (_, _) => Show();
         all.CheckedChanged += (_, _) => Show();
         Show();
+        // The steps below decide themselves when the dialog closes, so the base save never does.
+        ContinueWithoutClosing = () => true;
         SaveButton.Click += (_, _) =>
         {
             try
@@ -153,7 +157,7 @@ public sealed class GuidedResolutionForm : EditorForm
                 // whatever stage the ask had reached.
                 if (unknownSaved)
                 {
-                    recordKnown();
+                    recordKnown?.Invoke();
                     DialogResult = DialogResult.OK;
                     Close();
                     return;
@@ -168,7 +172,7 @@ public sealed class GuidedResolutionForm : EditorForm
                 }
                 if (Answered())
                 {
-                    recordKnown();
+                    recordKnown?.Invoke();
                     DialogResult = DialogResult.OK;
                     Close();
                     return;
@@ -205,4 +209,25 @@ public sealed class GuidedResolutionForm : EditorForm
             }
         };
     }
+    ComboBox Combo(string label, params string[] options)
+    {
+        var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        box.Items.AddRange(options);
+        if (options.Length > 0) box.SelectedIndex = 0;
+        Field(label, box);
+        return box;
+    }
+    TextBox Text(string label, string value, bool multiline = false) => Input(label, label, value, multiline);
+    Label Label(string text)
+    {
+        var label = new Label { Text = text, AutoSize = true };
+        Field("", label);
+        return label;
+    }
+}
+
+/// <summary>Sizes shared by the floating guided dialogs.</summary>
+static class LayoutMetrics
+{
+    public static readonly Size FloatingFormSize = new(760, 620);
 }

@@ -24,7 +24,7 @@ if(supplier.Items.Count>0)supplier.SelectedItem=supplier.Items.Cast<MasterRecord
 // id falls back to the first enabled supplier.
 Load(supplierId??s.ReadState($"sourcing-supplier:{order}:{item}"));
 LinkLabel create=new LinkLabel{AutoSize=true,Text="记录一家新厂家"};Field("还没有厂家？",create);
-create.LinkClicked+=(_,_)=>{using MasterEditForm form=new MasterEditForm(s,"supplier");if(WorkspaceAdapter.ShowWorkspace(form,this)==DialogResult.OK)Load(form.Saved?.Id);};
+create.LinkClicked+=(_,_)=>{using MasterEditForm form=new MasterEditForm(s,"supplier",null);if(WorkspaceAdapter.ShowWorkspace(form,this)==DialogResult.OK)Load(form.Saved?.Id);};
 ComboBox origin=Choice("这个方案来自哪里","guidedPlanOrigin",new[]{"我方推荐，等待双方确认","厂家标准方案，等待客户决定","厂家替代方案，等待客户决定","厂家按客户要求提供"},"我方推荐，等待双方确认");
 TextBox model=Input("产品型号（未知可留空）","guidedPlanModel","",false,false),
 specification=Input("规格 / 材质（未知可留空）","guidedPlanSpecification","",false,false),
@@ -68,10 +68,10 @@ if(messageId!=null)
 {var m=s.SmartAssist.Message(messageId);origText+=$"；来源类型：厂家回复；来源对象：{m.Contact}；消息：{m.Id}；记录时间：{m.Utc}；解析：SA-1.4；用户核对/修改，原文保持";}
 // Blank inputs are left out, so unknown fields add no empty evidence. Each field carries the same
 // origin text.
-if(!string.IsNullOrWhiteSpace(model.Text))fields["Model"]=new[]{new RequirementEvidence(model.Text,"",origText,RequirementSourceKind.Supplier,messageId!=null,messageId,attachmentId)};
-if(!string.IsNullOrWhiteSpace(specification.Text))fields["Specifications"]=new[]{new RequirementEvidence(specification.Text,"",origText,RequirementSourceKind.Supplier,messageId!=null,messageId,attachmentId)};
-if(!string.IsNullOrWhiteSpace(material.Text))fields["Material"]=new[]{new RequirementEvidence(material.Text,"",origText,RequirementSourceKind.Supplier,messageId!=null,messageId,attachmentId)};
-Saved=s.Matching.SaveOffer(new SupplyProposal("",0,order,item,selected.Id,r.Id,fields,null,null,"",[],[],[],origText));}
+if(!string.IsNullOrWhiteSpace(model.Text))fields["Model"]=new[]{new RequirementEvidence(model.Text,"",origText,RequirementSourceKind.Manual,messageId!=null,messageId,attachmentId)};
+if(!string.IsNullOrWhiteSpace(specification.Text))fields["Specifications"]=new[]{new RequirementEvidence(specification.Text,"",origText,RequirementSourceKind.Manual,messageId!=null,messageId,attachmentId)};
+if(!string.IsNullOrWhiteSpace(material.Text))fields["Material"]=new[]{new RequirementEvidence(material.Text,"",origText,RequirementSourceKind.Manual,messageId!=null,messageId,attachmentId)};
+Saved=s.Matching.SaveOffer(new SupplyProposal("",0,order,item,selected.Id,r.Id,fields,null,null,"",[],[],[],origText,"",""));}
 ;}
 }
 }

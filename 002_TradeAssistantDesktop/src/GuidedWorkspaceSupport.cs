@@ -70,7 +70,7 @@ public sealed class UnknownInformationForm : EditorForm
         // Status index maps positionally onto InformationStatus, so index 0 records CannotAccess
         // and index 4 records WaitingInternal. Reordering the status list requires reordering this
         // array too.
-        Commit = () => s.Orders.MarkUnknown(orderId, nodeId, keys[field.SelectedIndex], "确认" + FlowLabels.Field(keys[field.SelectedIndex]), new[] { InformationStatus.CannotAccess, InformationStatus.WaitingCustomer, InformationStatus.WaitingSupplier, InformationStatus.WaitingOfficial, InformationStatus.WaitingInternal }[status.SelectedIndex], pack.Responsibilities[who.SelectedIndex].Id, nodes[latest.SelectedIndex].Definition.NodeId, block.Checked, false);
+        Commit = () => s.Orders.MarkUnknown(orderId, nodeId, keys[field.SelectedIndex], "确认" + FlowLabels.Field(keys[field.SelectedIndex]), new[] { InformationStatus.UNKNOWN, InformationStatus.CUSTOMER_PENDING, InformationStatus.SUPPLIER_PENDING, InformationStatus.OFFICIAL_CHECK, InformationStatus.INTERNAL_PENDING }[status.SelectedIndex], pack.Responsibilities[who.SelectedIndex].Id, nodes[latest.SelectedIndex].Definition.NodeId, block.Checked, false);
     }
 }
 
@@ -101,7 +101,7 @@ public sealed class TodoEditorForm : EditorForm
         }
         var state = Choice("待办安排", "todoStatus", ["现在处理", "稍后处理", "等待", "已完成", "不适用 / 取消"], new[] { "现在处理", "稍后处理", "等待", "已完成", "不适用 / 取消" }[(int)t.Status]);
         var reason = Input("处理说明 / 不适用原因", "reason", t.Reason, multiline: true);
-        SaveButton.Enabled = t.Status is not (TodoStatus.Completed or TodoStatus.NotApplicable) && order.Status is not (OrderStatus.Archived or OrderStatus.Cancelled or OrderStatus.CompletedWithHandling or OrderStatus.Closed); state.Enabled = !t.SourceKey.StartsWith("node:") && t.WaitingId == null;
+        SaveButton.Enabled = t.Status is not (TodoStatus.Complete or TodoStatus.Cancelled) && order.Status is not (OrderStatus.Archived or OrderStatus.Cancelled or OrderStatus.Completed); state.Enabled = !t.SourceKey.StartsWith("node:") && t.WaitingId == null;
         // A non-integer reminder-day value throws before anything is saved, so EditTodo receives
         // only parsed input. Passing t.Revision lets the store reject edits made on a stale copy.
         Commit = () => { if (!int.TryParse(advance.Text, out var n)) throw new ArgumentException("提醒天数请填整数。"); s.Orders.EditTodo(t.Id, t.Revision, DateValue(suggested), DateValue(deadline), DateValue(follow), n, (TodoStatus)state.SelectedIndex, reason.Text); };
@@ -134,7 +134,7 @@ internal static class GuidedUi
         // or needing recheck) and every prerequisite node is completed or marked not applicable.
         // The `is … or …` pattern is evaluated before `&&`, so the prerequisite test applies to
         // every open status.
-        var node=s.Orders.Nodes(id).Single(n=>n.Definition.NodeId==key); var nodes=s.Orders.Nodes(id); bool editable=s.Orders.Get(id).Status is not (OrderStatus.Archived or OrderStatus.Cancelled or OrderStatus.Closed or OrderStatus.CompletedWithHandling); bool ready=node.Status is NodeStatus.NotStarted or NodeStatus.InProgress or NodeStatus.WaitingUnknown or NodeStatus.NeedsRecheck && node.Definition.Prerequisites.All(p=>nodes.Any(n=>n.Definition.NodeId==p&&n.Status is NodeStatus.Completed or NodeStatus.NotApplicable));
+        var node=s.Orders.Nodes(id).Single(n=>n.Definition.NodeId==key); var nodes=s.Orders.Nodes(id); bool editable=s.Orders.Get(id).Status is not (OrderStatus.Archived or OrderStatus.Cancelled or OrderStatus.Completed); bool ready=node.Status is NodeStatus.AVAILABLE or NodeStatus.IN_PROGRESS or NodeStatus.WAITING or NodeStatus.NEEDS_RECHECK && node.Definition.Prerequisites.All(p=>nodes.Any(n=>n.Definition.NodeId==p&&n.Status is NodeStatus.COMPLETE or NodeStatus.SKIPPED));
         // A step can only be worked on when the order is still editable and the step is ready.
         // Otherwise the order overview opens instead, so locked or blocked steps never reach the
         // task screen.

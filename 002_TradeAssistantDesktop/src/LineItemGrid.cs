@@ -42,7 +42,7 @@ public sealed class LineItemGrid : DataGridView
         loading=true;
         foreach(var i in order0.Items){
             // A null selection from the pricing workspace means every item is included.
-            int added=Rows.Add(selected is null || selected.Contains(i.Id),i.Name,i.Quantity?.ToString(CultureInfo.InvariantCulture)??"",i.Unit,i.QuantityStatus==InformationStatus.Known);
+            int added=Rows.Add(selected is null || selected.Contains(i.Id),i.Name,i.Quantity?.ToString(CultureInfo.InvariantCulture)??"",i.Unit,i.QuantityStatus==InformationStatus.CONFIRMED);
             Rows[added].Tag=i.Id;
         }
         loading=false;
@@ -89,10 +89,10 @@ public sealed class LineItemGrid : DataGridView
             // The input stays in the grid; nothing is written over newer data.
             var businessOrder=session.Orders.Get(order);string id=(string)row.Tag!;if(businessOrder.Revision!=revision)throw new InvalidOperationException("业务资料已变化。输入已保留，请核对最新资料后重新打开本页，不会覆盖新资料。");
             // An unchanged row only refreshes its baseline, with no write and no revision bump.
-            var old=businessOrder.Items.Single(i=>i.Id==id);bool employeeChanged=old.Name!=Convert.ToString(row.Cells["product"].Value)||old.Quantity!=quantity||old.Unit!=Convert.ToString(row.Cells["unit"].Value)||(old.QuantityStatus==InformationStatus.Known)!=Convert.ToBoolean(row.Cells["confirmed"].Value);if(!employeeChanged){savedRows[id]=RowValue(row);row.ErrorText="";return true;}
+            var old=businessOrder.Items.Single(i=>i.Id==id);bool employeeChanged=old.Name!=Convert.ToString(row.Cells["product"].Value)||old.Quantity!=quantity||old.Unit!=Convert.ToString(row.Cells["unit"].Value)||(old.QuantityStatus==InformationStatus.CONFIRMED)!=Convert.ToBoolean(row.Cells["confirmed"].Value);if(!employeeChanged){savedRows[id]=RowValue(row);row.ErrorText="";return true;}
             // The whole order is resubmitted with just this item replaced; the confirmed box maps
             // to Known or Unknown.
-            var saved=session.PricingExperience.UpdateOrderDraft(order,revision,OrderService.DraftOf(businessOrder)with{Items=businessOrder.Items.Select(item=>item.Id!=id?item:item with{Name=Convert.ToString(row.Cells["product"].Value)??"",Quantity=quantity,Unit=Convert.ToString(row.Cells["unit"].Value)??"",QuantityStatus=Convert.ToBoolean(row.Cells["confirmed"].Value)?InformationStatus.Known:InformationStatus.Unknown}).ToArray()});
+            var saved=session.PricingExperience.UpdateOrderDraft(order,revision,OrderService.DraftOf(businessOrder)with{Items=businessOrder.Items.Select(item=>item.Id!=id?item:item with{Name=Convert.ToString(row.Cells["product"].Value)??"",Quantity=quantity,Unit=Convert.ToString(row.Cells["unit"].Value)??"",QuantityStatus=Convert.ToBoolean(row.Cells["confirmed"].Value)?InformationStatus.CONFIRMED:InformationStatus.UNKNOWN}).ToArray()});
             // The new revision must be kept, or the next row save would fail the revision check.
             revision=saved.Revision;savedRows[id]=RowValue(row);row.ErrorText="";row.Cells["save"].ToolTipText="已保存；数量或单位变化后请核对厂家价格与成本。";SaveFeedback?.Invoke("✓ "+saved.Items.Single(i=>i.Id==id).Name+"已保存。数量或单位变化后，请核对厂家价格与成本；历史报价不变。");return true;
         }catch(Exception ex){SaveFeedback?.Invoke(ex.Message);row.ErrorText=ex.Message;CurrentCell=row.Cells["quantity"];return false;}

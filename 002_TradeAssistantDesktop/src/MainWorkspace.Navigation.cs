@@ -226,11 +226,11 @@ public sealed partial class MainWorkspace
                 // Non-short-circuit "|" joins the two tests; the stage counts as current if the
                 // presenter or the recommended node calls for action.
                 bool current = (required || c.FutureId is not null || c.TodoId is not null)
-                    | s.Orders.Recommend(o.Id).Node?.Status is NodeStatus.Current or NodeStatus.ActionRequired or NodeStatus.Invalidated or NodeStatus.Rollback;
+                    | s.Orders.Recommend(o.Id).Node?.Status is NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK;
                 // Groups rank current above waiting above preparation; an order lands only in the
                 // first group it qualifies for.
                 string groupName = current ? "今天需要你处理" : waiting ? "正在等待回复" : s.Readiness.Views(o.Id).Any(v => v.Category == "建议现在准备") ? "建议提前准备" : "最近业务";
-                list.Items.Add(new(new[] { s.Beta.Label(o.Id) + o.Number, c.Title }, list.Groups[groupName]) { Tag = o.Id });
+                list.Items.Add(new ListViewItem(new[] { s.Beta.Label(o.Id) + o.Number, c.Title }, list.Groups[groupName]) { Tag = o.Id });
             }
             counts.Text = string.Join("  ·  ", list.Groups.Cast<ListViewGroup>().Select(g => g.Header + " " + g.Items.Count));
         }
@@ -270,12 +270,12 @@ public sealed partial class MainWorkspace
             FutureView[] stageviews = views.Where(v => WorkspaceCatalog.FutureStage(v.Requirement) == stage
                 && v.Category is not "已完成" and not "当前不适用").ToArray();
             FlowNode[] nodes = flowNodes.Where(n => WorkspaceCatalog.StageOf(n.Definition.NodeId) == stage).ToArray();
-            int todos = s.Orders.Todos(order).Count(t => t.Status is not (TodoStatus.Completed or TodoStatus.Canceled) && WorkspaceCatalog.StageOf(t.LatestNode) == stage);
+            int todos = s.Orders.Todos(order).Count(t => t.Status is not (TodoStatus.Complete or TodoStatus.Cancelled) && WorkspaceCatalog.StageOf(t.LatestNode) == stage);
             // A stage counts as done by completed evidence or by all nodes completed or not
             // applicable; a stage with no nodes needs evidence.
-            bool main = presenter.HasCompletedEvidence(order, stage) || nodes.Length > 0 && nodes.All(n => n.Status is NodeStatus.Completed or NodeStatus.NotApplicable);
+            bool main = presenter.HasCompletedEvidence(order, stage) || nodes.Length > 0 && nodes.All(n => n.Status is NodeStatus.COMPLETE or NodeStatus.SKIPPED);
             // An invalidated or rolled-back node cancels the done mark even when evidence exists.
-            if (nodes.Any(n => n.Status is NodeStatus.Invalidated or NodeStatus.Rollback)) main = false;
+            if (nodes.Any(n => n.Status is NodeStatus.NEEDS_RECHECK)) main = false;
             string status = stage == current ? "● 当前" : (main ? "✓ 主流程完成" : "○ 未开始");
             TreeNode node = new($"{stage} {(stageviews.Length==0 ? "" : (stageviews.Any(v => v.Category=="现在必须处理") ? "🔴" : "🟡") + stageviews.Length + " ")}{(stage==current ? "●" : main ? "✓" : "○")} {WorkspaceCatalog.Stages[stage - 1]}{(todos > 0 ? " !" + todos : "")}")
             { ToolTipText = status + (stageviews.Length>0 ? $" · {stageviews.Length}项后续确认" : "") };
@@ -313,7 +313,7 @@ public sealed partial class MainWorkspace
         body.Controls.Add(FlowUi.Label("当前任务：" + choice.Title, 20));
         BusinessOrder o = s.Orders.Get(order);
         body.Controls.Add(FlowUi.Label(string.Join("、", o.Items.Select(i => i.Name)) + " · " + o.Country, 10));
-        FlowNode? last = s.Orders.Nodes(order).Where(n => n.CompletedUtc is not null && n.Status == NodeStatus.Completed)
+        FlowNode? last = s.Orders.Nodes(order).Where(n => n.CompletedUtc is not null && n.Status == NodeStatus.COMPLETE)
             .OrderByDescending(n => n.CompletedUtc).FirstOrDefault();
         if (last is not null) body.Controls.Add(FlowUi.Label("最近完成：" + last.Definition.Name, 10));
         body.Controls.Add(FlowUi.Label(choice.WaitingOnly ? "当前无需重复操作，收到回复后继续。" : choice.Why, 10));

@@ -82,13 +82,13 @@ public sealed class MasterEditForm : EditorForm
 {
     private readonly System.Collections.Generic.Dictionary<string, TextBox> inputs = new();
     public MasterRecord? Saved { get; private set; }
-    public MasterEditForm(AppSession session, string kind, MasterRecord? existing)
+    public MasterEditForm(AppSession session, string kind, MasterRecord? existing = null)
         : base((existing is null ? "新建" : "编辑") + (kind == "customer" ? "客户" : kind == "product" ? "产品" : "供应商"),
             kind == "customer" ? "客户官网、地址和联系人可之后补充；只给名称也可以保留。" : kind == "product" ? "真实型号可能没有官网或贸易条款，软件会正常保存。" : "这里只记录供应商资料，不与进销存主数据合并。")
     {
         // A new record starts from a draft id and enabled, with an empty name. The name is
         // required before save.
-        var data = existing ?? new MasterRecord(MasterCatalog.CreateDraftId(), kind, "", true);
+        var data = existing ?? new MasterRecord { Kind = kind, Name = "", Enabled = true };
         void AddInput(string key, string label, bool multi = false) => inputs[key] = Input(label, key, data.Value(key), multi, false);
         var adjustable = LabelForField(kind, MasterField.AdditionalFields);
         var formSpec = adjustable is null ? TableFieldSpec.Empty : session.TableSpecs.Load(new AdjustableFieldRegion(AdjustableTable.ForKind(kind), adjustable));
@@ -149,6 +149,10 @@ public sealed class MasterEditForm : EditorForm
             }
         };
     }
+    /// <summary>The caption of a field that must be filled gets a trailing " *".</summary>
+    private void Require(Control control) { if (Fields.GetControlFromPosition(0, Fields.GetRow(control)) is Label caption) caption.Text += " *"; }
+    /// <summary>The label of the kind's field with this label, or null when the kind has no such field.</summary>
+    private static string? LabelForField(string kind, string label) => MasterCatalog.Fields(kind).Any(f => f.Label == label) ? label : null;
 }
 
 public sealed class ContactForm : EditorForm
@@ -235,11 +239,11 @@ public sealed class MasterDetailForm : Form
                     // The export reads the attachment again at click time rather than reusing the
                     // bytes loaded for the thumbnail. A write failure is shown in a message box
                     // and does not affect the list.
-                    button.Click += (_, _) => { using var save = new SaveFileDialog { FileName = file.Name }; if (WorkspaceAdapter.ShowWorkspace(save, this) == DialogResult.OK) { try { System.IO.File.WriteAllBytes(save.FileName, session.Masters.ReadAttachment(id).Bytes); } catch (Exception ex) { MessageBox.Show(this, ex.Message); } } };
+                    button.Click += (_, _) => { using var save = new SaveFileDialog { FileName = file.Name }; if (WorkspaceAdapter.ShowWorkspace(save, this) == DialogResult.OK) { try { System.IO.File.WriteAllBytes(save.FileName, session.Masters.ReadAttachment(id).Data); } catch (Exception ex) { MessageBox.Show(this, ex.Message); } } };
                     attachments.Controls.Add(button);
                     if (System.IO.Path.GetExtension(file.Name).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg")
                     {
-                        using var stream = new System.IO.MemoryStream(file.Bytes);
+                        using var stream = new System.IO.MemoryStream(file.Data);
                         using var picture = Image.FromStream(stream);
                         // Images wider or taller than 6000 pixels are refused before copying. The
                         // throw falls into the catch below, so the export button stays and an
@@ -283,3 +287,34 @@ public sealed class MasterDetailForm : Form
     private static string Describe(MasterRecord r)
         => $"{r.Name} · 版本 {r.Revision} · {(r.Enabled ? "启用" : "停用")}\r\n" + string.Join("\r\n", r.Fields.Where(x => x.Value.Length > 0).Select(x => (Labels.GetValueOrDefault(x.Key) ?? x.Key.Replace("Attribute:", "特殊属性：")) + "：" + x.Value)) + "\r\n" + string.Join("\r\n", r.Contacts.Select(c => $"联系人：{c.Name} / {c.Position} / {c.Phone} / {c.WhatsApp} / {c.Email} / {c.Language} / {c.Notes}"));
 }
+
+/// <summary>
+/// Field lists of the master editor. Keys are the MasterRecord.Fields keys the core and documents read.
+/// For customers and suppliers the 3rd to 6th fields are the ones shown by "显示联系人与基础附件".
+/// </summary>
+public static class MasterCatalog
+{
+    public static string NameLabel(string kind) => kind == "customer" ? "客户名称" : kind == "product" ? "产品中文名称" : "供应商名称";
+    public static (string Label, string Key)[] Fields(string kind) => kind switch
+    {
+        "product" => [("英文标准名称", "EnglishName"), ("型号 / 货号", "Model"), ("规格说明", "Specifications"), ("材质 / 成分", "Material"), ("颜色", "Color"), ("用途", "Usage"), ("尺寸", "Dimensions"), ("单件重量 kg", "Weight"), ("包装", "Packaging"), ("单位", "Unit"), ("技术说明", "Notes"), (MasterField.AdditionalFields, "AdditionalFields")],
+        "customer" => [("英文名称", "EnglishName"), ("英文地址", "EnglishAddress"), ("国家 / 地区", "Country"), ("地址", "Address"), ("网站", "Website"), ("注册号 / 税号", "Registration"), ("客户来源", "Source"), ("备注", "Notes"), (MasterField.AdditionalFields, "AdditionalFields")],
+        _ => [("英文名称", "EnglishName"), ("主营产品", "MainProducts"), ("联系人", "Contact"), ("电话", "Phone"), ("WhatsApp", "WhatsApp"), ("Email", "Email"), ("国家 / 地区", "Country"), ("地址", "Address"), ("英文地址", "EnglishAddress"), ("网站", "Website"), ("备注", "Notes"), (MasterField.AdditionalFields, "AdditionalFields")],
+    };
+    /// <summary>The blank choice; the saved categories come from MasterDataService.Definitions.</summary>
+    public static string[] BuiltInCategories(string kind) => kind == "product" ? [""] : [];
+}
+public static class MasterField { public const string AdditionalFields = "其他资料"; }
+
+/// <summary>Which master table a field region belongs to.</summary>
+public sealed record AdjustableTable(string Name) { public static AdjustableTable ForKind(string kind) => new("master:" + kind); }
+public sealed record AdjustableFieldRegion(AdjustableTable Table, string Label);
+public sealed record TableFieldRule(bool Hidden);
+/// <summary>Field rules of one region, keyed by field label.</summary>
+public sealed record TableFieldSpec(IReadOnlyDictionary<string, TableFieldRule> TryFormRules) { public static readonly TableFieldSpec Empty = new(new Dictionary<string, TableFieldRule>()); }
+/// <summary>Reads a region's field rules from the session state ("table-spec:" + table + ":" + label); none saved means no rules.</summary>
+public sealed class TableSpecStore(AppSession session)
+{
+    public TableFieldSpec Load(AdjustableFieldRegion region) => session.ReadState("table-spec:" + region.Table.Name + ":" + region.Label) is { Length: > 0 } json ? new(OrderService.Decode<Dictionary<string, TableFieldRule>>(json)) : TableFieldSpec.Empty;
+}
+internal static class TableSpecAccess { extension(AppSession session) { public TableSpecStore TableSpecs => new(session); } }

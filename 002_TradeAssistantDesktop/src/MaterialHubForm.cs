@@ -71,12 +71,12 @@ public sealed class MaterialHubForm : EditorForm
         var tools = new FlowLayoutPanel { AutoSize = true };
         Field("按需查看", tools);
         FlowUi.Button(tools, "历史资料 / 发送记录", "materialHistory", () => { using var f = new MaterialHistoryForm(s, order, product); WorkspaceAdapter.ShowWorkspace(f, this); });
-        if (s.Auth.Can(Permission.WorkflowOperate)) FlowUi.Button(tools, "附件对象审核", "materialAttachments", () => { using var f = new MaterialAttachmentForm(s, order, product); WorkspaceAdapter.ShowWorkspace(f, this); });
+        if (s.Auth.Can(Permission.EditOrders)) FlowUi.Button(tools, "附件对象审核", "materialAttachments", () => { using var f = new MaterialAttachmentForm(s, order, product); WorkspaceAdapter.ShowWorkspace(f, this); });
         FlowUi.Button(tools, "默认语言", "materialDefaults", () =>
         {
             // Owner priority: selected supplier, then the order's customer when sending to the
             // customer, then the free-text contact.
-            var root = Request(); var owner = root.SupplierId ?? (root.Audience == MaterialAudience.Customer && order != null ? s.Orders.Get(order).CustomerId : null) ?? root.Contact;
+            var root = Request(); var owner = root.SupplierId ?? (root.Audience == MaterialAudience.CUSTOMER && order != null ? s.Orders.Get(order).CustomerId : null) ?? root.Contact;
             if (string.IsNullOrWhiteSpace(owner)) throw new ArgumentException("请先选择客户 / 厂家或填写联系人。");
             using var language = new MaterialLanguageForm(s, owner, contact.Text);
             // Signal runs after the language dialog so a newly saved default is applied to the
@@ -92,7 +92,7 @@ public sealed class MaterialPreviewForm : EditorForm
         var view = s.Materials.Get(id); var m = view.Data;
         // Every row not marked Verified counts as estimated or pending, and drives the warning
         // colour below.
-        var unresolved = m.Rows.Count(r => r.Confidence != MaterialConfidence.Verified);
+        var unresolved = m.Rows.Count(r => r.Confidence != MaterialConfidence.Confirmed);
         var status = FlowUi.Label($"准备发给：{MaterialUi.Audiences[(int)m.Request.Audience]} {m.Request.Contact}\n已整理 {m.Rows.Length} 项；其中 {unresolved} 项为预估 / 待确认。{view.Warning}", 10);
         status.ForeColor = unresolved > 0 || view.Stale ? UiAppearance.Current.Palette.Warning : UiAppearance.Current.Palette.Success;
         Field("当前资料", status);
@@ -134,7 +134,7 @@ public sealed class MaterialPreviewForm : EditorForm
             // current data, leaving this snapshot unchanged.
             var next = s.Materials.Create(m.Request, id, "AUD-1.0"); using var f = new MaterialPreviewForm(s, next.Id); WorkspaceAdapter.ShowWorkspace(f, this);
         });
-        if (m.Request.Audience == MaterialAudience.Agent)
+        if (m.Request.Audience == MaterialAudience.LOGISTICS)
         {
             if (m.Rows.Any(r => r.Key.Contains("missingpack"))) FlowUi.Button(actions, "向厂家确认包装", "materialAskPacking", () =>
             {
@@ -149,7 +149,7 @@ public sealed class MaterialPreviewForm : EditorForm
                 // Audiences without a message role of their own, including internal use, fall back
                 // to Customer. The recorded SENT contact wins over the request contact;
                 // SingleOrDefault throws if more than one SENT event exists.
-                using var f = new CommunicationCockpitForm(s, order, null, m.Request.Audience switch { MaterialAudience.Supplier => MessageRole.Supplier, MaterialAudience.Agent => MessageRole.Agent, MaterialAudience.Customs => MessageRole.Customs, _ => MessageRole.Customer }, view.Events.SingleOrDefault(e => e.Kind == "SENT")?.Contact ?? m.Request.Contact, m.Request.ShipmentId);
+                using var f = new CommunicationCockpitForm(s, order, null, m.Request.Audience switch { MaterialAudience.SUPPLIER => MessageRole.Supplier, MaterialAudience.LOGISTICS => MessageRole.Logistics, MaterialAudience.CUSTOMS => MessageRole.Customs, _ => MessageRole.Customer }, view.Events.SingleOrDefault(e => e.Kind == "SENT")?.Contact ?? m.Request.Contact, m.Request.ShipmentId);
                 WorkspaceAdapter.ShowWorkspace(f, this);
             });
             FlowUi.Button(actions, "补充产品规格", "materialSpecifications", () => { using var f = new OrderSpecHubForm(s, order); WorkspaceAdapter.ShowWorkspace(f, this); });

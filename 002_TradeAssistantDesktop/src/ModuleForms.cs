@@ -32,8 +32,8 @@ public sealed class LoadingPlannerForm : EditorForm
                 // than escaping, so the form still opens.
                 LoadingInput data = s.Loading.Input(order, shipment, rules);
                 info.Text = $"{data.Boxes.Sum(b => b.Count)} 包装件；{data.Boxes.Sum(b => b.GrossKg * b.Count):0.###} KG\r\n" +
-                    string.Join(" / ", data.Boxes.Select(b => b.Trust == LoadingTrust.Actual ? "✓ 实际Cargo" :
-                        b.Trust == LoadingTrust.Confirmed ? "✓ 厂家包装确认" : "🟡 厂家预估").Distinct()) +
+                    string.Join(" / ", data.Boxes.Select(b => b.Trust == LoadingTrust.ActualCargo ? "✓ 实际Cargo" :
+                        b.Trust == LoadingTrust.SupplierConfirmed ? "✓ 厂家包装确认" : "🟡 厂家预估").Distinct()) +
                     "\r\n" + string.Join("；", data.Questions.Select(q => data.Boxes.Select((b, i) =>
                         (b.Id, "包装" + (i + 1))).Aggregate(q, (text, b) => text.Replace(b.Id, b.Item2))));
             }
@@ -155,7 +155,7 @@ public sealed class LoadingPlannerForm : EditorForm
             : (kgRatio >= 1 && cbmRatio < 1 ? "重量先达到参考限制" :
                 (cbmRatio >= 1 && kgRatio >= 1 ? "体积与重量均达到参考限制" :
                 "体积与重量总量均有参考余量（仍需排列/柜门核对）"));
-        string text = (p.State == LoadingState.Confirmed ? "✓ 货代方案已确认" : "🟡 软件预估 / 基础模拟") +
+        string text = (p.State == LoadingState.ForwarderConfirmed ? "✓ 货代方案已确认" : "🟡 软件预估 / 基础模拟") +
             "\r\n" + overview + $"\r\nNW {r.NetKg:0.###} KG / GW {r.GrossKg:0.###} KG / {r.Cbm:0.######} m³\r\n" +
             $"保守计划装载 {r.Loaded} / {r.Total} 包装件（理论排列参考{r.TheoreticalMaximum}件）；还有 {r.Remaining.Values.Sum()} 件未装入\r\n" +
             string.Join("\r\n", details ? r.Warnings : r.Warnings.Take(2)) +
@@ -194,7 +194,7 @@ public sealed class LoadingRulesForm : EditorForm
         // commit parser accepts.
         foreach (LoadingBox b in input.Boxes)
             grid.Rows.Add(b.Id, b.Rule.Orientation == LoadingOrientation.Any ? "任意" :
-                b.Rule.Orientation == LoadingOrientation.Fixed ? "指定" : "直立",
+                b.Rule.Orientation == LoadingOrientation.Specified ? "指定" : "直立",
                 string.Join(',', b.Rule.Allowed ?? []),
                 b.Rule.Stackable ? "是" : "否", b.Rule.MaxLayers,
                 b.Rule.MaxTopLoadKg?.ToString() ?? "", b.Rule.Source);
@@ -210,7 +210,7 @@ public sealed class LoadingRulesForm : EditorForm
             {
                 "直立" => LoadingOrientation.Upright,
                 "任意" => LoadingOrientation.Any,
-                "指定" => LoadingOrientation.Fixed,
+                "指定" => LoadingOrientation.Specified,
                 _ => throw new ArgumentException("请选择直立、任意或指定。")
             };
             // Every rule gets the picked confirmation date. An empty top-load cell means no limit

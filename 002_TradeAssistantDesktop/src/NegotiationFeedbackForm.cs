@@ -6,7 +6,7 @@ public sealed class NegotiationFeedbackForm:EditorForm{
  public NegotiationFeedbackForm(AppSession s,SolutionVersion v,QuotationReplyContext? reply=null):base("上拓 · 客户这次怎么说","未成交原因可以不填。目标价只用于内部测算；接受必须另行核对成交条件。"){
   // Order must match the first eight display names in the status choice; the index into this array
   // picks the recorded status.
-  var states=new[]{NegotiationStatus.CustomerFeedback,NegotiationStatus.Negotiating,NegotiationStatus.Sent,NegotiationStatus.Lost,NegotiationStatus.Paused,NegotiationStatus.WaitingCustomer,NegotiationStatus.Expired,NegotiationStatus.Abandoned};
+  var states=new[]{NegotiationStatus.Feedback,NegotiationStatus.Negotiating,NegotiationStatus.Sent,NegotiationStatus.Rejected,NegotiationStatus.Paused,NegotiationStatus.WaitingCustomer,NegotiationStatus.Expired,NegotiationStatus.Abandoned};
   var state=Choice("当前状态","negotiationStatus",new[]{"客户反馈","谈判中","已发送","未接受","暂停","等待客户回复","失效","放弃"},"客户反馈");var note=Input("客户反馈 / 未成交原因（可选）","negotiationNote","",true,false);var evidence=Input("沟通或人工记录依据","negotiationEvidence","",true,false);
   var price=Input("客户目标价（按下方单位，可选，仅测算）","negotiationTarget","",false,false);var item=Choice("目标价对应产品","negotiationItem",v.Pricing.Products.Select(p=>p.Name).ToArray(),v.Pricing.Products.First().Name);
   var basisText=Input("目标价按什么计价","negotiationBasis","",false,false);basisText.ReadOnly=true;

@@ -39,7 +39,7 @@ public sealed class SolutionRevisionForm : EditorForm {
     }
 }
 public sealed class SolutionFeedbackImportForm : EditorForm { public SolutionFeedbackImportForm(AppSession s,SolutionVersion v) : base("brilaria · 采用已确认客户反馈","只记录客户确认信息和来源；不会自动接受方案或覆盖报价。") {
-    var values=s.Communication.Values(v.OrderId).Where(x=>x.Confirmed&&x.Role==MessageRole.Client).ToArray(); var pick=Choice("客户已确认的信息","solutionConfirmedFeedback",values.Select(x=>x.Field+" / "+x.Value+" "+x.Unit+" "+x.Currency).ToArray(),"");
+    var values=s.Communication.Values(v.OrderId).Where(x=>x.Confirmed&&x.Role==MessageRole.Customer).ToArray(); var pick=Choice("客户已确认的信息","solutionConfirmedFeedback",values.Select(x=>x.Field+" / "+x.Value+" "+x.Unit+" "+x.Currency).ToArray(),"");
     // With no selection, or no confirmed client values, ElementAtOrDefault returns null and the
     // import is refused with a message.
     Commit=()=>{var value=values.ElementAtOrDefault(pick.SelectedIndex)??throw new ArgumentException("暂无已确认客户反馈，请先整理并确认客户消息。");s.Negotiation.ImportCommunication(v.OrderId,v.Id,v.Version,value.ItemId);}; }}
@@ -62,7 +62,7 @@ public sealed class SolutionSupplierForm : EditorForm { public SolutionVersion R
         var specification=o.Fields.GetValueOrDefault("Specifications")?.FirstOrDefault()?.Value??p.Specifications;
         // A price whose trust level is Document becomes a confirmed cost; every other trust level
         // is recorded as estimated.
-        var cost=new CostItem{Category="purchase",ItemId=itemId,Amount=price.Price,Currency=price.Currency,Basis=CostBasis.Item,PricingBasis=price.Basis,Certainty=price.Trust==UnitTrust.Document?CostCertainty.Confirmed:CostCertainty.Estimated,Source=price.Source,Date=price.Date,Notes=source.Text};
+        var cost=new CostItem{Category="purchase",ItemId=itemId,Amount=price.Price,Currency=price.Currency,Basis=CostBasis.PerInputUnit,PricingBasis=price.Basis,Certainty=price.Trust==UnitTrust.Confirmed?CostCertainty.Actual:CostCertainty.Estimated,Source=price.Source,Date=price.Date,Notes=source.Text};
         // Only this item's purchase cost is dropped before the new one is added, so other
         // products' purchase costs and this item's other cost categories stay. When the supplier
         // price has no quantity, the current quantity is kept.

@@ -3,7 +3,9 @@ namespace TradeAssistant.Desktop;
 public static class SpecUi
 {public static readonly string[] Stages={"现在需要","报价前确认","成交前确认","生产前准备","发货前准备"};
  public static readonly string[] States={"⚠ 待确认","🟡 候选 / 可能","🟡 临时方案","✓ 已确认","🔴 冲突 / 高风险"};
- public static string Name(SpecField f)=>f.Chinese+"（"+f.English+(f.Aliases.Length>0?"，"+f.Aliases[0]:"")+"）";}
+ public static string Name(SpecField f)=>f.Chinese+"（"+f.English+(f.Aliases.Length>0?"，"+f.Aliases[0]:"")+"）";
+ public static string Value(SpecValue? v)=>v==null||v.Value.Length==0?States[0]:v.Value+(string.IsNullOrEmpty(v.Unit)?"":" "+v.Unit)+" · "+States[(int)v.Confidence];
+ public static string Stage(SpecField f)=>Stages[(int)f.Due];}
 public sealed class OrderSpecHubForm:EditorForm
 {public OrderSpecHubForm(AppSession s,string order):base("产品规格 · 现在需要确认什么？","先选本订单产品和类别模板。旧资料不会因选择模板而被自动改写。")
  {var items=s.Orders.Get(order).Items;

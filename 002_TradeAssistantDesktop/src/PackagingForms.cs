@@ -21,7 +21,7 @@ public sealed class PackagingConfirmationForm:EditorForm {
   wu=Choice("重量单位","packingWeightUnit",new[]{"KG","G","TON"},old?.WeightUnit??"KG");
   // The option order must match PackingEvidence: index 0 is the estimate and index 1 is
   // manufacturerConfirmation, because Commit casts SelectedIndex straight to the enum.
-  state=Choice("资料状态","packingState",new[]{"🟡 厂家预估","✓ 厂家确认（非实际Cargo）"},old?.State==PackingEvidence.manufacturerConfirmation?"✓ 厂家确认（非实际Cargo）":"🟡 厂家预估");
+  state=Choice("资料状态","packingState",new[]{"🟡 厂家预估","✓ 厂家确认（非实际Cargo）"},old?.State==PackingEvidence.SupplierConfirmed?"✓ 厂家确认（非实际Cargo）":"🟡 厂家预估");
   source=Input("厂家依据","packingSource",old?.Source??"",false,false);date=DateInput("确认/提供日期","packingDate",old?.Date);
   more=new CheckBox{Text="展开内包装/托盘/堆叠与方向",AutoSize=true};Field("更多",more);
   // Every field created by CloseTo or Tri from here on is collected into advanced and hidden until

@@ -76,13 +76,17 @@ static class PricingUi
     if(!decimal.TryParse(text,out var value))throw new ArgumentException(field+"请填写十进制数字。");
     return value;
   }
+  /// <summary>
+  /// Profit method names in PriceMethod order; the selected index is cast back to the enum.
+  /// </summary>
+  internal static readonly string[] ProfitModes={"成本加成率（%）","销售毛利率（%）","每单位加价（金额）","目标单价","目标总价"};
   internal static string Certainty(CostCertainty state)=>state switch{
-    CostCertainty.Asserted=>"✓ 已确认费用",CostCertainty.Estimated=>"🟡 预估费用",_=>"○ 尚未确认"};
+    CostCertainty.Actual=>"✓ 已确认费用",CostCertainty.Estimated=>"🟡 预估费用",_=>"○ 尚未确认"};
   /// <summary>
   /// Every QuoteStatus needs an entry here, or the lookup throws KeyNotFoundException.
   /// </summary>
   internal static string Status(QuoteView q)=>new Dictionary<QuoteStatus,string>{
-    [QuoteStatus.Draft]="草稿",[QuoteStatus.Gated]="已检查，可对外使用数据",[QuoteStatus.Sent]="已发送（人工记录）",
-    [QuoteStatus.Accepted]="客户已接受（人工记录）",[QuoteStatus.Rejected]="客户未接受",[QuoteStatus.Superseded]="已被修订",
-    [QuoteStatus.Expired]="已过期"}[q.Status]+(q.NeedsRecheck?" · 需要重新计算":"");
+    [QuoteStatus.DRAFT]="草稿",[QuoteStatus.READY]="已检查，可对外使用数据",[QuoteStatus.SENT]="已发送（人工记录）",
+    [QuoteStatus.ACCEPTED]="客户已接受（人工记录）",[QuoteStatus.REJECTED]="客户未接受",[QuoteStatus.REVISED]="已被修订",
+    [QuoteStatus.EXPIRED]="已过期"}[q.Status]+(q.NeedsRecheck?" · 需要重新计算":"");
 }

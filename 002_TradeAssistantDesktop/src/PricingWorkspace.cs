@@ -14,7 +14,7 @@ StartPosition=FormStartPosition.CenterParent;var root=new TableLayoutPanel{Dock=
 var list=new ListView{Name="quoteVersions",Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,MultiSelect=false};foreach(var(text,width)in new[]{("版本",95),("状态",280),("报价总额",160),("预计利润（内部）",180),("创建时间",200)})list.Columns.Add(text,width);root.Controls.Add(list,0,1);
 // Editing actions are enabled only while the order is Draft, Locked or Revising; viewing frozen
 // versions stays available in every status.
-var enabled=s.Orders.Get(id).Status is OrderStatus.Draft or OrderStatus.Locked or OrderStatus.Revising;var actions=new FlowLayoutPanel{AutoSize=true};root.Controls.Add(actions,0,2);
+var enabled=s.Orders.Get(id).Status is OrderStatus.Draft or OrderStatus.Active or OrderStatus.Waiting;var actions=new FlowLayoutPanel{AutoSize=true};root.Controls.Add(actions,0,2);
 // The Tag holds the QuoteView so the view button can reach its version id. Creation time is stored
 // as a UTC string and shown in local time.
 void Refresh(){list.Items.Clear();foreach(var q in s.Pricing.Quotes(id))list.Items.Add(new ListViewItem(new[]{"Quote V"+q.Version.Version,PricingUi.Status(q),$"{q.Version.Customer.Total} {q.Version.Customer.Currency}",$"{q.Version.Internal.Result.Profit} {q.Version.Customer.Currency}",DateTime.Parse(q.Version.CreatedUtc).ToLocalTime().ToString("yyyy-MM-dd HH:mm")}){Tag=q});}
@@ -27,4 +27,4 @@ FlowUi.Button(actions,"厂家 / 客户怎样计价","simplePricing",()=>{using v
 FlowUi.Button(actions,"核对产品规格","pricingProductSpecs",()=>{using var f=new OrderSpecHubForm(s,id);WorkspaceAdapter.ShowWorkspace(f,this);Refresh();}).Enabled=enabled;
 // The threshold button exists only for users with the Configure permission; it does not refresh
 // the list because policy changes leave quote versions untouched.
-if(s.Auth.Can(Permission.Configure))FlowUi.Button(actions,"企业报价保护阈值","pricingPolicy",()=>{using var f=new PricingPolicyForm(s);WorkspaceAdapter.ShowWorkspace(f,this);});Refresh();}}
+if(s.Auth.Can(Permission.EditEnterprise))FlowUi.Button(actions,"企业报价保护阈值","pricingPolicy",()=>{using var f=new PricingPolicyForm(s);WorkspaceAdapter.ShowWorkspace(f,this);});Refresh();}}

@@ -34,7 +34,7 @@ internal static class Program{
     if(login.ShowDialog()!=DialogResult.OK)break;
     // The company wizard runs only when no profile exists and the user holds ManageSafety;
     // otherwise the workspace opens without a profile.
-    if(session.Enterprise.GetProfile()==null&&session.Auth.Can(Permission.ManageSafety))
+    if(session.Enterprise.GetProfile()==null&&session.Auth.Can(Permission.EditEnterprise))
      using(var setup=new EnterpriseWizard(session))setup.ShowDialog();
     using var main=new MainWorkspace(session);
     main.Shown+=(_,_)=>{if(report!=null)AtomicFile.Save(report,new{Started=true,FirstPage="workspace",DatabaseVersion=session.DatabaseVersion,

@@ -18,9 +18,9 @@ public sealed class QualificationForm:EditorForm
   var name=Input("证书名称","qualificationName",data.Name);
   var number=Input("证书编号","qualificationNumber",data.Number);
   var issuer=Input("发证机关","qualificationIssuer",data.Issuer);
-  var effective=Date("生效日期",data.EffectiveDate??DateTime.Today);
-  var expiry=Date("到期日期",data.ExpiryDate??DateTime.Today);
-  var status=Choice("状态","qualificationStatus",["有效","即将到期","已过期"],data.Status);
+  var effective=Date("生效日期",data.EffectiveDate);
+  var expiry=Date("到期日期",data.ExpiryDate);
+  var status=Choice("状态","qualificationStatus",["待核实","有效","已到期","停用"],data.Status);
   var notes=Input("备注","qualificationNotes",data.Notes,true);
   // AttachmentIds is replaced by the files chosen in this session only, so saving without picking
   // files saves an empty list.

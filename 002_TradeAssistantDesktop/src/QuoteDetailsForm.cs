@@ -5,7 +5,7 @@ namespace TradeAssistant.Desktop;
 /// internal costs, rates and profit are never added to the panel.
 /// </summary>
 public sealed class QuoteDetailsForm:Form{public QuoteDetailsForm(AppSession s,string quoteId,bool customerOnly=false){var q=s.Pricing.Get(quoteId);Text=customerOnly?"客户报价数据预览（尚非正式文件）":"报价版本 · 内部计算审计";Size=new(1000,740);UiAppearance.ApplyWindow(this);StartPosition=FormStartPosition.CenterParent;var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new(20)};Controls.Add(panel);
- if(q.Status==QuoteStatus.Draft||q.NeedsRecheck)panel.Controls.Add(FlowUi.Label("仅供核对的草稿 / 历史数据，目前不可用于发送。",10));
+ if(q.Status==QuoteStatus.DRAFT||q.NeedsRecheck)panel.Controls.Add(FlowUi.Label("仅供核对的草稿 / 历史数据，目前不可用于发送。",10));
  var c=s.Pricing.CustomerData(quoteId);panel.Controls.Add(FlowUi.Label($"{c.BusinessNumber} · Quote V{c.Version}\n{c.TradeTerm} {c.NamedPlace} · {c.TradeEdition}\n总额 {c.Total} {c.Currency} · 有效至 {c.ValidUntil?.ToString()??"未知"}",15));
  foreach(var line in c.Lines)panel.Controls.Add(FlowUi.Label($"{line.ProductName} / {line.EnglishName} · {line.Specifications}\n{line.Quantity} {PricingUi.Unit(q.Version.Internal.Catalog,line.Unit)} × {line.UnitPrice} = {line.Amount} {c.Currency}",10));
  // Everything below is internal data; this return is the only thing keeping it out of the customer
@@ -25,7 +25,7 @@ public sealed class QuoteDetailsForm:Form{public QuoteDetailsForm(AppSession s,s
  FlowUi.Button(panel,"仅预览客户字段","customerData",()=>{using var f=new QuoteDetailsForm(s,quoteId,true);WorkspaceAdapter.ShowWorkspace(f,this);});
  // Each button closes the form with OK after recording the status, so the caller can reload; q is
  // not refreshed, and another click would need a new form.
- foreach(var state in new[]{QuoteStatus.Ready,QuoteStatus.Sent,QuoteStatus.Accepted,QuoteStatus.Rejected,QuoteStatus.Revised,QuoteStatus.Expired})FlowUi.Button(panel,state switch{QuoteStatus.Ready=>"检查并标记可用（READY）",QuoteStatus.Sent=>"记录已发送",QuoteStatus.Accepted=>"记录客户已接受",QuoteStatus.Rejected=>"记录客户未接受",QuoteStatus.Revised=>"标记已修订",_=>"标记已过期"},"quoteStatus-"+state,()=>{s.Pricing.ChangeStatus(quoteId,q.StateRevision,state);DialogResult=DialogResult.OK;Close();});
+ foreach(var state in new[]{QuoteStatus.READY,QuoteStatus.SENT,QuoteStatus.ACCEPTED,QuoteStatus.REJECTED,QuoteStatus.REVISED,QuoteStatus.EXPIRED})FlowUi.Button(panel,state switch{QuoteStatus.READY=>"检查并标记可用（READY）",QuoteStatus.SENT=>"记录已发送",QuoteStatus.ACCEPTED=>"记录客户已接受",QuoteStatus.REJECTED=>"记录客户未接受",QuoteStatus.REVISED=>"标记已修订",_=>"标记已过期"},"quoteStatus-"+state,()=>{s.Pricing.ChangeStatus(quoteId,q.StateRevision,state);DialogResult=DialogResult.OK;Close();});
  FlowUi.Button(panel,"查看敏感性分析","sensitivity",()=>{using var f=new SensitivityForm(q.Version.Internal);WorkspaceAdapter.ShowWorkspace(f,this);});
 }}
 /// <summary>

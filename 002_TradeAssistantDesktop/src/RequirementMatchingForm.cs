@@ -58,11 +58,11 @@ public sealed class RequirementMatchingForm:EditorForm{
         {
             if(offer.SelectedIndex<=0)return;
             var match=Check();
-            var problems=match.Rows.Where(r=>r.Status!=MatchStatus.Satisfies&&r.Status!=MatchStatus.UserResolved).ToArray();
+            var problems=match.Rows.Where(r=>r.Status!=MatchStatus.Equal&&r.Status!=MatchStatus.NotApplicable).ToArray();
             var row=match.Rows.FirstOrDefault(r=>r.Field==match.PrimaryField);
             // No primary row means every field matches at this stage, shown in the success colour;
             // a blocked primary row shows as an error.
-            summary.ForeColor=row==null?UiAppearance.Current.Palette.Success:row.Status==MatchStatus.Blocked?UiAppearance.Current.Palette.Error:UiAppearance.Current.Palette.Warning;
+            summary.ForeColor=row==null?UiAppearance.Current.Palette.Success:row.Status==MatchStatus.Conflict?UiAppearance.Current.Palette.Error:UiAppearance.Current.Palette.Warning;
             SaveButton.Text=match.Rows.All(row=>!row.Blocking)?(Selected().PriceId==null?"录入此方案的厂家价格":"继续填写成本并报价"):match.PrimaryField=="MOQ"?"核对本次数量与起订量":match.PrimaryField=="PriceConditions"?"按当前条件重新确认厂家报价":"确认："+(row?.Name??"厂家方案条件");
             summary.Text=$"厂家方案与客户需求有{problems.Length}项需要处理。\r\n"+
                 (row==null?"✓ 当前阶段逐项一致。":$"现在先解决：{row.Name}\r\n{MatchingEngine.Label(row.Status)}\r\n{row.Why.Replace("NEEDS_RECHECK：","需要重新确认：")}");
@@ -71,7 +71,7 @@ public sealed class RequirementMatchingForm:EditorForm{
         // Candidates can be created only once; after that the requirement must be revised so its
         // versions are kept.
         FlowUi.Button(buttons,"建立需求候选","matchInitialize",()=>{if(s.Matching.Current(order,ItemId())!=null)throw new ArgumentException("已有需求，请修改并保留版本。");s.Matching.SaveRequirement(order,ItemId(),s.Matching.ExistingCandidates(order,ItemId()),"用户明确从当前资料建立需求候选");Refresh();});
-        FlowUi.Button(buttons,"补充/修订客户需求","matchRequirement",()=>{using var w=new MatchFieldForm(s,order,ItemId());WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});
+        FlowUi.Button(buttons,"补充/修订客户需求","matchRequirement",()=>{using var w=new MatchFieldForm(s,order,ItemId(),null);WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});
         FlowUi.Button(buttons,"客户已确认哪些方案条件","matchAcceptConditions",()=>{using var w=new CustomerOfferConfirmationForm(s,order,ItemId(),Selected());WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});FlowUi.Button(buttons,"新增厂家方案","matchNewOffer",()=>{using var w=new MatchOfferForm(s,order,ItemId());WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});
         FlowUi.Button(buttons,"补充/修订厂家方案","matchEditOffer",()=>{using var w=new MatchFieldForm(s,order,ItemId(),Selected());WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});FlowUi.Button(buttons,"复用同厂家已确认条件","matchCommonConditions",()=>{using var w=new SupplierCommonConditionsForm(s,order,Selected());WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});
         FlowUi.Button(buttons,"按此方案确认厂家价格","matchPrice",()=>{using var w=new SupplierPriceForm(s,order,ItemId(),"",null,Selected().Id);WorkspaceAdapter.ShowWorkspace(w,this);Refresh();});
@@ -89,7 +89,7 @@ public sealed class RequirementMatchingForm:EditorForm{
                 // The requirement is saved from existing candidates before the form opens, so the
                 // form edits a stored version.
                 s.Matching.SaveRequirement(order,ItemId(),s.Matching.ExistingCandidates(order,ItemId()),"用户从当前资料建立待核对需求");
-                using var startForm=new MatchFieldForm(s,order,ItemId());WorkspaceAdapter.ShowWorkspace(startForm,this);Refresh();return true;
+                using var startForm=new MatchFieldForm(s,order,ItemId(),null);WorkspaceAdapter.ShowWorkspace(startForm,this);Refresh();return true;
             }
             if(offers.Length==0)
             {
@@ -134,8 +134,8 @@ public sealed class RequirementMatchingForm:EditorForm{
             // The row's latest stage maps to a readiness key: up to Pricing, up to Confirmation,
             // else goods.
             using var resolution=new GuidedResolutionForm(s,order,new ResolutionCard(row.Field,row.Name,
-                row.Why,"客户："+row.Customer+"；厂家："+row.Supplier,row.Question,MessageRole.System,
-                row.Latest<=SpecStage.Pricing?"pricing_ready":row.Latest<=SpecStage.Confirmation?"confirmation_ready":"goods_ready",
+                row.Why,"客户："+row.Customer+"；厂家："+row.Supplier,row.Question,MessageRole.Other,
+                row.Latest<=SpecStage.BeforeQuote?"pricing_ready":row.Latest<=SpecStage.BeforeDeal?"confirmation_ready":"goods_ready",
                 row.Blocking,"matching"),Repair,s.Masters.Get(Selected().SupplierId).Name);
             WorkspaceAdapter.ShowWorkspace(resolution,this);Refresh();
             return true;

@@ -13,7 +13,7 @@ namespace TradeAssistant.Desktop
             // With no product given, attachments come from every order line's product snapshot,
             // de-duplicated because lines can share a product; a missing snapshot adds none.
             var ids = product == null ? s.Orders.Get(order).Items.SelectMany(i => i.ProductSnapshot?.Attachments ?? Array.Empty<string>()).Distinct().ToArray() : s.Masters.Get(product).Attachments;
-            var files = ids.Select(id => new { id, name = s.Masters.ReadAttachment(id).OriginalName }).ToArray();
+            var files = ids.Select(id => new { id, name = s.Masters.ReadAttachment(id).Name }).ToArray();
             var file = Choice("产品已有附件", "materialAttachment", new[] { "请选择" }.Concat(files.Select(f => f.name)).ToArray(), "请选择");
             var audience = Choice("允许对象", "materialAttachmentAudience", MaterialUi.Audiences, MaterialUi.Audiences[0]);
             var reason = Input("审核依据", "materialAttachmentReason", "", true);
@@ -46,7 +46,7 @@ namespace TradeAssistant.Desktop
             var summary = Input("当前情况", "solutionSummary", "", true); summary.ReadOnly = true;
             // Existing quotations can become the answer to a new customer feedback round.
             // The quotation itself is not the agreement until the normal confirmation path has run.
-            var unbound = s.Pricing.Quotes(order).Where(q => (q.Status == QuoteStatus.Approved || q.Status == QuoteStatus.SentToCustomer) && !s.Negotiation.Quotes(order).Any(l => l.QuoteId == q.Version.Id)).ToArray();
+            var unbound = s.Pricing.Quotes(order).Where(q => (q.Status == QuoteStatus.READY || q.Status == QuoteStatus.SENT) && !s.Negotiation.Quotes(order).Any(l => l.QuoteId == q.Version.Id)).ToArray();
             var unboundPick = Choice("客户这次回复哪份报价", "solutionUnboundQuote", unbound.Select(q => $"报价 V{q.Version.Version} · {q.Version.Customer.Total} {q.Version.Customer.Currency}").ToArray(), "");
             SetFieldVisible(unboundPick, unbound.Length > 0);
             if (unbound.Length > 0) { unboundPick.SelectedIndex = 0; }
@@ -75,13 +75,13 @@ namespace TradeAssistant.Desktop
                         var link = s.Negotiation.Quotes(order).LastOrDefault(l => l.SolutionId == x.Id && l.SolutionVersion == x.Version);
                         // A draft quote linked to this exact version means a feedback round left a
                         // pricing draft that still needs checking before it becomes a quotation.
-                        if (link != null && s.Pricing.Get(link.QuoteId).Status == QuoteStatus.Draft) { SaveButton.Text = "核对并准备本方案报价"; }
+                        if (link != null && s.Pricing.Get(link.QuoteId).Status == QuoteStatus.DRAFT) { SaveButton.Text = "核对并准备本方案报价"; }
                     }
                     var e = s.Negotiation.Events(order).LastOrDefault(e => e.SolutionId == x.Id && e.SolutionVersion == x.Version);
                     // Included costs not yet confirmed are flagged one per line, followed by
                     // calculator warnings and open uncertainties for this version.
                     summary.Text = $"当前正在谈：{x.Name} V{x.Version}\r\n报价：{x.Terms.Total} {x.Terms.Currency}\r\n客户反馈：{e?.Note ?? "暂无反馈"}\r\n" +
-                        string.Join("\r\n", x.Pricing.Costs.Where(c => c.Included && c.Certainty != EvidenceLevel.Confirmed).Select(c => "🟡 尚未确认费用：" + c.Category)) + "\r\n" +
+                        string.Join("\r\n", x.Pricing.Costs.Where(c => c.Included && c.Certainty != CostCertainty.Actual).Select(c => "🟡 尚未确认费用：" + c.Category)) + "\r\n" +
                         string.Join("\r\n", PrecisionCalculator.Calculate(x.Pricing, s.Pricing.Catalog(), s.Pricing.Policy()).Warnings.Concat(x.Uncertainties.Select(u => "⚠ 待确认：" + u.Description)));
                 }
             };
@@ -136,7 +136,7 @@ namespace TradeAssistant.Desktop
                 // The latest link for this exact name id and version number decides whether a
                 // pricing draft is pending.
                 var pending = s.Negotiation.Quotes(order).LastOrDefault(l => l.SolutionId == x.Id && l.SolutionVersion == x.Version);
-                if (pending != null && s.Pricing.Get(pending.QuoteId).Status == QuoteStatus.Draft)
+                if (pending != null && s.Pricing.Get(pending.QuoteId).Status == QuoteStatus.DRAFT)
                 {
                     // A new customer round produces a pricing draft, not a quotation.
                     // Keep that footprint and hand the user to the same guided correction.
@@ -185,7 +185,7 @@ namespace TradeAssistant.Desktop
                 // Only the latest version of each solution is compared, relying on Solutions
                 // returning versions in ascending order; only unmatched rows with a stated
                 // requirement are listed.
-                var body = string.Join("\r\n\r\n", versions.GroupBy(x => x.Id).Select(g => g.Last()).Select(x => $"{x.Name} V{x.Version} / {x.Terms.Total} {x.Terms.Currency} / {x.Terms.Delivery} / {x.Terms.Packing}\r\n" + string.Join("；", s.Negotiation.Match(x, SpecStage.Customer, false).SelectMany(m => m.Rows).Where(r => r.Status != MatchStatus.Matched && r.Status != MatchStatus.NoRequirement).Select(r => r.Name + "：" + r.Why))));
+                var body = string.Join("\r\n\r\n", versions.GroupBy(x => x.Id).Select(g => g.Last()).Select(x => $"{x.Name} V{x.Version} / {x.Terms.Total} {x.Terms.Currency} / {x.Terms.Delivery} / {x.Terms.Packing}\r\n" + string.Join("；", s.Negotiation.Match(x, SpecStage.BeforeDeal, false).SelectMany(m => m.Rows).Where(r => r.Status != MatchStatus.Equal && r.Status != MatchStatus.NotApplicable).Select(r => r.Name + "：" + r.Why))));
                 using var f = new DealTextForm("brilaria · 方案事实对照（内部资料）", "各方案事实，不做最佳排名", body); WorkspaceAdapter.ShowWorkspace(f, this);
             });
             FlowUi.Button(more, "确认成交方案", "solutionAccept", () =>

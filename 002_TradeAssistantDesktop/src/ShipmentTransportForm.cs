@@ -46,6 +46,6 @@ public sealed class ShipmentDocumentForm : EditorForm
         var type = Choice("文件", "shipmentDocumentType", new[] { "商业发票（Commercial Invoice，CI）", "装箱单（Packing List，PL）" }, "商业发票（Commercial Invoice，CI）"); var language = Choice("语言", "shipmentDocumentLanguage", new[] { "英文", "中英双语" }, "英文");
         SaveButton.Text = "创建草稿并预览";
         // After the draft is created, the document hub opens on the quote the draft belongs to.
-        Commit = () => { var doc = s.Shipments.CreateDocument(old.Id, type.SelectedIndex == 0 ? DocumentType.CommercialInvoice : DocumentType.PackingList, language.SelectedIndex == 0 ? "en" : "zh-en"); using var f = new DocumentHubForm(s, doc.QuoteId, false); WorkspaceAdapter.ShowWorkspace(f, this); };
+        Commit = () => { var doc = s.Shipments.CreateDocument(old.Id, type.SelectedIndex == 0 ? DocumentType.CI : DocumentType.PL, language.SelectedIndex == 0 ? "en" : "zh-en"); using var f = new DocumentHubForm(s, doc.QuoteId, false); WorkspaceAdapter.ShowWorkspace(f, this); };
     }
 }

@@ -47,6 +47,6 @@ public sealed class FulfillmentAttachmentForm : EditorForm {
         var choose=Choice("附件","fulfillmentAttachment",files.Select((f,i)=>$"{i+1}. {f.Name}").ToArray(),"1. "+files[0].Name);
         SaveButton.Text="导出附件副本";
         Commit=()=>{var f=files[choose.SelectedIndex];using var dialog=new SaveFileDialog{FileName=f.Name};
-            if(WorkspaceAdapter.ShowWorkspace(dialog,this)==DialogResult.OK)File.WriteAllBytes(dialog.FileName,f.Bytes);};
+            if(WorkspaceAdapter.ShowWorkspace(dialog,this)==DialogResult.OK)File.WriteAllBytes(dialog.FileName,f.Data);};
     }
 }

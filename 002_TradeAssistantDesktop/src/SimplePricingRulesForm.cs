@@ -11,7 +11,7 @@ public sealed class SimplePricingRulesForm : EditorForm
         string Label(PricingBasis b) => $"每{b.Per} {s.Units.Registry().Units.Single(u => u.Code == b.Unit).Display}";
         string Source() => ManualEntrySource.Record(s, "用户明确选择计价和结算方式");
         var p = s.Units.Effective(order, item);
-        var old = p?.Experience ?? new PricingExperience(6, .01m, SettlementMode.Quantity, TailPackageRule.UnknownNeedsConfirmation, "PUX-1.0");
+        var old = p?.Experience ?? new PricingExperience(6, .01m, SettlementMode.ConfirmedQuantity, TailPackageRule.Pending, "PUX-1.0");
         var bases = s.PricingExperience.Recommendations(order, item).Concat(
             p is null ? [] : [p.Roles.Purchase, p.Roles.Sales, p.Roles.Settlement]).Distinct().ToArray();
         ComboBox Basis(string title, string id, PricingBasis? basis)
@@ -91,8 +91,8 @@ public sealed class SimplePricingRulesForm : EditorForm
                             .Output / selected.Roles.Sales.Per;
                     PriceRule rule = product.Rule.Method switch
                     {
-                        PriceMethod.PerBox => new PriceRule(PriceMethod.PerBox, product.Rule.Value * roleBox / sold),
-                        PriceMethod.Total => new PriceRule(PriceMethod.Total, line.UnitPrice * line.Quantity / sold),
+                        PriceMethod.PerUnitAddition => new PriceRule(PriceMethod.PerUnitAddition, product.Rule.Value * roleBox / sold),
+                        PriceMethod.TargetUnitPrice => new PriceRule(PriceMethod.TargetUnitPrice, line.UnitPrice * line.Quantity / sold),
                         _ => product.Rule,
                     };
                     s.Pricing.SaveDraft(order, updated.Revision, updated.Input with

@@ -69,10 +69,10 @@ public sealed class SmartAssistForm:Form
  // An accepted decision shows the user's value and unit. Undecided, non-conflicting
  // PendingConfirmation candidates are listed as awaiting confirmation. Both groups together are
  // capped at 3 entries.
- var known=string.Join("；",decisions.Where(d=>d.Accepted).Select(d=>"✓ "+a.Candidates.Single(c=>c.Id==d.CandidateId).Label+"："+d.Value+" "+d.Unit).Concat(a.Candidates.Where(c=>c.Certainty==CandidateCertainty.PendingConfirmation&&!c.Conflict&&!decisions.Any(d=>d.CandidateId==c.Id)).Select(c=>c.Label+"："+c.Value+"（待用户确认）")).Take(3));
+ var known=string.Join("；",decisions.Where(d=>d.Accepted).Select(d=>"✓ "+a.Candidates.Single(c=>c.Id==d.CandidateId).Label+"："+d.Value+" "+d.Unit).Concat(a.Candidates.Where(c=>c.Certainty==CandidateCertainty.Recognized&&!c.Conflict&&!decisions.Any(d=>d.CandidateId==c.Id)).Select(c=>c.Label+"："+c.Value+"（待用户确认）")).Take(3));
  // This covers what is still unknown: undecided candidates that are conflicting or not
  // PendingConfirmation, also capped at 3.
- var unknown=string.Join("；",a.Candidates.Where(c=>!decisions.Any(d=>d.CandidateId==c.Id)&&(c.Certainty!=CandidateCertainty.PendingConfirmation||c.Conflict)).Take(3).Select(c=>Certainty(c)+" · "+c.Label));
+ var unknown=string.Join("；",a.Candidates.Where(c=>!decisions.Any(d=>d.CandidateId==c.Id)&&(c.Certainty!=CandidateCertainty.Recognized||c.Conflict)).Take(3).Select(c=>Certainty(c)+" · "+c.Label));
  summary.Text="对方大概意思：涉及"+Short(string.Join("、",a.Candidates.Select(c=>c.Label).Distinct()),70)+"。\r\n已经比较明确："+(known.Length==0?"尚无可直接确认的完整信息。":Short(known))+"\r\n需要确认："+(unknown.Length==0?"使用前仍需核对适用对象。":Short(unknown))+"\r\n需要注意："+Short(a.Warnings.Length==0?"不会自动修改交易条件。":string.Join("；",a.Warnings))+"\r\n建议下一步：选择一项，核对缺少的信息或复制问题询问对方。";
  details.Text="原文事实（仅证明对方这样表达）\r\n"+session.SmartAssist.Message(a.MessageId).Original+
   "\r\n需要注意："+string.Join("\r\n",a.Warnings)+"\r\n解析版本："+a.EngineVersion+" / "+a.TerminologyVersion+
@@ -90,5 +90,5 @@ public sealed class SmartAssistForm:Form
  /// certainty. The conflict marker shows only while no decision exists.
  /// </summary>
  public static string Certainty(AssistCandidate c,CandidateDecision? d=null)=>d==null?(c.Conflict?"🔴 冲突 / 高风险 · "+StateLabel(c.Certainty):StateLabel(c.Certainty)):(d.Accepted?StateLabel(d.Certainty):"已拒绝");
- private static string StateLabel(CandidateCertainty certainty)=>certainty switch{CandidateCertainty.OriginalFact=>"原文事实（对方原话）",CandidateCertainty.PendingConfirmation=>"明确识别 · 尚待用户确认",CandidateCertainty.Estimate=>"🟡 可能 / 预估",CandidateCertainty.UserConfirmed=>"✓ 用户确认",CandidateCertainty.ProfessionalConfirmed=>"✓ 专业确认",CandidateCertainty.Verified=>"✓ 官方核验",_=>"⚠ 待确认 / 未核实"};
+ private static string StateLabel(CandidateCertainty certainty)=>certainty switch{CandidateCertainty.OriginalFact=>"原文事实（对方原话）",CandidateCertainty.Recognized=>"明确识别 · 尚待用户确认",CandidateCertainty.Possible=>"🟡 可能 / 预估",CandidateCertainty.UserConfirmed=>"✓ 用户确认",CandidateCertainty.ProfessionalConfirmed=>"✓ 专业确认",CandidateCertainty.OfficialVerified=>"✓ 官方核验",_=>"⚠ 待确认 / 未核实"};
 }

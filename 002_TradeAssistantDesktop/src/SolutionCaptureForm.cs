@@ -124,7 +124,7 @@ public sealed class SolutionCaptureForm : EditorForm
             // come from the earlier solution; lines, amounts and currency stay those of the
             // selected quote's baseline.
             terms = s.Baselines.Normalize(basis with { Packing = source.Terms.Packing, Delivery = source.Terms.Delivery, DeliveryDate = source.Terms.DeliveryDate, Payment = source.Terms.Payment, PaymentSchedule = source.Terms.PaymentSchedule, BankId = source.Terms.BankId, BankVersion = source.Terms.BankVersion, Quality = source.Terms.Quality, Inspection = source.Terms.Inspection, Samples = source.Terms.Samples, Other = source.Terms.Other });
-            forQuote = quote.Version.Id; name.Text = source.Name; origin.SelectedIndex = source.Origin == SolutionOrigin.CustomerRequirement ? 0 : source.Origin == SolutionOrigin.Proposal ? 1 : 2;
+            forQuote = quote.Version.Id; name.Text = source.Name; origin.SelectedIndex = source.Origin == SolutionOrigin.Original ? 0 : source.Origin == SolutionOrigin.Alternative ? 1 : 2;
             // Writing the draft under the quote's key means a later quote change or reopening
             // picks up these reused terms.
             s.SaveState("solution-terms-draft:" + s.Auth.CurrentUser.Id + ":" + order + ":" + quote.Version.Id, OrderService.Json(terms));
@@ -172,7 +172,7 @@ public sealed class SolutionCaptureForm : EditorForm
             // A new solution starts with an empty Id and the revision is based on the chosen
             // earlier solution; origin index 1 adds a requirement noting the customer has yet to
             // confirm the proposal.
-            SolutionVersion captured = new(previous?.Id ?? "", 0, order, name.Text, origin.SelectedIndex == 0 ? SolutionOrigin.CustomerRequirement : origin.SelectedIndex == 1 ? SolutionOrigin.Proposal : SolutionOrigin.Other, offers, quote.Version.Internal.Input, terms, logistics.Text, origin.SelectedIndex == 1 ? [new("Proposal", "本报价为推荐方案，具体型号及条件仍须客户确认", true, SpecStage.Manufacturing, evidence.Text)] : [], evidence.Text, "", "", "SOL-1.0");
+            SolutionVersion captured = new(previous?.Id ?? "", 0, order, name.Text, origin.SelectedIndex == 0 ? SolutionOrigin.Original : origin.SelectedIndex == 1 ? SolutionOrigin.Alternative : SolutionOrigin.Other, offers, quote.Version.Internal.Input, terms, logistics.Text, origin.SelectedIndex == 1 ? [new("Proposal", "本报价为推荐方案，具体型号及条件仍须客户确认", true, SpecStage.BeforeProduction, evidence.Text)] : [], evidence.Text, "", "", "SOL-1.0");
             // Version 0 for the base means a new independent solution.
             s.Negotiation.SaveForQuotation(captured, quote.Version.Id, previous?.Version ?? 0);
         };

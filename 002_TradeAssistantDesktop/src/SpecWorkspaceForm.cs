@@ -17,8 +17,8 @@ public sealed class SpecWorkspaceForm : EditorForm {
         // Row colour comes from the stored confidence: Reliable is success, Rejected is error, and
         // anything else, including no value, is warning. Selected rows use navigation text so they
         // stay readable on the highlight.
-        list.DrawItem+=(_,e)=>{if(e.Index<0)return;var value=s.ProductSpecs.Binding(bindingId).Values.GetValueOrDefault(shown[e.Index].Id);var color=value?.Confidence==SpecConfidence.Reliable?UiAppearance.Current.Palette.Success:value?.Confidence==SpecConfidence.Rejected?UiAppearance.Current.Palette.Error:UiAppearance.Current.Palette.Warning;e.DrawBackground();WF.TextRenderer.DrawText(e.Graphics,list.Items[e.Index].ToString()!,e.Font,e.Bounds,(e.State&WF.DrawItemState.Selected)!=0?UiAppearance.Current.Palette.NavigationText:color,WF.TextFormatFlags.Left|WF.TextFormatFlags.VerticalCenter|WF.TextFormatFlags.EndEllipsis);e.DrawFocusRectangle();};
-        list.DoubleClick+=(_,_)=>{if(list.SelectedIndex>=0){using var f=new SpecFieldForm(s,bindingId,shown[list.SelectedIndex].Id);WorkspaceAdapter.ShowWorkspace(f,this);Refresh();}};
+        list.DrawItem+=(_,e)=>{if(e.Index<0)return;var value=s.ProductSpecs.Binding(bindingId).Values.GetValueOrDefault(shown[e.Index].Id);var color=value?.Confidence==SpecConfidence.Confirmed?UiAppearance.Current.Palette.Success:value?.Confidence==SpecConfidence.Conflict?UiAppearance.Current.Palette.Error:UiAppearance.Current.Palette.Warning;e.DrawBackground();WF.TextRenderer.DrawText(e.Graphics,list.Items[e.Index].ToString()!,e.Font,e.Bounds,(e.State&WF.DrawItemState.Selected)!=0?UiAppearance.Current.Palette.NavigationText:color,WF.TextFormatFlags.Left|WF.TextFormatFlags.VerticalCenter|WF.TextFormatFlags.EndEllipsis);e.DrawFocusRectangle();};
+        list.DoubleClick+=(_,_)=>{if(list.SelectedIndex>=0){using var f=new SpecFieldForm(s,s.ProductSpecs.Binding(bindingId),shown[list.SelectedIndex].Id);WorkspaceAdapter.ShowWorkspace(f,this);Refresh();}};
         stage.SelectedIndexChanged+=(_,_)=>Refresh();more.CheckedChanged+=(_,_)=>Refresh();
         SaveButton.Text="继续";ContinueWithoutClosing=()=>{
             var report=s.ProductSpecs.Check(bindingId,(SpecStage)stage.SelectedIndex);
@@ -26,7 +26,7 @@ public sealed class SpecWorkspaceForm : EditorForm {
             // the selected field is opened. With nothing selected, the form stays open and nothing
             // happens.
             if(!report.Issues.Any(i=>i.Due<=(SpecStage)stage.SelectedIndex)){Close();return true;}
-            if(list.SelectedIndex<0)return true;using var next=new SpecFieldForm(s,bindingId,shown[list.SelectedIndex].Id);
+            if(list.SelectedIndex<0)return true;using var next=new SpecFieldForm(s,s.ProductSpecs.Binding(bindingId),shown[list.SelectedIndex].Id);
             WorkspaceAdapter.ShowWorkspace(next,this);Refresh();return true;
         };
         var tools=new WF.FlowLayoutPanel{AutoSize=true};Field("按需使用",tools);
@@ -42,12 +42,12 @@ public sealed class SpecWorkspaceForm : EditorForm {
         // report has a blocking issue for it, or if it is the report's primary field. So blocking
         // fields stay visible even when their stage is later.
         shown=schema.Fields.Where(f=>more.Checked||f.Primary||f.Due<=(SpecStage)stage.SelectedIndex||report.Issues.Any(i=>i.FieldId==f.Id&&i.Blocking)||f.Id==report.PrimaryField).ToArray();
-        list.BeginUpdate();list.Items.Clear();var q=s.ProductSpecs.Questions(bindingId,(SpecStage)stage.SelectedIndex);var packedName=packed?.Name ?? "";
+        list.BeginUpdate();list.Items.Clear();var q=report.Issues.Where(i=>i.Blocking).ToArray();var packedName=packed?.Name ?? "";
         // A field's value is shown as the manufacturer's standard scheme when the packed item's
         // name contains that value, ignoring case. A packed item with no name counts as empty
         // text, so this check depends on what the value is.
-        foreach(var f in shown){var v=values.GetValueOrDefault(f.Id);bool transfer=v is not null&&packedName.Contains(v.Value,StringComparison.OrdinalIgnoreCase);list.Items.Add(((v?.Confidence==SpecConfidence.Reliable)?"🟢 ":(v?.Confidence==SpecConfidence.Rejected)?"🔴 ":"🟡 ")+SpecUi.Label(f)+"："+(transfer?"暂按厂家标准方案 / 需确认":SpecUi.Value(v))+"　来源："+(v?.Source ?? f.Source)+"　最晚："+SpecUi.Stage(f));}
-        list.EndUpdate();info.Text=q.Length==0?report.Summary:string.Join("\r\n",q.Select(x=>x.Prompt));
+        foreach(var f in shown){var v=values.GetValueOrDefault(f.Id);bool transfer=v is not null&&packedName.Contains(v.Value,StringComparison.OrdinalIgnoreCase);list.Items.Add(((v?.Confidence==SpecConfidence.Confirmed)?"🟢 ":(v?.Confidence==SpecConfidence.Conflict)?"🔴 ":"🟡 ")+SpecUi.Name(f)+"："+(transfer?"暂按厂家标准方案 / 需确认":SpecUi.Value(v))+"　来源："+(v?.Source ?? f.Source)+"　最晚："+SpecUi.Stage(f));}
+        list.EndUpdate();info.Text=q.Length==0?(report.Issues.Length==0?"✓ 当前阶段规格已齐全。":string.Join("\r\n",report.Issues.Select(x=>x.Name+"："+x.Reason))):string.Join("\r\n",q.Select(x=>x.Question));
     }
 }
 public sealed class SpecMessageForm : EditorForm {public SpecMessageForm(AppSession s,string bindingId):base("从沟通中整理规格候选","尺寸顺序和材质颜色只作为候选。保存后仍需逐项确认，不能直接改成交资料。"){var binding=s.ProductSpecs.Binding(bindingId);var messages=s.SmartAssist.Messages(binding.OrderId);
@@ -58,7 +58,7 @@ public sealed class SpecMessageForm : EditorForm {public SpecMessageForm(AppSess
  // Candidates never overwrite a value already marked Reliable. Everything else is saved as
  // Estimated, with the due stage taken from the schema field. Single throws if a candidate's field
  // id is missing from the binding's schema version.
- SaveButton.Text="保存候选并继续";Commit=()=>{if(mapped.Length==0)throw new ArgumentException("尚无可映射字段，请先记录沟通原文或手动核实。");var values=new Dictionary<string,SpecValue>(binding.Values);foreach(var c in mapped)if(values.GetValueOrDefault(c.FieldId)?.Confidence is not SpecConfidence.Reliable){var field=s.ProductSpecs.Schema(binding.SchemaId,binding.SchemaVersion).Fields.Single(f=>f.Id==c.FieldId);values[c.FieldId]=new(c.Value,c.Unit,SpecConfidence.Estimated,c.Source,field.Due,c.MessageId,c.Note);}s.ProductSpecs.SaveBinding(binding.Id,binding.Version,values,binding.Scenario,"从原文保存待核实规格候选",true);};}}
+ SaveButton.Text="保存候选并继续";Commit=()=>{if(mapped.Length==0)throw new ArgumentException("尚无可映射字段，请先记录沟通原文或手动核实。");var values=new Dictionary<string,SpecValue>(binding.Values);foreach(var c in mapped)if(values.GetValueOrDefault(c.FieldId)?.Confidence is not SpecConfidence.Confirmed){var field=s.ProductSpecs.Schema(binding.SchemaId,binding.SchemaVersion).Fields.Single(f=>f.Id==c.FieldId);values[c.FieldId]=new(c.Value,c.Unit,SpecConfidence.Candidate,c.Source,field.Due,c.MessageId,c.Note);}s.ProductSpecs.SaveBinding(binding.Id,binding.Version,values,binding.Scenario,"从原文保存待核实规格候选",true);};}}
 public sealed class SpecScenarioForm : EditorForm {public SpecScenarioForm(AppSession s,string id):base("当前报价条件和临时包装","同价或不同价都需要依据。常用包装不会改写Stage10实际Cargo。"){var b=s.ProductSpecs.Binding(id);
  // A null ColorAffectsPrice means unknown, true means different price, and false means same price.
  // Combo index 2 maps back to true, and index 0 maps to null.
@@ -88,4 +88,4 @@ public sealed class CustomSpecFieldForm : EditorForm {public CustomSpecFieldForm
  // The type index is cast to SpecDataType, so the choice order must match that enum. Impact
  // indexes map by position into ProductSpecService.ImpactTypes. A null product scope applies the
  // field to the whole category.
- Commit=()=>s.ProductSpecs.AddField(schema.Id,schema.Version,new SpecField{Id=id.Text,Chinese=zh.Text,English=en.Text,Type=(SpecDataType)type.SelectedIndex,Options=options.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),AllowCustom=custom.Checked,Units=units.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),Due=(SpecStage)due.SelectedIndex,Source=source.Text,Help=source.Text,Impacts=impact.CheckedIndices.Cast<int>().Select(i=>ProductSpecService.ImpactTypes[i]).ToArray()},scope.SelectedIndex==0?product:null);}}
+ Commit=()=>s.ProductSpecs.AddField(schema.Id,schema.Version,new SpecField{Id=id.Text,Chinese=zh.Text,English=en.Text,Type=(SpecDataType)type.SelectedIndex,Options=options.Text.Split(',',StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray(),AllowCustom=custom.Checked,Units=units.Text.Split(',',StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray(),Due=(SpecStage)due.SelectedIndex,Source=source.Text,Help=source.Text,Impacts=impact.CheckedIndices.Cast<int>().Select(i=>ProductSpecService.ImpactTypes[i]).ToArray()},scope.SelectedIndex==0?product:null);}}

@@ -26,7 +26,7 @@ using TradeAssistant.Core; namespace TradeAssistant.Desktop; public sealed class
  // Changing conditions drops the price link and removes the reused fields from the
  // standard-included list, so they must be priced again.
  var keys=selected.Select(x=>x.Id).ToHashSet();var next=target with{Fields=fieldsCopy,PriceId=null,StandardIncludedFields=target.StandardIncludedFields.Where(x=>!keys.Contains(x)).ToArray()};
- next.SamePriceEvidence=target.SamePriceEvidence.Where(x=>!keys.Contains(x.Key)).ToDictionary(x=>x.Key,x=>x.Value);
- next.DifferentPriceEvidence=target.DifferentPriceEvidence?.Where(x=>!keys.Contains(x.Key)).ToDictionary(x=>x.Key,x=>x.Value);
+ next=next with{SamePriceEvidence=target.SamePriceEvidence.Where(x=>!keys.Contains(x.Key)).ToDictionary(x=>x.Key,x=>x.Value)};
+ next=next with{DifferentPriceEvidence=target.DifferentPriceEvidence?.Where(x=>!keys.Contains(x.Key)).ToDictionary(x=>x.Key,x=>x.Value)};
  // Passing the target's version lets the save detect a concurrent change to this proposal.
- next.Source=target.Source+"；明确复用同厂家条件："+reason.Text.Trim();s.Matching.SaveOffer(next,target.Version);};}}
+ next=next with{Source=target.Source+"；明确复用同厂家条件："+reason.Text.Trim()};s.Matching.SaveOffer(next,target.Version);};}}

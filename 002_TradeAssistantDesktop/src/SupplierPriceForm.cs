@@ -20,7 +20,7 @@ public sealed class SupplierPriceForm : EditorForm
             if (ids.Length == 1)
             {
                 var sent = s.SmartAssist.Message(ids[0]!);
-                if (sent.OrderId == order && sent.Role == MessageRole.Inbound)
+                if (sent.OrderId == order && sent.Role == MessageRole.Supplier)
                 {
                     messageId = sent.Id;
                     raw = sent.Original;
@@ -78,7 +78,7 @@ public sealed class SupplierPriceForm : EditorForm
         var moq = Input("最低起订量（未知可空，使用上面的数量单位）", "supplierMoq");
         var valid = DateInput("厂家报价有效期", "supplierPriceValidity");
         var date = DateInput("厂家明确的报价日期", "supplierPriceDate");
-        var conditions = Input("厂家说明的其他条件", "supplierPriceConditions", multi: true);
+        var conditions = Input("厂家说明的其他条件", "supplierPriceConditions", multiline: true);
         var estimated = new CheckBox { Name = "supplierEstimated", Text = "🟡 价格本身也为预估", AutoSize = true }; Field("", estimated);
         var grams = Input("单件重量（公斤，未提供可空）", "supplierKgEach"); grams.ReadOnly = true;
         var weightConfirm = new CheckBox { Name = "supplierWeightConfirm", Text = "采用这次回复的重量换算（估算仍标记估算）", AutoSize = true }; Field("", weightConfirm);
@@ -138,9 +138,9 @@ public sealed class SupplierPriceForm : EditorForm
             price.Text = savedPrice.Price.ToString(); currency.SelectedItem = savedPrice.Currency;
             basis.SelectedIndex = Array.FindIndex(bases, b => b == savedPrice.Basis);
             moq.Text = savedPrice.Moq?.ToString() ?? "";
-            tax.SelectedItem = savedPrice.TaxStatus; conditions.Text = SupplierConditionsText(savedPrice.Conditions); estimated.Checked = savedPrice.Trust == UnitTrust.Historical;
+            tax.SelectedItem = savedPrice.TaxStatus; conditions.Text = SupplierConditionsText(savedPrice.Conditions); estimated.Checked = savedPrice.Trust == UnitTrust.Estimated;
             if (savedPrice.Quantity is not null) { qty.Text = savedPrice.Quantity.ToString()!; qtyUnit.SelectedItem = savedPrice.Scope?.QuantityUnit ?? PricingService.NormalizeUnit(line.Unit); }
-            scope.SelectedIndex = savedPrice.Scope?.QuantityTrust switch { UnitTrust.UserCorrected => 0, UnitTrust.Historical => 1, _ => 2 };
+            scope.SelectedIndex = savedPrice.Scope?.QuantityTrust switch { UnitTrust.Confirmed => 0, UnitTrust.Estimated => 1, _ => 2 };
             if (savedPrice.Scope?.QuotedOn is { } quoted) { date.Value = quoted.ToDateTime(TimeOnly.MinValue); date.Checked = true; }
             if (savedPrice.ValidUntil is { } expires) { valid.Value = expires.ToDateTime(TimeOnly.MinValue); valid.Checked = true; }
         }
@@ -155,7 +155,7 @@ public sealed class SupplierPriceForm : EditorForm
             var costs = source.Version.Internal.Input.Costs.Where(c => c.Included && c.Category == "purchase" && c.ItemId == item).ToArray();
             // Only a single included per-unit purchase cost maps onto one price; zero or several
             // matching costs leave the fields empty.
-            if (costs.Length == 1 && costs[0].Basis == CostBasis.AmountPerUnit)
+            if (costs.Length == 1 && costs[0].Basis == CostBasis.PerInputUnit)
             {
                 // With a precision profile, the cost's own basis wins and the profile's purchase
                 // role is the fallback. Without one, the basis is one of the product's input unit,
@@ -218,13 +218,13 @@ public sealed class SupplierPriceForm : EditorForm
             // Scope index order matters: 0 is supplier-confirmed, 1 is an estimate and 2 is
             // unstated, matching the choices created above and the reverse mapping used when
             // loading a saved price.
-            var trust = scope.SelectedIndex == 0 ? UnitTrust.UserCorrected : scope.SelectedIndex == 1 ? UnitTrust.Historical : UnitTrust.Missing;
+            var trust = scope.SelectedIndex == 0 ? UnitTrust.Confirmed : scope.SelectedIndex == 1 ? UnitTrust.Estimated : UnitTrust.Pending;
             // When no original wording is given, the provenance record is stored as the source
             // text. The quote date falls back to today when no date is ticked.
-            var evidence = new SupplierPriceEvidence("", order, item, suppliers[supplier.SelectedIndex - 1].Id, PricingUi.Number(price.Text, "厂家价格"), currency.Text, bases[basis.SelectedIndex], string.IsNullOrWhiteSpace(qty.Text) ? null : PricingUi.Number(qty.Text, "适用数量"), conditions.Text, tax.Text, string.IsNullOrWhiteSpace(moq.Text) ? null : PricingUi.Number(moq.Text, "最低起订量"), EditorForm.DateValue(valid), string.IsNullOrWhiteSpace(original.Text) ? provenance.Text : original.Text, (EditorForm.DateValue(date) ?? DateOnly.FromDateTime(DateTime.Today)), "", "", estimated.Checked ? UnitTrust.Historical : UnitTrust.UserCorrected, messageId, "") { Scope = new SupplierPriceScope((string)qtyUnit.SelectedItem, trust, EditorForm.DateValue(date), "SP-1.0") };
+            var evidence = new SupplierPriceEvidence("", order, item, suppliers[supplier.SelectedIndex - 1].Id, PricingUi.Number(price.Text, "厂家价格"), currency.Text, bases[basis.SelectedIndex], string.IsNullOrWhiteSpace(qty.Text) ? null : PricingUi.Number(qty.Text, "适用数量"), conditions.Text, tax.Text, string.IsNullOrWhiteSpace(moq.Text) ? null : PricingUi.Number(moq.Text, "最低起订量"), EditorForm.DateValue(valid), string.IsNullOrWhiteSpace(original.Text) ? provenance.Text : original.Text, (EditorForm.DateValue(date) ?? DateOnly.FromDateTime(DateTime.Today)), "", "", estimated.Checked ? UnitTrust.Estimated : UnitTrust.Confirmed, messageId, "") { Scope = new SupplierPriceScope((string)qtyUnit.SelectedItem, trust, EditorForm.DateValue(date), "SP-1.0") };
             // Re-applies the historical trust in case "estimated" was unticked by hand without the
             // verification box being ticked.
-            if (historical && !verifyHistorical.Checked) evidence = evidence with { Trust = UnitTrust.Historical };
+            if (historical && !verifyHistorical.Checked) evidence = evidence with { Trust = UnitTrust.Estimated };
             // The planned-quantity path passes the order revision read when the form opened.
             Saved = plan.Checked ? s.PricingExperience.SaveSupplierWithPlannedQuantity(evidence, offerId, currentOrder.Revision) : s.PricingExperience.SaveSupplier(evidence, true, offerId);
             if (weightConfirm.Checked) s.PricingExperience.ConfirmWeightCandidate(order, item, Saved.Id, candidate!, true, evidence.Date);

@@ -8,4 +8,4 @@ public enum WorkspaceLayoutKind { Single, SideBySide, MessageAnalysis, Compariso
 /// <summary>
 /// Evidence tiers are ordered from plain records up to formal actions.
 /// </summary>
-public enum WorkspaceEvidenceTier { OrdinaryRecord, ImportantInformation, FormalAction }
+public enum WorkspaceEvidenceTier { OrdinaryRecord, EvidenceCandidate, ImportantInformation, FormalAction }

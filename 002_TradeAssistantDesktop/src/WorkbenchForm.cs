@@ -104,13 +104,13 @@ public sealed class WorkbenchForm : Form
             {
                 var recommendation = session.Orders.Recommend(order.Id);
                 var waiting = session.Orders.Todos(order.Id).Where(t => !t.SourceKey.StartsWith("node:")).ToArray();
-                var completed = order.Status is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Failed;
-                if (label == "现在需要处理" && (!completed || recommendation.Node?.Status == NodeStatus.Blocked || (recommendation.Node is null && !waiting.Any(t => session.Orders.TodoCategory(t) == label)))) continue;
+                var completed = order.Status is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled;
+                if (label == "现在需要处理" && (!completed || recommendation.Node?.Status == NodeStatus.BLOCKED || (recommendation.Node is null && !waiting.Any(t => session.Orders.TodoCategory(t) == label)))) continue;
                 if (label == "正在等待" && (!completed || !waiting.Any(t => t.Status == TodoStatus.Waiting))) continue;
                 if (label == "以后需要提前准备" && (!completed || !waiting.Any(t => session.Orders.TodoCategory(t) == label))) continue;
-                if (label == "有问题" && (!completed || (recommendation.Node?.Status != NodeStatus.Blocked
+                if (label == "有问题" && (!completed || (recommendation.Node?.Status != NodeStatus.BLOCKED
                     && !waiting.Any(t => session.Orders.TodoCategory(t) == label)))) continue;
-                var message = label == "有问题" && recommendation.Node?.Status != NodeStatus.Blocked ? waiting.First(t => session.Orders.TodoCategory(t) == label).Title
+                var message = label == "有问题" && recommendation.Node?.Status != NodeStatus.BLOCKED ? waiting.First(t => session.Orders.TodoCategory(t) == label).Title
                     : label == "以后需要提前准备" ? "建议提前准备：" + waiting.First(t => session.Orders.TodoCategory(t) == label).Title
                     : label == "正在等待" ? string.Join("、", waiting.Where(t => t.Status == TodoStatus.Waiting).Select(t => "等待" + (session.Orders.Guidance(order.Id).Responsibilities.FirstOrDefault(r => r.Id == t.ResponsibilityId)?.Name ?? "确认"))) + "——暂时无需操作"
                     : recommendation.Message;
@@ -121,9 +121,9 @@ public sealed class WorkbenchForm : Form
             // a status message.
             string SelectedId() { if (list.SelectedItems.Count != 1) throw new InvalidOperationException("请先选择一笔业务。"); return (string)list.SelectedItems[0].Tag!; }
             var actions = new FlowLayoutPanel { AutoSize = true }; pageLayout.Controls.Add(actions, 0, 1);
-            FlowUi.Button(actions, "继续", "continue", () => { if ((label == "正在等待" || label == "以后需要提前准备") || (label == "有问题" && (!session.Orders.Recommend(SelectedId()).Node?.Status.Equals(NodeStatus.Blocked) ?? true)) || session.Orders.Recommend(SelectedId()).Node is null) { using var todoForm = new TodoCenterForm(session, SelectedId(), label == "正在等待"); WorkspaceAdapter.ShowWorkspace(todoForm, this); } else FlowUi.Continue(this, session, SelectedId(), true); RefreshOrders(); });
+            FlowUi.Button(actions, "继续", "continue", () => { if ((label == "正在等待" || label == "以后需要提前准备") || (label == "有问题" && (!session.Orders.Recommend(SelectedId()).Node?.Status.Equals(NodeStatus.BLOCKED) ?? true)) || session.Orders.Recommend(SelectedId()).Node is null) { using var todoForm = new TodoCenterForm(session, SelectedId(), label == "正在等待"); WorkspaceAdapter.ShowWorkspace(todoForm, this); } else FlowUi.Continue(this, session, SelectedId(), true); RefreshOrders(); });
             FlowUi.Button(actions, "查看全景 / 等待事项", "overview", () => { using var form = new OrderOverviewForm(session, SelectedId()); WorkspaceAdapter.ShowWorkspace(form, this); RefreshOrders(); });
-            list.DoubleClick += (_, _) => { try { if ((label == "正在等待" || label == "以后需要提前准备") || (label == "有问题" && (!session.Orders.Recommend(SelectedId()).Node?.Status.Equals(NodeStatus.Blocked) ?? true)) || session.Orders.Recommend(SelectedId()).Node is null) { using var form = new TodoCenterForm(session, SelectedId(), label == "正在等待"); WorkspaceAdapter.ShowWorkspace(form, this); } else FlowUi.Continue(this, session, SelectedId(), true); RefreshOrders(); } catch (Exception error) { status.Text = error.Message; } };
+            list.DoubleClick += (_, _) => { try { if ((label == "正在等待" || label == "以后需要提前准备") || (label == "有问题" && (!session.Orders.Recommend(SelectedId()).Node?.Status.Equals(NodeStatus.BLOCKED) ?? true)) || session.Orders.Recommend(SelectedId()).Node is null) { using var form = new TodoCenterForm(session, SelectedId(), label == "正在等待"); WorkspaceAdapter.ShowWorkspace(form, this); } else FlowUi.Continue(this, session, SelectedId(), true); RefreshOrders(); } catch (Exception error) { status.Text = error.Message; } };
             if (list.Items.Count == 0) actions.Controls.Add(FlowUi.Label("这里暂时没有事项。", 10));
         }
         // All five pages are rebuilt every time, so a previous index of 0 to 4 is still valid. It

@@ -16,7 +16,7 @@ public sealed class QuantityUnitReviewForm : EditorForm
         var source=Input("核对说明","unitMappingSource","用户核对当前产品的单位含义");
         // Trust follows the checkbox at the moment Map runs: unchecked gives Candidate, so saving
         // without ticking keeps the mapping unconfirmed.
-        QuantityUnitMap Map(RequirementEvidence fact,BusinessUnitChoice choice,TextBox factor)=>new(fact.Unit,choice.Code,PricingUi.Number(factor.Text,"单位对应数量"),confirmed.Checked?UnitTrust.UserConfirmed:UnitTrust.Candidate,source.Text);
+        QuantityUnitMap Map(RequirementEvidence fact,BusinessUnitChoice choice,TextBox factor)=>new(fact.Unit,choice.Code,PricingUi.Number(factor.Text,"单位对应数量"),confirmed.Checked?UnitTrust.Confirmed:UnitTrust.Pending,source.Text);
         // Preview builds a throwaway review marked "预览" so the user sees the comparison before
         // saving; any ArgumentException (no unit chosen, non-positive or unparsable factor)
         // becomes a prompt instead of an error dialog.
@@ -56,20 +56,20 @@ public sealed class QuotationChecklistForm : EditorForm
             // Only a present quantity can be confirmed or estimated; null is reported as missing
             // whatever its status says.
             var decided=item.Quantity is decimal q;
-            Check(item.Name+" · 数量",decided?(item.QuantityStatus==QuantityStatus.Confirmed?"✓ 已确认：":"🟡 预估 / 待确认：")+item.Quantity+" "+item.Unit:"⚠ 缺失：尚未提供数量","lines");}
+            Check(item.Name+" · 数量",decided?(item.QuantityStatus==InformationStatus.CONFIRMED?"✓ 已确认：":"🟡 预估 / 待确认：")+item.Quantity+" "+item.Unit:"⚠ 缺失：尚未提供数量","lines");}
         // Matching and supplier-price evidence for the accepted/current supplier version.
         var quote=v==null?null:s.Negotiation.Quotes(order).SingleOrDefault(x=>x.QuoteId==v.Version.Id);
         var solution=quote==null?null:s.Negotiation.Get(order,quote.SolutionId,quote.SolutionVersion);
         if(solution==null)Check("厂家价格与单位对应","⚠ 待确认：本版尚未绑定厂家方案，请核对当前采用的产品和厂家报价。","matching");
-        else{var limitedProposal=solution.Origin==SolutionOrigin.RawSupplier&&solution.Uncertainties.Any(u=>u.Field=="Proposal");
-            var matches=s.Negotiation.Match(solution,SpecStage.FactOnly,limitedProposal);
+        else{var limitedProposal=solution.Origin==SolutionOrigin.Alternative&&solution.Uncertainties.Any(u=>u.Field=="Proposal");
+            var matches=s.Negotiation.Match(solution,SpecStage.BeforeQuote,limitedProposal);
         // Single throws if the matched offer version is absent or duplicated, so matching and
         // offers must agree.
         foreach(var match in matches){var offer=s.Matching.Offers(order).Single(o=>o.Id==match.ProposalId&&o.Version==match.ProposalVersion);
             var product=request.Items.Single(i=>i.Id==offer.ItemId).Name;
-            foreach(var row in match.Rows.Where(r=>r.Field=="Quantity")) Check(product+" · 单位对应",row.Status switch{MatchStatus.Confirmed=>"✓ 已确认匹配",MatchStatus.NotApplicable=>"○ 不适用",MatchStatus.ProposalOnly=>"🟡 方案待确认",MatchStatus.Conflict=>"🔴 存在冲突",_=>"⚠ 待确认"}+"\n客户："+row.Customer+"\n厂家："+row.Supplier+"\n"+row.Why,"matching");
+            foreach(var row in match.Rows.Where(r=>r.Field=="Quantity")) Check(product+" · 单位对应",row.Status switch{MatchStatus.Equal=>"✓ 已确认匹配",MatchStatus.NotApplicable=>"○ 不适用",MatchStatus.Proposed=>"🟡 方案待确认",MatchStatus.Conflict=>"🔴 存在冲突",_=>"⚠ 待确认"}+"\n客户："+row.Customer+"\n厂家："+row.Supplier+"\n"+row.Why,"matching");
             var price=s.PricingExperience.SupplierPrices(order).SingleOrDefault(p=>p.Id==offer.PriceId);var money=product+" · 厂家价格";
-            if(price!=null)Check(money,(price.Trust==UnitTrust.UserConfirmed?"✓ 已确认来源：":"🟡 预估 / 待确认：")+price.Price+" "+price.Currency+" / "+price.Basis.Per+" "+price.Basis.Unit+"\n适用数量："+(price.Quantity?.ToString()??"厂家尚未说明")+"；数量适用条件"+(price.Scope?.QuantityTrust==UnitTrust.UserConfirmed?"已核对":"仍待确认"),"matching");
+            if(price!=null)Check(money,(price.Trust==UnitTrust.Confirmed?"✓ 已确认来源：":"🟡 预估 / 待确认：")+price.Price+" "+price.Currency+" / "+price.Basis.Per+" "+price.Basis.Unit+"\n适用数量："+(price.Quantity?.ToString()??"厂家尚未说明")+"；数量适用条件"+(price.Scope?.QuantityTrust==UnitTrust.Confirmed?"已核对":"仍待确认"),"matching");
             else Check(money,"⚠ 缺失：方案未绑定厂家价格","matching");}}
         // Costs, unit basis and exclusions.
         var catalog=s.Pricing.Catalog().Categories;
@@ -87,17 +87,17 @@ public sealed class QuotationChecklistForm : EditorForm
             // shares 40 and 60 give 100.
             var subtotal=val is {Length:>0}?"\n本版核算小计："+val.Sum(a=>a.Share)+" "+v!.Version.Internal.Result.Currency:"";
             // An amount with Missing certainty still shows as unknown.
-            Check(catalog.FirstOrDefault(c=>c.Code==cost.Category)?.Name??"其他费用",cost.Included?(cost.Amount is decimal a&&cost.Certainty!=CostCertainty.Missing?(cost.Certainty==CostCertainty.UserConfirmed?"✓ 已确认：":"🟡 预估：")+cost.Amount+" "+cost.Currency+" · "+unit+subtotal:"⚠ 待确认：金额未知"):"○ 不适用 / 不纳入："+cost.ExclusionReason,"pricing");}
+            Check(catalog.FirstOrDefault(c=>c.Code==cost.Category)?.Name??"其他费用",cost.Included?(cost.Amount is decimal a&&cost.Certainty!=CostCertainty.Unknown?(cost.Certainty==CostCertainty.Actual?"✓ 已确认：":"🟡 预估：")+cost.Amount+" "+cost.Currency+" · "+unit+subtotal:"⚠ 待确认：金额未知"):"○ 不适用 / 不纳入："+cost.ExclusionReason,"pricing");}
         // Quotation conditions disclose their confirmation state; this is not
         // a second save path and does not persist a provisional package.
-        var doc=v==null?null:s.Documents.List(order).Where(d=>d.Type==DocumentType.Quotation&&d.QuoteId==v.Version.Id&&d.State!=DocumentState.Superseded).OrderByDescending(d=>d.Version).FirstOrDefault();
+        var doc=v==null?null:s.Documents.List(order).Where(d=>d.Type==DocumentType.Quotation&&d.QuoteId==v.Version.Id&&d.State!=DocumentState.VOID).OrderByDescending(d=>d.Version).FirstOrDefault();
         // Conditions come from the newest non-superseded quotation document for this version;
         // without one they are prepared on the fly and never stored.
         var opt=doc?.Options??QuotationConditionPresentation.Prepare(s,solution,false);
         foreach(var (caption,raw) in new[]{("包装",opt.Packing),("交期",opt.Delivery),("付款条件",opt.Payment)}){
             var kind=caption;
             if(string.IsNullOrWhiteSpace(raw))Check(kind,"⚠ 缺失：尚未填写；可在报价文件条件页补充。","quotation");
-            else Check(kind,(doc?.State is DocumentState.Review or DocumentState.Final?"✓ 已核对文件条件（其中约定的预估 / 待确认说明仍适用）：":"⚠ 已有条件草稿，正式发布前需核对：")+raw,"quotation");}
+            else Check(kind,(doc?.State is DocumentState.REVIEWED or DocumentState.FINAL?"✓ 已核对文件条件（其中约定的预估 / 待确认说明仍适用）：":"⚠ 已有条件草稿，正式发布前需核对：")+raw,"quotation");}
         Check("贸易条件",string.IsNullOrWhiteSpace(input.TradeTerm)?"⚠ 缺失：尚未选择贸易条件。":(input.ScopeConfirmed?"✓ 已核对费用范围：":"⚠ 费用范围待确认：")+input.TradeTerm+" "+input.NamedPlace,"pricing");
         if(v!=null){
             foreach(var e in v.Version.Internal.Result.Errors)Check("核算检查","🔴 "+e,"pricing");

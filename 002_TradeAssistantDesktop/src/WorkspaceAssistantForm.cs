@@ -11,15 +11,15 @@ public sealed class WorkspaceAssistantForm:Form {
   line("需要帮助？"); FlowUi.Button(body,"＋ 粘贴消息","assistantPaste",paste); FlowUi.Button(body,"？ 看不懂这一项","assistantExplain",()=>why.Visible=!why.Visible); body.Controls.Add(why);
   FlowUi.Button(body,"✦ 不知道怎么选","assistantChoose",()=>choice.Visible=!choice.Visible); body.Controls.Add(choice);
   // Only the first open task's title is shown, with a total count of open tasks.
-  IReadOnlyList<GuidedTodo> todosValue=s.Orders.Todos(order); GuidedTodo[] current=todosValue.Where(t=>t.Status==TodoStatus.Open).ToArray();
+  IReadOnlyList<GuidedTodo> todosValue=s.Orders.Todos(order); GuidedTodo[] current=todosValue.Where(t=>t.Status==TodoStatus.Now).ToArray();
   if(current.Length!=0){line("● 需要我处理（"+current.Length+"）");line(current[0].Title);FlowUi.Button(body,"继续当前待办","assistantTodos",todos);}
   // A question is listed while a reply is still awaited or received replies remain to check.
   QuestionSet[] questions=s.SmartAssist.Questions(order).Where(q=>{ReplyProgress p=s.Communication.Progress(order,q.Id);return p.Waiting||p.ToReview.Length!=0;}).ToArray(); if(questions.Length!=0)line("询问与回复");
   // At most four questions are shown. With no contact name, the role label is used. The first ten
   // characters of the timestamp are shown as the send date, so Utc must hold at least ten
   // characters.
-  foreach(QuestionSet q in questions.Take(4)){string who=string.IsNullOrWhiteSpace(q.Contact)?q.Role switch{MessageRole.Customer=>"客户",MessageRole.Manufacturer=>"厂家",MessageRole.Forwarder=>"货代",_=>"对方"}:q.Contact;bool received=s.Communication.Progress(order,q.Id).Received;line((received?"● 已收到":"◷ 等")+who+(received?"的回复":" · 已记录发送 "+q.Utc[..10]));var progress=s.Communication.Progress(order,q.Id);line(received?"还有 "+progress.ToReview.Length+" 项回复待核对。":"已询问 "+progress.Unanswered.Length+" 项；原询问保留在详情中。");FlowUi.Button(body,received?"继续核对"+who+"的回复":who+"回复了","assistantReply-"+q.Id,()=>reply(q));}
-  int later=todosValue.Count(t=>t.Status==TodoStatus.Snoozed);
+  foreach(QuestionSet q in questions.Take(4)){string who=string.IsNullOrWhiteSpace(q.Contact)?q.Role switch{MessageRole.Customer=>"客户",MessageRole.Supplier=>"厂家",MessageRole.Logistics=>"货代",_=>"对方"}:q.Contact;bool received=s.Communication.Progress(order,q.Id).Received;line((received?"● 已收到":"◷ 等")+who+(received?"的回复":" · 已记录发送 "+q.Utc[..10]));var progress=s.Communication.Progress(order,q.Id);line(received?"还有 "+progress.ToReview.Length+" 项回复待核对。":"已询问 "+progress.Unanswered.Length+" 项；原询问保留在详情中。");FlowUi.Button(body,received?"继续核对"+who+"的回复":who+"回复了","assistantReply-"+q.Id,()=>reply(q));}
+  int later=todosValue.Count(t=>t.Status==TodoStatus.Later);
   if(later>0)line("🟡 已记住 "+later+" 项后续确认；到需要时提醒。");
   // Only the two categories that need action now are kept, and at most three are listed.
   FutureView[] future=s.Readiness.Views(order).Where(v=>v.Category is "现在必须处理" or "建议现在准备").ToArray(); if(future.Length!=0){line("🟡 提前准备（"+future.Length+"）");foreach(FutureView v in future.Take(3))line(v.Category+"："+v.Requirement.Definition.Title);}

@@ -30,6 +30,7 @@ public class EditorForm : Form
     };
 
     protected Action? Commit;
+    protected FlowLayoutPanel Actions { get; } = new() { AutoSize = true };
     protected Func<bool>? ContinueWithoutClosing;
     protected Action? SaveFailed;
     public bool QuestionMode { get; private set; }
@@ -185,6 +186,7 @@ public class EditorForm : Form
         Field(label, box);
         return box;
     }
+    protected ComboBox Choice(string label, string name, string[] options) => Choice(label, name, options, options.FirstOrDefault()!);
     protected ComboBox Choice(string label, string name, string[] options, string selected)
     {
         var box = new ExplicitChoiceBox { Name = name, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -193,7 +195,7 @@ public class EditorForm : Form
         Field(label, box);
         return box;
     }
-    protected DateTimePicker DateInput(string label, string name, DateOnly? value)
+    protected DateTimePicker DateInput(string label, string name, DateOnly? value = null)
     {
         var picker = new DateTimePicker
         {
@@ -207,6 +209,9 @@ public class EditorForm : Form
         Field(label + "（未勾选=未知）", picker);
         return picker;
     }
+    protected DateTimePicker Date(string label, DateOnly? value = null) => DateInput(label, "", value);
+    protected void Add(string label, Control control) => Field(label, control);
+    protected void Complete(Action commit) => Commit = commit;
     protected static DateOnly? DateValue(DateTimePicker picker) =>
         picker.Checked ? DateOnly.FromDateTime(picker.Value) : null;
 
@@ -276,7 +281,8 @@ public class EditorForm : Form
     /// The layout is a 3-row table: hint, scrolling fields, then error text and buttons. Both
     /// pagers depend on this row order.
     /// </summary>
-    public EditorForm(string title, string hint = "填写完成后点击保存。未填写的资料可稍后补充。")
+    public EditorForm(string title, int width, int height) : this(title) => Size = new Size(width, height);
+    public EditorForm(string title = "", string hint = "填写完成后点击保存。未填写的资料可稍后补充。")
     {
         Text = title;
         Size = new Size(710, 620);
@@ -307,7 +313,7 @@ public class EditorForm : Form
             Padding = new Padding(22, 8, 22, 15),
         };
         buttonPanel.Controls.Add(ErrorLabel);
-        var actions = new FlowLayoutPanel { AutoSize = true };
+        var actions = Actions;
         actions.Controls.Add(SaveButton);
         var cancel = new Button { Text = "取消", AutoSize = true, MinimumSize = new Size(85, 38), DialogResult = DialogResult.Cancel };
         actions.Controls.Add(cancel);
@@ -401,7 +407,7 @@ public sealed class EnterpriseWizard : EditorForm
             EnglishName = english.Text,
             Phone = phone.Text,
             Email = email.Text,
-        });
+        }, session.Enterprise.GetProfile()?.Revision ?? 0);
     }
 
     private void SetStep(bool second)
@@ -428,9 +434,7 @@ public sealed class BankEditForm : EditorForm
         // A new account starts as reference-only, with the company's Chinese name as beneficiary.
         var data = account ?? new BankAccount
         {
-            Beneficiary = session.Enterprise.LoadProfile().ChineseName,
-            AddressConfidence = ConfidenceLevel.High,
-            NotesConfidence = ConfidenceLevel.Medium,
+            Beneficiary = session.Enterprise.GetProfile()?.Data.ChineseName ?? "",
             TestOnly = true,
         };
         var beneficiary = Input("受益人", "beneficiary", data.Beneficiary);
@@ -446,7 +450,7 @@ public sealed class BankEditForm : EditorForm
         {
             Text = "仅用于参考，未完成真实收款核对",
             Name = "testOnly",
-            Checked = data.TestOnly || (data.VerifiedOn is null && (data.InfoDate is null || DateOnly.FromDateTime(DateTime.Today).DayNumber - data.InfoDate.Value.DayNumber > 180)),
+            Checked = data.TestOnly,
         };
         // Check boxes go into column 1 with no caption, so SetFieldVisible finds no label for
         // these rows.

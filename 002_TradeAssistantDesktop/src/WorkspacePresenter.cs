@@ -52,12 +52,12 @@ public sealed class WorkspacePresenter(AppSession s)
     {
         var current = s.Readiness.Views(id).FirstOrDefault(v => v.Category == "现在必须处理");
         if (current != null) return new WorkspaceChoice(WorkspaceCatalog.FutureStage(current.Requirement), current.Requirement.Definition.Title, current.Requirement.Definition.Why, FutureId: current.Requirement.Id);
-        var blocking = s.Orders.Todos(id).Where(t => t.Status is not TodoStatus.Done and not TodoStatus.NotNeeded && s.Orders.TodoCategory(t) == "有问题").OrderByDescending(t => t.Blocking).ThenBy(t => t.Deadline).FirstOrDefault();
+        var blocking = s.Orders.Todos(id).Where(t => t.Status is not TodoStatus.Complete and not TodoStatus.Cancelled && s.Orders.TodoCategory(t) == "有问题").OrderByDescending(t => t.Blocking).ThenBy(t => t.Deadline).FirstOrDefault();
         if (blocking != null) return new WorkspaceChoice(WorkspaceCatalog.StageOf(blocking.NodeId), blocking.Title, blocking.Description, TodoId: blocking.Id);
         // The saved step is zero-based, so step 2 is shown as "第3/6步".
         if (PricingWizardForm.SavedStep(s, id) is int pricingStep) return new WorkspaceChoice(3, $"继续成本核算第{pricingStep + 1}/6步", "草稿和待确认费用均已保留；继续核算不代表正式报价已通过检查。", RouteKey: "pricing");
         var recommended = s.Orders.Recommend(id);
-        if (recommended.Node?.Status is NodeStatus.Blocked or NodeStatus.Waiting) return new WorkspaceChoice(WorkspaceCatalog.StageOf(recommended.Node.Definition.NodeId), recommended.Node.Definition.Name, recommended.Message, recommended.Node.Definition.NodeId);
+        if (recommended.Node?.Status is NodeStatus.BLOCKED or NodeStatus.WAITING) return new WorkspaceChoice(WorkspaceCatalog.StageOf(recommended.Node.Definition.NodeId), recommended.Node.Definition.Name, recommended.Message, recommended.Node.Definition.NodeId);
         int stage = recommended.Node == null ? 10 : WorkspaceCatalog.StageOf(recommended.Node.Definition.NodeId);
         // 后续动作是强约束：业务已成交后，不能因为 NodeId 没同步就退回报价界面。
         if (s.Shipments.List(id).Count() > 0) stage = Math.Max(stage, 9);
@@ -65,7 +65,7 @@ public sealed class WorkspacePresenter(AppSession s)
         else if (s.Inspection.Inspections(id).Length > 0) stage = Math.Max(stage, 8);
         else if (s.Fulfillment.Tasks(id).Length > 0) stage = Math.Max(stage, 7);
         else if (s.Baselines.Current(id) != null) stage = Math.Max(stage, 6);
-        else if (s.Pricing.Quotes(id).Any(q => q.Status is QuoteStatus.AcceptedByCustomer or QuoteStatus.SampleConfirmed or QuoteStatus.Confirmed)) stage = Math.Max(stage, 5);
+        else if (s.Pricing.Quotes(id).Any(q => q.Status is QuoteStatus.ACCEPTED)) stage = Math.Max(stage, 5);
         else if (s.Pricing.Quotes(id).Any()) stage = Math.Max(stage, 4);
         else if (s.Matching.Offers(id).Length > 0) stage = Math.Max(stage, s.Matching.Offers(id).Any(o => o.PriceId != null) ? 3 : 2);
         // Stage 1 is raised to 2 once the beginner flag is "yes" or any matched requirement
@@ -113,7 +113,7 @@ public sealed class WorkspacePresenter(AppSession s)
     public bool HasCompletedEvidence(string id, int stage) => stage switch
     {
         >= 1 and <= 5 => s.Baselines.Current(id) != null,
-        7 => s.Fulfillment.Tasks(id).Any(t => t.Status == SupplyStatus.Delivered) && s.Fulfillment.Tasks(id).All(t => t.Status is SupplyStatus.Delivered or SupplyStatus.Cancelled),
+        7 => s.Fulfillment.Tasks(id).Any(t => t.Status == SupplyStatus.Complete) && s.Fulfillment.Tasks(id).All(t => t.Status is SupplyStatus.Complete or SupplyStatus.Superseded),
         8 => s.Inspection.Cargo(id).Length > 0 && s.Inspection.ShippingBlock(id) == null,
         _ => false
     };

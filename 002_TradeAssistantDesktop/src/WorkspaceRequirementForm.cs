@@ -35,7 +35,7 @@ public sealed class WorkspaceRequirementForm:EditorForm
      "delivery"=>"交期","documents"=>"文件","compliance"=>"专业核验","sample"=>"样品",_=>"后续业务"}).Distinct())+"。先核对已有资料，没有依据时向对应方询问。",
     summary.Text,"请确认 "+items[product.SelectedIndex].Name+" 的"+selected.Chinese+"；如暂无要求，请确认是否需要厂家提供标准方案供选择。",
     MessageRole.Customer,(int)selected.Due<=1?"pricing_ready":(int)selected.Due<=2?"confirmation_ready":(int)selected.Due<=3?"goods_ready":"shipping_ready",
-    selected.Class==RequirementClass.Blocker,"needs",null,null),()=>{using var guided=new GuidedMatchFieldForm(s,order,items[product.SelectedIndex].Id,null,selected.Id);WorkspaceAdapter.ShowWorkspace(guided,this);},"");
+    selected.Class==RequirementClass.MustDetermine,"needs",null,null),()=>{using var guided=new GuidedMatchFieldForm(s,order,items[product.SelectedIndex].Id,null,selected.Id);WorkspaceAdapter.ShowWorkspace(guided,this);},"");
    WorkspaceAdapter.ShowWorkspace(card,this);
    RefreshSummary();
   });

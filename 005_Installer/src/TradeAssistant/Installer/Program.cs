@@ -45,9 +45,11 @@ static class Program
         for(var directory=new DirectoryInfo(root);directory!=null;directory=directory.Parent) if(directory.Exists&&(directory.Attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("安装位置不能经过链接。");
         UpgradeProtection.RejectLinks(root);
     }
+    // Mono has no Start menu folder (Programs is ""), so the shortcuts go to the desktop menu folder.
+    static string Programs=>Environment.GetFolderPath(Environment.SpecialFolder.Programs) is {Length:>0} p?p:Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"applications");
     static void Shortcuts(string root,string target,string data,bool remove)
     {
-        var dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),BetaIdentity.InstallName);
+        var dir=Path.Combine(Programs,BetaIdentity.InstallName);
         if(!remove)Directory.CreateDirectory(dir);
         foreach(var link in new[]{Path.Combine(dir,BetaIdentity.ShortcutName+".lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),BetaIdentity.ShortcutName+".lnk")})
         {
@@ -59,7 +61,7 @@ static class Program
         if(BetaIdentity.IsUiExperience)return;
         // Older shortcut names are removed only when they target this root. The UI build returns
         // earlier and leaves them alone.
-        foreach(var original in new[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"外贸业务助手.lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"外贸业务助手","外贸业务助手.lnk")})
+        foreach(var original in new[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"外贸业务助手.lnk"),Path.Combine(Programs,"外贸业务助手","外贸业务助手.lnk")})
             if(File.Exists(original)&&Within(ShellShortcut.Target(original),root))File.Delete(original);
     }
     [STAThread] static int Main(string[] args)
@@ -164,7 +166,7 @@ static class Program
             Directory.CreateDirectory(cacheRoot);
             // The cached uninstaller file name carries its own hash, so different installer builds
             // never overwrite each other's copy.
-            var source=Environment.ProcessPath!;string hash;using(var stream=File.OpenRead(source))hash=Convert.ToHexString(SHA256.HashData(stream));
+            var source=Assembly.GetEntryAssembly()!.Location;string hash;using(var stream=File.OpenRead(source))hash=Convert.ToHexString(SHA256.HashData(stream));
             var cachedUninstaller=Path.Combine(cacheRoot,"Uninstall-"+hash+".exe");
             // An existing cached copy must still match that hash; otherwise the install stops
             // before the registry and marker point at it.

@@ -11,17 +11,18 @@ public static class RunningApplication
     public static bool IsBusy(string root)
     {
         var folder=new TradeAssistant.Core.DataPaths(root).Runtime;if(!Directory.Exists(folder))return false;
-        try{using var _=new FileStream(Path.Combine(folder,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);return false;}catch(IOException){return true;}
+        try{using var file=new FileStream(Path.Combine(folder,"app.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);file.Lock(0,1);return false;}catch(IOException){return true;}
     }
     public static void EnsureClosed(string root,string? installedExecutable,Func<bool> consent,int waitMilliseconds=30000)
     {
         if(!IsBusy(root))return;
         if(!consent())throw new InvalidOperationException(BusyMessage);
         // Only processes whose main module path equals the installed executable are asked to
-        // close; access errors on other processes are ignored.
-        if(installedExecutable!=null)foreach(var process in Process.GetProcessesByName("TradeAssistant"))using(process)
+        // close (under Mono: a mono-sgen process that has it mapped); access errors on other
+        // processes are ignored.
+        if(installedExecutable!=null)foreach(var process in Process.GetProcessesByName("TradeAssistant").Concat(Process.GetProcessesByName("mono-sgen")))using(process)
         {
-            try{if(string.Equals(process.MainModule?.FileName,Path.GetFullPath(installedExecutable),StringComparison.OrdinalIgnoreCase))process.CloseMainWindow();}catch(System.ComponentModel.Win32Exception){}catch(InvalidOperationException){}
+            try{if(string.Equals(process.MainModule?.FileName,Path.GetFullPath(installedExecutable),StringComparison.OrdinalIgnoreCase)||File.Exists($"/proc/{process.Id}/maps")&&File.ReadLines($"/proc/{process.Id}/maps").Any(x=>x.EndsWith(" "+Path.GetFullPath(installedExecutable),StringComparison.Ordinal)))process.CloseMainWindow();}catch(System.ComponentModel.Win32Exception){}catch(InvalidOperationException){}catch(IOException){}catch(UnauthorizedAccessException){}
         }
         // Polls every 100 ms up to the wait, 30 s by default. If the lock is still held, it
         // throws, and nothing is installed or removed.
