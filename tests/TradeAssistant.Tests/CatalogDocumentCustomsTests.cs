@@ -2,12 +2,9 @@ using TradeAssistant.Core;
 
 namespace TradeAssistant.Tests;
 
-public sealed class CatalogDocumentCustomsTests : IDisposable
+public sealed class CatalogDocumentCustomsTests(TestSession t) : IClassFixture<TestSession>
 {
-    readonly string root = Path.Combine(Path.GetTempPath(), "ta-test-" + Guid.NewGuid().ToString("N"));
-    readonly AppSession s;
-    public CatalogDocumentCustomsTests() { s = new AppSession(root); s.Auth.InitializeAdministrator("admin", "Admin-Password-123"); if (s.Auth.CurrentUser == null) s.Auth.Login("admin", "Admin-Password-123"); }
-    public void Dispose() { s.Dispose(); try { Directory.Delete(root, true); } catch (IOException) { } }
+    readonly AppSession s = t.S;
     BusinessOrder Order() => s.Orders.Create(new OrderDraft { Country = "Germany", Items = [new OrderItem { Name = "杯子", Unit = "PCS", Quantity = 100, QuantityStatus = InformationStatus.CONFIRMED }] });
 
     [Fact]
