@@ -113,7 +113,7 @@ static class Program
                 // The data lock and backup must succeed before any file is removed; the lock is
                 // held until the method returns.
                 using var activeLock=UpgradeProtection.LockAndBackup(data);
-                using var lockFile=new FileStream(Path.Combine(installRoot,"install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+                using var lockFile=new FileStream(Path.Combine(installRoot,"install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);lockFile.Lock(0,1);
                 var versions=Directory.GetDirectories(Path.Combine(installRoot,"versions"));
                 // All versions are verified before any deletion, so a modified install stops
                 // uninstall with nothing removed.
@@ -144,7 +144,7 @@ static class Program
                 if(MessageBox.Show($"安装 {BetaIdentity.Display}\n程序：{installRoot}\n业务数据：{data}\n升级前自动备份并校验；备份失败将停止。","上拓外贸业务助手",MessageBoxButtons.OKCancel)!=DialogResult.OK)return 0;
             }
             Directory.CreateDirectory(installRoot);
-            using var installLock=new FileStream(Path.Combine(installRoot,"install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+            using var installLock=new FileStream(Path.Combine(installRoot,"install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);installLock.Lock(0,1);
             // The install lock is taken before closing the app and backing up, so two installers
             // cannot run on the same root.
             CloseApplication();
