@@ -47,7 +47,7 @@ public sealed class DealTermsForm:EditorForm {public DealTerms Result{get;privat
             // account, and an account no longer listed falls back to it.
             var banks=s.Banks.ListApproved().Where(b=>b.Currency==terms.Currency).ToArray();string Label(BankAccount b)=>b.Beneficiary+" / "+b.Currency+" / "+b.AccountNumber;var chosen=banks.FirstOrDefault(b=>b.Id==terms.BankId);var bank=Choice("收款账户","dealBank",new[]{"暂不指定"}.Concat(banks.Select(Label)).ToArray(),chosen is null?"暂不指定":Label(chosen));
             var quality=Input("质量依据","dealQuality",terms.Quality,true);var inspection=Input("验货约定","dealInspection",terms.Inspection,true);var other=Input("其他成交条件","dealOther",terms.Other,true);
-            DealTerms Current(){var b=bank.SelectedIndex>0?banks[bank.SelectedIndex-1]:null;return terms with{Payment=payment.Text,PaymentSchedule=schedule,Quality=quality.Text,Inspection=inspection.Text,Other=other.Text,BankId=b?.Id!,BankVersion=b?.Revision};}
+            DealTerms Current(){var b=bank.SelectedIndex>0?banks[bank.SelectedIndex-1]:null;return terms with{Payment=payment.Text,PaymentSchedule=schedule,Quality=quality.Text,Inspection=inspection.Text,Other=other.Text,BankId=b?.Id??"",BankVersion=b?.Revision};}
             // The plan form works on the terms as currently filled in; its amounts and the payment
             // text it derives from the plan replace those shown here.
             FlowUi.Button(plan,"按比例设置付款计划","dealPaymentPlan",()=>{using var f=new DealPaymentForm(s,Current());if(WorkspaceAdapter.ShowWorkspace(f,this)!=DialogResult.OK)return;schedule=f.Result.PaymentSchedule;payment.Text=f.Result.Payment;});

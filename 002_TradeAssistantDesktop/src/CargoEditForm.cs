@@ -5,7 +5,7 @@ public CargoEditForm(AppSession s,string order):base("确认实际包装","每�
   // Packaging is always tied to the latest inspection, and confirming without any inspection fails
   // here.
   var i=s.Inspection.Inspections(order).LastOrDefault()??throw new InvalidOperationException("请先验货。");var old=s.Inspection.Cargo(order).LastOrDefault();
-  var rows=new DataGridView{Name="cargoPackages",Height=180,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells};foreach(var h in new[]{"编号","父编号（可空）","包装类型","件数","单包装净重","单包装毛重","重量单位 G/KG/TON","长","宽","高","尺寸单位 mm/cm/m"})rows.Columns.Add(h,h);
+  var rows=new DataGridView{Name="cargoPackages",Height=180};foreach(var h in new[]{"编号","父编号（可空）","包装类型","件数","单包装净重","单包装毛重","重量单位 G/KG/TON","长","宽","高","尺寸单位 mm/cm/m"})rows.Columns.Add(h,h);rows.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells;
   // A new record starts with one placeholder carton so the grid is never empty.
   if(old!=null)foreach(var p in old.Packages)rows.Rows.Add(p.Id,p.ParentId??"",p.Type,p.Count,p.Net,p.Gross,p.WeightUnit,p.Length,p.Width,p.Height,p.LengthUnit);else rows.Rows.Add("P1","","纸箱 Carton",1,0,0,"KG",1,1,1,"m");Field("包装结构（类型可自行填写）",rows);
   var contents=new DataGridView{Name="cargoContents",Height=120,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill};contents.Columns.Add("package","包装编号");var prod=new DataGridViewComboBoxColumn{HeaderText="产品"};prod.Items.AddRange(i.Baseline.Terms.Lines.Select(l=>l.Name+" / "+l.Id[..6]).Cast<object>().ToArray());contents.Columns.Add(prod);contents.Columns.Add("quantity","每包装数量（订单单位）");

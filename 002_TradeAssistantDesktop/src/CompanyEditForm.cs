@@ -3,7 +3,8 @@ using TradeAssistant.Core;namespace TradeAssistant.Desktop;
 public sealed class CompanyEditForm:EditorForm
 {
  /// <summary>
- /// Each section button saves only its own fields, applied to the data as loaded.
+ /// Each section button saves only its own fields, applied to the data as last saved in this window;
+ /// 保存 saves every field.
  /// </summary>
  public CompanyEditForm(AppSession session,EnterpriseRecord record):base("公司资料","资料作为固定文件年月目录下的快照保存；资质文件会保存并计算校验值。")
  {
@@ -14,7 +15,7 @@ public sealed class CompanyEditForm:EditorForm
   var person=Input("法定代表人","enterpriseLegalRepresentative",data.LegalRepresentative);
   var saveScreen=new FlowLayoutPanel{AutoSize=true};
   FlowUi.Button(saveScreen,"只保存工商登记情况","saveCompannBasicData",()=>
-   session.Enterprise.SaveProfile(data with{ChineseName=cn.Text,EnglishName=en.Text,CreditCode=code.Text,LegalRepresentative=person.Text},record.Revision));
+   record=session.Enterprise.SaveProfile(record.Data with{ChineseName=cn.Text,EnglishName=en.Text,CreditCode=code.Text,LegalRepresentative=person.Text},record.Revision));
   Add("保存本页",saveScreen);
   var phone=Input("电话","enterprisePhone",data.Phone);
   var email=Input("邮箱","enterpriseEmail",data.Email);
@@ -22,7 +23,7 @@ public sealed class CompanyEditForm:EditorForm
   var address=Input("英文地址","enterpriseEnglishAddress",data.EnglishAddress);
   var saveScreenTwo=new FlowLayoutPanel{AutoSize=true};
   FlowUi.Button(saveScreenTwo,"只保存联系情况","saveCompannContactData",()=>
-   session.Enterprise.SaveProfile(data with{Phone=phone.Text,Email=email.Text,Website=web.Text,EnglishAddress=address.Text},record.Revision));
+   record=session.Enterprise.SaveProfile(record.Data with{Phone=phone.Text,Email=email.Text,Website=web.Text,EnglishAddress=address.Text},record.Revision));
   Add("联系情况",saveScreenTwo);
   var registered=Input("注册地址","enterpriseRegisteredAddress",data.RegisteredAddress);
   var scope=Input("经营范围","enterpriseBusinessScope",data.BusinessScope,true);
@@ -35,13 +36,14 @@ public sealed class CompanyEditForm:EditorForm
   term.SelectedIndexChanged+=(_,_)=>end.Enabled=term.Text=="截止日期";
   var saveScreenThree=new FlowLayoutPanel{AutoSize=true};
   FlowUi.Button(saveScreenThree,"只保存期限和经营范围","saveCompannTermsData",()=>
-   session.Enterprise.SaveProfile(data with{RegisteredAddress=registered.Text,BusinessScope=scope.Text,EstablishedDate=DateValue(start),BusinessTerm=term.Text,TermEnd=DateValue(end)},record.Revision));
+   record=session.Enterprise.SaveProfile(record.Data with{RegisteredAddress=registered.Text,BusinessScope=scope.Text,EstablishedDate=DateValue(start),BusinessTerm=term.Text,TermEnd=DateValue(end)},record.Revision));
   Add("期限",saveScreenThree);
   var notes=Input("备注","enterpriseNotes",data.Notes,true);
   var saveScreenFour=new FlowLayoutPanel{AutoSize=true};
   FlowUi.Button(saveScreenFour,"只保存备注","saveCompannOtherData",()=>
-   session.Enterprise.SaveProfile(data with{Notes=notes.Text},record.Revision));
+   record=session.Enterprise.SaveProfile(record.Data with{Notes=notes.Text},record.Revision));
   Add("备注",saveScreenFour);
+  Commit=()=>session.Enterprise.SaveProfile(record.Data with{ChineseName=cn.Text,EnglishName=en.Text,CreditCode=code.Text,LegalRepresentative=person.Text,Phone=phone.Text,Email=email.Text,Website=web.Text,EnglishAddress=address.Text,RegisteredAddress=registered.Text,BusinessScope=scope.Text,EstablishedDate=DateValue(start),BusinessTerm=term.Text,TermEnd=DateValue(end),Notes=notes.Text},record.Revision);
  }
 }
 /// <summary>Choice lists for company fields; BusinessTerms are the values EnterpriseService accepts.</summary>

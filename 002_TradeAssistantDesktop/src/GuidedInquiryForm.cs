@@ -24,7 +24,7 @@ public sealed class GuidedInquiryForm : EditorForm
             if (decoded.Length > 99) throw new ArgumentException("每笔业务最多100个产品。");
             extra.Clear();
             // Every decoded line is marked Known, whether or not it has a quantity.
-            extra.AddRange(decoded.Select(x => x with { QuantityStatus = InformationStatus.CONFIRMED }));
+            extra.AddRange(decoded.Select(x => x with { QuantityStatus = x.Quantity is null ? InformationStatus.UNKNOWN : InformationStatus.CONFIRMED }));
             added.Text = string.Join("\n", extra.Select(x => x.Name + " / " + (x.Quantity == null ? "数量待确认" : "约" + x.Quantity + " " + x.Unit)));
         };
         var addLine = new LinkLabel { Text = "＋ 添加另一个产品 / 型号", AutoSize = true, Name = "inquiryAddLine" };
@@ -49,7 +49,7 @@ public sealed class GuidedInquiryForm : EditorForm
             {
                 // The main product comes first, followed by the extra lines in the order they were
                 // added.
-                var created = new GuidedWorkflowCoordinator(s).CreateInquiry(new OrderDraft { IsTest = kind.SelectedIndex == 1, Country = country.Text, Progress = FlowLabels.Progress[1], Items = new[] { new OrderItem { Name = product.Text, Quantity = qv, Unit = unit.Code, QuantityStatus = InformationStatus.CONFIRMED } }.Concat(extra).ToArray() }, source.Text);
+                var created = new GuidedWorkflowCoordinator(s).CreateInquiry(new OrderDraft { IsTest = kind.SelectedIndex == 1, Country = country.Text, Progress = FlowLabels.Progress[1], Items = new[] { new OrderItem { Name = product.Text, Quantity = qv, Unit = unit.Code, QuantityStatus = qv is null ? InformationStatus.UNKNOWN : InformationStatus.CONFIRMED } }.Concat(extra).ToArray() }, source.Text);
                 CreatedOrder = created;
             }
         };
@@ -73,7 +73,7 @@ public sealed class InquiryExtraLineForm : EditorForm
             // system settings.
             decimal? qv = string.IsNullOrWhiteSpace(qty.Text) ? null : decimal.Parse(qty.Text, System.Globalization.CultureInfo.InvariantCulture);
             if (qv is <= 0) throw new ArgumentException("数量须大于零，未知可以留空。");
-            Value = new OrderItem { Name = name.Text, Quantity = qv, Unit = unit.Code, QuantityStatus = InformationStatus.CONFIRMED };
+            Value = new OrderItem { Name = name.Text, Quantity = qv, Unit = unit.Code, QuantityStatus = qv is null ? InformationStatus.UNKNOWN : InformationStatus.CONFIRMED };
         };
     }
 }

@@ -7,7 +7,7 @@ public sealed partial class InspectionEditForm:EditorForm{
     // Without an earlier inspection the baseline comes from Acceptance; once one exists, later
     // rounds keep that inspection's baseline.
     var old=inspections.LastOrDefault();var baseline=old?.Baseline??s.Baselines.Current(order)?.Data??throw new InvalidOperationException("请先确认成交条件。");
-    var q=new DataGridView{Name="inspectionQuantities",Height=180};q.Columns.Add("product","产品");foreach(var c in new[]{"生产完成","合格","不合格","待处理","差异原因"})q.Columns.Add(c,c);
+    var q=new DataGridView{Name="inspectionQuantities",Height=180,AllowUserToAddRows=false};q.Columns.Add("product","产品");foreach(var c in new[]{"生产完成","合格","不合格","待处理","差异原因"})q.Columns.Add(c,c);
     // Remaining = min(completed open supply, ordered) minus the largest quantity any past
     // inspection covered, e.g. min(120,100)-40 = 60. Lines with nothing left are hidden on a first
     // inspection but kept when re-recording.

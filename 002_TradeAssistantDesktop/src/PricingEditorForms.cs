@@ -22,7 +22,7 @@ public sealed class CostItemForm:EditorForm
     var product=Choice("属于哪个产品","costProduct",products,current.ItemId==null?products[0]:products.ElementAtOrDefault(Array.FindIndex(input.Products,p=>p.ItemId==current.ItemId)+1)??products[0]);
     // The label order must match the AllocationMethod enum values, because the enum is cast to an
     // index here and back in Commit.
-    var allocation=Choice("共同费用怎样分摊","allocation",new[]{"尚未选择","各产品行平均分摊","人工权重","按各行直接成本比例"},new[]{"尚未选择","各产品行平均分摊","人工权重","按各行直接成本比例"}[(int)current.Allocation]);
+    var allocation=Choice("共同费用怎样分摊","allocation",new[]{"尚未选择","各产品行平均分摊","人工权重","按各行直接成本比例","按分摊前销售额比例"},new[]{"尚未选择","各产品行平均分摊","人工权重","按各行直接成本比例","按分摊前销售额比例"}[(int)current.Allocation]);
     var amount=Input(input.Precision==null?"金额（未知可留空）":"金额（采购按采购基数，其他逐件费按基础单位）","costAmount",current.Amount?.ToString()??"");
     var currency=Choice("费用币种","costCurrency",catalog.Currencies.Select(c=>c.Code).ToArray(),current.Currency);
     var basis=Choice("这笔金额表示","costBasis",new[]{"整项总费用","每个原始单位成本"},current.Basis==CostBasis.Total?"整项总费用":"每个原始单位成本");

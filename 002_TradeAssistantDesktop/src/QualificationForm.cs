@@ -5,8 +5,9 @@ public sealed class QualificationForm:EditorForm
  /// <summary>
  /// Edits one qualification certificate together with the files attached to it.
  /// </summary>
- public QualificationForm(AppSession session,Qualification data):base("公司资质","报关专用证书要与本司编码证据一致，并随文件文件层级保留。")
+ public QualificationForm(AppSession session,Qualification? data):base("公司资质","报关专用证书要与本司编码证据一致，并随文件文件层级保留。")
  {
+  data??=new();
   var attachments=new List<string>();var files=new ListBox{Height=90};
   var add=new Button{Text="选择证书文件",AutoSize=true};
   add.Click+=(_,_)=>{using var dialog=new OpenFileDialog{Filter="资质文件|*.png;*.jpg;*.jpeg;*.pdf"};

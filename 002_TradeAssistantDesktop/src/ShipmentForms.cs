@@ -11,7 +11,7 @@ namespace TradeAssistant.Desktop;
 /// </summary>
 internal sealed class ShipmentPackingEditor
 {
-    private readonly DataGridView rows = new() { Name = "shipmentPackages", Height = 180, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells };
+    private readonly DataGridView rows = new() { Name = "shipmentPackages", Height = 180 };
     private readonly DataGridView contents = new() { Name = "shipmentContents", Height = 150, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
     private readonly DealLine[] products;
     public Control Rows => rows;
@@ -19,7 +19,7 @@ internal sealed class ShipmentPackingEditor
     public ShipmentPackingEditor(ShipmentPacking[] values, DealLine[] products)
     {
         this.products = products;
-        foreach (var c in new[] { "本批包装编号", "父包装编号", "来源包装编号", "类型", "件数", "单件净重KG", "单件毛重KG", "长m", "宽m", "高m" }) rows.Columns.Add(c, c);
+        foreach (var c in new[] { "本批包装编号", "父包装编号", "来源包装编号", "类型", "件数", "单件净重KG", "单件毛重KG", "长m", "宽m", "高m" }) rows.Columns.Add(c, c); rows.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
         contents.Columns.Add("package", "本批包装编号");
         // Product cells hold the text "name / first six characters of id". Read matches products
         // back by this exact string, so both places must build it the same way. Two products with

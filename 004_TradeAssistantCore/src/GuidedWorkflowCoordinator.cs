@@ -200,6 +200,7 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
                 Category = "freight",
                 Amount = t.Value,
                 Currency = t.Key,
+                Basis = CostBasis.Total,
                 Certainty = CostCertainty.Estimated,
                 Source = $"货代询价 {q.Id} V{q.Version} / {q.Source}",
                 Date = q.Date,

@@ -296,7 +296,7 @@ public sealed class MatchingService
             {
                 throw new ArgumentException("附件来源需要选择原始附件。");
             }
-            if ((e.Kind is RequirementSourceKind.OrderMapping or RequirementSourceKind.SmartAssist) && e.MessageId is null)
+            if (e.Kind == RequirementSourceKind.SmartAssist && e.MessageId is null)
             {
                 throw new ArgumentException("沟通来源需要关联原始消息。");
             }
