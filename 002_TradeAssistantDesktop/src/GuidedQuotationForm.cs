@@ -217,7 +217,7 @@ public sealed class GuidedQuotationForm : Form
         // The chosen document is kept in a field across reloads, so a draft created here or from a
         // newer template stays selected. When nothing is chosen yet, the highest-version
         // non-archived quote document for this quote version is used.
-        document??=s.Documents.List(order).Where(d=>d.QuoteId==q.Version.Id&&d.Type==DocumentType.Quotation&&d.State!=DocumentState.SENT).OrderByDescending(d=>d.Version).FirstOrDefault()?.Id;
+        document??=s.Documents.List(order).Where(d=>d.QuoteId==q.Version.Id&&d.Type==DocumentType.Quotation&&d.State!=DocumentState.VOID).OrderByDescending(d=>d.Version).FirstOrDefault()?.Id;
         if(document==null){
             Action(page,"补充文件条件并准备报价单","guidedQuoteCreate",delegate{
                 using var form=new DocumentOptionsForm(s,QuotationConditionPresentation.Prepare(s,solution,proposed),true);
