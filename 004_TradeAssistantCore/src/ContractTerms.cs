@@ -20,7 +20,7 @@ public sealed record ProcurementTerms
     /// </summary>
     public string[] SampleIds { get; init; } = [];
     public ContractEvidence[] Attachments { get; init; } = [];
-    public string ReviewedModuleId { get; init; } = "";
+    public string? ReviewedModuleId { get; init; }
     public string ConfirmationEvidence { get; init; } = "";
 }
 
