@@ -193,6 +193,10 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
         Assert.Equal(new[] { 1000m, 2500m }, s.Contracts.CreatePurchaseTasks(order, supplier).Select(x => x.Quantity));
         var oc = s.Contracts.OrderConfirmation(order, "en");
         Assert.Equal(DocumentType.OrderConfirmation, oc.Type); Assert.StartsWith("7560", oc.Snapshot.Fields["QUOTE.TOTAL"]);
+        // The supplier's invoice for this purchase contract (route future); the same paper is registered once.
+        var invoice = s.Readiness.SaveInvoice(new ProcurementInvoice("", 0, order, "宁波保温杯厂34", "INV-001", Today, 45000m, "CNY", supplier, p.Id, p.Lines.Select(l => l.ItemId).ToArray(), null!, [po], FutureState.Confirmed, "发票原件已核对", "", ""));
+        Assert.Equal(invoice.Id, Assert.Single(s.Readiness.Invoices(order)).Id);
+        Assert.Throws<InvalidOperationException>(() => s.Readiness.SaveInvoice(invoice with { Id = "", Version = 0 }));
     }
 
     [Fact]
