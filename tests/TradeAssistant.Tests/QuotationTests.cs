@@ -221,4 +221,34 @@ public sealed class QuotationTests(TestSession t) : IClassFixture<TestSession>
         Assert.Single(s.SmartAssist.Questions(o.Id), x => x.Questions.Any(k => k.Text == $"请确认报价单 {d.Number}，或提出需要调整的条件。"));
         Assert.Equal("不允许这个报价状态转换；修改内容请新建版本。", Assert.Throws<InvalidOperationException>(() => s.Pricing.ChangeStatus(q.Version.Id, sent.StateRevision, QuoteStatus.READY)).Message);
     }
+    [Fact]
+    public void ActualWeighingSettlesOnNetWeight()
+    {
+        if (s.Enterprise.GetProfile()?.Data.EnglishName is null or "") s.Enterprise.SaveProfile(new EnterpriseProfile { ChineseName = "宁波测试贸易", EnglishName = "Ningbo Test Trading Co., Ltd.", EnglishAddress = "No. 1 Test Road, Ningbo" }, s.Enterprise.GetProfile()?.Revision ?? 0);
+        if (s.Banks.ListApproved().Count == 0) s.Banks.ConfirmChange(s.Banks.PrepareChange(new BankAccount { Beneficiary = "Ningbo Test Trading Co., Ltd.", BankName = "Bank of Test", BankAddress = "1 Bank Street, Ningbo", SwiftBic = "TESTCNSH", AccountNumber = "123456789" }).Token, TestSession.Password);
+        // SimplePricingRulesForm: the mug by the piece, the bowl settled on actual net weight at 2.4 USD / KG; then the quote
+        // (1.85 USD × 1000 + 20% = 2220.00; 0.90 × 500 + 20% = 540.00) is sent, accepted and confirmed as the deal.
+        var (o, mug, bowl, _) = Order();
+        var ux = new PricingExperience(6, .01m, SettlementMode.ConfirmedQuantity, TailPackageRule.Pending, "PUX-1.0");
+        s.PricingExperience.Configure(o.Id, mug.Id, new("PCS"), new("PCS"), new("PCS"), ux, null, "用户明确选择");
+        s.PricingExperience.Configure(o.Id, bowl.Id, new("PCS"), new("PCS"), new("KG"), ux with { Settlement = SettlementMode.ActualWeight }, 2.4m, "用户明确选择");
+        var draft = s.Units.Enable(o.Id, s.Pricing.Workspace(o.Id).Revision);
+        draft = s.Pricing.SaveDraft(o.Id, draft.Revision, draft.Input with { Costs = [.. draft.Input.Costs.Select(c => c with { Amount = c.ItemId == mug.Id ? 1.85m : 0.90m, Currency = "USD", Certainty = CostCertainty.Actual, Source = "厂家报价", Date = Today })], Currency = "USD", TradeTerm = "FOB", NamedPlace = "Ningbo", ScopeConfirmed = true, ValidUntil = Today.AddDays(30) });
+        var q = s.Pricing.CreateVersion(o.Id, draft.Revision, Guid.NewGuid().ToString());
+        foreach (var st in new[] { QuoteStatus.READY, QuoteStatus.SENT, QuoteStatus.ACCEPTED }) q = s.Pricing.ChangeStatus(q.Version.Id, q.StateRevision, st);
+        var terms = s.Baselines.FromQuote(q.Version.Id) with { Packing = "Export carton", Delivery = "30 days", Quality = "As sample", Inspection = "Before shipment", Samples = "Not applicable", Other = "None", PaymentSchedule = [new("Deposit", 30, 0, "On order"), new("Balance", 70, 0, "Before shipment")], BankId = s.Banks.ListApproved()[0].Id };
+        var deal = s.Baselines.Activate(s.Baselines.CreateDraft(q.Version.Id, terms, "客户邮件确认").Data.Id, true);
+        Assert.Equal(540.00m, deal.Data.Terms.Lines.Single(l => l.Id == bowl.Id).Amount);
+        // UnitSettlementForm: a gross weight below the net is refused; 180 KG net / 200 KG gross is recorded.
+        Assert.StartsWith("实际称重需明确确认", Assert.Throws<ArgumentException>(() => s.Units.Measure(o.Id, bowl.Id, 180, 170, "KG", "地磅单", Today, true)).Message);
+        var w = s.Units.Measure(o.Id, bowl.Id, 180, 200, "KG", "地磅单", Today, true);
+        Assert.Equal([w.Id], s.Units.Weights(o.Id).Select(x => x.Id));
+        // By hand: 180 KG × 2.4 = 432.00 ≠ 540.00, so the amount becomes a proposed change (432 / 500 = 0.864 / PCS), not applied.
+        var r = s.Units.Settle(o.Id, bowl.Id, w.Id, "地磅实重结算", true);
+        Assert.Equal((180m, "KG", 2.4m, 432.00m), (r.Quantity, r.Unit, r.Price, r.Amount.After));
+        Assert.Equal((0.864m, 432.00m), s.Baselines.Revision(r.RevisionId!).ProposedChanges!.Lines.Where(l => l.Id == bowl.Id).Select(l => (l.UnitPrice, l.Amount)).Single());
+        Assert.Equal(540.00m, s.Baselines.Current(o.Id)!.Data.Terms.Lines.Single(l => l.Id == bowl.Id).Amount);
+        // Repeating the same settlement returns the same record.
+        Assert.Equal(r.Id, s.Units.Settle(o.Id, bowl.Id, w.Id, "地磅实重结算", true).Id);
+    }
 }
