@@ -11,16 +11,9 @@ namespace System
     {
         public DateOnly(int year, int month, int day) : this(FromDateTime(new DateTime(year, month, day)).DayNumber) { }
         public static DateOnly MinValue => default;
-        public static DateOnly MaxValue => FromDateTime(DateTime.MaxValue);
-        public int Year => ToDateTime(TimeOnly.MinValue).Year;
-        public int Month => ToDateTime(TimeOnly.MinValue).Month;
-        public int Day => ToDateTime(TimeOnly.MinValue).Day;
-        public DayOfWeek DayOfWeek => ToDateTime(TimeOnly.MinValue).DayOfWeek;
         public static DateOnly FromDateTime(DateTime d) => new((int)(d.Date.Ticks / TimeSpan.TicksPerDay));
         public DateTime ToDateTime(TimeOnly time) => new(DayNumber * TimeSpan.TicksPerDay + time.Ticks);
         public DateOnly AddDays(int days) => new(DayNumber + days);
-        public DateOnly AddMonths(int months) => FromDateTime(ToDateTime(TimeOnly.MinValue).AddMonths(months));
-        public DateOnly AddYears(int years) => FromDateTime(ToDateTime(TimeOnly.MinValue).AddYears(years));
         public static DateOnly Parse(string s, IFormatProvider? provider = null) => FromDateTime(DateTime.Parse(s, provider ?? CultureInfo.CurrentCulture, DateTimeStyles.None));
         public static bool TryParse(string? s, out DateOnly d) => TryParse(s, CultureInfo.CurrentCulture, out d);
         public static bool TryParse(string? s, IFormatProvider? provider, out DateOnly d) { var ok = DateTime.TryParse(s, provider, DateTimeStyles.None, out var v) && v.TimeOfDay == TimeSpan.Zero; d = ok ? FromDateTime(v) : default; return ok; }
