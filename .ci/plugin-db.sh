@@ -1,11 +1,11 @@
 #!/usr/bin/env bash
 # MariaDB on loopback as the plug-in's web database (MySQL): installs, starts, creates the database, user and
 # tables from the TargetConnString of the stand-in host's settings file, and exports SYNC_HOST_SETTINGS.
-# Idempotent; runs as root; meant to be sourced by .ci/run (or run on its own).
-set -euo pipefail
+# Idempotent; runs as root; meant to be sourced by .ci/run (or run on its own). Its shell options stay in its own run.
 
 plugin_db() {
-  local root settings conn db user pass i
+  local - root settings conn db user pass i
+  set -euo pipefail
   root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
   settings=${SYNC_HOST_SETTINGS:-$root/examples/PluginHost/sync.settings}
   conn=$(sed -n 's/^TargetConnString=//p' "$settings")

@@ -10,8 +10,9 @@ public sealed class SampleEditForm : EditorForm
         var products = s.Orders.Get(order).Items;
         // Display text joins the name with the first six characters of the id, so an id shorter
         // than six characters throws here.
+        var first = products.FirstOrDefault(p => p.Id == prior?.Product.Id) ?? products.First();
         var product = Choice("是哪件产品", "sampleProduct", products.Select(p => p.Name + " / " + p.Id[..6]).ToArray(),
-            products.Select(p => p.Name + " / " + p.Id[..6]).First());
+            first.Name + " / " + first.Id[..6]);
         var spec = Input("样品规格", "sampleSpec", prior?.Specification ?? "", true);
         var qty = Input("样品数量", "sampleQty", (prior?.Quantity ?? 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
         var fee = Input("样品费用（未知留空）", "sampleFee", prior?.Fee?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "");

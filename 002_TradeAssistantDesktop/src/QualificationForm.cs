@@ -8,7 +8,8 @@ public sealed class QualificationForm:EditorForm
  public QualificationForm(AppSession session,Qualification? data):base("公司资质","报关专用证书要与本司编码证据一致，并随文件文件层级保留。")
  {
   data??=new();
-  var attachments=new List<string>();var files=new ListBox{Height=90};
+  var attachments=data.AttachmentIds.ToList();var files=new ListBox{Height=90};
+  foreach(var id in attachments)files.Items.Add(session.Enterprise.GetAttachment(id).OriginalName);
   var add=new Button{Text="选择证书文件",AutoSize=true};
   add.Click+=(_,_)=>{using var dialog=new OpenFileDialog{Filter="资质文件|*.png;*.jpg;*.jpeg;*.pdf"};
    if(WorkspaceAdapter.ShowWorkspace(dialog,this)!=DialogResult.OK)return;
@@ -23,8 +24,6 @@ public sealed class QualificationForm:EditorForm
   var expiry=Date("到期日期",data.ExpiryDate);
   var status=Choice("状态","qualificationStatus",["待核实","有效","已到期","停用"],data.Status);
   var notes=Input("备注","qualificationNotes",data.Notes,true);
-  // AttachmentIds is replaced by the files chosen in this session only, so saving without picking
-  // files saves an empty list.
   Commit=()=>session.Enterprise.SaveQualification(data with{Name=name.Text,Number=number.Text,Issuer=issuer.Text,EffectiveDate=DateValue(effective),ExpiryDate=DateValue(expiry),Status=status.Text,Notes=notes.Text,AttachmentIds=attachments.ToArray()});
  }
 }
