@@ -88,9 +88,9 @@ public sealed class DealSupplierReviewForm : EditorForm
                 ValidUntil = validity.SelectedIndex == 1 ? date : null,
                 TransactionConfirmation = validity.SelectedIndex == 2
                     ? new(DateOnly.FromDateTime(DateTime.Today), source) : null,
-                Trust = UnitTrust.Estimated, TaxStatus = tax.Text, Source = source,
+                Trust = UnitTrust.Confirmed, TaxStatus = tax.Text, Source = source,
                 MessageId = null, Date = DateOnly.FromDateTime(DateTime.Today),
-                Scope = new(product.InputUnit, UnitTrust.Estimated, null, "SP-1.0"),
+                Scope = new(product.InputUnit, UnitTrust.Confirmed, null, "SP-1.0"),
                 Quantity = product.InputQuantity,
             };
             s.Negotiation.ConfirmDealSupplier(v.OrderId, quote, v.Version, item,
