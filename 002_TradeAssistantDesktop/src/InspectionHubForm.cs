@@ -23,6 +23,6 @@ public sealed class InspectionHubForm:Form{
  private void Reload(){list.Items.Clear();
   foreach(var i in session.Inspection.Inspections(order))list.Items.Add($"验货 V{i.Version} · {InspectionEditForm.States[(int)i.Status]} · {i.Utc} · "+string.Join("；",i.Quantities.Select(q=>$"{i.Baseline.Terms.Lines.FirstOrDefault(l=>l.Id==q.ProductId)?.Name??q.ProductId} 合格{q.Qualified}/不合格{q.Rejected}/待处理{q.Pending}"))+$" · {i.Note}");
   foreach(var c in session.Inspection.Cargo(order))list.Items.Add($"实际货物 V{c.Version} · {c.Totals.Packages} 件 · NW {c.Totals.NetKg:0.###} KG / GW {c.Totals.GrossKg:0.###} KG / {c.Totals.Cbm:0.######} m³ · {c.Utc}");
-  block.Text=(session.Inspection.ShippingBlock(order)??"✓ 验货与实际货物已按当前成交条件确认。")+"\n准备好的货物不等于已经发运。";
+  block.Text=(session.Inspection.ShippingBlock(order)??(session.Inspection.Inspections(order).Length==0?"尚未记录验货。":"✓ 验货与实际货物已按当前成交条件确认。"))+"\n准备好的货物不等于已经发运。";
  }
 }
