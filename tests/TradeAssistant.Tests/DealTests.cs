@@ -13,7 +13,7 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
     const string Delivery = "FOB Ningbo，签约后 45 天内装运";
 
     // A customer, a supplier, two products, their requirements and supplier offers with confirmed prices, and a cost draft.
-    string Order(string tag, bool supplierAddress = true)
+    string Order(string tag, bool supplierAddress = true, bool samples = false)
     {
         if (s.Enterprise.GetProfile() == null) s.Enterprise.SaveProfile(new EnterpriseProfile { ChineseName = "宁波海曙贸易有限公司", EnglishName = "Ningbo Haishu Trading Co., Ltd.", RegisteredAddress = "浙江省宁波市海曙区中山西路1号", EnglishAddress = "No.1 Zhongshan West Rd, Ningbo, China" }, 0);
         if (s.Banks.ListApproved().Count == 0) s.Banks.ConfirmChange(s.Banks.PrepareChange(new BankAccount { Beneficiary = "Ningbo Haishu Trading Co., Ltd.", Currency = "USD", BankName = "Bank of China Ningbo Branch", BankAddress = "139 Yaohang St, Ningbo", AccountNumber = "358100001234", SwiftBic = "BKCHCNBJ92A" }).Token, TestSession.Password);
@@ -31,7 +31,8 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
             Dictionary<string, RequirementEvidence[]> Facts(string src) => new[] { ("Quantity", it.Quantity.ToString()!, "PCS"), ("Specifications", it.ProductSnapshot!.Value("Specifications"), ""), ("Model", "HS-" + k, ""), ("Material", k == 0 ? "304 不锈钢" : "陶瓷", ""), ("Dimensions", k == 0 ? "7x7x22" : "9x9x10", "cm"), ("Quality", "按确认样品", ""), ("Delivery", Delivery, ""), ("TradeTerm", "FOB Ningbo", "") }
                 .ToDictionary(f => f.Item1, f => new[] { new RequirementEvidence(f.Item2, f.Item3, src, RequirementSourceKind.Manual, true) });
             var req = s.Matching.SaveRequirement(o.Id, it.Id, Facts("客户询价邮件"), "客户询价邮件");
-            var offer = s.Matching.SaveOffer(new SupplyProposal("", 0, o.Id, it.Id, sup.Id, req.Id, Facts("厂家报价单"), null!, null, "", [], [], [], "厂家报价单", "", ""));
+            string[] sample = samples ? [s.Fulfillment.ChangeSample(s.Fulfillment.ChangeSample(s.Fulfillment.SaveSample(new SampleRecord { OrderId = o.Id, Product = it, Specification = "确认样", Quantity = 1 }).Id, SampleStatus.Sent, "寄样", Today, "DHL", "1").Id, SampleStatus.Approved, "客户确认", Today).Id] : [];
+            var offer = s.Matching.SaveOffer(new SupplyProposal("", 0, o.Id, it.Id, sup.Id, req.Id, Facts("厂家报价单"), null!, null, "", [], [], sample, "厂家报价单", "", ""));
             s.Matching.ConfirmPrice(o.Id, offer.Id, new SupplierPriceEvidence("", o.Id, it.Id, sup.Id, items[k].Price, "CNY", new PricingBasis("PCS", 1), it.Quantity, "", "含税13%", null, Today.AddDays(30), "厂家报价单", Today, "", "", UnitTrust.Confirmed), true);
             costs.Add(new CostItem { ItemId = it.Id, Amount = items[k].Price, Currency = "CNY", Basis = CostBasis.PerInputUnit, Certainty = CostCertainty.Actual, Source = "厂家报价单", Date = Today });
         }
@@ -47,10 +48,10 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
     // What DealTermsForm sections 1 and 2 fill in: packing, delivery, samples, a 30/70 payment plan, quality, inspection and the bank.
     DealTerms Filled(DealTerms t, string packing = "每箱 24 只") => s.Baselines.Normalize(t with { Packing = packing, Delivery = Delivery, DeliveryDate = Today.AddDays(45), Samples = "按确认样品 S-01", Quality = "按确认样品", Inspection = "出货前买方验货", Other = "不适用", BankId = s.Banks.ListApproved()[0].Id, PaymentSchedule = [new("Deposit", 30, 0, "合同签订后 7 天内"), new("Balance", 70, 0, "见提单副本")] });
     // Job 29 then job 30: a solution saved from the quote, sent, accepted.
-    (string Order, AcceptedSolution Deal) Accepted(string tag, bool supplierAddress = true)
+    (string Order, AcceptedSolution Deal) Accepted(string tag, bool supplierAddress = true, bool samples = false)
     {
-        var order = Order(tag, supplierAddress); var q = Quote(order, QuoteStatus.READY);
-        var v = s.Negotiation.SaveForQuotation(new SolutionVersion("", 0, order, "方案 A", SolutionOrigin.Original, [.. s.Negotiation.PrepareQuotation(order, q.Version.Id).SuggestedOffers], q.Version.Internal.Input, Filled(s.Negotiation.PrepareQuotation(order, q.Version.Id).Terms), "", [], "依据报价 V1", "", "", "SOL-1.0"), q.Version.Id);
+        var order = Order(tag, supplierAddress, samples); var q = Quote(order, QuoteStatus.READY); var terms = Filled(s.Negotiation.PrepareQuotation(order, q.Version.Id).Terms);
+        var v = s.Negotiation.SaveForQuotation(new SolutionVersion("", 0, order, "方案 A", SolutionOrigin.Original, [.. s.Negotiation.PrepareQuotation(order, q.Version.Id).SuggestedOffers], q.Version.Internal.Input, samples ? terms with { Samples = string.Join("; ", s.Fulfillment.Samples(order).Select(x => s.Fulfillment.ApprovedReference(x.Id))) } : terms, "", [], "依据报价 V1", "", "", "SOL-1.0"), q.Version.Id);
         s.Negotiation.Record(order, v.Id, v.Version, NegotiationStatus.Sent, "", "邮件发送报价单");
         s.Negotiation.RevalidateDealQuotation(order, q.Version.Id, v.Version, "客户邮件确认接受", true);
         return (order, s.Negotiation.Accept(order, v.Id, v.Version, q.Version.Id, "客户邮件确认接受", true));
@@ -170,7 +171,7 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
     [Fact]
     public void PurchaseContractOriginalsTasksAndOrderConfirmation()
     {
-        var (order, deal) = Accepted("34");
+        var (order, deal) = Accepted("34", samples: true); var samples = s.Fulfillment.Samples(order);
         var supplier = s.Contracts.Suppliers(order).Single();
         var file = Path.Combine(t.Root, "PO-118.txt"); File.WriteAllText(file, "PO-118 Hamburg Trading 7560 USD");
         var po = s.Contracts.Evidence(s.Masters.ImportAttachment(file));
@@ -186,11 +187,12 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
         Assert.Empty(s.Documents.Validate(d.Id));
         var exporter = new DocumentExporter();
         s.Documents.Review(d.Id, s.Documents.Preview(d.Id, exporter).Token); s.Documents.FinalizeDocument(d.Id, exporter);
-        foreach (var x in new[] { "宁波保温杯厂34", "25000", "20000", "45000", "每箱 24 只" }) Assert.Contains(x, PdfText(s.Documents.ReadFile(d.Id, "pdf")));
+        foreach (var x in new[] { "宁波保温杯厂34", "25000", "20000", "45000", "每箱 24 只", samples[1].Number }) Assert.Contains(x, PdfText(s.Documents.ReadFile(d.Id, "pdf")));
         Assert.Throws<ArgumentException>(() => s.Contracts.CreatePurchaseTasks(order, supplier));
         s.Contracts.ConfirmSupplier(d.Id, "厂家盖章回传");
         s.Fulfillment.Configure(order, new FulfillmentConfig(SupplyMode.Purchase, false, "沿用已确认样品", [], false), "向厂家采购");
-        Assert.Equal(new[] { 1000m, 2500m }, s.Contracts.CreatePurchaseTasks(order, supplier).Select(x => x.Quantity));
+        // Each product's task takes only that product's confirmed sample.
+        Assert.Equal(new[] { (1000m, samples[0].Id), (2500m, samples[1].Id) }, s.Contracts.CreatePurchaseTasks(order, supplier).Select(x => (x.Quantity, Assert.Single(x.ApprovedSamples))));
         var oc = s.Contracts.OrderConfirmation(order, "en");
         Assert.Equal(DocumentType.OrderConfirmation, oc.Type); Assert.StartsWith("7560", oc.Snapshot.Fields["QUOTE.TOTAL"]);
         // The supplier's invoice for this purchase contract (route future); the same paper is registered once.
