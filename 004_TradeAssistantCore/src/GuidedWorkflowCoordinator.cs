@@ -119,6 +119,9 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
             {
                 var fields = offer.Fields.ToDictionary(x => x.Key, x => x.Value);
                 fields[fieldId] = [.. (fields.GetValueOrDefault(fieldId) ?? []).Where(e => e.Confirmed || e.Value != fact.Value || e.Unit != fact.Unit), fact];
+                // The accepted decision for this message is what the evidence check reads.
+                var decision = new CandidateDecision(Guid.NewGuid().ToString("N"), original.AnalysisId, original.Candidate.Id, true, input.Value, input.Unit, input.Currency, input.Note, confirmed.Actor, confirmed.Utc, null!, null!, original.Candidate.QuestionId!);
+                s.Db.Execute("INSERT OR IGNORE INTO assist_decisions VALUES($i,$a,$c,$j)", ("$i", decision.Id), ("$a", decision.AnalysisId), ("$c", decision.CandidateId), ("$j", OrderService.Json(decision)));
                 // Changing offer fields clears its price link, since the old price was set against
                 // the previous fields.
                 s.Matching.SaveOffer(offer with { Fields = fields, PriceId = null }, offer.Version);

@@ -109,7 +109,8 @@ public sealed class SmartAssistService(AppSession session)
             // When no node is recommended, "needs" is used as the fallback node.
             var node = app.Orders.Recommend(order).Node?.Definition.NodeId ?? "needs";
             var ctx = new AssistContext(ord, baseline, node, shipment, shipment == null ? null : app.Shipments.Get(shipment).Version, previous, live, histories);
-            var msg = new CommunicationMessage(Id(), order, shipment, role, contact, channel, sentAt, original, actor.Id, Now, hash); var analysis = SmartParser.Parse(msg, ctx, Terms(terminologyVersion));
+            // The split candidates are stored, so a decision on a communication item names one of them.
+            var msg = new CommunicationMessage(Id(), order, shipment, role, contact, channel, sentAt, original, actor.Id, Now, hash); var analysis = SmartParser.Parse(msg, ctx, Terms(terminologyVersion)); analysis = analysis with { Candidates = CommunicationParser.Split(analysis, msg) };
             return app.Db.Write(() => { app.Db.Execute("INSERT INTO assist_messages VALUES($i,$o,$h,$j)", ("$i", msg.Id), ("$o", order), ("$h", hash), ("$j", OrderService.Json(msg))); app.Db.Execute("INSERT INTO assist_analyses VALUES($i,$m,$j)", ("$i", analysis.Id), ("$m", msg.Id), ("$j", OrderService.Json(analysis))); app.Audit.Append(actor, "整理沟通原文", msg.Id, null, new { analysis = analysis.Id, analysis.EngineVersion, analysis.TerminologyVersion }); return analysis; });
         }
     }

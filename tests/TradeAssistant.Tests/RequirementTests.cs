@@ -82,6 +82,11 @@ public sealed class RequirementTests(TestSession t) : IClassFixture<TestSession>
         Offer(o.Id, item, "景德镇瓷厂", new() { ["Model"] = [Manual("JDZ-01")] });
         Assert.Equal(2, s.Matching.Offers(o.Id).Count(x => x.ItemId == item));
         Assert.Equal("请确认厂家、方案来源及MOQ。", Assert.Throws<ArgumentException>(() => Offer(o.Id, item, "宁波陶瓷厂", [], 0)).Message);
+        // GuidedCandidateForm: the factory's reply adopted into its plan as confirmed evidence.
+        var c = s.Communication.Intake(o.Id, MessageRole.Supplier, "宁波陶瓷厂", "陶瓷杯 颜色 白色", null, q.Id, false).Single(i => i.Candidate!.Field == "Color");
+        var nb = s.Matching.Offers(o.Id).First(x => x.ItemId == item);
+        new GuidedWorkflowCoordinator(s).ConfirmAndLink(c.Id, c.Version, new CandidateConfirmation("白色", "", "", "厂家微信确认", item, true), nb.Id);
+        Assert.True(s.Matching.Offers(o.Id).Last(x => x.Id == nb.Id).Fields["Color"].Single().Confirmed);
     }
 
     [Fact]
