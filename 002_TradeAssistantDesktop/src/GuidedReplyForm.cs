@@ -131,7 +131,7 @@ public sealed class GuidedReplyForm : Form
             });
             // Deferral is offered only when the item is not at its deadline and is not a draft; it
             // keeps the original text and the current version.
-            if(!s.Communication.AtDeadline(i)&&i.Status!=CommunicationStatus.Confirmed)FlowUi.Button(feedback,"暂时跳过，到需要时提醒","guidedReplyDefer-"+i.Id,()=>{s.Communication.Arrange(i.Id,i.Version,TemporaryMode.None,"","",i.LatestNode,"用户稍后确认；原文保留");Reload();});
+            if(!s.Communication.AtDeadline(i)&&i.Status!=CommunicationStatus.Confirmed)FlowUi.Button(feedback,"暂时跳过，到需要时提醒","guidedReplyDefer-"+i.Id,()=>{s.Communication.Arrange(i.Id,i.Version,TemporaryMode.Deferred,"","",i.LatestNode,"用户稍后确认；原文保留");Reload();});
         }
         if(!composing&&waitingId!=null){
             var progress=s.Communication.Progress(order,waitingId);

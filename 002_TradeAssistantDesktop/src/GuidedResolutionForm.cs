@@ -25,7 +25,7 @@ public sealed class GuidedResolutionForm : EditorForm
         var who = Combo("找谁确认", "客户", "供应商/工厂", "货代", "官方/文件", "其他人");
         who.SelectedIndex = (int)card.Role;
         var contact = Text("联系对象", supplierName ?? "");
-        var question = Text("询问内容", "我需要确认：" + card.Title + "。请说明目前实际有效的数据、来源，以及这项数据影响客户是否认可。", true);
+        var question = Text("询问内容", string.IsNullOrWhiteSpace(card.Question) ? "我需要确认：" + card.Title + "。请说明目前实际有效的数据、来源，以及这项数据影响客户是否认可。" : card.Question, true);
         var source = new LinkLabel { Text = "打开资料库查找依据", AutoSize = true };
         source.LinkClicked += (_, _) =>
         {

@@ -28,7 +28,7 @@ public sealed class GuidedTodosForm : Form {
                 // Checks run in priority order, so a done or not-needed to-do lands in "已完成" even
                 // if it also waits on a reply. Index i is the dropdown position minus one: 0 now,
                 // 1 waiting, 2 prepare early, 3 later, 4 done.
-                foreach (var t in s.Orders.Todos(o.Id).Where(t=>!t.SourceKey.StartsWith("node:"))) { var hasQuestion=s.SmartAssist.Questions(o.Id).Any(q=>q.Questions.Any(a=>a.TodoId==t.Id)); int i=t.Status is TodoStatus.Complete or TodoStatus.Cancelled ? 4 : t.Status is TodoStatus.Waiting && hasQuestion ? 1 : views.Any(v=>"future:"+v.Requirement.Id==t.SourceKey && v.Category=="建议现在准备") ? 2 : t.Status is TodoStatus.Waiting ? 3 : 0; if (groups.SelectedIndex==0 || i==groups.SelectedIndex-1) list.Items.Add(new TodoRow(o.Number,t)); }
+                foreach (var t in s.Orders.Todos(o.Id).Where(t=>!t.SourceKey.StartsWith("node:"))) { var hasQuestion=s.SmartAssist.Questions(o.Id).Any(q=>q.Questions.Any(a=>a.TodoId==t.Id)); int i=t.Status is TodoStatus.Complete or TodoStatus.Cancelled ? 4 : t.Status is TodoStatus.Waiting && hasQuestion ? 1 : views.Any(v=>"future:"+v.Requirement.Id==t.SourceKey && v.Category=="建议现在准备") ? 2 : t.Status is TodoStatus.Later ? 3 : 0; if (groups.SelectedIndex==0 || i==groups.SelectedIndex-1) list.Items.Add(new TodoRow(o.Number,t)); }
             }
             // Selecting the first row raises SelectedIndexChanged, which fills the detail and
             // re-enables the button.

@@ -226,7 +226,7 @@ public sealed partial class MainWorkspace
                 // Non-short-circuit "|" joins the two tests; the stage counts as current if the
                 // presenter or the recommended node calls for action.
                 bool current = (required || c.FutureId is not null || c.TodoId is not null)
-                    | s.Orders.Recommend(o.Id).Node?.Status is NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK;
+                    | s.Orders.Recommend(o.Id).Node?.Status is NodeStatus.AVAILABLE or NodeStatus.IN_PROGRESS or NodeStatus.BLOCKED or NodeStatus.NEEDS_RECHECK;
                 // Groups rank current above waiting above preparation; an order lands only in the
                 // first group it qualifies for.
                 string groupName = current ? "今天需要你处理" : waiting ? "正在等待回复" : s.Readiness.Views(o.Id).Any(v => v.Category == "建议现在准备") ? "建议提前准备" : "最近业务";
