@@ -104,7 +104,7 @@ public sealed class WorkbenchForm : Form
             {
                 var recommendation = session.Orders.Recommend(order.Id);
                 var waiting = session.Orders.Todos(order.Id).Where(t => !t.SourceKey.StartsWith("node:")).ToArray();
-                var completed = order.Status is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled;
+                var completed = order.Status is OrderStatus.Completed or OrderStatus.Cancelled;
                 if (label == "现在需要处理" && (!completed || recommendation.Node?.Status == NodeStatus.BLOCKED || (recommendation.Node is null && !waiting.Any(t => session.Orders.TodoCategory(t) == label)))) continue;
                 if (label == "正在等待" && (!completed || !waiting.Any(t => t.Status == TodoStatus.Waiting))) continue;
                 if (label == "以后需要提前准备" && (!completed || !waiting.Any(t => session.Orders.TodoCategory(t) == label))) continue;

@@ -106,7 +106,7 @@ public static class CommunicationParser
                 if(priceCandidate.Currency is null)list[^1]=list[^1] with{Missing=list[^1].Missing.Append("币种").ToArray()};
             }
         }
-        if(message.Role is MessageRole.Customer or MessageRole.Customer)
+        if(message.Role is MessageRole.Customer)
         {
             foreach(Match m in Matches(message.Original,@"(?:can you do|target(?: price)?|目标价)\s*[:：]?\s*(?<c>USD|CNY|EUR|GBP|JPY|RUB|AED)?\s*(?<n>\d+(?:\.\d+)?)"))
                 add("TargetPrice","客户目标价候选",m,m.Groups["n"].Value,currency:m.Groups["c"].Value.ToUpperInvariant(),

@@ -161,7 +161,7 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
             // Older detections, other than pending, ignored or rejected ones, are voided when the
             // fresh intake found the same fragment again.
             foreach (var item in prior.Where(p => p.Status is not (CommunicationStatus.Pending
-                    or CommunicationStatus.Void or CommunicationStatus.Void)
+                    or CommunicationStatus.Void)
                 && fresh.Any(n => SameDetection(p, n))))
                 s.Communication.Void(item.Id, item.Version, "用户按最新业务重新整理同一原文；未确认事项由新整理记录继续跟踪。");
             // Items are reread because the voids above changed their status and version.

@@ -6,7 +6,7 @@ public string ImportEvidence(string path){lock(cvk.Gate){cvk.Auth.Require(Permis
 private T[] Read<T>(string order,string kind)=>cvk.Db.Query("SELECT data_json FROM inspection_records WHERE order_id=$o AND kind=$k ORDER BY version",r=>OrderService.Decode<T>(r.GetString(0)),("$o",order),("$k",kind)).ToArray();
 public InspectionRecord[] Inspections(string order){lock(cvk.Gate){cvk.Auth.Require(Permission.ReadEnterprise);return Read<InspectionRecord>(order,"inspection");}}
 public CargoSnapshot[] Cargo(string order){lock(cvk.Gate){cvk.Auth.Require(Permission.ReadEnterprise);return Read<CargoSnapshot>(order,"cargo");}}
-private UserInfo Actor(string order){var actor=cvk.Auth.Require(Permission.EditOrders);var o=cvk.Orders.Get(order);if(o.Status is OrderStatus.Cancelled or OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Paused)throw new InvalidOperationException("已结束或暂停的业务不能修改货物资料。");return actor;}
+private UserInfo Actor(string order){var actor=cvk.Auth.Require(Permission.EditOrders);var o=cvk.Orders.Get(order);if(o.Status is OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Paused)throw new InvalidOperationException("已结束或暂停的业务不能修改货物资料。");return actor;}
 private void Save<T>(string id,string order,string kind,int version,T data,UserInfo actor,string reason){cvk.Db.Execute("INSERT INTO inspection_records VALUES($i,$o,$k,$v,$d)",("$i",id),("$o",order),("$k",kind),("$v",version),("$d",OrderService.Json(data)));cvk.Audit.Append(actor,reason,id,null,data);}
 /// <summary>
 /// A new inspection version must name the current latest record id (null when none exists); a

@@ -86,7 +86,7 @@ public sealed class MatchingService
     private void Editable(string order)
     {
         var status = session.Orders.Get(order).Status;
-        if (status is OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Paused)
+        if (status is OrderStatus.Completed or OrderStatus.Archived or OrderStatus.Paused)
         {
             throw new ArgumentException("历史结束/暂停业务只读，不自动新增需求。");
         }

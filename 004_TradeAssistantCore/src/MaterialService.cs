@@ -289,7 +289,7 @@ public sealed class MaterialService
         // order is used.
         if (baseline == null && order != null && request.Audience is MaterialAudience.CUSTOMER or MaterialAudience.INTERNAL)
         {
-            var quote = S.Pricing.Quotes(order.Id).FirstOrDefault(q => !q.NeedsRecheck && q.Status is QuoteStatus.SENT or QuoteStatus.ACCEPTED or QuoteStatus.ACCEPTED);
+            var quote = S.Pricing.Quotes(order.Id).FirstOrDefault(q => !q.NeedsRecheck && q.Status is QuoteStatus.SENT or QuoteStatus.ACCEPTED);
             if (quote != null)
             {
                 var quoteSource = "Quote:" + quote.Version.Id;
@@ -589,7 +589,7 @@ public sealed class MaterialService
         var view = Get(id);
         if (!view.Sent || !view.Stale || view.Events.Any(e => e.Kind == "STALE")) return;
         Event(id, "STALE", actor);
-        if (view.Data.Request.OrderId is { } order && S.Orders.Get(order).Status is not (OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Cancelled))
+        if (view.Data.Request.OrderId is { } order && S.Orders.Get(order).Status is not (OrderStatus.Completed or OrderStatus.Cancelled))
             S.Orders.AssistTodo(order, view.Data.Node, "material-stale:" + id, "重新核对已发送资料", view.Warning, MessageRole.Other, false, view.Data.Node, actor);
     }
     internal void SyncOrder(string order, UserInfo actor)

@@ -197,7 +197,7 @@ public sealed class ReadinessService
     {
         var u = app.Auth.Require(Permission.EditOrders);
         // Finished, suspended or cancelled orders keep their history and accept no edits.
-        if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Cancelled) throw new InvalidOperationException("结束/暂停业务保留历史，不重新初始化。");
+        if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Archived or OrderStatus.Paused or OrderStatus.Cancelled) throw new InvalidOperationException("结束/暂停业务保留历史，不重新初始化。");
         return u;
     }
     
@@ -278,7 +278,7 @@ public sealed class ReadinessService
         lock (app.Gate)
         {
             app.Auth.Require(Permission.ReadEnterprise);
-            if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Cancelled) return;
+            if (app.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Archived or OrderStatus.Paused or OrderStatus.Cancelled) return;
             // An order that was never configured and has no requirements is left untouched. Actor
             // is called only after these early returns, so a read-only refresh of such an order
             // does not demand edit permission.

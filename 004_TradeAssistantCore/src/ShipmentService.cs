@@ -392,7 +392,7 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
 
     private UserInfo Actor(string order)
     {
-        var actor = session.Auth.Require(Permission.EditOrders);if (session.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled or OrderStatus.Paused)
+        var actor = session.Auth.Require(Permission.EditOrders);if (session.Orders.Get(order).Status is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Paused)
             throw new InvalidOperationException("已结束或暂停的业务不能修改发运。");
         return actor;
     }

@@ -45,7 +45,7 @@ public sealed class SmartAssistService(AppSession session)
     /// Finished, lost, unanswered and archived orders are read-only so their communication record
     /// stays unchanged.
     /// </summary>
-    void Editable(string order) { var s = app.Orders.Get(order).Status; if (s is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled or OrderStatus.Archived) throw new InvalidOperationException("历史结束业务只读；请保留已有沟通证据。"); }
+    void Editable(string order) { var s = app.Orders.Get(order).Status; if (s is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Archived) throw new InvalidOperationException("历史结束业务只读；请保留已有沟通证据。"); }
     /// <summary>
     /// A shipment given here must belong to the same order.
     /// </summary>

@@ -31,7 +31,7 @@ public sealed class UnitService(AppSession session)
     /// <summary>
     /// Finished, terminated, failed or paused orders keep their original units and reject edits.
     /// </summary>
-    void Editable(string order){var s=es.Orders.Get(order).Status;if(s is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Cancelled or OrderStatus.Paused)throw new InvalidOperationException("已结束或暂停订单保持原单位，不强制补填。");}
+    void Editable(string order){var s=es.Orders.Get(order).Status;if(s is OrderStatus.Completed or OrderStatus.Cancelled or OrderStatus.Paused)throw new InvalidOperationException("已结束或暂停订单保持原单位，不强制补填。");}
     public UnitProfile[] History(string order){lock(es.Gate){es.Auth.Require(Permission.ReadEnterprise);return Read<UnitProfile>("profile",order);}}
     /// <summary>
     /// The effective profile is the latest whose fingerprint matches the item as it stands now and

@@ -32,6 +32,9 @@ public sealed class RequirementTests(TestSession t) : IClassFixture<TestSession>
         Assert.Equal(InformationStatus.CUSTOMER_PENDING, s.Orders.Get(o.Id).Fields["Specifications:" + o.Items[1].Id].Status);
         // A stale form (no expected version) is refused.
         Assert.Equal("需求版本已变化，请刷新。", Assert.Throws<ArgumentException>(() => s.Matching.SaveRequirement(o.Id, o.Items[0].Id, fields, "人工录入")).Message);
+        // A closed (archived) order keeps its requirements.
+        s.Orders.ChangeStatus(o.Id, OrderStatus.Cancelled, "客户取消"); s.Orders.ChangeStatus(o.Id, OrderStatus.Archived, "归档");
+        Assert.Equal("历史结束/暂停业务只读，不自动新增需求。", Assert.Throws<ArgumentException>(() => s.Matching.SaveRequirement(o.Id, o.Items[0].Id, fields, "人工录入", r.Id)).Message);
     }
 
     [Fact]
