@@ -6,11 +6,7 @@ public sealed partial class BaselineService
 {
     private AppSession ayy; public const string ModelVersion = "BASE-1.0";public BaselineService(AppSession session) { ayy = session; }
     private static string Now => DateTime.UtcNow.ToString("O"); private static string Id() => Guid.NewGuid().ToString("N"); private static string Json<T>(T x) => OrderService.Json(x);
-    /// <summary>
-    /// Waiting is blocked here but not in UpgradeDependencies, which checks only cancelled, completed and
-    /// paused.
-    /// </summary>
-    private UserInfo Actor() => ayy.Auth.Require(Permission.EditOrders); private void Editable(string id) { var s = ayy.Orders.Get(id).Status; if (s is OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Paused or OrderStatus.Waiting) throw new InvalidOperationException("已结束或暂停的业务不能确认成交或变更。"); }
+    private UserInfo Actor() => ayy.Auth.Require(Permission.EditOrders); private void Editable(string id) { var s = ayy.Orders.Get(id).Status; if (s is OrderStatus.Cancelled or OrderStatus.Completed or OrderStatus.Paused) throw new InvalidOperationException("已结束或暂停的业务不能确认成交或变更。"); }
     internal void Initialize() { lock (ayy.Gate) { DependencyPack seed = DependencyEngine.Seed(); ayy.Db.Write(() => { InsertPack(seed); return 0; }); } }
     private void InsertPack(DependencyPack pack)
     {

@@ -17,7 +17,7 @@ public sealed class PricingService
     /// Paused and finished orders refuse every pricing write, including status changes on their
     /// quotes.
     /// </summary>
-    private BusinessOrder Editable(string id) { var o = s.Orders.Get(id); if (o.Status is OrderStatus.Paused or OrderStatus.Completed or OrderStatus.Archived or OrderStatus.Cancelled) throw new InvalidOperationException("此业务已暂停或结束，不能修改报价。"); return o; }
+    private BusinessOrder Editable(string id) { var o = s.Orders.Get(id); if (o.Status is OrderStatus.Paused or OrderStatus.Archived or OrderStatus.Cancelled) throw new InvalidOperationException("此业务已暂停或结束，不能修改报价。"); return o; }
 
     public static PricingCatalog DefaultCatalog()
     {
