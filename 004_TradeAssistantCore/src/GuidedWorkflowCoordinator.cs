@@ -119,6 +119,9 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
             {
                 var fields = offer.Fields.ToDictionary(x => x.Key, x => x.Value);
                 fields[fieldId] = [.. (fields.GetValueOrDefault(fieldId) ?? []).Where(e => e.Confirmed || e.Value != fact.Value || e.Unit != fact.Unit), fact];
+                // The accepted decision for this message is what the evidence check reads.
+                var decision = new CandidateDecision(Guid.NewGuid().ToString("N"), original.AnalysisId, original.Candidate.Id, true, input.Value, input.Unit, input.Currency, input.Note, confirmed.Actor, confirmed.Utc, null!, null!, original.Candidate.QuestionId!);
+                s.Db.Execute("INSERT OR IGNORE INTO assist_decisions VALUES($i,$a,$c,$j)", ("$i", decision.Id), ("$a", decision.AnalysisId), ("$c", decision.CandidateId), ("$j", OrderService.Json(decision)));
                 // Changing offer fields clears its price link, since the old price was set against
                 // the previous fields.
                 s.Matching.SaveOffer(offer with { Fields = fields, PriceId = null }, offer.Version);
@@ -158,7 +161,7 @@ public sealed class GuidedWorkflowCoordinator(AppSession s)
             // Older detections, other than pending, ignored or rejected ones, are voided when the
             // fresh intake found the same fragment again.
             foreach (var item in prior.Where(p => p.Status is not (CommunicationStatus.Pending
-                    or CommunicationStatus.Void or CommunicationStatus.Void)
+                    or CommunicationStatus.Void)
                 && fresh.Any(n => SameDetection(p, n))))
                 s.Communication.Void(item.Id, item.Version, "用户按最新业务重新整理同一原文；未确认事项由新整理记录继续跟踪。");
             // Items are reread because the voids above changed their status and version.

@@ -32,6 +32,9 @@ public sealed class RequirementTests(TestSession t) : IClassFixture<TestSession>
         Assert.Equal(InformationStatus.CUSTOMER_PENDING, s.Orders.Get(o.Id).Fields["Specifications:" + o.Items[1].Id].Status);
         // A stale form (no expected version) is refused.
         Assert.Equal("需求版本已变化，请刷新。", Assert.Throws<ArgumentException>(() => s.Matching.SaveRequirement(o.Id, o.Items[0].Id, fields, "人工录入")).Message);
+        // A closed (archived) order keeps its requirements.
+        s.Orders.ChangeStatus(o.Id, OrderStatus.Cancelled, "客户取消"); s.Orders.ChangeStatus(o.Id, OrderStatus.Archived, "归档");
+        Assert.Equal("历史结束/暂停业务只读，不自动新增需求。", Assert.Throws<ArgumentException>(() => s.Matching.SaveRequirement(o.Id, o.Items[0].Id, fields, "人工录入", r.Id)).Message);
     }
 
     [Fact]
@@ -82,6 +85,11 @@ public sealed class RequirementTests(TestSession t) : IClassFixture<TestSession>
         Offer(o.Id, item, "景德镇瓷厂", new() { ["Model"] = [Manual("JDZ-01")] });
         Assert.Equal(2, s.Matching.Offers(o.Id).Count(x => x.ItemId == item));
         Assert.Equal("请确认厂家、方案来源及MOQ。", Assert.Throws<ArgumentException>(() => Offer(o.Id, item, "宁波陶瓷厂", [], 0)).Message);
+        // GuidedCandidateForm: the factory's reply adopted into its plan as confirmed evidence.
+        var c = s.Communication.Intake(o.Id, MessageRole.Supplier, "宁波陶瓷厂", "陶瓷杯 颜色 白色", null, q.Id, false).Single(i => i.Candidate!.Field == "Color");
+        var nb = s.Matching.Offers(o.Id).First(x => x.ItemId == item);
+        new GuidedWorkflowCoordinator(s).ConfirmAndLink(c.Id, c.Version, new CandidateConfirmation("白色", "", "", "厂家微信确认", item, true), nb.Id);
+        Assert.True(s.Matching.Offers(o.Id).Last(x => x.Id == nb.Id).Fields["Color"].Single().Confirmed);
     }
 
     [Fact]
