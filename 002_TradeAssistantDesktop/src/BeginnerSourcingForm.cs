@@ -77,7 +77,7 @@ public sealed class BeginnerSourcingForm : EditorForm
             // A recalculated set of options must never be mistaken for consent to
             // quote. Preserve only the explicit supplier choice, if it still exists.
             var offerText = offerChoice.Text; offerChoice.Items.Clear(); offerChoice.Items.Add("请选择");
-            foreach (var offer in offers) offerChoice.Items.Add(s.Masters.Get(offer.SupplierId).Name + " / 方案" + (Array.IndexOf(offers, offer) + 1));
+            foreach (var offer in offers) offerChoice.Items.Add(s.Masters.Get(offer.SupplierId)?.Name + " / 方案" + (Array.IndexOf(offers, offer) + 1));
             // FindStringExact returns -1 when the old text is gone, and Math.Max turns that into
             // 0, which is the "请选择" placeholder.
             offerChoice.SelectedIndex = Math.Max(0, offerChoice.FindStringExact(offerText)); SetFieldVisible(offerChoice, offers.Length > 1);
@@ -99,7 +99,7 @@ public sealed class BeginnerSourcingForm : EditorForm
             }
             // A single offer whose supplier still has a waiting inquiry overrides the summary set
             // above with the five-stage checklist.
-            if (offers.Length == 1 && Pending(s.Masters.Get(offers[0].SupplierId).Name, o.Items[selected.SelectedIndex]) is { } sent && s.Communication.Progress(order, sent.Id).Waiting) { summary.Text = "✓ 已选择厂家并准备询价\n✓ 已确认发送\n● 正在等待厂家回复\n○ 整理厂家方案\n○ 选择报价方案"; SaveButton.Text = "厂家回复了"; }
+            if (offers.Length == 1 && Pending(s.Masters.Get(offers[0].SupplierId)?.Name, o.Items[selected.SelectedIndex]) is { } sent && s.Communication.Progress(order, sent.Id).Waiting) { summary.Text = "✓ 已选择厂家并准备询价\n✓ 已确认发送\n● 正在等待厂家回复\n○ 整理厂家方案\n○ 选择报价方案"; SaveButton.Text = "厂家回复了"; }
             var received = Received(o.Items[selected.SelectedIndex]);
             // The received-reply state is applied after the waiting states so that it overrides
             // them. A reply with nothing left to review sends the user on to organising plans.
@@ -109,9 +109,8 @@ public sealed class BeginnerSourcingForm : EditorForm
             var scoped = SourcingProgress.Read(s, order, o.Items[selected.SelectedIndex].Id).Offers;
             var remembered = s.ReadState("sourcing-offer:" + order + ":" + o.Items[selected.SelectedIndex].Id);
             var plan = Array.FindIndex(scoped, x => x.Id == remembered);
-            // SelectedIndex is plan + 1 because slot 0 is the placeholder. This index is into the
-            // scoped offers, which can differ from the list built from the grouped matching
-            // offers.
+            // SelectedIndex is plan + 1 because slot 0 is the placeholder. The scoped offers are
+            // grouped as the chooser's list is, so the index is the same in both.
             if (plan >= 0) { offerChoice.SelectedIndex = plan + 1; if (scoped[plan].PriceId != null || s.Matching.Offers(order).Any(x => x.Id == scoped[plan].Id && x.PriceId != null)) { summary.Text = "✓ 已保存本产品的厂家报价。下一步核对方案是否满足客户需求，再继续算价。"; SaveButton.Text = "核对厂家方案，继续算价"; } }
             // This is applied after the reply state, so saved plans win unless a reply still has
             // items to review.
