@@ -158,7 +158,7 @@ public BusinessLineEditForm(AppSession s,string order,string? itemId=null):base(
     Field("",confirmed);
     // An empty box means unknown quantity, stored as null. Text is parsed with the invariant
     // culture to match how the value was formatted above, so "1.5" parses and "1,5" throws.
-    Commit=()=>{decimal? q=string.IsNullOrWhiteSpace(qty.Text)?null:decimal.Parse(qty.Text,CultureInfo.InvariantCulture);
+    Commit=()=>{decimal? q=string.IsNullOrWhiteSpace(qty.Text)?null:decimal.Parse(qty.Text,NumberStyles.Number&~NumberStyles.AllowThousands,CultureInfo.InvariantCulture);
         // A new item goes through Add. An existing one is replaced inside a full OrderDraft, and
         // the Revision captured when the form opened is passed along with it. Only the edited item
         // changes; all other items and fields are copied over from a fresh read.
