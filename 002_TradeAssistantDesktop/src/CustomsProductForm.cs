@@ -51,7 +51,7 @@ public sealed class CustomsProductForm:EditorForm
   // These fields are shown only while the advanced box is checked; the HS code fields are always
   // visible.
   var optional=new Control[]{attrs,cn,en,spec,material,use,brand,origin,unit,qty};
-  // The code starts empty, so saving without entering one clears any existing HS classification.
+  // The code starts empty, so saving without entering one keeps any existing HS classification.
   var code=Input("专业复核后的统一编码","hsCode","");
   var hs=Choice("编码确认状态","hsConfirmation",Enum.GetNames<HsConfirmation>(),HsConfirmation.Candidate.ToString());
   var date=Date("专业复核日期");
@@ -84,7 +84,7 @@ public sealed class CustomsProductForm:EditorForm
     Usage=use.Text,Brand=brand.Text,Origin=origin.Text,Confidence=(EvidenceConfidence)confidence.SelectedIndex,
     StatutoryUnit=unit.Text,StatutoryQuantity=string.IsNullOrWhiteSpace(qty.Text)?null:decimal.Parse(qty.Text,System.Globalization.CultureInfo.InvariantCulture),
     Attributes=attributes,
-    Hs=string.IsNullOrWhiteSpace(code.Text)?null:new(code.Text,(HsConfirmation)hs.SelectedIndex,product.ProductVersionId,new(code.Text,selectedSource.Id,selectedSource.Version,DateValue(date),who.Text,basis.Text,files.ToArray()))
+    Hs=string.IsNullOrWhiteSpace(code.Text)?product.Hs:new(code.Text,(HsConfirmation)hs.SelectedIndex,product.ProductVersionId,new(code.Text,selectedSource.Id,selectedSource.Version,DateValue(date),who.Text,basis.Text,files.ToArray()))
    };
    var next=edited;
    // Only the edited line is replaced; the other lines are written back as loaded together with
