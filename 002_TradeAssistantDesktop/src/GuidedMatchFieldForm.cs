@@ -101,6 +101,7 @@ public sealed class GuidedMatchFieldForm : EditorForm
         {
             bool quantity = definitions[infoCombo.SelectedIndex].Id == "Quantity";
             SetFieldVisible(quantityUnit, quantity);
+            SetFieldVisible(unit, !quantity);
             if (quantity)
             {
                 SetFieldVisible(unit, false);
@@ -132,7 +133,7 @@ public sealed class GuidedMatchFieldForm : EditorForm
             unit.TextChanged += (_, _) => RefreshContext();
             Add("当前内容", context);
         }
-        if (offer is null) Add("确认一致性", same);
+        if (offer is not null) Add("确认一致性", same);
         RefreshQuadruplet();
         Complete(() =>
         {
