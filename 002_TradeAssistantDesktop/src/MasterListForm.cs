@@ -105,16 +105,15 @@ public sealed class MasterEditForm : EditorForm
         if (kind == "product") Field("分类（可以自填，不必来自清单）", category = Choice("分类", "Category", builtInCategories.Concat(session.Masters.Definitions(false)).ToArray(), data.Value("Category")));
         if (kind is "customer" or "supplier")
         {
-            const int firstAdvanced = 3, lastAdvanced = 7;
+            int firstAdvanced = 0, lastAdvanced = 0;
             var advanced = new CheckBox { Text = "显示联系人与基础附件", AutoSize = true };
             Field("高级资料", advanced);
-            // Rows firstAdvanced to lastAdvanced-1 (3 to 6) must be the label and control cells of
-            // the contact and attachment fields added further down. The name, category and field
-            // rows come before them. Adding or removing a field above shifts these rows and hides
-            // the wrong controls.
-            void ShowAdvanced() { for (var row = firstAdvanced; row < lastAdvanced; row++) { Fields.GetControlFromPosition(0, row).Visible = advanced.Checked; Fields.GetControlFromPosition(1, row).Visible = advanced.Checked; } }
-            // Called once right away, so the advanced rows start hidden until the box is checked.
-            advanced.CheckedChanged += (_, _) => ShowAdvanced(); ShowAdvanced();
+            // Rows firstAdvanced to lastAdvanced-1 are the label and control cells of the four
+            // contact and attachment rows added further down, right after this check box row.
+            void ShowAdvanced() { firstAdvanced = Fields.GetPositionFromControl(advanced).Row + 1; lastAdvanced = firstAdvanced + 4; for (var row = firstAdvanced; row < lastAdvanced; row++) { Fields.GetControlFromPosition(0, row).Visible = advanced.Checked; Fields.GetControlFromPosition(1, row).Visible = advanced.Checked; } }
+            // Called once when the form loads, after all rows exist, so the advanced rows start
+            // hidden until the box is checked.
+            advanced.CheckedChanged += (_, _) => ShowAdvanced(); Load += (_, _) => ShowAdvanced();
         }
         var contacts = data.Contacts.ToList(); var contactList = new ListBox { Width = 560, Height = 85 };
         void RefreshContacts() { contactList.Items.Clear(); foreach (var c in contacts) contactList.Items.Add(c.Name + " · " + c.Email); }
