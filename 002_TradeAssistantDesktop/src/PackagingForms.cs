@@ -6,11 +6,11 @@ public sealed class PackagingConfirmationForm:EditorForm {
   // A message candidate from another order is refused, so its figures can never be saved against
   // this order.
   if(candidate is not null&&candidate.OrderId!=order) throw new ArgumentException("原文不属于当前业务。");
-  var items=s.Orders.Get(order).Items;var suppliers=s.Masters.Search("supplier","").Where(x=>x.Enabled).ToArray();
+  var items=s.Orders.Get(order).Items;var suppliers=s.Masters.Search("supplier","").Where(x=>x.Enabled||x.Id==old?.SupplierId).ToArray();
   // items[0] is the fallback selection, so an order with no items throws here.
   item=Choice("产品","packingItem",items.Select(i=>i.Name).ToArray(),items.FirstOrDefault(i=>i.Id==old?.ItemId)?.Name??items[0].Name);
-  // With no enabled suppliers the list is empty and nothing is selected. Commit then stops with
-  // the "create supplier first" message.
+  // With no enabled suppliers and no supplier kept from the edited record, the list is empty and
+  // nothing is selected. Commit then stops with the "create supplier first" message.
   supplier=Choice("厂家","packingSupplier",suppliers.Select(x=>x.Name).ToArray(),suppliers.FirstOrDefault(x=>x.Id==old?.SupplierId)?.Name??suppliers.FirstOrDefault()?.Name??"");
   type=Input("外包装类型","packingType",old?.Type??"纸箱（Carton）",false,false);
   per=Input("每外包装数量","packingPerCase",old?.PerCase?.ToString()??"",false,false);
