@@ -61,7 +61,7 @@ public sealed class WorkspacePresenter(AppSession s)
         int stage = recommended.Node == null ? 10 : WorkspaceCatalog.StageOf(recommended.Node.Definition.NodeId);
         // 后续动作是强约束：业务已成交后，不能因为 NodeId 没同步就退回报价界面。
         if (s.Shipments.List(id).Count() > 0) stage = Math.Max(stage, 9);
-        else if (s.Inspection.Cargo(id).Length > 0) stage = Math.Max(stage, 9);
+        else if (s.Inspection.Cargo(id).Length > 0) stage = Math.Max(stage, HasCompletedEvidence(id, 8) ? 9 : 8);
         else if (s.Inspection.Inspections(id).Length > 0) stage = Math.Max(stage, 8);
         else if (s.Fulfillment.Tasks(id).Length > 0) stage = Math.Max(stage, 7);
         else if (s.Baselines.Current(id) != null) stage = Math.Max(stage, 6);
