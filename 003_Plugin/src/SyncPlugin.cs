@@ -635,7 +635,13 @@ namespace Plugin
                 //批量执行
                 foreach(SqlCommand c in cmds)
                 {
-                    convSrc.ExecSqlCommand(c);
+                    TableData td = convSrc.ExecSqlCommand(c);
+                    //调用错误
+                    if (td.sqlStatus == false)
+                    {
+                        LogAssist.WriteError("Gp_InsertOrderBill 写入订单明细失败!订单编号" + orderRow["order_serial"]);
+                        return 0;
+                    }
                 }
                 return BillID;
             }
@@ -1235,7 +1241,13 @@ namespace Plugin
                 //批量执行
                 foreach (SqlCommand c in cmds)
                 {
-                    convSrc.ExecSqlCommand(c);
+                    TableData td = convSrc.ExecSqlCommand(c);
+                    //调用错误
+                    if (td.sqlStatus == false)
+                    {
+                        LogAssist.WriteError("Gp_InsertOrderBill 写入订单明细失败!订单编号" + orderRow["order_serial"]);
+                        return 0;
+                    }
                 }
                 return BillID;
             }
