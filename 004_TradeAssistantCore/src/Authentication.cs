@@ -188,6 +188,7 @@ public sealed class AuthenticationService
             var before = ListUsers().SingleOrDefault(u => u.Id == id) ?? throw new ArgumentException("用户不存在。");
             // Nothing changed, so no write, no new stamp and no audit entry.
             if (before.Role == role && before.Enabled == enabled) return;
+            if (before.Role == UserRole.Admin && before.Enabled && (role != UserRole.Admin || !enabled) && !ListUsers().Any(u => u.Id != id && u.Role == UserRole.Admin && u.Enabled)) throw new ArgumentException("至少需要保留一个已启用的管理员。");
             // A new stamp signs the affected user out at their next Require.
             session.Db.Write(() => { session.Db.Execute("UPDATE users SET role=$role,enabled=$e,security_stamp=$s,modified_utc=$t WHERE id=$id", ("$role", role.ToString()), ("$e", enabled ? 1 : 0), ("$s", Guid.NewGuid().ToString("N")), ("$t", DateTime.UtcNow.ToString("O")), ("$id", id)); session.Audit.Append(actor, "修改用户权限", id, before, before with { Role = role, Enabled = enabled }); return 0; });
         }

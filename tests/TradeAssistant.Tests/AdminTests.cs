@@ -125,6 +125,7 @@ public sealed class AdminTests(TestSession t) : IClassFixture<TestSession>
             Assert.Equal("clerk", auth.Login("clerk", "clerk password 03").Username);
         }
         finally { auth.Login("admin", TestSession.Password); }
+        Assert.Contains("已启用的管理员", Assert.Throws<ArgumentException>(() => auth.UpdateUser(auth.CurrentUser!.Id, UserRole.User, true)).Message);
         auth.UpdateUser(clerk.Id, UserRole.Admin, true);
         Assert.Equal((UserRole.Admin, true), (auth.ListUsers().Single(u => u.Id == clerk.Id).Role, auth.ListUsers().Single(u => u.Id == clerk.Id).Enabled));
         Assert.Equal(new[] { "新增用户", "管理员重置密码", "登录成功", "修改本人密码", "登录成功", "修改用户权限" }, s.Audit.List(clerk.Id).Select(a => a.Action));
