@@ -118,7 +118,7 @@ public static class CommunicationParser
         }
         foreach(Match m in Matches(message.Original,@"price\s+(?:is\s+)?(?:too\s+)?high|too expensive|价格太高|价格偏高"))add(
                 "PriceConcern","价格异议",m,"对方认为价格偏高",question:"请说明目标价格、数量和费用范围。先复核成本，不直接答应降价。");
-        foreach(Match m in Matches(message.Original,@"(?:make\s+it|quantity\s*[:=]?|数量\s*[:：]?)\s*(?<n>\d+(?:\.\d+)?)\s*(?<scale>k|万)\b"))
+        foreach(Match m in Matches(message.Original,@"(?:make\s+it|quantity\s*[:=]?|数量\s*[:：]?)\s*(?<n>\d+(?:\.\d+)?)\s*(?<scale>k(?![a-z])|万)"))
         {
             var rawNumber=m.Groups["n"].Value;
             // "2.5k" becomes 2500 and "3万" becomes 30000. The 1e9 cap keeps the product within
@@ -140,7 +140,7 @@ public static class CommunicationParser
             question:"请确认最低起订量、单位及按型号还是整单计算。");
         if(message.Role==MessageRole.Logistics)
         {
-            foreach(Match m in Matches(message.Original,@"(?<fee>ocean freight|freight|surcharge|DOC|local charges?|主运费|附加费|本地费|文件费)\s*[:：=]?\s*(?<c>USD|CNY|EUR|GBP|JPY|AED)?\s*(?<n>\d+(?:\.\d+)?)?"))
+            foreach(Match m in Matches(message.Original,@"(?<fee>ocean freight|freight|surcharge|(?<![a-z])DOC(?![a-z])|local charges?|主运费|附加费|本地费|文件费)\s*[:：=]?\s*(?<c>USD|CNY|EUR|GBP|JPY|AED)?\s*(?<n>\d+(?:\.\d+)?)?"))
                 add(m.Groups["fee"].Value.Contains("freight",StringComparison.OrdinalIgnoreCase)||m.Groups["fee"].Value=="主运费"?"Freight":"Fee",m.Groups["fee"].Value+"费用",m,m.Groups["n"].Success?m.Groups["n"].Value:"待确认","",m.Groups["c"].Value.ToUpperInvariant(),
                     "请逐项确认费用金额、币种、计费单位、包含与排除范围及有效期。");
             foreach((string field,string label,string pattern) in new[]{("Booking","订舱表达",@"\bBooking\b[^,;\r\n]{0,60}"),
