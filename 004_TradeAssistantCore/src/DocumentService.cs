@@ -555,7 +555,7 @@ public sealed partial class DocumentService
         }return s with{Fields=f,Lines=lines,Logo=logo,SourceFingerprint=source};
     }
     private System.MidpointRounding DocumentRounding(DocumentRecord d)
-        =>d.Type is DocumentType.CI or DocumentType.PL?KnownShipmentBaseline(ShipmentSource!.Read(d.Options.ShipmentId!))?.Terms.Precision?.Rounding.Mode??MidpointRounding.AwayFromZero:
+        =>d.Type is DocumentType.CI or DocumentType.PL?KnownShipmentBaseline(ShipmentSource!.Read(d.Options.ShipmentId!))?.Terms.Precision?.Rounding.Mode??S.Pricing.Get(d.QuoteId).Version.Internal.Input.Precision?.Rounding.Mode??MidpointRounding.AwayFromZero:
             d.Options.BaselineId==null?S.Pricing.Get(d.QuoteId).Version.Internal.Input.Precision?.Rounding.Mode??MidpointRounding.AwayFromZero:S.Baselines.Get(d.Options.BaselineId).Data.Terms.Precision?.Rounding.Mode??MidpointRounding.AwayFromZero;
     private void ValidateExtended(DocumentRecord d,List<DocumentIssue> issues)
     {
