@@ -88,7 +88,7 @@ public sealed class FreightService(AppSession session)
         // The amount is taken only from the start of the text, with an optional currency code. For
         // example "USD 1200 DOC 50" gives 1200 USD and DOC 50; if nothing matches at the start,
         // amount and currency are null.
-        var money = Regex.Match(raw, @"^\s*(?:(USD|CNY|EUR|GBP|JPY|AED|RUB)\s*)?(\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
+        var money = Regex.Match(raw, @"^\s*(?:(USD|CNY|EUR|GBP|JPY|AED|RUB)\s*)?(\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
         var doc = Regex.Match(raw, @"\bDOC\s*(\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
         var etd = Regex.Match(raw, @"\bETD\s*([\w/-]+)", RegexOptions.IgnoreCase);
         // The scope question is always raised, because a parsed number alone never settles
