@@ -7,10 +7,16 @@ public sealed class MasterDataService {
 	MasterRecord? Read(string id) => session.Db.Query("SELECT data_json FROM master_records WHERE id=$id", r => System.Text.Json.JsonSerializer.Deserialize<MasterRecord>(r.GetString(0))!,("$id", id)).SingleOrDefault();
 	public MasterRecord? Get(string id) { lock (session.Gate) { session.Auth.Require(Permission.ReadEnterprise); return Read(id); } }
 	/// <summary>
-	/// The filter also matches against the whole serialized JSON, so any stored property can be
+	/// The filter also matches against every value in the serialized JSON, so any stored property can be
 	/// found. An empty search matches every record of the kind.
 	/// </summary>
-	public System.Collections.Generic.IReadOnlyList<MasterRecord> Search(string kind, string search = "") { lock (session.Gate) { session.Auth.Require(Permission.ReadEnterprise); return session.Db.Query("SELECT data_json FROM master_records WHERE kind=$k ORDER BY name,id", r => System.Text.Json.JsonSerializer.Deserialize<MasterRecord>(r.GetString(0))!, ("$k", kind)).Where(x => Json(x).Contains(search, StringComparison.OrdinalIgnoreCase) || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || x.Fields.Values.Any(v => v.Contains(search, StringComparison.OrdinalIgnoreCase)) || x.Contacts.Any(c => new[] { c.Name, c.Email, c.Phone, c.WhatsApp }.Any(v => v.Contains(search, StringComparison.OrdinalIgnoreCase)))).ToArray(); } }
+	public System.Collections.Generic.IReadOnlyList<MasterRecord> Search(string kind, string search = "") { lock (session.Gate) { session.Auth.Require(Permission.ReadEnterprise); return session.Db.Query("SELECT data_json FROM master_records WHERE kind=$k ORDER BY name,id", r => System.Text.Json.JsonSerializer.Deserialize<MasterRecord>(r.GetString(0))!, ("$k", kind)).Where(x => ValueContains(System.Text.Json.JsonSerializer.SerializeToElement(x), search) || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || x.Fields.Values.Any(v => v.Contains(search, StringComparison.OrdinalIgnoreCase)) || x.Contacts.Any(c => new[] { c.Name, c.Email, c.Phone, c.WhatsApp }.Any(v => v.Contains(search, StringComparison.OrdinalIgnoreCase)))).ToArray(); } }
+	static bool ValueContains(System.Text.Json.JsonElement e, string search) => e.ValueKind switch {
+		System.Text.Json.JsonValueKind.Object => e.EnumerateObject().Any(p => ValueContains(p.Value, search)),
+		System.Text.Json.JsonValueKind.Array => e.EnumerateArray().Any(v => ValueContains(v, search)),
+		System.Text.Json.JsonValueKind.String => e.GetString()!.Contains(search, StringComparison.OrdinalIgnoreCase),
+		System.Text.Json.JsonValueKind.Null or System.Text.Json.JsonValueKind.Undefined => false,
+		_ => e.GetRawText().Contains(search, StringComparison.OrdinalIgnoreCase) };
 	/// <summary>
 	/// This drops everything except letters and digits after uppercasing. "Acme-Co." and "ACME CO"
 	/// both become "ACMECO", and a phone "+1 (555) 123" becomes "1555123".
