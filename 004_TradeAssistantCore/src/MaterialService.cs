@@ -570,7 +570,7 @@ public sealed class MaterialService
     /// source or an attachment whose hash no longer matches, also counts as stale instead of
     /// failing.
     /// </summary>
-    public bool IsStale(BusinessMaterial m) { lock (S.Gate) { try { return m.Fingerprint != Fingerprint(Project(m.Request, Policy(m.PolicyVersion)));} catch (ArgumentException) { return true; } catch (IOException) { return true; } } }
+    public bool IsStale(BusinessMaterial m) { lock (S.Gate) { try { return m.Fingerprint != Fingerprint(Project(m.Request, Policy(m.PolicyVersion)));} catch (ArgumentException) { return true; } catch (IOException) { return true; } catch (InvalidDataException) { return true; } } }
     public MaterialView Get(string id)
     {
         lock (S.Gate) { var data = Read(id); var events = Events(id); var stale = IsStale(data); var sent = events.Any(e => e.Kind == "SENT");
