@@ -58,7 +58,8 @@ public static class QuantityUnitRules
     }
     internal static void ValidateMap(QuantityUnitMap? m, UnitRegistry registry)
     {
-        UnitEngine.Unit(registry, m!.StandardUnit);
+        if (m is null) throw new ArgumentNullException(nameof(m));
+        UnitEngine.Unit(registry, m.StandardUnit);
         // Also throws if the standard unit is not registered, which the catch turns into unknown.
         if (string.IsNullOrWhiteSpace(m.OriginalUnit) || m.Factor <= 0 || string.IsNullOrWhiteSpace(m.Source) || !Enum.IsDefined(m.Trust)) throw new ArgumentException("请说明本产品单位对应关系及依据，系数必须大于0。");
         var registered = registry.Units.SingleOrDefault(u => u.Code == m.OriginalUnit);
