@@ -115,7 +115,9 @@ public sealed class ShipmentService(AppSession session) : IShipmentDocumentSourc
             session.Orders.RefreshGuidance(Get(id).OrderId);
             return Change(id, version, reason, s =>
         {
-            if (s.Status is not (ShipmentStatus.Ready or ShipmentStatus.Delayed) || Shipped(s))
+            if (s.Status is not (ShipmentStatus.Ready or ShipmentStatus.Delayed) || Shipped(s) ||
+                s.Status == ShipmentStatus.Delayed && History(s.Id).LastOrDefault(h => h.Status != ShipmentStatus.Delayed)?.Status
+                    is not (ShipmentStatus.Ready or ShipmentStatus.Loaded))
                 throw new InvalidOperationException("请先完成发运准备；已发运的实际装货不能覆盖。");
             Gate(s);
             if (actual.LoadedDate == default || string.IsNullOrWhiteSpace(actual.LoadingPlace) ||

@@ -180,9 +180,11 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     {
         var (b, cargo) = Cargo(("杯子", 100), ("盘子", 50)); var o = b.Data.OrderId;
         ShipmentPacking[] Part(int c1, int c2) => [new(cargo.Packages[0] with { Count = c1 }, "C1"), new(cargo.Packages[1] with { Count = c2 }, "C2")];
-        var first = s.Shipments.Create(o, cargo.Id, Part(6, 3), "分两批"); s.Shipments.Create(o, cargo.Id, Part(4, 2), "分两批");
+        var first = s.Shipments.Create(o, cargo.Id, Part(6, 3), "分两批"); var second = s.Shipments.Create(o, cargo.Id, Part(4, 2), "分两批");
         Assert.Contains("累计分配超过", Assert.Throws<InvalidOperationException>(() => s.Shipments.Create(o, cargo.Id, Part(1, 1), "再来一批")).Message);
         Assert.Throws<ArgumentException>(() => s.Shipments.Book(first.Id, first.Version, Booking(1) with { BookingAttachments = [] }, "订舱"));
+        second = s.Shipments.Delay(second.Id, second.Version, Booking(1), "船期推迟");
+        Assert.Contains("发运准备", Assert.Throws<InvalidOperationException>(() => Load(second, "ABCU7654322")).Message);
         var r = s.Shipments.Book(first.Id, first.Version, Booking(1), "订舱");
         r = s.Shipments.Ready(r.Id, r.Version, "核对");
         Assert.Contains("柜号", Assert.Throws<ArgumentException>(() => s.Shipments.Load(r.Id, r.Version, new(r.Packing, new(false, "", "", "", "", "", ""), Today, "宁波", "", ["ABCU7654321"], [], []), "Buyer", "Berlin", [], "装货")).Message);
