@@ -9,10 +9,10 @@ public sealed class WorkspaceDrafts {
   /// The weak table keeps one revision per form instance and lets it go when the form is collected,
   /// so a form keeps the revision it first saw.
   /// </summary>
-  private readonly AppSession api; private readonly ConditionalWeakTable<Form,DraftContext> contexts=new();
-  private sealed record DraftContext(string Version); public WorkspaceDrafts(AppSession session)=>api=session;
-  private string Version(string order)=>order=="new-inquiry"?"new-inquiry":api.Orders.Get(order).Revision.ToString(); // A draft belongs to both the account and the specific opportunity revision.
-  private string Key(string order,string route)=>"workspace-draft:"+api.Auth.CurrentUser.Id+":"+order+":"+route;
+  private readonly AppSession session; private readonly ConditionalWeakTable<Form,DraftContext> contexts=new();
+  private sealed record DraftContext(string Version); public WorkspaceDrafts(AppSession session)=>this.session=session;
+  private string Version(string order)=>order=="new-inquiry"?"new-inquiry":session.Orders.Get(order).Revision.ToString(); // A draft belongs to both the account and the specific opportunity revision.
+  private string Key(string order,string route)=>"workspace-draft:"+session.Auth.CurrentUser.Id+":"+order+":"+route;
   public static string Scope(string route,Form form)=>route+":"+form.GetType().Name+":"+form.Name;
   /// <summary>
   /// Only named controls are captured, since the name is the restore key. Read-only and password
@@ -32,8 +32,8 @@ public sealed class WorkspaceDrafts {
   /// A line item grid's own business revision wins over the order revision when present; restore
   /// compares only against the order revision.
   /// </summary>
-  public void Save(string order,string route,Form form) { DraftContext context=contexts.GetValue(form,_=>new DraftContext(Version(order))); api.SaveState(Key(order,route),Signature(form)); api.SaveState(Key(order,route)+":version",WorkspaceAdapter.ControlsOf(form).OfType<LineItemGrid>().FirstOrDefault()?.BusinessRevision.ToString()??context.Version); } // The separate version marker lets a changed order reject an old draft before any control is touched.
-  public void Restore(string order,string route,Form form) { DraftContext context=contexts.GetValue(form,_=>new DraftContext(Version(order))); string value=api.ReadState(Key(order,route)); if(string.IsNullOrEmpty(value)||api.ReadState(Key(order,route)+":version")!=context.Version) return; Dictionary<string,WorkspaceInput> values=OrderService.Decode<Dictionary<string,WorkspaceInput>>(value);
+  public void Save(string order,string route,Form form) { DraftContext context=contexts.GetValue(form,_=>new DraftContext(Version(order))); session.SaveState(Key(order,route),Signature(form)); session.SaveState(Key(order,route)+":version",WorkspaceAdapter.ControlsOf(form).OfType<LineItemGrid>().FirstOrDefault()?.BusinessRevision.ToString()??context.Version); } // The separate version marker lets a changed order reject an old draft before any control is touched.
+  public void Restore(string order,string route,Form form) { DraftContext context=contexts.GetValue(form,_=>new DraftContext(Version(order))); string value=session.ReadState(Key(order,route)); if(string.IsNullOrEmpty(value)||session.ReadState(Key(order,route)+":version")!=context.Version) return; Dictionary<string,WorkspaceInput> values=OrderService.Decode<Dictionary<string,WorkspaceInput>>(value);
    foreach(Control control in WorkspaceAdapter.ControlsOf(form)) if(values.TryGetValue(control.Name,out WorkspaceInput? input)) {
       // A combo text that is not in the list is applied only when the box is editable. An
       // uncertainty flag is only ever set, never cleared, by a restore.
@@ -42,5 +42,5 @@ public sealed class WorkspaceDrafts {
   /// Clearing writes an empty value, which Restore treats the same as no draft. The version marker
   /// is left in place.
   /// </summary>
-  public void Clear(string order,string route)=>api.SaveState(Key(order,route),"");
+  public void Clear(string order,string route)=>session.SaveState(Key(order,route),"");
 }
