@@ -87,14 +87,14 @@ public sealed class BeginnerSourcingForm : EditorForm
             SaveButton.Text = offers.Length == 0 ? "选择厂家并准备询价" : offers.Length > 1 ? "下一步" : offers[0].PriceId != null || s.Matching.Offers(order).Any(x => x.Id == offers[0].Id && x.PriceId != null) ? "核对厂家方案，继续算价" : "向厂家询价";
             if (offers.Length == 0)
             {
-                var s0No = s.ReadState("sourcing-supplier:" + order + ":" + o.Items[selected.SelectedIndex].Id);
-                var s0 = s0No is null ? null : s.Masters.Get(s0No);
-                if (s0 is not null)
+                var supplierId = s.ReadState("sourcing-supplier:" + order + ":" + o.Items[selected.SelectedIndex].Id);
+                var supplier = supplierId is null ? null : s.Masters.Get(supplierId);
+                if (supplier is not null)
                 {
-                    var drafted = Pending(s0.Name, o.Items[selected.SelectedIndex]);
+                    var drafted = Pending(supplier.Name, o.Items[selected.SelectedIndex]);
                     if (drafted is not null && s.Communication.Progress(order, drafted.Id).Waiting)
-                        { summary.Text = "✓ 已向" + s0.Name + "发送询问。当前无需重复操作，正在等待回复。"; SaveButton.Text = s0.Name + "回复了"; }
-                    else SaveButton.Text = "准备向" + s0.Name + "询价";
+                        { summary.Text = "✓ 已向" + supplier.Name + "发送询问。当前无需重复操作，正在等待回复。"; SaveButton.Text = supplier.Name + "回复了"; }
+                    else SaveButton.Text = "准备向" + supplier.Name + "询价";
                 }
             }
             // A single offer whose supplier still has a waiting inquiry overrides the summary set

@@ -28,7 +28,7 @@ public sealed class CompanyEditForm:EditorForm
   var registered=Input("注册地址","enterpriseRegisteredAddress",data.RegisteredAddress);
   var scope=Input("经营范围","enterpriseBusinessScope",data.BusinessScope,true);
   var start=Date("成立日期",data.EstablishedDate);
-  var term=Choice("营业期限","enterpriseTerm",EnumSet.BusinessTerms,data.BusinessTerm);
+  var term=Choice("营业期限","enterpriseTerm",CompanyChoices.BusinessTerms,data.BusinessTerm);
   var end=Date("期限截止",data.TermEnd);
   // The end date can be edited only when the term is the fixed end-date option, but its value is
   // still saved either way.
@@ -47,4 +47,4 @@ public sealed class CompanyEditForm:EditorForm
  }
 }
 /// <summary>Choice lists for company fields; BusinessTerms are the values EnterpriseService accepts.</summary>
-public static class EnumSet{public static readonly string[] BusinessTerms=["未知","长期","截止日期"];}
+public static class CompanyChoices{public static readonly string[] BusinessTerms=["未知","长期","截止日期"];}

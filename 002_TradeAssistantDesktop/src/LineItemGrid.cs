@@ -89,7 +89,7 @@ public sealed class LineItemGrid : DataGridView
             // The input stays in the grid; nothing is written over newer data.
             var businessOrder=session.Orders.Get(order);string id=(string)row.Tag!;if(businessOrder.Revision!=revision)throw new InvalidOperationException("业务资料已变化。输入已保留，请核对最新资料后重新打开本页，不会覆盖新资料。");
             // An unchanged row only refreshes its baseline, with no write and no revision bump.
-            var old=businessOrder.Items.Single(i=>i.Id==id);bool employeeChanged=old.Name!=Convert.ToString(row.Cells["product"].Value)||old.Quantity!=quantity||old.Unit!=Convert.ToString(row.Cells["unit"].Value)||(old.QuantityStatus==InformationStatus.CONFIRMED)!=Convert.ToBoolean(row.Cells["confirmed"].Value);if(!employeeChanged){savedRows[id]=RowValue(row);row.ErrorText="";return true;}
+            var old=businessOrder.Items.Single(i=>i.Id==id);bool rowChanged=old.Name!=Convert.ToString(row.Cells["product"].Value)||old.Quantity!=quantity||old.Unit!=Convert.ToString(row.Cells["unit"].Value)||(old.QuantityStatus==InformationStatus.CONFIRMED)!=Convert.ToBoolean(row.Cells["confirmed"].Value);if(!rowChanged){savedRows[id]=RowValue(row);row.ErrorText="";return true;}
             // The whole order is resubmitted with just this item replaced; the confirmed box maps
             // to Known or Unknown.
             var saved=session.PricingExperience.UpdateOrderDraft(order,revision,OrderService.DraftOf(businessOrder)with{Items=businessOrder.Items.Select(item=>item.Id!=id?item:item with{Name=Convert.ToString(row.Cells["product"].Value)??"",Quantity=quantity,Unit=Convert.ToString(row.Cells["unit"].Value)??"",QuantityStatus=Convert.ToBoolean(row.Cells["confirmed"].Value)?InformationStatus.CONFIRMED:InformationStatus.UNKNOWN}).ToArray()});

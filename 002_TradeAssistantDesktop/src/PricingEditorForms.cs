@@ -34,8 +34,8 @@ public sealed class CostItemForm:EditorForm
     var excluded=Input("不纳入的原因","exclusionReason",current.ExclusionReason);
     var notes=Input("备注","costNotes",current.Notes,multiline:true);
     var weights=new Dictionary<string,TextBox>();
-    foreach(var product0 in input.Products)
-      weights[product0.ItemId]=Input(product0.Name+"的人工权重","weight-"+product0.ItemId,(current.Weights.GetValueOrDefault(product0.ItemId)).ToString());
+    foreach(var pricedProduct in input.Products)
+      weights[pricedProduct.ItemId]=Input(pricedProduct.Name+"的人工权重","weight-"+pricedProduct.ItemId,(current.Weights.GetValueOrDefault(pricedProduct.ItemId)).ToString());
     void Adjust(object? _,EventArgs? __){
       // With one product or fewer, a shared cost has nothing to split, so the allocation and
       // weight fields stay hidden.

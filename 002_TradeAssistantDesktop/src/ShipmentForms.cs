@@ -78,8 +78,8 @@ public sealed class ShipmentBookingForm : EditorForm
         // The sea choice shows only for sea transport. Container type, count and weight limit show
         // only for sea with full containers (index 1). Hiding works on the whole layout row, so
         // labels hide too.
-        void Seaseen() { var isSea = mode.SelectedIndex == 0; ShipmentFormFiles.ShowField(Fields, sea, isSea); var container = isSea && sea.SelectedIndex == 1; foreach (Control x in new Control[] { type, count, limit }) ShipmentFormFiles.ShowField(Fields, x, container); }
-        mode.SelectedIndexChanged += (_, _) => Seaseen(); sea.SelectedIndexChanged += (_, _) => Seaseen();
+        void ShowSeaFields() { var isSea = mode.SelectedIndex == 0; ShipmentFormFiles.ShowField(Fields, sea, isSea); var container = isSea && sea.SelectedIndex == 1; foreach (Control x in new Control[] { type, count, limit }) ShipmentFormFiles.ShowField(Fields, x, container); }
+        mode.SelectedIndexChanged += (_, _) => ShowSeaFields(); sea.SelectedIndexChanged += (_, _) => ShowSeaFields();
         var attach = new Button { Text = "添加订舱 / 托书 / 合同文件", AutoSize = true }; Field("订舱证据", attach); attach.Click += (_, _) => ShipmentFormFiles.Add(this, s, evidence, attach);
         var provider = Input("服务方", "shipmentProvider", old.Plan.Provider); var origin = Input("起运港 / 铁路站 / 机场 / 取货地", "shipmentOrigin", old.Plan.Origin); var destination = Input("目的港 / 站 / 机场 / 送货地", "shipmentDestination", old.Plan.Destination); var number = Input("订舱号", "shipmentBookingNumber", old.Plan.BookingNumber);
         var loading = DateInput("装货日期", "shipmentLoading", old.Plan.LoadingDate); var docs = DateInput("截单日期", "shipmentDocuments", old.Plan.DocumentDeadline); var handover = DateInput("进港日期", "shipmentHandover", old.Plan.HandoverDeadline); var departure = DateInput("出发日期", "shipmentDeparture", old.Plan.DepartureDate); var arrival = DateInput("到达日期", "shipmentArrival", old.Plan.ArrivalDate);

@@ -97,8 +97,8 @@ public sealed class WorkspacePresenter(AppSession s)
         }
         // 收到厂家报价且未催问时，下一步明确进入对比已询问过的材料；已有资料不能被卡片迷宫替代。
         if (stage == 2) { var p = SourcingProgress.Read(s, id); if (p.Offers.Length > 0 || p.Reply != null) return new WorkspaceChoice(2, p.Title, "已收到的询价不再重复发送；请核对厂家方案，缺少的报价条件在对应项目中补齐。", RouteKey: p.Route); }
-        var waiting2 = s.Orders.Waiting(id).FirstOrDefault(w => w.EndedUtc == null);
-        if (recommended.Node == null && waiting2 != null) return new WorkspaceChoice(stage, HasSentWaiting(id) ? "正在等待对方回复" : "还有资料待确认", waiting2.Reason + (HasSentWaiting(id) ? "\n已记录询问，等待期间可以继续其他准备。" : "\n请先查看已有资料；需要询问时，确认已发送后才开始等待回复。"), WaitingOnly: true);
+        var openWaiting = s.Orders.Waiting(id).FirstOrDefault(w => w.EndedUtc == null);
+        if (recommended.Node == null && openWaiting != null) return new WorkspaceChoice(stage, HasSentWaiting(id) ? "正在等待对方回复" : "还有资料待确认", openWaiting.Reason + (HasSentWaiting(id) ? "\n已记录询问，等待期间可以继续其他准备。" : "\n请先查看已有资料；需要询问时，确认已发送后才开始等待回复。"), WaitingOnly: true);
         // Stages is zero-based while stage runs 1 to 10, hence the minus one, so stage 9 reads
         // Stages[8].
         string reason = recommended.Node is { } n && WorkspaceCatalog.StageOf(n.Definition.NodeId) == stage ? recommended.Message : $"这笔业务已有相关确认记录，请继续核对{WorkspaceCatalog.Stages[stage - 1]}；历史记录保留。";

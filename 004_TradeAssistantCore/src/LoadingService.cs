@@ -151,9 +151,9 @@ public sealed class LoadingService(AppSession session)
                 var confirmed=current.Where(p=>p.State==PackingEvidence.SupplierConfirmed).ToArray();
                 // A supplier-confirmed packing takes precedence; only when none is confirmed are
                 // all current packings considered, and exactly one must remain.
-                var current2=confirmed.Length==0?current:confirmed;
-                if(current2.Length!=1)throw new ArgumentException("请先明确当前厂家包装方案，避免多个方案自动择一。");
-                var p=current2[0];
+                var candidates=confirmed.Length==0?current:confirmed;
+                if(candidates.Length!=1)throw new ArgumentException("请先明确当前厂家包装方案，避免多个方案自动择一。");
+                var p=candidates[0];
                 if(!session.Freight.CurrentPacking(p))throw new ArgumentException("厂家包装依据已经变化，请重新确认。");
                 if(it.Quantity is not {} itemQty||itemQty<=0|| p.PerCase is not {} full||full<=0||p.Net is not {} packageNetKg||p.Gross is not {} packageGrossKg||p.Length is not {} length||p.Width is not {} width||p.Height is not {} height||p.Palletized is not {} isPallet)throw new ArgumentException("当前还缺厂家包装数据：数量、箱规、净毛重或是否托盘。请生成厂家确认内容。");
                 var net=packageNetKg;var gross=packageGrossKg;var l=length;var w=width;var h=height;

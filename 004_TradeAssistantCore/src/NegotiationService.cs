@@ -163,7 +163,7 @@ public sealed class NegotiationService(AppSession session)
     /// The current acceptance is the latest one recorded against the active baseline. When there is
     /// no baseline, this returns null.
     /// </summary>
-    public AcceptedSolution? Current(string order){lock(session.Gate){var base0=session.Baselines.Current(order);return Accepted(order).LastOrDefault(x=>x.BaselineId==base0?.Data.Id);}}
+    public AcceptedSolution? Current(string order){lock(session.Gate){var baseline=session.Baselines.Current(order);return Accepted(order).LastOrDefault(x=>x.BaselineId==baseline?.Data.Id);}}
     public SolutionQuote[]Quotes(string order){lock(session.Gate){session.Auth.Require(Permission.ReadEnterprise);return session.Db.Query("SELECT data_json FROM solution_quote_links WHERE order_id=$o ORDER BY rowid",r=>OrderService.Decode<SolutionQuote>(r.GetString(0)),("$o",order)).ToArray();}}
     public RequirementMatch[]Match(SolutionVersion s,SpecStage stage=SpecStage.BeforeDeal,bool proposedQuotation=false){lock(session.Gate){session.Auth.Require(Permission.ReadEnterprise);return s.Offers.Select(x=>session.Matching.HistoricalCheck(s.OrderId,x.RequirementId,x.OfferId,x.Version,stage,proposedQuotation&&s.Origin==SolutionOrigin.Alternative&&s.Uncertainties.Any(u=>u.Field=="Proposal"))).ToArray();}}
     /// <summary>
@@ -300,9 +300,9 @@ if(q.Status==QuoteStatus.SENT)session.Pricing.ChangeStatus(quoteId,q.StateRevisi
         {
             // A draft baseline from the same quote with identical terms is reused. This avoids
             // piling up duplicate drafts when an earlier acceptance attempt did not finish.
-            var base0=session.Baselines.List(order).FirstOrDefault(b=>b.Status==BaselineStatus.DRAFT&&b.Data.SourceQuoteId==quoteId&&Json(b.Data.Terms)==Json(s.Terms))
+            var baseline=session.Baselines.List(order).FirstOrDefault(b=>b.Status==BaselineStatus.DRAFT&&b.Data.SourceQuoteId==quoteId&&Json(b.Data.Terms)==Json(s.Terms))
                 ?? session.Baselines.CreateDraft(quoteId,s.Terms,evidence);
-            session.Baselines.ActivateCore(base0.Data.Id,true,b=>{
+            session.Baselines.ActivateCore(baseline.Data.Id,true,b=>{
                 session.Db.Execute("UPDATE quotation_states SET needs_recheck=0,revision=revision+1,reason=$r WHERE quote_id=$q",("$r","已核对为本次成交方案来源；历史计算快照保持"),("$q",quoteId));session.Audit.Append(a,"确认当前成交报价来源",quoteId,null,new{solution=id,version,baseline=b.Data.Id});
                 accepted=new AcceptedSolution(Id(),order,id,version,quoteId,b.Data.Id,evidence,a.Id,Now);Append("确认成交方案",accepted.Id,1,order,accepted,a);
                 var acceptance=new NegotiationEvent(Id(),order,id,version,NegotiationStatus.Accepted,"客户已明确接受",evidence,null,null,s.Pricing.Currency,null,a.Id,Now,Version);

@@ -115,17 +115,17 @@ public sealed class PricingService
             var costs = retained.Concat(products.Where(p => !retained.Any(c => c.ItemId == p.ItemId && c.Category == "purchase")).Select(p => new CostItem { ItemId = p.ItemId, Basis = CostBasis.PerInputUnit })).ToArray();
             // A previous product selection is kept only when the order's item set is exactly the
             // one the draft knew; any added or removed item clears the selection.
-            var old0=old.Input.Products.Concat(old.Input.UnselectedProducts??[]).Select(p=>p.ItemId).ToHashSet(); var selection=old.Input.SelectedItemIds!=null&&old0.SetEquals(o.Items.Select(i=>i.Id))?old.Input.SelectedItemIds:null;
+            var previousItemIds=old.Input.Products.Concat(old.Input.UnselectedProducts??[]).Select(p=>p.ItemId).ToHashSet(); var selection=old.Input.SelectedItemIds!=null&&previousItemIds.SetEquals(o.Items.Select(i=>i.Id))?old.Input.SelectedItemIds:null;
             // With a selection, the unselected products and item costs are parked aside instead of
             // being dropped, so a later rebase can restore them.
-            return s.Db.Write(() => { var next0 = old with { Revision = old.Revision + 1, OrderFingerprint = Fingerprint(o), Input = old.Input with { Products = [.. products.Where(p=>selection==null||selection.Contains(p.ItemId))], Costs = [.. costs.Where(c=>selection==null||c.ItemId==null||selection.Contains(c.ItemId))], SelectedItemIds=selection, UnselectedProducts=selection==null?null:[.. products.Where(p=>!selection.Contains(p.ItemId))], UnselectedCosts=selection==null?null:[.. costs.Where(c=>c.ItemId!=null&&!selection.Contains(c.ItemId))],
+            return s.Db.Write(() => { var updated = old with { Revision = old.Revision + 1, OrderFingerprint = Fingerprint(o), Input = old.Input with { Products = [.. products.Where(p=>selection==null||selection.Contains(p.ItemId))], Costs = [.. costs.Where(c=>selection==null||c.ItemId==null||selection.Contains(c.ItemId))], SelectedItemIds=selection, UnselectedProducts=selection==null?null:[.. products.Where(p=>!selection.Contains(p.ItemId))], UnselectedCosts=selection==null?null:[.. costs.Where(c=>c.ItemId!=null&&!selection.Contains(c.ItemId))],
                 // 同步订单不能覆盖企业协商好的条款上下文；条款已进入客户快照，不能通过同步隐式改变。
                 Currency=s.Baselines.Current(id)?.Data.Terms.Currency??old.Input.Currency,TradeTerm=s.Baselines.Current(id)?.Data.Terms.TradeTerm??old.Input.TradeTerm,NamedPlace=s.Baselines.Current(id)?.Data.Terms.NamedPlace??old.Input.NamedPlace }, NeedsRecheck = true, Reason = "已同步订单资料，请复核采购单价、旧产品费用和单位换算" };
-                s.Db.Execute("INSERT INTO pricing_workspaces VALUES($o,$r,$j) ON CONFLICT(order_id) DO UPDATE SET revision=excluded.revision,data_json=excluded.data_json", ("$o", id), ("$r", next0.Revision), ("$j", Json(next0)));
-                InvalidateOrder(id, next0.Reason);
+                s.Db.Execute("INSERT INTO pricing_workspaces VALUES($o,$r,$j) ON CONFLICT(order_id) DO UPDATE SET revision=excluded.revision,data_json=excluded.data_json", ("$o", id), ("$r", updated.Revision), ("$j", Json(updated)));
+                InvalidateOrder(id, updated.Reason);
                 s.Orders.NotifyPricingChange(id);
-                s.Orders.SyncPricingQuestions(id, next0.Input, Catalog());
-                s.Audit.Append(actor, "同步订单到报价草稿", id, old, next0); return next0; }); } }
+                s.Orders.SyncPricingQuestions(id, updated.Input, Catalog());
+                s.Audit.Append(actor, "同步订单到报价草稿", id, old, updated); return updated; }); } }
     /// <summary>
     /// Both the draft and every quote not yet flagged get a revision bump, so open windows holding
     /// the old revision are rejected on their next write.
