@@ -2,7 +2,7 @@ namespace TradeAssistant.Core;
 
 /// <summary>
 /// Pre-shipment inspection: immutable dated checks against the merged contract
-/// baseline + its supplement supply tasks (PO-1.2). Verdicts and sampling plan
+/// baseline + its supplement supply tasks. Verdicts and sampling plan
 /// are resources in INSP-1.0.
 /// </summary>
 public sealed record InspectionRecord(

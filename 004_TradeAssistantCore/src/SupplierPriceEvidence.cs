@@ -2,7 +2,7 @@ namespace TradeAssistant.Core;
 
 using System.Text.Json.Serialization;
 
-// FENCE [v0.18.0] — SupplierPriceEvidence carries two OPTIONAL
+// SupplierPriceEvidence carries two OPTIONAL
 // init-only properties (Scope + TransactionConfirmation), both
 // JsonIgnore(WhenWritingNull), so a record without them serialises
 // without either key. They sit outside the positional parameter list,

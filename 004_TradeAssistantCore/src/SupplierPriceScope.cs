@@ -1,6 +1,6 @@
 namespace TradeAssistant.Core;
 
-// FENCE [v0.18.0] — SP-1.0 Supplier Price Scope. The declared
+// SP-1.0 Supplier Price Scope. The declared
 // interpretation boundary of a supplier price:
 //
 //   • QuantityUnit — the unit the price's Quantity is counted in as

@@ -1,6 +1,6 @@
 namespace TradeAssistant.Core;
 
-// FENCE [v0.18.0] — SP-1.0 Supplier Transaction Confirmation. The
+// SP-1.0 Supplier Transaction Confirmation. The
 // confirmation that a supplier transaction happened at Date under
 // Evidence. Evidence is the purchase-evidence label carried verbatim;
 // Date is the confirmation day.

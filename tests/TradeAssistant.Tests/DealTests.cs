@@ -5,7 +5,7 @@ using TradeAssistant.Documents;
 
 namespace TradeAssistant.Tests;
 
-// Jobs 29–34: negotiation, the deal, order changes, sales and purchase contracts, through the services the forms call.
+// Negotiation, the deal, order changes, sales and purchase contracts, through the services the forms call.
 public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
 {
     readonly AppSession s = t.S;
@@ -47,7 +47,7 @@ public sealed class DealTests(TestSession t) : IClassFixture<TestSession>
     }
     // What DealTermsForm sections 1 and 2 fill in: packing, delivery, samples, a 30/70 payment plan, quality, inspection and the bank.
     DealTerms Filled(DealTerms t, string packing = "每箱 24 只") => s.Baselines.Normalize(t with { Packing = packing, Delivery = Delivery, DeliveryDate = Today.AddDays(45), Samples = "按确认样品 S-01", Quality = "按确认样品", Inspection = "出货前买方验货", Other = "不适用", BankId = s.Banks.ListApproved()[0].Id, PaymentSchedule = [new("Deposit", 30, 0, "合同签订后 7 天内"), new("Balance", 70, 0, "见提单副本")] });
-    // Job 29 then job 30: a solution saved from the quote, sent, accepted.
+    // A solution saved from the quote, sent, accepted.
     (string Order, AcceptedSolution Deal) Accepted(string tag, bool supplierAddress = true, bool samples = false)
     {
         var order = Order(tag, supplierAddress, samples); var q = Quote(order, QuoteStatus.READY); var terms = Filled(s.Negotiation.PrepareQuotation(order, q.Version.Id).Terms);

@@ -3,7 +3,7 @@ using TradeAssistant.Documents;
 
 namespace TradeAssistant.Tests;
 
-// Jobs 35–44: fulfilment after a confirmed deal, through the services in the order the desktop forms call them.
+// Fulfilment after a confirmed deal, through the services in the order the desktop forms call them.
 public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
 {
     readonly AppSession s = t.S;
@@ -46,7 +46,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     ShipmentRecord Load(ShipmentRecord r, string container) { if (r.Status == ShipmentStatus.Booked) r = s.Shipments.Ready(r.Id, r.Version, "前置事项已核对"); return s.Shipments.Load(r.Id, r.Version, new(r.Packing, new(false, "BERLIN", "", "", "", "", ""), Today, "宁波工厂", "", [container], ["SEAL-" + container], []), "German Buyer GmbH", "1 Hauptstr, Berlin", r.Packing.SelectMany(p => p.Package.Contents).Select(c => c.ProductId).Distinct().ToDictionary(x => x, _ => "中国"), "装柜照片核对"); }
 
     [Fact]
-    public void Job35_SamplesVersionedSentAndApproved()
+    public void SamplesVersionedSentAndApproved()
     {
         var b = Deal(("杯子", 100), ("盘子", 50)); var o = s.Orders.Get(b.Data.OrderId);
         var cup = s.Fulfillment.SaveSample(new SampleRecord { OrderId = o.Id, Product = o.Items[0], Specification = "304 银色", Quantity = 2, Fee = 15, Currency = "USD", Attachments = [Attachment()] });
@@ -63,7 +63,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job36_ReceivableTransfersConfirmedAllocatedAndExplained()
+    public void ReceivableTransfersConfirmedAllocatedAndExplained()
     {
         var o = Deal(("杯子", 100), ("盘子", 50)).Data.OrderId; var bank = s.Banks.ListApproved()[0].Id;
         var plan = s.Fulfillment.CreateReceivable(o); Assert.Equal([540m, 1260m], plan.Parts.Select(p => p.Amount));
@@ -86,7 +86,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job37_SupplyProgressPayableGateOverrideAndProfit()
+    public void SupplyProgressPayableGateOverrideAndProfit()
     {
         var b = Deal(("杯子", 100), ("盘子", 50)); var o = b.Data.OrderId; var lines = b.Data.Terms.Lines;
         var supplier = s.Masters.Save(new MasterRecord { Kind = "supplier", Name = "宁波不锈钢厂" + Guid.NewGuid().ToString("N")[..4] });
@@ -110,7 +110,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job38_InspectionRoundsAndActualCargo()
+    public void InspectionRoundsAndActualCargo()
     {
         var b = Produced(("杯子", 100), ("盘子", 50)); var o = b.Data.OrderId; var l = b.Data.Terms.Lines;
         Assert.Equal("请先完成验货，再确认实际包装和货物。", s.Inspection.ShippingBlock(o));
@@ -130,7 +130,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job39_ForwardersPackagingAndQuotesCompared()
+    public void ForwardersPackagingAndQuotesCompared()
     {
         var b = Deal(("杯子", 100), ("盘子", 50)); var o = s.Orders.Get(b.Data.OrderId);
         var supplier = s.Masters.Save(new MasterRecord { Kind = "supplier", Name = "厂" + Guid.NewGuid().ToString("N")[..6] });
@@ -149,7 +149,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job40_LoadingPlanComputedConfirmedAndActualRecorded()
+    public void LoadingPlanComputedConfirmedAndActualRecorded()
     {
         var (b, cargo) = Cargo(("杯子", 1000)); var o = b.Data.OrderId;
         var ship = s.Shipments.Book(s.Shipments.Create(o, cargo.Id, [.. cargo.Packages.Select(p => new ShipmentPacking(p, p.Id))], "一批").Id, 1, Booking(1), "订舱");
@@ -176,7 +176,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job41_ShipmentBatchesBookedLoadedDepartedAndArrived()
+    public void ShipmentBatchesBookedLoadedDepartedAndArrived()
     {
         var (b, cargo) = Cargo(("杯子", 100), ("盘子", 50)); var o = b.Data.OrderId;
         ShipmentPacking[] Part(int c1, int c2) => [new(cargo.Packages[0] with { Count = c1 }, "C1"), new(cargo.Packages[1] with { Count = c2 }, "C2")];
@@ -204,7 +204,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job42_ExportCustomsForOneBatch()
+    public void ExportCustomsForOneBatch()
     {
         var (b, cargo) = Cargo(("杯子", 100), ("盘子", 50)); var o = b.Data.OrderId;
         var ship = s.Shipments.Create(o, cargo.Id, [.. cargo.Packages.Select(p => new ShipmentPacking(p, p.Id))], "一批");
@@ -235,7 +235,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job43_LaterDocumentsScopeAndConfirmation()
+    public void LaterDocumentsScopeAndConfirmation()
     {
         var o = Deal(("杯子", 100)).Data.OrderId;
         s.Readiness.Configure(o, new ReadinessContext(true, true, false, true, [], TransportMode.Sea, "计划退税，委托报关"));
@@ -249,7 +249,7 @@ public sealed class FulfillmentTests(TestSession t) : IClassFixture<TestSession>
     }
 
     [Fact]
-    public void Job44_StepTasksWaitingUnknownSkipAndStatus()
+    public void StepTasksWaitingUnknownSkipAndStatus()
     {
         var o = s.Orders.Create(new OrderDraft { Country = "Germany", Items = [new OrderItem { Name = "水杯", Unit = "PCS", Quantity = 200, QuantityStatus = InformationStatus.CONFIRMED }] }).Id;
         var node = s.Orders.Recommend(o).Node!; Assert.Equal("needs", node.Definition.NodeId);

@@ -3,7 +3,7 @@ using TradeAssistant.Documents;
 
 namespace TradeAssistant.Tests;
 
-// Pricing and the quotation (jobs 23-28): supplier prices, units, the six-step cost calculation, the freight
+// Pricing and the quotation: supplier prices, units, the six-step cost calculation, the freight
 // estimate, protection thresholds and sending the quotation, through the services the forms call, in their order.
 public sealed class QuotationTests(TestSession t) : IClassFixture<TestSession>
 {

@@ -3,7 +3,7 @@ using TradeAssistant.Documents;
 
 namespace TradeAssistant.Tests;
 
-// Jobs 16–22: requirements, order lines, sourcing, inquiry materials, messages, matching and specifications.
+// Requirements, order lines, sourcing, inquiry materials, messages, matching and specifications.
 public sealed class RequirementTests(TestSession t) : IClassFixture<TestSession>
 {
     readonly AppSession s = t.S;
