@@ -15,7 +15,7 @@ internal static class FlowUi
         }
         // When a workspace with a handle exists, the action is queued with BeginInvoke rather than
         // run inside the click; otherwise it runs at once.
-        button.Click += (_, _) => { var workspace = WorkspaceAdapter.Find(parent); if (workspace is not null && workspace.IsHandleCreated) workspace.BeginInvoke((Action)(() => Invoke(parent, action))); else Invoke(parent, action); };
+        button.Click += (_, _) => { var workspace = WorkspaceAdapter.Find(parent); if (workspace is not null && workspace.IsHandleCreated) workspace.BeginInvoke(() => Invoke(parent, action)); else Invoke(parent, action); };
         parent.Controls.Add(button);
         return button;
     }

@@ -144,7 +144,7 @@ namespace TradeAssistant.Desktop
                     // Opening the route is deferred with BeginInvoke so the workspace switches
                     // after this handler returns, not while the form is still inside its save
                     // path.
-                    if (workspace != null) BeginInvoke((Action)(() => workspace.OpenRoute("quotation")));
+                    if (workspace != null) BeginInvoke(() => workspace.OpenRoute("quotation"));
                     else using (var f = new GuidedQuotationForm(s, order)) WorkspaceAdapter.ShowWorkspace(f, this);
                 }
                 else

@@ -129,7 +129,7 @@ public class EditorForm : Form
         };
         // Cancel becomes "返回" because in question mode it leaves the flow rather than discarding a
         // single field.
-        foreach (var button in ((Control)position).Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().Where(b => b.DialogResult == DialogResult.Cancel)) button.Text = "返回";
+        foreach (var button in position.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().Where(b => b.DialogResult == DialogResult.Cancel)) button.Text = "返回";
         Show();
 
         void Show()
