@@ -9,7 +9,7 @@ public sealed class BetaHelpForm:Form
  public BetaHelpForm(AppSession s)
  {
   Text=BetaIdentity.Display+" · 帮助与反馈";Size=new Size(900,720);UiAppearance.ApplyWindow(this);var body=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};Controls.Add(body);
-  body.Controls.Add(FlowUi.Label(BetaIdentity.Display,16));body.Controls.Add(FlowUi.Label($"软件 {"0.18.12-ui.preview.2.public.1"} / DB{s.DatabaseVersion}\n业务数据位置：{s.Paths.Root}",10));
+  body.Controls.Add(FlowUi.Label(BetaIdentity.Display,16));body.Controls.Add(FlowUi.Label($"软件 {Versions.Software} / DB{s.DatabaseVersion}\n业务数据位置：{s.Paths.Root}",10));
   body.Controls.Add(FlowUi.Label("UI体验版主要验证询盘至Quotation；不代表A.5全部验收完成。正式合同及完整六类业务仍有未验收范围，合同关键条款仍须企业审核或专业确认。\n当前Internal Beta已在Win11验证；Win10正式兼容仍待专项。\n已有前置提醒和资料关联；以下执行能力尚未完整：\n• 出口退（免）税申报与到账\n• 后续尾款、正式运输单据、客户清关与收货完整流程\n• 异常、售后、索赔及最终利润复盘\n• 存储、缓存、迁移管理及在线Update Center\n• 最终UI/UX、Win10与多DPI\n实体纸张打印未验证；部分采购DOCX末页空标题留后续排版专项。",10));
   FlowUi.Button(body,"生成问题诊断包","diagnostic",()=>{using var f=new BetaDiagnosticForm(s);WorkspaceAdapter.ShowWorkspace(f,this);});
   // The button is shown to everyone but enabled only for users with the account-management

@@ -35,7 +35,7 @@ public sealed class EnterpriseForm : Form
         shell.Controls.Add(root,1,0);
         var header=new FlowLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,Margin=new Padding(0,0,0,14)};
         header.Controls.Add(new Label{Text="企业设置",Font=new Font(Font.FontFamily,21),AutoSize=true});
-        header.Controls.Add(new Label{Text=$"{user.Username} · {(user.Role==UserRole.Admin?"管理员":"普通用户")}    软件 0.18.12-ui.preview.2.public.1 / 数据库 {session.DatabaseVersion}",AutoSize=true,ForeColor=Color.DimGray});
+        header.Controls.Add(new Label{Text=$"{user.Username} · {(user.Role==UserRole.Admin?"管理员":"普通用户")}    软件 {Versions.Software} / 数据库 {session.DatabaseVersion}",AutoSize=true,ForeColor=Color.DimGray});
         var actions=new FlowLayoutPanel{AutoSize=true};Button(actions,"数据备份与恢复","backupRestore",ShowMaintenance,Permission.BackupRestore);Button(actions,"修改本人密码","ownPassword",()=>{using var dialog=new PasswordForm(session,null);if(dialog.ShowDialog(this)==DialogResult.OK)ReLogin();});Button(actions,"退出登录","logout",ReLogin);
         header.Controls.Add(actions);root.Controls.Add(header,0,0);
         root.Controls.Add(tabs,0,1);root.Controls.Add(status,0,2);RefreshPages();

@@ -36,7 +36,7 @@ public sealed class FoundationForm : Form
         L("本地工作台已就绪",22);
         var introduction=L("Stage 01 · 基础环境\n本阶段只建立可靠的数据底座，七个业务阶段尚未开放。",11);
         L(session.RecoveredFromCrash?"上次程序未正常关闭。数据库检查通过，已恢复已提交的数据。":"数据库完整性检查通过 · 当前只打开一个工作区",10, session.RecoveredFromCrash?Color.DarkOrange:Color.SeaGreen);
-        L($"软件版本  0.18.12-ui.preview.2.public.1    数据库版本  {session.Db.SchemaVersion}\n数据保存位置：{session.Paths.Root}");
+        L($"软件版本  {Versions.Software}    数据库版本  {session.Db.SchemaVersion}\n数据保存位置：{session.Paths.Root}");
         L("当前任务：确认基础环境\n程序升级不会覆盖此业务数据目录。备份包含数据库、配置与附件。",11);
         // Any stored value other than "false", including a missing one, shows the introduction.
         compact.Checked=session.ReadState("show-foundation-help")!="false"; introduction.Visible=compact.Checked; compact.Margin=new(0,0,0,8);

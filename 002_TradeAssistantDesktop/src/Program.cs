@@ -25,7 +25,7 @@ internal static class Program{
     using var login=new LoginForm(session);
     login.Shown+=(_,_)=>{
      if(report!=null)AtomicFile.Save(report,new{Started=true,FirstPage=session.Auth.NeedsInitialization?"initialize":"login",
-      DatabaseVersion=session.DatabaseVersion,AppVersion="0.18.12-ui.preview.2.public.1",
+      DatabaseVersion=session.DatabaseVersion,AppVersion=Versions.Software,
       CrashRecovery=session.RecoveredFromCrash,AiConfigured=session.Ai.IsEnabled,Cancelled=login.Visible,ProcessId=Environment.ProcessId});
      // Closing via BeginInvoke lets Shown finish first, so the report is written before the dialog
      // returns non-OK and the loop breaks.
@@ -38,7 +38,7 @@ internal static class Program{
      using(var setup=new EnterpriseWizard(session))setup.ShowDialog();
     using var main=new MainWorkspace(session);
     main.Shown+=(_,_)=>{if(report!=null)AtomicFile.Save(report,new{Started=true,FirstPage="workspace",DatabaseVersion=session.DatabaseVersion,
-     AppVersion="0.18.12-ui.preview.2.public.1",CrashRecovery=session.RecoveredFromCrash,Visible=main.Visible,ProcessId=Environment.ProcessId});};
+     AppVersion=Versions.Software,CrashRecovery=session.RecoveredFromCrash,Visible=main.Visible,ProcessId=Environment.ProcessId});};
     Application.Run(main);if(!main.LoginAgain)break;session.Auth.Logout();
    }
    session.Dispose();return 0;

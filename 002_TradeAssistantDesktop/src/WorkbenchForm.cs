@@ -25,7 +25,7 @@ public sealed class WorkbenchForm : Form
         // instead of refreshing.
         FlowUi.Button(side, "企业设置 / 备份", "settings", () => { using var form = new EnterpriseForm(session, false); WorkspaceAdapter.ShowWorkspace(form, this); if (form.LoginAgain) { LoginAgain = true; Close(); } else RefreshOrders(); }).ForeColor = UiAppearance.Current.Palette.Text;
         FlowUi.Button(side, "帮助与反馈 / 关于", "betaHelp", () => { using var form = new BetaHelpForm(session); WorkspaceAdapter.ShowWorkspace(form, this); RefreshOrders(); });
-        side.Controls.Add(FlowUi.Label("软件 0.18.12-ui.preview.2.public.1 / DB31\nAI 关闭", 10));
+        side.Controls.Add(FlowUi.Label($"软件 {Versions.Software} / DB{Versions.Database}\nAI 关闭", 10));
         var content = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, Padding = new(20) }; content.RowStyles.Add(new(SizeType.AutoSize)); content.RowStyles.Add(new(SizeType.AutoSize)); content.RowStyles.Add(new(SizeType.Percent, 100)); content.RowStyles.Add(new(SizeType.AutoSize)); shell.Controls.Add(content, 1, 0);
         var title = FlowUi.Label("今天先做这一件", (int)UiAppearance.Current.Metrics.TitleSize); content.Controls.Add(title, 0,0);
         var toolbar = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill }; content.Controls.Add(toolbar, 0, 1);

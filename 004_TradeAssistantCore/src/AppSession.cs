@@ -92,8 +92,8 @@ public ContractBusinessService Contracts { get; }
   Paths.CreateStore();Settings=new SettingsStore(Paths,Log).Load();Db=new(Paths.Database);
    // Only an existing database (version above zero) that is older than schema 31 or stamped by
    // other software gets upgrade protection, and this must run before Migrate changes it.
-   if(Db.SchemaVersion>0&&(Db.SchemaVersion<31||Db.ReadState("installed-software")!="0.18.12-ui.preview.2.public.1"))UpgradeProtection.Prepare(Paths,Db,Log);
-   Db.Migrate(Paths.Recovery);Db.SaveState("installed-software","0.18.12-ui.preview.2.public.1");
+   if(Db.SchemaVersion>0&&(Db.SchemaVersion<Versions.Database||Db.ReadState("installed-software")!=Versions.Software))UpgradeProtection.Prepare(Paths,Db,Log);
+   Db.Migrate(Paths.Recovery);Db.SaveState("installed-software",Versions.Software);
    Db.ConfigureWrites();Orders.InitializeFlow();
    Orders.InitializeGuidance();
    Pricing.Initialize();
@@ -110,7 +110,7 @@ public ContractBusinessService Contracts { get; }
    AuditService.Verify(Db);
    // The root file and the session marker are written only after every check passes, so a failed
    // start leaves neither as proof of a good start.
-   AtomicFile.Save(Path.Combine(Paths.Root,"data-root.json"),new{SchemaVersion=1});AtomicFile.Save(marker,new{StartedUtc=DateTime.UtcNow,Version="0.18.12-ui.preview.2.public.1",Process=Environment.ProcessId});
+   AtomicFile.Save(Path.Combine(Paths.Root,"data-root.json"),new{SchemaVersion=1});AtomicFile.Save(marker,new{StartedUtc=DateTime.UtcNow,Version=Versions.Software,Process=Environment.ProcessId});
    Log.Write(RecoveredFromCrash?"WARN":"INFO",RecoveredFromCrash?"检测到上次异常退出，数据库完整性检查通过，已恢复已提交的数据。":"程序启动，数据库检查通过。");
   }catch(Exception ex){Log.Write("ERROR","启动失败。",ex);Db?.Dispose();processLock?.Dispose();throw;}
  }
@@ -137,7 +137,7 @@ public ContractBusinessService Contracts { get; }
    {
     // The restored data is fully migrated, initialised and verified inside the commit callback.
     // The connection is then always closed so the finally below can reopen it.
-    backups.CommitRestore(()=>{Paths.CreateStore();Db=new(Paths.Database);try{if(Db.SchemaVersion>0&&(Db.SchemaVersion<31||Db.ReadState("installed-software")!="0.18.12-ui.preview.2.public.1"))UpgradeProtection.Prepare(Paths,Db,Log);Db.Migrate(Paths.Recovery);Db.SaveState("installed-software","0.18.12-ui.preview.2.public.1");Db.ConfigureWrites();Orders.InitializeFlow();
+    backups.CommitRestore(()=>{Paths.CreateStore();Db=new(Paths.Database);try{if(Db.SchemaVersion>0&&(Db.SchemaVersion<Versions.Database||Db.ReadState("installed-software")!=Versions.Software))UpgradeProtection.Prepare(Paths,Db,Log);Db.Migrate(Paths.Recovery);Db.SaveState("installed-software",Versions.Software);Db.ConfigureWrites();Orders.InitializeFlow();
      Orders.InitializeGuidance();
      Pricing.Initialize();
      Documents.Initialize();Baselines.Initialize();

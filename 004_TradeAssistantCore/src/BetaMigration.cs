@@ -7,11 +7,11 @@ public static class BetaIdentity
  /// <summary>
  /// This is true only when the build string contains "-ui.", compared ordinally.
  /// </summary>
- public static bool IsUiExperience=>"0.18.12-ui.preview.2.public.1".Contains("-ui.",StringComparison.Ordinal);
+ public static bool IsUiExperience=>Versions.Software.Contains("-ui.",StringComparison.Ordinal);
  public static string InstallName=>Name+(IsUiExperience?" UI内部体验版":"");
  public static string ShortcutName=>InstallName+" Internal Beta";
  public static string DefaultUiData=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TradeAssistant-UI-Experience","BusinessData");
- public static string Display=>InstallName+" 0.18.12-ui.preview.2.public.1 Internal Beta";
+ public static string Display=>InstallName+" "+Versions.Software+" Internal Beta";
 }
 public static class BetaMigration
 {
@@ -50,14 +50,14 @@ public static class UpgradeProtection
  public static string Prepare(DataPaths paths,Database db,AppLog log)
  {
   // Data at a schema version above 31 is refused, so this build never opens a newer store.
-  if(db.SchemaVersion>31)throw new InvalidDataException("不能用较旧软件覆盖较新数据。");
+  if(db.SchemaVersion>Versions.Database)throw new InvalidDataException("不能用较旧软件覆盖较新数据。");
   RejectLinks(paths.Store);
   db.CheckIntegrity();AuditService.Verify(db);
   var svc=new BackupService(paths,log);var b=svc.Create(db);svc.Validate(b,null);
   // The validated backup is renamed with a "Pre-Update-" prefix, and that new path is what gets
   // recorded and returned.
   var dest=Path.Combine(paths.Backups,"Pre-Update-"+Path.GetFileName(b));File.Move(b,dest);
-  AtomicFile.Save(Path.Combine(paths.Runtime,"pre-update.json"),new{App="0.18.12-ui.preview.2.public.1",From=db.SchemaVersion,Backup=dest,At=DateTime.UtcNow});return dest;
+  AtomicFile.Save(Path.Combine(paths.Runtime,"pre-update.json"),new{App=Versions.Software,From=db.SchemaVersion,Backup=dest,At=DateTime.UtcNow});return dest;
  }
  public static IDisposable LockAndBackup(string root)
  {

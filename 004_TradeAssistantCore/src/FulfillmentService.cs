@@ -51,7 +51,7 @@ public sealed class FulfillmentService(AppSession session) {
     /// places and be no more than 10^18. For example, 1.0000000000001 is rejected because rounding
     /// to 12 places changes it.
     /// </summary>
-    void Money(decimal amount, bool zero = false) { if (amount < (zero ? 0 : .000_000_000_001m) || amount > 1_000_000_000_000_000_000m || decimal.Round(amount, 12) != amount) throw new ArgumentException("金额须为有效正数，最多12位小数且不超过10^18。"); }
+    void Money(decimal amount, bool zero = false) { if (amount < (zero ? 0 : .000_000_000_001m) || amount > PricingCalculator.MaximumTotal || decimal.Round(amount, 12) != amount) throw new ArgumentException("金额须为有效正数，最多12位小数且不超过10^18。"); }
     /// <summary>
     /// Quantities allow at most 6 decimal places, must be no more than one billion, and must be
     /// positive unless zero is allowed.
@@ -272,7 +272,7 @@ public sealed class FulfillmentService(AppSession session) {
     /// When frozen purchase units exist, the unit cost may carry more than 12 decimals. Only the
     /// sign and the 10^18 cap are enforced, and rounding is applied later to the total.
     /// </summary>
-    void SupplyMoney(decimal value, PrecisionContext? units) { if (units is null) Money(value); else if (value <= 0 || value > 1_000_000_000_000_000_000m) throw new ArgumentException("采购金额必须为有效正数且不超过10^18。"); }
+    void SupplyMoney(decimal value, PrecisionContext? units) { if (units is null) Money(value); else if (value <= 0 || value > PricingCalculator.MaximumTotal) throw new ArgumentException("采购金额必须为有效正数且不超过10^18。"); }
     internal decimal SupplyRawAmount(SupplyTask task) => SupplyQuantity(task).Output * task.UnitCost!.Value;
     /// <summary>Lists supply tasks.</summary>
     public SupplyTask[] Tasks(string order) { lock (session.Gate) { session.Auth.Require(Permission.ReadEnterprise); return Latest<SupplyTask>("supply", order); } }

@@ -118,7 +118,7 @@ public sealed class OrderService(AppSession session)
 				var flowId = Id();
 				// The flow instance records both its creation version and its current version.
 				// They start equal, and only the current one moves on upgrade.
-				session.Db.Execute("INSERT INTO flow_instances VALUES($id,$o,$s,$v,$v,$t)", ("$id", flowId), ("$o", order.Id), ("$s", "0.18.12-ui.preview.2.public.1"), ("$v", definition.Version), ("$t", Now));
+				session.Db.Execute("INSERT INTO flow_instances VALUES($id,$o,$s,$v,$v,$t)", ("$id", flowId), ("$o", order.Id), ("$s", Versions.Software), ("$v", definition.Version), ("$t", Now));
 				foreach (var node in definition.Nodes) InsertNode(order.Id, flowId, definition.Version, node, actor);
 				// Refresh runs after all nodes are inserted, so nodes with no prerequisites become
 				// READY at once.
