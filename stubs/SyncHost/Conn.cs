@@ -1,4 +1,4 @@
-// Stand-in for the outside sync tool's host types, written from the plug-in's calls (003_Plugin/src/SyncPlugin.cs):
+// Stand-in for the outside sync tool's host types, written from the plug-in's calls (Plugin/src/SyncPlugin.cs):
 // the source (ERP, SQL Server) and target (web database, MySQL) connections. A failed command is logged and
 // answered as the plug-in checks for it: sqlStatus=false with no rows, no output values, false.
 using System.Data;

@@ -1,4 +1,4 @@
-// Stand-in for the outside sync tool's host types, written from the plug-in's calls (003_Plugin/src/SyncPlugin.cs):
+// Stand-in for the outside sync tool's host types, written from the plug-in's calls (Plugin/src/SyncPlugin.cs):
 // logging (to standard error) and SQL helpers.
 using System.Data;
 using System.Data.SqlClient;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TradeAssistant.Tests;
 
-// SyncPlugin (003_Plugin) over the stand-in host of stubs/SyncHost. Settings: $SYNC_HOST_SETTINGS (exported by
+// SyncPlugin (Plugin) over the stand-in host of stubs/SyncHost. Settings: $SYNC_HOST_SETTINGS (exported by
 // .ci/plugin-db.sh), else examples/PluginHost/sync.settings above the test folder. SQL Server cannot run here, so the
 // order and reconciliation reach their failure branches; the reconciliation writes to MariaDB from .ci/plugin-db.sh.
 public class PluginTests
