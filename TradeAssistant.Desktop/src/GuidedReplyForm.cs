@@ -118,7 +118,7 @@ public sealed class GuidedReplyForm : Form
         foreach(var i in details.Checked?rows:ranked.Take(1))
         {
             var title=i.Candidate.Label.Replace("候选","").Replace("尚需解释的原文","需要核对的业务信息");
-            feedback.Controls.Add(FlowUi.Label((i.Candidate.Conflict?"🔴 存在差异":i.Candidate.Certainty==CandidateCertainty.UserConfirmed?"🟡 需核对":"✓ 已识别，待采用")+" · "+title+"："+i.Candidate.Value+" "+i.Candidate.Currency+" / "+i.Candidate.Unit,10));
+            feedback.Controls.Add(FlowUi.Label((i.Candidate.Conflict?"🔴 存在差异":i.Candidate.Certainty is CandidateCertainty.Possible or CandidateCertainty.Pending?"🟡 需核对":"✓ 已识别，待采用")+" · "+title+"："+i.Candidate.Value+" "+i.Candidate.Currency+" / "+i.Candidate.Unit,10));
             if(i.Candidate.Missing.Length>0)feedback.Controls.Add(FlowUi.Label("还需确认："+string.Join("、",i.Candidate.Missing),10));
             // In the collapsed view, a normal item that is not yet due is shown as text without
             // action buttons.
