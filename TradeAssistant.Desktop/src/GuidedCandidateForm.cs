@@ -58,6 +58,8 @@ public sealed class GuidedCandidateForm : EditorForm
         Action refresh = () => new GuidedWorkflowCoordinator(session).RefreshPendingMessage(item.Id);
         Button save = Command(fieldActions.Checked ? "保存识别" : "打开专用向导", () =>
         {
+            // Outside full field mode the value rows are hidden, so the first click opens them.
+            if (!fieldActions.Checked) { fieldActions.Checked = true; return; }
             if (!ack.Checked) throw new ArgumentException("尚未核实的内容请继续询问，或保存为临时方案。");
             var fieldProductId = product.SelectedIndex <= 0 ? null : products[product.SelectedIndex - 1].Id;
             // An offer for a different product than the one chosen is rejected, including when no
