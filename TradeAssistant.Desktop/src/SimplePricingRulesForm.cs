@@ -76,8 +76,8 @@ public sealed class SimplePricingRulesForm : EditorForm
                 && s.Pricing.Workspace(order).Input.Products is var ps && ps.All(i => s.Units.Effective(order, i.ItemId) is not null))
             {
                 var updated = s.Units.Enable(order, s.Pricing.Workspace(order).Revision);
-                // For a priced line, a per-box or total rule is rescaled so its amount holds under
-                // the new sales unit.
+                // For a priced line, a per-unit addition or target unit price is rescaled so its
+                // amount holds under the new sales unit; a target total keeps its value.
                 if (line is { Amount: > 0 })
                 {
                     var product = w.Input.Products.Single(x => x.ItemId == item);
